@@ -1,0 +1,12 @@
+namespace Client;
+
+public partial class AppShell : Shell
+{
+	/// <summary>
+	/// Shell for the single MainPage route.
+	/// </summary>
+	public AppShell()
+	{
+		InitializeComponent();
+	}
+}
