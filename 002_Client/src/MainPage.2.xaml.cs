@@ -1,4 +1,3 @@
-using Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -13,15 +12,6 @@ namespace Client;
 
 public partial class MainPage : ContentPage
 {
-    [DllImport("user32.dll")]
-    static extern short GetAsyncKeyState(int key);
-
-    [DllImport("user32.dll")] static extern bool SetForegroundWindow(IntPtr hWnd);
-    [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-    [DllImport("user32.dll")] static extern void SwitchToThisWindow(IntPtr hWnd, bool fAltTab);
-    [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hWnd, IntPtr lpdwProcessId);
-    [DllImport("user32.dll")] static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
-
     /// <summary>SelectAll that works on all platforms.</summary>
     void ChatSelectAll()
     {

@@ -2,8 +2,6 @@ using Microsoft.Maui.Platform;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Controls.Shapes;
-using ADRNet;
-using Client.ParticleSystem;
 using System.Numerics;
 
 namespace Client
