@@ -1,4 +1,3 @@
-using Client.Core;
 using Microsoft.Maui.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;

@@ -10,7 +10,6 @@ using Microsoft.Maui.Storage;
 using System.Runtime.InteropServices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Platform;
-using Windows.ApplicationModel.AppExtensions;
 using System.Globalization;
 #if WINDOWS
 using WinRT.Interop;
@@ -23,18 +22,6 @@ namespace Client
 {
   public partial class MainPage : ContentPage
   {
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int vKey);
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint hWnd);
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(nint hWnd, int cmdShow);
-    [DllImport("user32.dll")]
-    private static extern void SwitchToThisWindow(nint hWnd, bool altTab);
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, nint processId);
-    [DllImport("user32.dll")]
-    private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool attach);
     private bool HandleItemPacket(string a, string[] b, string e)
     {
       if (a == O.vd && b.Length >= 3) { ClientItemManager.LoadFromPayload(b[1], b[2]); return true; }

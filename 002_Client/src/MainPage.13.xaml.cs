@@ -10,15 +10,6 @@ namespace Client;
 
 public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 {
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int key);
-
-    [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hwnd);
-    [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
-    [DllImport("user32.dll")] private static extern void SwitchToThisWindow(IntPtr hwnd, bool fAltTab);
-    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hwnd, IntPtr processId);
-    [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
-
     // ── Shop ─────────────────────────────────────────────────────────────
 
     private void UpdateShopTitle()
@@ -226,7 +217,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     {
         if (ry)
             SetBeaconTarget(c.fx.bpn());
-        if (!StartAutoWalk(entity, WalkTargetKind.Player, 2d))
+        if (!StartAutoWalk(entity, AutoAction.Follow, 2d))
         {
             PlayError(c.fx.ecv());
             return;
@@ -294,7 +285,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 
         // Otherwise the reply only updates the placeholder being auto-walked to; it is ignored
         // unless the current walk target is exactly that placeholder instance and the names match.
-        if (rk != WalkTargetKind.Player || zs == null || !ReferenceEquals(rl, zs) || !NamesMatch(zs.Name, name))
+        if (rk != AutoAction.Follow || zs == null || !ReferenceEquals(rl, zs) || !NamesMatch(zs.Name, name))
             return;
         if (located)
         {

@@ -6,17 +6,10 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using ENet;
-using Client.Network;
 using System.Linq;
 using System.Threading;
-using Silhouette.Client.Audio;
 using Client;
-using Client.Interface;
-using Client.Game.Definitions;
 using System.Collections.Concurrent;
-using Client.Game.Items;
-using Client.Game.Controls;
-using Client.Utilities;
 using fx = c.fx;
 
 namespace Client

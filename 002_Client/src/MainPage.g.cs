@@ -3,14 +3,6 @@ namespace Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Client.Audio;
-using Client.Core.Platform;
-using Client.Core.Shared.Network;
-using Client.Core.Shared.Protocol;
-using Client.Core.Shared.World;
-using Client.Network;
-using Client.Content;
-using Client.UI;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 
