@@ -29,10 +29,7 @@ using System.Text.Json.Serialization;
 using System.Windows.Input;
 using System.ComponentModel.Design;
 using System.Timers;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
-using Windows.Graphics;
 
 namespace Client;
 

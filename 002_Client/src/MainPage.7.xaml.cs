@@ -12,19 +12,6 @@ namespace Client;
 
 public partial class MainPage : ContentPage
 {
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint hWnd);
-    [DllImport("user32.dll")]
-    private static extern nint SetFocus(nint hWnd);
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(nint hWnd, int nCmdShow);
-    [DllImport("user32.dll")]
-    private static extern void SwitchToThisWindow(nint hWnd, bool fAltTab);
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, nint lpdwProcessId);
-    [DllImport("user32.dll")]
-    private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
-
     /// <summary>
     /// Clears the tracked entry first, so nothing acts on a stale entry during the 100 ms before
     /// the new one is assigned.
@@ -100,7 +87,7 @@ public partial class MainPage : ContentPage
             task.Dispose();
             // GetForCurrentThread usually returns null on a pool thread, so the application
             // dispatcher is the fallback. If both are null the input is never shown.
-            IDispatcher dispatcher = Dispatcher.GetForCurrentThread() ?? Application.Current?.Dispatcher;
+            IDispatcher dispatcher = Microsoft.Maui.Dispatching.Dispatcher.GetForCurrentThread() ?? Application.Current?.Dispatcher;
             if (dispatcher != null)
             {
                 dispatcher.Dispatch(delegate

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Client.Assets;
-using Client.Assets.Constants;
-using Client.Assets.Definitions.Sound;
-using Client.MVVM.Model;
-using Client.Networking.Game;
 using Microsoft.Maui.Controls;
 
 namespace Client;

@@ -1,0 +1,269 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.Maui.Controls;
+
+namespace Client;
+
+/// <summary>
+/// Members MainPage.7, .8, .9 and .10 use and no partial declares: party, option and friend state,
+/// the menu adapters, and the forwarding names that join their real-named and obfuscated twins.
+/// </summary>
+public partial class MainPage
+{
+    // ---- Party (MainPage.7; filled by the party packets in MainPage.12) ----
+    private bool wd;                       // in a party
+    private bool wf;                       // the local player leads it
+    private string wg = string.Empty;      // leader name
+    private List<PartyMember> wh = new();
+    private int wi, wj;                    // the two party settings the server reports
+    private int wk, wl;                    // the two settings being edited
+    private string wm = string.Empty;      // player invited with the new party, "" for none
+    // Option sets of the two settings; they hold the new-party defaults wk = 0 and wl = 4
+    // (HandlePartyAction), so the first step from a default moves to its neighbour.
+    private int[] wn = { 0, 1, 2 };
+    private int[] wo = { 0, 1, 2, 3, 4 };
+    private static int wp;                 // ReadItemPart cursor
+    private static string wq = string.Empty;
+    private bool Active;                   // picks the confirm id of a join request
+    private string aci = string.Empty;
+
+    private void ago(bool a) => ShowPartyMenu(a);
+    private void ShowCreatePartyPrompt(string a, bool b) => ShowPartySettingsMenu(a, b);
+    private void agn(GameMenu a, string b)
+    {
+        if (a.CurrentIndex < 0 || a.CurrentIndex >= a.Items.Count) return;
+        AdjustPartySetting(a.Items[a.CurrentIndex].ActionId, AdjustToken(b, c.fx.cst(), c.fx.csy()));
+    }
+
+    /// <summary>
+    /// OnAdjust gets the left/right token of whichever router delivered the key (MainPage.5's
+    /// HandleModalNavigation, MainPage.11's fx tokens, or MainPage.8's slider tokens); each menu
+    /// compares its own pair, so the adapters hand it the pair it expects.
+    /// </summary>
+    private static string AdjustToken(string key, string next, string previous)
+    {
+        if (key == "MENU_RIGHT" || key == "UI_HORIZONTAL_NEXT" || key == c.fx.cst() || key == c.fx.cvx() || key == "__slider_inc__" || key == "__key_right__") return next;
+        if (key == "MENU_LEFT" || key == "UI_HORIZONTAL_PREVIOUS" || key == c.fx.csy() || key == c.fx.cvw() || key == "__slider_dec__" || key == "__key_left__") return previous;
+        return key;
+    }
+
+    private static string AdjustedItemId(GameMenu menu) =>
+        menu.CurrentIndex >= 0 && menu.CurrentIndex < menu.Items.Count ? menu.Items[menu.CurrentIndex].ActionId : string.Empty;
+
+    private static void ClearEntrySilently(Entry entry)
+    {
+        if (entry != null) entry.Text = string.Empty;
+    }
+
+    private static void ClearEntriesSilently(Entry[] entries)
+    {
+        foreach (Entry entry in entries) ClearEntrySilently(entry);
+    }
+
+    /// <summary>
+    /// Opens the page's text input under <paramref name="title"/> and hands its entry to
+    /// <paramref name="onEntryReady"/>; the typed text is read from that entry by its owner.
+    /// </summary>
+    private static void aif(MainPage page, string title, bool isPassword, Action<Entry> onEntryReady, bool last)
+    {
+        page.ShowTextInput(title, title, string.Empty, isPassword, null);
+        onEntryReady?.Invoke(page.TextInputEntry);
+    }
+
+    // ---- Menus shown and closed by MainPage.7/8/9 ----
+    private void agi(GameMenu menu, bool playSound, bool announce) => OpenGameMenu(menu, playSound, announce);
+    private void ShowMenu(GameMenu menu, bool animate = true, bool push = true) => OpenGameMenu(menu, animate, push);
+    private void agm(bool playSound) => CloseGameMenu(playSound);
+    private void CloseMenu(bool playSound) => CloseGameMenu(playSound);
+
+    /// <summary>Redraws the current menu and reads its item after CurrentIndex was set.</summary>
+    private void Refresh()
+    {
+        RefreshGameMenuOverlayVisuals();
+        AnnounceCurrentMenuItem();
+    }
+
+    private void ajh() => Refresh();
+
+    // ---- Options, chat flags and key bindings (MainPage.8; chat flags read by MainPage.11) ----
+    private bool wr;                                               // chat timestamps
+    private bool ws = true, wt = true, wu = true, wv = true, ww = true, wx = true;   // channel sounds
+    private bool wy = true, wz = true, xa = true, xb = true, xc = true, xd = true;   // channel speech
+    private bool xg, xh, ud;
+    private bool aam = true;                                       // voices (MainPage.13 PlayVoice)
+    private string sd = string.Empty;                              // quest line of the player menu
+    private bool tn, to;                                           // reply / clan rows of the player menu
+
+    // Actions of the controls menu; ResetAllBindings and GetDefaultKeyForAction list the same names.
+    private static readonly string[] xe =
+    {
+        "move_up", "move_down", "move_left", "move_right", "turn_left", "turn_right", "turn_back",
+        "account", "assets", "skills", "quick_menu", "map", "camera_left", "camera_right",
+        "rank", "rank_list", "help", "inventory", "equipment", "friends", "guild",
+        "store", "gift_shop", "party", "target", "target_list", "chat", "backpack"
+    };
+
+    // Keys no action may take: the menu keys of ProcessNonEntryKey (Enter and the arrows).
+    private static readonly int[] xf = { 0x0D, 0x25, 0x26, 0x27, 0x28 };
+
+    private void OnOptionsSliderAdjusted(GameMenu menu, string key) =>
+        ApplyVolumeAdjust(AdjustedItemId(menu), AdjustToken(key, "__slider_inc__", "__slider_dec__"));
+
+    private void OnGameplayToggled(GameMenu menu, string key) => HandleGameplayToggle(AdjustedItemId(menu));
+
+    private void OnMiscToggled(GameMenu menu, string key) => HandleMiscToggle(AdjustedItemId(menu));
+
+    private void ApplyKeyRebind(string action, int combinedKey)
+    {
+        string conflict = GetBindingConflict(action, combinedKey);
+        if (conflict != null)
+        {
+            AudioManager.Play2D("opt_cancel", 1f, false, SoundGroup.Sfx);
+            ScreenReader.Announce(conflict);
+            ShowControlsMenu(true);
+            return;
+        }
+        ApplyRebindFromAction("rebind|" + action + "|" + combinedKey);
+    }
+
+    private void agi(string name, int current, int max, string info1, string info2) => ShowPlayerActionMenu(name, current, max, info1, info2);
+
+    // ---- Friends and character sheet (MainPage.9; lists filled by MainPage.12) ----
+    private List<string> xi = new();                               // friends
+    private List<string> xj = new();                               // blocked players
+    private Dictionary<string, bool> xk = new();                   // friend -> flag the server reports
+    private string xl = UIMenuActions.FriendManagerScopeFriends;   // friend manager scope
+    private int xm, xn, xo, xp, xq;                                // pending STR, DEX, INT, VIT, STM
+    private int xr;                                                // free points left
+
+    private void agv(bool isReload) => ShowFriendManagerMenu(isReload);
+    private void agw(bool isReload) => ShowExpMenu(isReload);
+    private bool HandleFriendsAction(string action) => HandleBlockPromptAction(action) || HandleFriendManagerAction(action);
+
+    /// <summary>A friend added here and not yet reported by the server (no flag in xk).</summary>
+    private bool IsPendingServerRequest(string name) => !xk.ContainsKey(name);
+
+    private void SubmitManagedFriendName(string name)
+    {
+        if (!string.IsNullOrWhiteSpace(name)) SendFriendRequestTo(name.Trim());
+    }
+
+    private void SendFriendRequestTo(string name) => HandleFriendPromptAction(UIMenuActions.ManagedFriendAdd + name);
+
+    private void ShowPlayerMessageMenu(string name) => OpenWhisperChatForTarget(name);
+
+    /// <summary>Asks the server for the player's character info; its reply opens the player menu.</summary>
+    private void ShowPlayerProfile(string name)
+    {
+        CloseMenu(true);
+        NetworkManager.SendPacket(c.fx.ekm() + name, 0, true);
+    }
+
+    private void ShowBlockPrompt(string name, bool fromManager)
+    {
+        var prompt = new GameMenu(string.Format(LangManager.Get(UIStrings.BlockPromptTitle), name));
+        prompt.ConfirmActionId = UIMenuActions.ManagedFriendBlockConfirm + name;
+        prompt.CancelActionId = fromManager ? UIMenuActions.ManagedFriendPromptBack + name : UIMenuActions.ManagedFriendPromptDismiss;
+        prompt.IsStrictModalRequest = true;
+        prompt.AddItem(LangManager.Get(UIStrings.Yes), UIStrings.EmptyString, prompt.ConfirmActionId, false);
+        prompt.AddItem(LangManager.Get(UIStrings.No), UIStrings.EmptyString, prompt.CancelActionId, false);
+        agi(prompt, true, true);
+    }
+
+    private bool HandleBlockPromptAction(string action)
+    {
+        if (!action.StartsWith(UIMenuActions.ManagedFriendBlockConfirm)) return false;
+        string name = action.Split('|')[1];
+        CloseMenu(true);
+        AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
+        NetworkManager.SendPacket(ClientOutboundActions.FriendBlock + name, 0, true);
+        return true;
+    }
+
+    private void HandlePlayerOptionSelection(string player, string option, string value) =>
+        NetworkManager.SendPacket(ClientOutboundActions.PlayerOption + player + UIStrings.ActionDelimiter + option + UIStrings.ActionDelimiter + value, 0, true);
+
+    private void AdjustExpMenuValue(GameMenu menu, string key) =>
+        AdjustExpSliderValue(AdjustedItemId(menu), AdjustToken(key, UIMenuActions.AdjustExpSliderDecrease, UIMenuActions.AdjustExpSliderIncrease));
+
+    private Task AnnounceCurrentItemAsync()
+    {
+        AnnounceCurrentMenuItem();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Redraws the sheet's overlay so the new pending counts show.</summary>
+    private void UpdateAdjustValue() => RefreshGameMenuOverlayVisuals();
+
+    // ---- Ground audio, focus and key routing (MainPage.10) ----
+    private readonly Dictionary<string, long> _nextGroundAudioTime = new();
+    private readonly Dictionary<string, string> _imageToSoundFile = new();
+    private readonly Dictionary<string, string> _underwayAudioFile = new();
+
+    /// <summary>The sound mapped to the entity's image, or <paramref name="fallback"/>.</summary>
+    private string GetTilesetAudioPath(string name, string kind, string fallback) =>
+        _imageToSoundFile.TryGetValue(name, out string path) && !string.IsNullOrEmpty(path) ? path : fallback;
+
+    private void DelayedexecutephaseFocus(VisualElement original, VisualElement panel, int focusRadius, int textFocusRadius, bool force)
+    {
+        // A hidden panel keeps its focus unless the caller forces it.
+        if (!force && panel != null && !panel.IsVisible) return;
+        original.Focus();
+    }
+
+    /// <summary>While the connection is lost only Up, Down and Enter reach the reconnect menu.</summary>
+    private bool HandleConnectionLostKey(Windows.System.VirtualKey key)
+    {
+        if (key == Windows.System.VirtualKey.Up) HandleModalNavigation("MENU_PREV");
+        else if (key == Windows.System.VirtualKey.Down) HandleModalNavigation("MENU_NEXT");
+        else if (key == Windows.System.VirtualKey.Enter) HandleModalNavigation("UI_CONFIRM");
+        else return false;
+        return true;
+    }
+
+    private void HandleMenuKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agp(e);
+    private bool HandleGameModeKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agq(e);
+    private void HandleCreateCharKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e, bool allowInput) => agk(e, allowInput);
+    private void HandleAccountMenuKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agr(e);
+    private bool HandleSettingsKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agt(e);
+    private void NavigateLogin(string direction) => ajf(direction);
+
+    /// <summary>
+    /// Update panel: Tab, Enter and Space reach the focused button; other keys are swallowed.
+    /// </summary>
+    private void HandleUpdatePanelKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    {
+        if (e.Key == Windows.System.VirtualKey.Tab || e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) return;
+        e.Handled = true;
+    }
+
+    /// <summary>Account creation: Escape leaves the panel; every other key reaches its fields.</summary>
+    private void HandleAccountCreateKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    {
+        if (e.Key != Windows.System.VirtualKey.Escape) return;
+        CloseCurrentModal(null, EventArgs.Empty);
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Login, reconnect, forgot-password, account and character selection panels: Escape closes
+    /// the panel; without a focused text field other keys are swallowed except Tab, Enter, Space.
+    /// </summary>
+    private void HandleLoginScreenKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e, bool isAnyEntryActive)
+    {
+        if (e.Key == Windows.System.VirtualKey.Escape)
+        {
+            CloseCurrentModal(null, EventArgs.Empty);
+            e.Handled = true;
+            return;
+        }
+        if (e.Key == Windows.System.VirtualKey.Tab || e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) return;
+        if (!isAnyEntryActive) e.Handled = true;
+    }
+
+    private bool agj(VisualElement ve) => IsControlFocused(ve);
+    private bool agi(VisualElement candidate, object original) => IsDescendantOf(candidate, original);
+    private void agi(VisualElement original, int focusRadius, int textFocusRadius, bool force) => ForceFocus(original, focusRadius, textFocusRadius, force);
+    private string agi(Windows.System.VirtualKey key) => GetFriendlyKeyName(key);
+}
