@@ -7,31 +7,10 @@ using System.Runtime.InteropServices;
 
 using Microsoft.Maui.Controls;
 using c;
-using Microsoft.UI.Text;
 
 
 namespace Client;
 public partial class MainPage : ContentPage {
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr SetFocus(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-    [DllImport("user32.dll")]
-    private static extern void SwitchToThisWindow(IntPtr hWnd, bool fAltTab);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hWnd,
-        IntPtr processId);
-
-    [DllImport("user32.dll")]
-    private static extern bool AttachThreadInput(uint idAttach,
-        uint idAttachTo, bool fAttach);
-
     private void ToggleEntityNavigation() {
         // A focused entity counts as new only when it differs by reference from the one being
         // tracked, so pressing again on the same target toggles navigation off.
