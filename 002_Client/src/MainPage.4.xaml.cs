@@ -29,8 +29,8 @@ namespace Client
                     return;
                 }
 
-                int playerX = PlayerController.PosX;
-                int playerY = PlayerController.PosY;
+                int playerX = (int)PlayerController.PosX;
+                int playerY = (int)PlayerController.PosY;
                 int playerZ = PlayerController.Z;
 
                 // Only items on the player's layer are considered, and only the 8 nearest get a
@@ -39,7 +39,7 @@ namespace Client
                 HashSet<string> wanted =
                     new HashSet<string>(
                         _activeGroundItems.Values
-                            .Where(item => item.Layer == playerZ)
+                            .Where(item => item.Z == playerZ)
                             .OrderBy(item => DistanceSquared(item, playerX, playerY))
                             .Take(8)
                             .Select(item => item.Name),
@@ -85,7 +85,7 @@ namespace Client
                 // is stopped by tag.
                 AudioManager.Play3D(
                     SoundPaths.GroundPickup,
-                    new Vector3(newTag.PX, newTag.PY, 0f),
+                    new Vector3((float)newTag.PX, (float)newTag.PY, 0f),
                     0.8f,
                     2f,
                     30f,

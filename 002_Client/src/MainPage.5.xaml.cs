@@ -407,7 +407,7 @@ namespace Client
                 hint,
                 value,
                 false,
-                LogoutFromCurrentAccountWithConfirmation,
+                TryStartCharacterCreation,
                 LangManager.Get("ui_confirm"),
                 LangManager.Get("ui_cancel"),
                 int.MaxValue);

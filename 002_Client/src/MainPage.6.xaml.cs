@@ -23,7 +23,7 @@ public partial class MainPage
         var stack = Inventory.Find(i => i.SlotIndex == slotIndex);
         if (stack == null)
         {
-            OpenInventoryMenu(preserveSelection: true, returnToMainMenu: false, reopenAtIndex: -1);
+            OpenInventoryMenu(preserveIndex: true, restoreIndex: -1);
             return;
         }
 
@@ -143,7 +143,7 @@ public partial class MainPage
         if (!string.IsNullOrEmpty(comparison))
             announcement += ComparisonSeparator + comparison;
 
-        AudioManager.Play2D("editor_select.ogg", 1.0f, option_AudioLoop: false, SoundGroup.Sfx);
+        AudioManager.Play2D("editor_select.ogg", 1.0f, loop: false, SoundGroup.Sfx);
         ScreenReader.Announce(announcement);
     }
 
@@ -166,9 +166,9 @@ public partial class MainPage
             // Going back from the backpack view restores the saved backpack row; from any other
             // inventory view no row index is forced.
             if (inventMenu != null && inventMenu == backpackMenu)
-                OpenInventoryMenu(preserveSelection: true, returnToMainMenu: false, reopenAtIndex: savedBackpackIndex);
+                OpenInventoryMenu(preserveIndex: true, restoreIndex: savedBackpackIndex);
             else
-                OpenInventoryMenu(preserveSelection: true, returnToMainMenu: false, reopenAtIndex: -1);
+                OpenInventoryMenu(preserveIndex: true, restoreIndex: -1);
             return true;
         }
 
@@ -296,7 +296,7 @@ public partial class MainPage
                 AudioManager.Play2D("editor_select.ogg", 1f, false, SoundGroup.Sfx);
                 NetworkManager.SendPacket($"{SlotQuantityPacketPrefix}{quantitySlot}{SlotQuantitySeparator}{quantity}", 0, true);
                 // Math.Max clamps a -1 "no selection" index to the first row.
-                OpenInventoryMenu(preserveSelection: true, returnToMainMenu: true, reopenAtIndex: Math.Max(0, selectedInventoryIndex));
+                OpenInventoryMenu(preserveIndex: true, restoreIndex: Math.Max(0, selectedInventoryIndex));
             }
             return true;
         }
@@ -304,7 +304,7 @@ public partial class MainPage
         if (action == ReturnToInventoryAction)
         {
             AudioManager.Play2D(ReturnToInventorySound, 1f, false, SoundGroup.Sfx);
-            OpenInventoryMenu(preserveSelection: true, returnToMainMenu: false, reopenAtIndex: Math.Max(0, selectedInventoryIndex));
+            OpenInventoryMenu(preserveIndex: true, restoreIndex: Math.Max(0, selectedInventoryIndex));
             return true;
         }
         // False tells the caller that no handler here owns the action.
