@@ -108,7 +108,7 @@ public partial class MainPage : ContentPage
 
         if (channel == Strings.PrivateChannel)
         {
-            chatPromptLabel.Text = string.Concat(LangManager.Get(Strings.Chat), Strings.ChatLabelSeparator, LangManager.Get(Strings.PrivateMessage), Strings.ChatLabelSuffix);
+            chatPromptLabel.Text = string.Concat(LangManager.Get(Strings.Chat.Title), Strings.ChatLabelSeparator, LangManager.Get(Strings.PrivateMessage), Strings.ChatLabelSuffix);
             chatTargetEntry.IsVisible = false;
             // Widens the limit by the target name plus two characters for the prefilled prefix and
             // separator, leaving about 250 characters for the message itself; a 5-letter name
@@ -124,20 +124,20 @@ public partial class MainPage : ContentPage
                 // Moves the caret past the prefilled prefix so typing appends to the message
                 // instead of landing before the target name.
                 chatInputEntry.CursorPosition = chatInputEntry.Text.Length;
-                ScreenReader.Announce(LangManager.Get(Strings.Chat) + Strings.ChatAnnounceSeparator + target);
+                ScreenReader.Announce(LangManager.Get(Strings.Chat.Title) + Strings.ChatAnnounceSeparator + target);
             });
             return;
         }
 
         chatTargetMode = 1;
-        chatPromptLabel.Text = string.Concat(LangManager.Get(Strings.Chat), Strings.ChatLabelSeparator, LangManager.Get(Strings.ChatTarget), Strings.ChatLabelSuffix);
+        chatPromptLabel.Text = string.Concat(LangManager.Get(Strings.Chat.Title), Strings.ChatLabelSeparator, LangManager.Get(Strings.ChatTarget), Strings.ChatLabelSuffix);
         chatTargetEntry.Text = target;
         chatTargetEntry.IsVisible = true;
         RefreshChatInputLayout();
         Microsoft.Maui.Controls.Application.Current?.Dispatcher.Dispatch(() =>
         {
             chatInputEntry.Focus();
-            ScreenReader.Announce($"{LangManager.Get(Strings.Chat)}{Strings.Space}{LangManager.Get(Strings.ChatTarget)}{Strings.Space}{target}");
+            ScreenReader.Announce($"{LangManager.Get(Strings.Chat.Title)}{Strings.Space}{LangManager.Get(Strings.ChatTarget)}{Strings.Space}{target}");
         });
     }
 

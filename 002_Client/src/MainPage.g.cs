@@ -217,7 +217,7 @@ public partial class MainPage : ContentPage
             menu.AddItem(LangManager.Get(LS.WhisperReply), "", MenuAction.OpenReplyWhisper + characterName);
             if (roomSlug.Length > 0) menu.AddItem(string.Format(LangManager.Get(LS.WhisperJoinRoom), roomSlug), "", MenuAction.OpenTowerRoom + roomSlug + "|" + characterName);
             menu.AddItem(LangManager.Get(LS.MenuBack), "", MenuAction.OpenCitizenMenu);
-            ShowMenu(menu, selectBest: true, announceMenu: true);
+            ShowMenu(menu, true, true);
         });
     }
 

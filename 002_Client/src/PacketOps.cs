@@ -33,6 +33,7 @@ public static class PacketOps
     public const string GuildTransfer = "GUILD_TRANSFER|";
     public const string GuildKick = "GUILD_KICK|";
     public const string RequestMarket = "BOARD_REQUEST";
+    public const string MarketPost = "BOARD_POST|";
     public const string MarketDelete = "BOARD_DELETE|";
 
     // Field separator: menu action ids built with it are split on '|' again (MainPage.g.cs:326 → 366),

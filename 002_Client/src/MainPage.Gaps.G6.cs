@@ -1,0 +1,349 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Maui.Controls;
+using Microsoft.UI.Xaml.Input;
+
+namespace Client;
+
+/// <summary>
+/// Members MainPage.11, .12, .13, .14, .16 and .g use and no partial declares: their state, the
+/// forwarding names that join their obfuscated or second names to the real-named members of the
+/// other partials, and the few missing helpers, written from their callers.
+/// </summary>
+public partial class MainPage
+{
+    // ---- Account screens (MainPage.11; MainPage.5 and .7 read and reset the same state) ----
+    private bool acl;                                  // character select is open
+    private bool acy;                                  // creating a character
+    private bool acp => subMenuActive;                 // title menu shows its sub-level (MainPage.6)
+    private string ack = string.Empty;                 // pending request kind
+    private string aco = string.Empty;                 // character pending deletion
+    private List<string> acm = new();                  // character list of the account
+    private List<string> act = new();                  // cleared before each account request
+    private int acw = -1;                              // index into the saved e-mails, -1 = none
+    private string vc = string.Empty;                  // typed code
+    private string vd = string.Empty;                  // new password
+    private string ve = string.Empty;                  // new password repeated
+    private TimeSpan us = TimeSpan.Zero;               // resend cooldown after a failed code request
+
+    private static short agn(int vKey) => GetAsyncKeyState(vKey);
+    private void agn() => OnChatMessageAdded();
+    private void agi(int delta) => RecallChatHistory(delta);
+    private void agi(TimeSpan duration) => StartResendCooldown(duration);
+    private void ahx(string action) => HandleModalNavigation(action);
+    private void agk(object? sender, EventArgs e) => OnChatCancelButtonClicked(sender, e);
+    private void ago() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
+    private void ajq() => SelectNextMainMenuItem();
+    private void ajr() => SelectPreviousMainMenuItem();
+    private void agr(object? sender, EventArgs e) => OnTitleBackClicked(sender, e);
+    private void aje() => OnLogoutButtonClickedAction();
+    private void ahp(string action) => MoveCharacterSelection(action);
+    private void aho(string action) => HandleCharacterMenuAdjust(action);
+    private void aix() => ActivateSelectedCharacterEntry();
+    private void aiy() => ConfirmDeleteSelectedCharacter();
+    private void ahn(string? successMessage) => StartCharacterSelection(successMessage);
+    private void aja() => StartCharacterCreationProcess();
+    private void akg() => UpdateUIFocusTabStops();
+    private void aie(string text) => ScreenReader.Announce(text);
+
+    /// <summary>
+    /// Runs a shortcut or game action by name. The first parameter is a VisualElement so that
+    /// agi(null, action) prefers this overload over agi(VisualElement, object).
+    /// </summary>
+    private void agi(VisualElement? sender, string action) => HandleAction(sender, action);
+
+    /// <summary>Enter on the title menu: a sub-level option runs as a menu action.</summary>
+    private void agq(object? sender, EventArgs e)
+    {
+        if (subMenuActive && subMenuIndex >= 0 && subMenuIndex < subMenuOptions.Length)
+            HandleActionAsync(subMenuOptions[subMenuIndex]);
+    }
+
+    /// <summary>Moves focus to the control; false when there is none or it cannot take focus.</summary>
+    private bool agl(VisualElement control) => control != null && control.Focus();
+
+    /// <summary>
+    /// Tab inside the character-creation form: true when the form's own focus ring moved focus,
+    /// so the key is consumed.
+    /// </summary>
+    private bool agj(object source) => CycleFocusLongForm(source, agn(16) < 0) == true;
+
+    // Chat ops dqt and dqu: the two channels whose sound and speech toggles (wt/wz, wx/xd) only
+    // MainPage.8 sets; handled like the plain channel of agn(string[]).
+    private void ags(string[] args) => ReceivePlainChat(args, wt, wz);
+    private void agt(string[] args) => ReceivePlainChat(args, wx, xd);
+
+    private void ReceivePlainChat(string[] args, bool sound, bool speech)
+    {
+        string targetName = args[1];
+        if (xj.Contains(targetName)) return;
+        string message = string.Join(c.fx.bqn(), args.Skip(2));
+        string now = DateTime.Now.ToString(c.fx.cbg());
+        ada.Add(new ChatMessage { Channel = c.fx.cil(), Sender = targetName, RealSender = targetName, Text = message, Timestamp = now });
+        agn();
+        if (adc != 0) return;
+        if (sound) AudioManager.Play2D(c.fx.dqv(), 0.6f);
+        if (speech)
+            ScreenReader.AnnounceChat(targetName + c.fx.boa() + message + (wr ? c.fx.cis() + now + c.fx.bvq() : c.fx.bpn()));
+    }
+
+    // ---- Game-state packets (MainPage.12) ----
+    private int wa;                                    // inventory capacity
+    private int _inventoryCapacity { get => wa; set => wa = value; }
+    private readonly List<string> zf = new();          // loot lines waiting to be spoken
+    private string zj = string.Empty;                  // current map music path
+    private long zk;                                   // tick of the last zone-lock announcement
+    private readonly List<MapEntity> onlinePlayers = new();
+
+    private bool agk(string type, string[] args) => HandleInvUpdated(type, args);
+    private void agk(string text) => AddSystemChatMessage(text);
+    private void agk(string member, string itemId, string count) => AddPartyLootMessage(member, itemId, count);
+    private void agk() => StopFollowing();
+    private void ahk(string itemId) => PlayEquipSound(itemId);
+    private void ahv() => UpdateLowHealthWarning();
+    private void ako() => RefreshAuctionInventory();
+    private void ahz() => ClearGroundItems();
+    private void aia() => ClearQueuedSounds();
+    private void agi(bool remember) => StopNavigation(remember);
+    private void aho(string[] args) => ShowPartyMessage(args[1], args[2], args.Length > 3 ? args[3] : string.Empty);
+
+    private void agu() => OnPlayerStatsChanged();
+
+    /// <summary>Speaks the queued loot lines at once and empties the queue.</summary>
+    private void alq()
+    {
+        if (zf.Count == 0) return;
+        string text = string.Join(c.fx.bqo(), zf);
+        zf.Clear();
+        ScreenReader.Announce(text);
+    }
+
+    /// <summary>New map data or a new floor: the ambience of the zone under the player follows.</summary>
+    private void agp(int z) =>
+        PlayerController.UpdateZoneAmbience(MapManager.CheckCollision(PlayerController.X, PlayerController.Y, z));
+
+    // ---- Shop, follow, pets and voices (MainPage.13) ----
+    private GameMenu? zo;                              // shop menu to return to
+    private string zp = string.Empty;                  // its shop id ("" for ground loot)
+    private string zt = string.Empty;                  // pending follow request: name
+    private DateTime zu;                               // time
+    private int zv, zw;                                // player position when asked
+    private long zx;                                   // tick of the last where-is request
+    private static readonly Dictionary<string, bool> aad = new();
+    private bool aaa, aab, zy, zz;                     // re-announce, describe, menu, summon check pending
+    private readonly Dictionary<string, string> aan = new(StringComparer.OrdinalIgnoreCase);   // class -> voice folder
+    private readonly Dictionary<string, string> aao = new(StringComparer.OrdinalIgnoreCase);   // gender -> voice folder
+
+    private MapEntity RefreshEntity(MapEntity target) => ResolveFollowTarget(target);
+    private static string GetPetSoundPath(string petName, string sound, string fallback) => PetSoundPath(petName, sound, fallback);
+    private void RefreshMenu() => RefreshGameMenuOverlayVisuals();
+    private void AnnounceCurrentItem() => AnnounceCurrentMenuItem();
+    private void AddToMessageLog(string text) => AddSystemChatMessage(text);
+    private void AnnounceInMenu(string text) => ScreenReader.Announce(text);
+    private static string ShopDisplayName(string shopId) => LangManager.Get(shopId);
+    /// <summary>A server sound name: a path is kept, a bare name is an .ogg under sfx/.</summary>
+    private static string ResolveSoundName(string name) =>
+        name.Contains('/') ? name : "sfx/" + name + (System.IO.Path.HasExtension(name) ? string.Empty : ".ogg");
+    private static string VoiceCueSuffix(VoiceCue cue) => cue.ToString().ToLowerInvariant() + ".ogg";
+
+    // The NPC's buy and sell lists come from the server: the request goes out like any other
+    // NPC action (cmr + npc | rest).
+    private void OpenNpcBuyMenu(string npcId) => NetworkManager.SendPacket(c.fx.cmr() + npcId + c.fx.bqn() + c.fx.ecj(), 0, true);
+    private void OpenNpcSellMenu(string npcId) => NetworkManager.SendPacket(c.fx.cmr() + npcId + c.fx.bqn() + c.fx.eck(), 0, true);
+    private void ReopenSellMenu(string shopId, bool playSound) => OpenNpcSellMenu(shopId);
+
+    /// <summary>Asks how many to buy (at most what the coins and the stack allow), then confirms.</summary>
+    private void AskPurchaseQuantity(string shopId, string itemId, long price)
+    {
+        long max = ClientItemManager.GetTemplate(itemId)?.MaxStack ?? 1;
+        if (price > 0) max = Math.Min(max, PlayerController.Coins / price);
+        if (max < 1)
+        {
+            PlayError(Strings.InvalidQuantity);
+            return;
+        }
+        ShowTextInput(ClientItemManager.GetItemName(itemId), LangManager.Get("text_input_prompt"), "1", false, input =>
+        {
+            if (int.TryParse((input ?? string.Empty).Trim(), out int quantity) && quantity >= 1 && quantity <= max)
+                ConfirmPurchase(shopId, itemId, price, quantity);
+            else
+                PlayError(Strings.InvalidQuantity);
+        });
+    }
+
+    private void SetBeaconTarget(string target)
+    {
+        if (string.IsNullOrEmpty(target)) StopNavigation(false);
+    }
+
+    private void OnPetMenuAdjust(GameMenu menu, string key)
+    {
+        if (menu.CurrentIndex < 0 || menu.CurrentIndex >= menu.Items.Count) return;
+        HandlePetMenuAction(menu.Items[menu.CurrentIndex].ActionId);
+    }
+
+    // ---- Focus rings, tutorial and item target menu (MainPage.14) ----
+    private Entry? acu;                                // last focused entry
+    private int abu, abv;                              // tutorial step and flags last spoken
+    private bool abw;                                  // tutorial key handler subscribed
+
+    private static string aju(string key) => LangManager.Get(key);
+    private bool alp(string name) => xk.TryGetValue(name, out bool online) && online;
+
+    /// <summary>Tab from the source: the focus ring of the panel that is showing moves on.</summary>
+    private bool agi(object source)
+    {
+        if (aeh.IsVisible) return CycleFocusTripleEntryForm(source, false) ?? false;
+        if (aeo.IsVisible) return CycleFocusShortForm(source, false) ?? false;
+        if (aet.IsVisible) return CycleFocusEntryForm(source, false) ?? false;
+        if (aez.IsVisible) return CycleFocusDoubleEntryForm(source, false) ?? false;
+        if (aff.IsVisible) return CycleFocusLongForm(source, false) ?? false;
+        return CycleFocusMainForm(source, false);
+    }
+
+    private sealed class ek
+    {
+        public long azy;
+        public System.Timers.Timer azz;
+
+        /// <summary>One-shot: the check timer stops at its first tick.</summary>
+        public void baa(object? sender, System.Timers.ElapsedEventArgs e)
+        {
+            azz.Stop();
+            azz.Dispose();
+        }
+    }
+
+    private sealed class em
+    {
+        public int bad;
+        public bool bae(ClientInventoryItem item) => item.SlotIndex == bad;
+    }
+
+    // ---- Focus retry, chat input and prompts (MainPage.16) ----
+    private int chatTargetMode;
+    private IEnumerable<PartyMember> partyMembers => wh;
+    private object? activePrompt => TextInputOverlay.IsVisible ? TextInputOverlay : null;
+
+    private bool HasLegitimateFocus(VisualElement control) => IsControlFocused(control);
+    private Microsoft.UI.Xaml.Controls.Control GetUnpackedWrapper(Microsoft.UI.Xaml.DependencyObject node) => FindFocusableControl(node);
+
+    /// <summary>A confirmation menu is up: focus must not be taken from it.</summary>
+    private bool GetApplyConfirmationToHandle(VisualElement control) => _activeGameMenu?.IsStrictModalRequest == true;
+
+    /// <summary>The page has no native view yet.</summary>
+    private bool IsHeadlessActive() => Handler == null;
+
+    private void RefreshChatInputLayout() => ((IView)chatInputOverlay).InvalidateMeasure();
+
+    private void ShowTextPrompt(string title, string prompt, string text, bool isPassword, Action<string> callback, string? confirmText, string? cancelText, int maxLength) =>
+        ShowTextInput(title, prompt, text, isPassword, callback, confirmText, cancelText, maxLength);
+
+    private void ClosePrompt(bool playSound) => TextInputOverlay.IsVisible = false;
+
+    private void SpeakText(string text) => ScreenReader.Announce(text);
+
+    private static string? DescribePartyMember(PartyMember? member) =>
+        member == null ? null : member.Name + c.fx.bqo() + member.Hp + c.fx.brk() + member.MaxHp;
+
+    /// <summary>Quantity prompt of an inventory item (at most the count held), then OnQuantityEntered.</summary>
+    private void PromptQuantity(string itemId, string itemName, long itemValue, int quantity = 0)
+    {
+        if (quantity > 0) return;
+        long max = Inventory.Where(i => i.ItemId == itemId).Sum(i => (long)i.Quantity);
+        ShowTextInput(itemName, LangManager.Get("text_input_prompt"), string.Empty, false,
+            input => OnQuantityEntered(input, itemId, itemName, itemValue, max));
+    }
+
+    /// <summary>Quantity prompt of a bundle purchase (at most what the coins allow), then OnPurchaseQuantityEntered.</summary>
+    private void PromptPurchaseQuantity(string itemId, long price, int bundleSize)
+    {
+        long max = price > 0 ? PlayerController.Coins / price : int.MaxValue;
+        string itemName = ClientItemManager.GetItemName(itemId);
+        ShowTextInput(itemName, LangManager.Get("text_input_prompt"), string.Empty, false,
+            input => OnPurchaseQuantityEntered(input, itemId, price, bundleSize, max, itemName));
+    }
+
+    // ---- Guild, guild board and notices (MainPage.g) ----
+    private string _rankingsType = string.Empty;
+    private string _rankingsValue = string.Empty;
+    private string _rankingsName = string.Empty;
+    private int _rankingsGuildRank;
+    private string _rankingsGuildName = string.Empty;
+    private long _rankingsGuildFounded;
+    private string _rankingsWarname = string.Empty;    // guild leader
+    private string _selectedRankingsMember = string.Empty;
+    private readonly List<(string Name, bool Online, string Permissions)> _rankingsEntries = new();
+    private readonly List<string> _rickandomEntries = new();   // pending join requests
+    private readonly List<(long Id, string Author, long PostedAt, bool Own, string Message)> _marketEntries = new();
+    private int _marketExpectedCount;
+    private bool _marketCanPost;
+    private bool _lowHealthWarningEnabled = true;
+    private int _lowHealthWarningLevel;
+    private static long _lastEquipSoundTicks;
+    private const string EntrySeparator = ", ";
+    // Permission letters a leader can grant ('c', co-leader, has its own row).
+    private static readonly char[] GuildPermissionFlags = { 'i', 'k', 'b' };
+
+    private GameMenu? _menuViewModel => _activeGameMenu;
+    private BindableObject _gameMenu => TextInputEntry;
+    private VisualElement _promptOverlay => TextInputOverlay;
+    private string _name => PlayerController.CharName;
+    private bool _isPlayerDead => sc;
+
+    private static bool IsSameName(string a, string b) => NamesMatch(a, b);
+    private void AppendSystemMessage(string text) => AddSystemChatMessage(text);
+    private static string LocalizeArgument(string arg) => LangManager.Get(arg);
+    private void ShowMenuInternal(GameMenu menu, bool selectBest, bool announceMenu) => OpenGameMenu(menu, selectBest, announceMenu);
+    private void ShowMenu(string title, string info, string text, bool isPassword, Action<string> callback, int maxLength) =>
+        ShowTextInput(title, info, text, isPassword, callback, null, null, maxLength);
+    private void ConfirmCurrentSelection() => RefreshGameMenuOverlayVisuals();
+
+    /// <summary>false returns to the game (closing the menu), true opens the in-game menu.</summary>
+    private void OpenInGameMenu(bool showMenu)
+    {
+        if (showMenu) OpenEscapeMenu();
+        else CloseGameMenu(false);
+    }
+
+    private string GetCurrentMenuText()
+    {
+        var menu = _activeGameMenu;
+        if (menu == null || menu.CurrentIndex < 0 || menu.CurrentIndex >= menu.Items.Count) return string.Empty;
+        return menu.Items[menu.CurrentIndex].Name;
+    }
+
+    private bool IsInGuild() => _rankingsWarname.Length > 0;
+    private bool IsGuildLeader() => IsSameName(_rankingsWarname, PlayerController.CharName);
+    private bool HasGuildPermission(char permission) =>
+        _rankingsEntries.Any(m => IsSameName(m.Name, PlayerController.CharName) && m.Permissions.IndexOf(permission) >= 0);
+
+    /// <summary>Building resource notice: the localized text of field 1 filled with fields 2 and 3.</summary>
+    private void OpenBuildingResource(string key, string first, string second)
+    {
+        string text = LangManager.Get(key);
+        try { text = string.Format(text, LocalizeArgument(first), LocalizeArgument(second)); } catch (FormatException) { }
+        AnnounceCitizenAction(text, SoundRegistry.Notice);
+    }
+
+    private void SubmitMarketPost(string text)
+    {
+        string value = (text ?? string.Empty).Trim();
+        if (value.Length == 0) return;
+        NetworkManager.SendPacket(PacketOps.MarketPost + value, 0, true);
+    }
+
+    /// <summary>The guild and whisper rows MainPage.g builds that its other handlers leave.</summary>
+    private bool HandleOtherNetworkActionPrefixed(string item)
+    {
+        if (item == MenuAction.OpenCitizenMenu) { OpenInGameMenu(true); return true; }
+        if (item == MenuAction.OpenGuildRequests && _rickandomEntries.Count > 0) { OpenGuildRequestMenu(_rickandomEntries[0]); return true; }
+        if (item.StartsWith(MenuAction.OpenReplyWhisper)) { OpenChatInput(Strings.PrivateChannel, item.Substring(MenuAction.OpenReplyWhisper.Length)); return true; }
+        return false;
+    }
+
+    // MainPage.3's action router calls the guild and board handlers by these names.
+    private bool HandleGuildAction(string action) => HandleNetworkActionPrefixed(action);
+    private bool HandleBoardAction(string action) => HandleMailNetworkAction(action);
+}
