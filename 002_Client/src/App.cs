@@ -12,6 +12,12 @@ public partial class App : Application
 {
 	public static bool IsExiting { get; set; } = false;
 	private static string LogDir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LogDirPath);
+	// The log sits one folder above the client (GameData), beside the launcher, whose executable
+	// CleanupOldUpdateBackup restores into the same folder.
+	private const string LogDirPath = "..";
+	private const string LogFileName = "client.log";
+	private const string LogFileLast = "client_last.log";
+	private const string LogFileFallbackFormat = "client_{0}.log";
 
 	public App()
 	{
@@ -113,7 +119,7 @@ public partial class App : Application
 		{
 			InputManager.ClearActiveKeys();
 			KeyboardHook.Start();
-			MainPage.Instance?.FocusCatcher();
+			Client.MainPage.Instance?.FocusCatcher();
 		};
 
 		window.Deactivated += (s, e) =>

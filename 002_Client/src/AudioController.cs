@@ -11,6 +11,15 @@ public static class AudioController
 {
     private static string? _lastPlayedDoor;
 
+    // Sound paths. A zone's footstep sound "sfx/footstep_grass.ogg" gives the variants
+    // "sfx/footstep_grass_1.ogg" ... "_5.ogg".
+    private const string ResolvedWallSound = "sfx/wall.ogg";
+    private const string ResolvedNpcWallSound = "sfx/npc_wall.ogg";
+    private const string DefaultFootstepPrefix = "sfx/footstep_default_";
+    private const string FootstepReplaceFrom = ".ogg";
+    private const string FootstepReplaceTo = "_";
+    private const string FootstepExtension = ".ogg";
+
     /// <summary>
     /// NPC zones always use the shared NPC wall sound. Otherwise the zone's own sound is used,
     /// which is null for a null zone.
@@ -140,7 +149,7 @@ public static class AudioController
         }
 
         int step = new Random().Next(1, 6);
-        AudioManager.Play3D(floorPrefix + step + FootstepExtension, position, volume, 1.0f, 50, looping: false, SoundGroup.Sfx, null, DistanceFalloff.Inverse);
+        AudioManager.Play3D(floorPrefix + step + FootstepExtension, position, volume, 1.0f, 50, loop: false, SoundGroup.Sfx, null, DistanceFalloff.Inverse);
     }
 }
 #endregion

@@ -1,6 +1,7 @@
 using Microsoft.Maui.Storage;
 using NVorbis;
 using Silk.NET.OpenAL;
+using Device = Silk.NET.OpenAL.Device;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -112,6 +113,65 @@ public static class AudioManager
         get => field;
         set { field = value; Preferences.Default.Set(nameof(SfxVolume), value); }
     } = Preferences.Default.Get(nameof(SfxVolume), 1.0f);
+
+    /// <summary>
+    /// Opens the default OpenAL Soft device with HRTF asked for (stereo HRTF output), makes its
+    /// context current with the linear distance model that DistanceFalloff.Linear names, and fills
+    /// the source pool. Until this has run every Play method returns at once.
+    /// </summary>
+    public static unsafe void Initialize()
+    {
+        if (Al != null) return;
+        try
+        {
+            Alc = ALContext.GetApi(true);
+            var al = AL.GetApi(true);
+            PtrDevice = Alc.OpenDevice(string.Empty);
+            if (PtrDevice == null)
+            {
+                Console.WriteLine("[AudioManager] No audio device could be opened.");
+                return;
+            }
+
+            int* attributes = stackalloc int[] { AlcHrtfSoft, AlcTrue, AlcOutputModeSoft, AlcStereoHrtfSoft, 0 };
+            PtrContext = Alc.CreateContext(PtrDevice, attributes);
+            if (PtrContext == null || !Alc.MakeContextCurrent(PtrContext))
+            {
+                Console.WriteLine("[AudioManager] The OpenAL context could not be created.");
+                return;
+            }
+
+            int hrtfStatus = 0;
+            Alc.GetContextProperty(PtrDevice, (GetContextInteger)AlcHrtfStatusSoft, 1, &hrtfStatus);
+            Console.WriteLine($"[AudioManager] OpenAL ready, HRTF status {hrtfStatus}");
+
+            al.DistanceModel(DistanceModel.LinearDistanceClamped);
+            Al = al;
+            Sources = GenerateSourcesSafely();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("[AudioManager] OpenAL is unavailable: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Moves the listener (the player) and turns it to angleDegrees (0 = +Y, clockwise), then
+    /// re-places every positioned source around it. Moves shorter than MinListenerMoveDistance
+    /// without a turn are ignored.
+    /// </summary>
+    public static void UpdateListener(Vector3 position, float angleDegrees)
+    {
+        if (Vector3.Distance(position, ListenerPosition) < MinListenerMoveDistance && angleDegrees == ListenerAngle)
+            return;
+        ListenerPosition = position;
+        ListenerAngle = angleDegrees;
+        if (Al == null || Sources == null) return;
+        for (int i = 0; i < Sources.Length; i++)
+        {
+            if (Is3DSource[i]) UpdateSource3DState(i);
+        }
+    }
 
     // Generates as many OpenAL sources as the driver allows, up to MaxSources
     private static unsafe uint[] GenerateSourcesSafely()

@@ -48,4 +48,17 @@ public class CharacterEntryTextConverter : IValueConverter
         => CharacterEntryText.Describe(value as string);
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         => throw new NotSupportedException();
+
+    /// <summary>
+    /// The text after the last space of a picker item (the whole text when it has none), such as the
+    /// code that ends a display entry. trimInput drops outer spaces first, so a trailing space does
+    /// not hide the last word; trimResult trims the part returned.
+    /// </summary>
+    public static string ExtractFinalCharactersAfterLastSpaceDelimiter(string text, bool trimInput, bool trimResult)
+    {
+        if (string.IsNullOrEmpty(text)) return string.Empty;
+        if (trimInput) text = text.Trim();
+        string last = text[(text.LastIndexOf(' ') + 1)..];
+        return trimResult ? last.Trim() : last;
+    }
 }

@@ -94,6 +94,16 @@ public static class ClientItemManager
     private static float ParseFloat(int index, ref string[] parts) => float.TryParse(parts[index], NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0f;
 
     /// <summary>
+    /// Order of inventory lists (the inventory menu and the trade item picker): by item name, then
+    /// by inventory slot, so equal items stay in slot order.
+    /// </summary>
+    public static int CompareInventoryItems(ClientInventoryItem a, ClientInventoryItem b)
+    {
+        int byName = string.Compare(GetItemName(a.ItemId), GetItemName(b.ItemId), StringComparison.CurrentCultureIgnoreCase);
+        return byName != 0 ? byName : a.SlotIndex.CompareTo(b.SlotIndex);
+    }
+
+    /// <summary>
     /// The lookup falls back from the template name to the localized key, then to the raw id. A
     /// null id yields an empty string.
     /// </summary>

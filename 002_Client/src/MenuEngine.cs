@@ -9,6 +9,8 @@ namespace Client
         public string Description { get; set; }
         public string ActionId { get; set; }
         public bool IsDisabled { get; set; }
+        /// <summary>The same id as ActionId, under the name some callers read.</summary>
+        public string Action => ActionId;
 
         public GameMenuItem(string name, string description, string actionId, bool isDisabled = false)
         {
@@ -24,7 +26,11 @@ namespace Client
         public string Title { get; set; }
         public List<GameMenuItem> Items { get; set; } = new List<GameMenuItem>();
         public int CurrentIndex { get; set; } = 0;
-        public bool IsActive { get; set; } = false;
+        public bool IsActive { get; set { field = value; Stack.Remove(this); if (value) Stack.Add(this); } } = false;
+        /// <summary>The open menus, in the order they were opened: the top one is last.</summary>
+        public static List<GameMenu> Stack { get; } = new List<GameMenu>();
+        /// <summary>Set for a menu shown in the bottom overlay instead of the centred one.</summary>
+        public bool IsBottomAnchored { get; set; } = false;
         public string ToggleAction { get; set; } = null;
         public Action<GameMenu, string> OnAdjust { get; set; } = null;
         public Action<GameMenu> OnIndexChanged { get; set; } = null;
@@ -143,7 +149,8 @@ namespace Client
             Title = title;
         }
 
-        public void AddItem(string name, string description, string actionId, bool isDisabled = false)
+        /// <summary>sendResponse and announceHeader are hints some callers pass; no code reads them yet.</summary>
+        public void AddItem(string name, string description, string actionId, bool isDisabled = false, bool sendResponse = true, bool announceHeader = true)
         {
             Items.Add(new GameMenuItem(name, description, actionId, isDisabled));
         }

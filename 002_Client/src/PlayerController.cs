@@ -168,6 +168,16 @@ public static class PlayerController
 
     public static List<NPCProximity> NPCs { get; } = NpcVoiceCatalog.Build();
 
+    /// <summary>
+    /// Whether a creature may be attacked: not a pet (its name carries the pet prefix) and not one
+    /// of the current map's NPCs.
+    /// </summary>
+    public static bool IsHostile(string name)
+    {
+        if (string.IsNullOrEmpty(name) || name.StartsWith(c.fx.bzt(), StringComparison.OrdinalIgnoreCase)) return false;
+        return !NPCs.Any(npc => IsOnCurrentMap(npc) && string.Equals(npc.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
     private static void StopNpcSounds(NPCProximity npc)
     {
         if (!string.IsNullOrEmpty(npc.GreetSound)) AudioManager.StopSound(npc.GreetSound);
