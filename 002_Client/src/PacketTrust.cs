@@ -12,7 +12,7 @@ public static class PacketTrust
     /// <summary>
     /// SubjectPublicKeyInfo in base64; changing it changes which server identity is accepted.
     /// </summary>
-    public const string ServerSigningPublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEhFxcXmr6BxQIF1xe3fDnBJqX4e1uQdfZOWbInldoqhlLFqQBo5a0dH9yN7v8t+piEbB7UempjgBjTKpCqj+2yg==";
+    public const string ServerSigningPublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEvqZGvz8c1KX0FlAWEmqYKAIWpKGehoVendRUYiOLcd4zP0iToxpK5z/tyzgIlkZEZ6gyDv6phR244o7hdOvlRA==";
 
     public static bool VerifyServer(string transcript, string signatureB64)
     {
