@@ -1,12 +1,10 @@
-using Libraries;
-using Maui.Controls.Sample;
+using Client.Utility;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using Microsoft.Maui.Controls.PlatformConfiguration.WindowsSpecific;
 using Microsoft.Maui.Platform;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -418,36 +416,6 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private void OnCreateCharSlotClicked(object? sender, EventArgs e)
-    {
-        // The creation panel is reset before the add panel opens so no stale creation fields carry
-        // over.
-        ResetCharacterCreationPanel();
-        OpenAddCharPanel();
-
-    }
-
-    private void OnConfirmCreateClicked(object? sender, EventArgs e)
-    {
-        SendCharacterCreationRequest();
-    }
-
-    private void OnCancelCreateClicked(object? sender, EventArgs e)
-    {
-        // Both branches run the reset below, so cancelled input is cleared whichever screen is
-        // shown next.
-        if (_systemInfoService.AccountKey.Length > 0)
-        {
-            CharSelectPanel.IsVisible = true;
-            OpenCharacterSelectionPanel();
-        }
-        else
-        {
-            MainMenuPanel.IsVisible = true;
-        }
-        ResetCharacterCreationPanel();
-    }
-
     private void ClearCharacterCardSelection()
     {
         _selectedCharacterSlotOnSelectionScreen = null;
@@ -476,7 +444,7 @@ public partial class MainPage : ContentPage
 
             // Any other border content is hidden too, so a custom slot leaves no visible child
             // behind.
-            if (cardBorder.Content is IView inner)
+            if (cardBorder.Content is VisualElement inner)
             {
                 inner.IsVisible = false;
             }
@@ -560,6 +528,123 @@ public partial class MainPage : ContentPage
     private Button CustomInputConfirmBtn;
     private Button CustomInputCancelBtn;
     private Grid WarmupOverlay;
+
+    // Elements the other partials use by name; there is no MainPage.xaml, so they are built in
+    // code here too. The game HUD is handed to the frontend; the rest stays in a hidden holder
+    // unless a partial shows it.
+    private Label MemoryMeterLabel;
+    private Label SuperStaticMiniCoordLabel;
+    private Label CharacterWindowLabel;
+    private Label ModuleMenuDisplayLabel;
+    private Label PlayerMiniCoordLabel;
+    private MiniMapLabelHost MiniMapSuperStaticLabelHost;
+    private MiniMapLabelHost MiniMapModifierHost;
+    private Grid MiniMapGraphicHost;
+    private Image MiniMapImageControl;
+    private Grid MiniMapPositionHost;
+    private Border MiniMapOuterBorder;
+    private StackLayout CharacterStatsHost;
+    private StackLayout ChatStatsContainer;
+    private StackLayout CautionCautionBox;
+    private ScrollView CautionCautionScrollView;
+    private StackLayout CautionCoordHost;
+    private Label CautionCoordPane1Label;
+    private Label CautionCoordPane2Label;
+    private Label CautionCoordPane3Label;
+    private Label CautionCoordPane4Label;
+    private Label CautionCoordPane5Label;
+    private Label CautionCoordPane6Label;
+    private Label CautionCoordPane7Label;
+    private Label CautionCoordPane8Label;
+    private Label CautionCoordPane9Label;
+    private StackLayout CautionDescriptionHost;
+    private Label CautionDescriptionLabel;
+    private StackLayout CautionDifficultyHost;
+    private Label CautionDifficultyLabel;
+    private Label CautionStatsLabel;
+    private StackLayout CautionEquipmentPicsHost;
+    private Image Equipment1Pic;
+    private Image Equipment2Pic;
+    private Image Equipment3Pic;
+    private Image Equipment4Pic;
+    private Image Equipment5Pic;
+    private Image Equipment6Pic;
+    private Image Equipment7Pic;
+    private Image Equipment8Pic;
+    private ScrollView CautionInventoryScrollView;
+    private StackLayout CautionInventoryStackLayout;
+    private StackLayout AddCharPanel;
+    private Entry AddCharNameEntry;
+    private Picker AddCharAcademyPicker;
+    private Picker AddCharGenderPicker;
+    private Picker AddCharRolePicker;
+    private Grid GameMenuDimOverlay;
+    private Grid BottomMenuOverlay;
+    private Grid MessageCenterOverlay;
+    private Grid AdiUnknownFrame;
+    private Grid AnswerDialog;
+    private Grid AlertDialog;
+    private Grid RequestDialog;
+    private Grid TradeDialog;
+    private Grid PasswordDialog;
+    private Entry AdiEntry;
+    private Entry HChatEntry;
+    private Entry QuestReqEntry;
+    private Entry QuestReqAmountEntry;
+    private Entry AlertDialogInput;
+    private Entry PasswordDialogInput;
+    private Entry RequestDialogInput;
+    private Entry TradeAmountEntry;
+    private Entry NpcEntry;
+    private Entry NameEntry;
+    private StackLayout pnlReconnect;
+    private Button btnReconnectYes;
+    private Button btnReconnectNo;
+    private Button btnReconnectLogout;
+    private Button btnReconnectSettings;
+    private Button btnReconnectExit;
+    private StackLayout pnlAccount;
+    private Button btnAssignCharName;
+    private Button btnAccountBack;
+    private Button btnAccountApply;
+    private StackLayout pnlUpdate;
+    private Button btnStartUpdate;
+    private Button btnRestartApp;
+    private Button btnRestartNowNotification;
+    private StackLayout pnlSettings;
+    private Button btnSettingsBack;
+    private StackLayout pnlHud;
+    private Button btnHUDSettings;
+    private Button btnHUDLogout;
+    private StackLayout pnlMainButtons;
+    private Label lblBasicInstruction;
+    private Entry txtNewAccountName;
+    private CheckBox chkShowPassword;
+    private CheckBox chkRegisterShowPassword;
+    private CheckBox chkHonorPledge;
+    private Slider sldPlayerSprite;
+    private Button btnClassAssassin;
+    private Button btnClassMage;
+    private Button btnPlayChar;
+    private Picker pickerHairType;
+    private Picker pickerHairStyle;
+    private StackLayout mainLayout;
+    private StackLayout mainMenu;
+    private StackLayout nameScreen;
+    private StackLayout createScreen;
+    private StackLayout extendScreen;
+    private StackLayout connectingScreen;
+    private StackLayout registerScreen;
+    private StackLayout accountHeaderLayout;
+    private Button closeButton;
+    private Button backButton;
+    private Grid _serverDropdown;
+    private Grid _serverDropdownBackdrop;
+    private Entry _registerServerAddressEntry;
+    private Entry _registerServerPortEntry;
+    private Entry _registerInviteKeyEntry;
+    private Entry _enterInviteKeyEntry;
+    private Button _enterConfirmed;
 
     private void InitializeComponent()
     {
@@ -1267,7 +1352,177 @@ public partial class MainPage : ContentPage
         });
         rootGrid.Children.Add(WarmupOverlay);
 
+        InitializeNamedElements(rootGrid);
         Content = rootGrid;
+    }
+
+    private void InitializeNamedElements(Grid rootGrid)
+    {
+        NameScope.SetNameScope(this, new NameScope());
+
+        // Game HUD handed to the frontend: stats, chat stats (the coordinate label sits at
+        // Constants.C_PLAYER_COORDS_INDEX), minimap and the caution box.
+        MemoryMeterLabel = new Label { TextColor = Colors.White };
+        CharacterWindowLabel = new Label { TextColor = Colors.White };
+        CharacterStatsHost = new StackLayout { Children = { CharacterWindowLabel, MemoryMeterLabel } };
+        ChatStatsContainer = new StackLayout { Children = { new Label { TextColor = Colors.White } } };
+        MiniMapImageControl = new Image();
+        MiniMapPositionHost = new Grid();
+        SuperStaticMiniCoordLabel = new Label { TextColor = Colors.White };
+        MiniMapSuperStaticLabelHost = new MiniMapLabelHost();
+        ModuleMenuDisplayLabel = new Label { TextColor = Colors.White };
+        MiniMapModifierHost = new MiniMapLabelHost();
+        MiniMapGraphicHost = new Grid { Children = { MiniMapImageControl, MiniMapPositionHost, MiniMapSuperStaticLabelHost, MiniMapModifierHost } };
+        MiniMapOuterBorder = new Border { Content = MiniMapGraphicHost };
+        CautionCoordPane1Label = new Label();
+        CautionCoordPane2Label = new Label();
+        CautionCoordPane3Label = new Label();
+        CautionCoordPane4Label = new Label();
+        CautionCoordPane5Label = new Label();
+        CautionCoordPane6Label = new Label();
+        CautionCoordPane7Label = new Label();
+        CautionCoordPane8Label = new Label();
+        CautionCoordPane9Label = new Label();
+        CautionCoordHost = new StackLayout { Children = { CautionCoordPane1Label, CautionCoordPane2Label, CautionCoordPane3Label, CautionCoordPane4Label, CautionCoordPane5Label, CautionCoordPane6Label, CautionCoordPane7Label, CautionCoordPane8Label, CautionCoordPane9Label } };
+        CautionDescriptionLabel = new Label();
+        CautionDescriptionHost = new StackLayout { Children = { CautionDescriptionLabel } };
+        CautionDifficultyLabel = new Label();
+        CautionDifficultyHost = new StackLayout { Children = { CautionDifficultyLabel } };
+        CautionStatsLabel = new Label();
+        Equipment1Pic = new Image();
+        Equipment2Pic = new Image();
+        Equipment3Pic = new Image();
+        Equipment4Pic = new Image();
+        Equipment5Pic = new Image();
+        Equipment6Pic = new Image();
+        Equipment7Pic = new Image();
+        Equipment8Pic = new Image();
+        CautionEquipmentPicsHost = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { Equipment1Pic, Equipment2Pic, Equipment3Pic, Equipment4Pic, Equipment5Pic, Equipment6Pic, Equipment7Pic, Equipment8Pic } };
+        CautionInventoryStackLayout = new StackLayout();
+        CautionInventoryScrollView = new ScrollView { Content = CautionInventoryStackLayout };
+        CautionCautionBox = new StackLayout { Children = { CautionCoordHost, CautionDescriptionHost, CautionDifficultyHost, CautionStatsLabel, CautionEquipmentPicsHost, CautionInventoryScrollView } };
+        CautionCautionScrollView = new ScrollView { Content = CautionCautionBox };
+        rootGrid.Children.Add(new StackLayout { IsVisible = false, Children = { CharacterStatsHost, ChatStatsContainer, MiniMapOuterBorder, CautionCautionScrollView } });
+
+        // The add-character panel opened from the selection screen.
+        AddCharNameEntry = new Entry { TextColor = Colors.White };
+        AddCharAcademyPicker = new Picker { TextColor = Colors.White };
+        AddCharGenderPicker = new Picker { TextColor = Colors.White };
+        AddCharRolePicker = new Picker { TextColor = Colors.White };
+        AddCharPanel = new StackLayout { IsVisible = false, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Center, WidthRequest = 300, Spacing = 10, Children = { AddCharNameEntry, AddCharAcademyPicker, AddCharGenderPicker, AddCharRolePicker } };
+        rootGrid.Children.Add(AddCharPanel);
+
+        // Overlays and dialogs the game menu code checks or raises.
+        AdiEntry = new Entry();
+        HChatEntry = new Entry();
+        QuestReqEntry = new Entry();
+        QuestReqAmountEntry = new Entry();
+        AlertDialogInput = new Entry();
+        PasswordDialogInput = new Entry { IsPassword = true };
+        RequestDialogInput = new Entry();
+        TradeAmountEntry = new Entry { Keyboard = Keyboard.Numeric };
+        NpcEntry = new Entry();
+        NameEntry = new Entry();
+        GameMenuDimOverlay = new Grid { IsVisible = false, BackgroundColor = Color.FromArgb("#80000000") };
+        BottomMenuOverlay = new Grid { IsVisible = false, VerticalOptions = LayoutOptions.End };
+        MessageCenterOverlay = new Grid { IsVisible = false };
+        AdiUnknownFrame = new Grid { IsVisible = false, Children = { AdiEntry } };
+        AnswerDialog = new Grid { IsVisible = false, Children = { new StackLayout { Children = { HChatEntry, QuestReqEntry, QuestReqAmountEntry, NpcEntry, NameEntry } } } };
+        AlertDialog = new Grid { IsVisible = false, Children = { AlertDialogInput } };
+        RequestDialog = new Grid { IsVisible = false, Children = { RequestDialogInput } };
+        TradeDialog = new Grid { IsVisible = false, Children = { TradeAmountEntry } };
+        PasswordDialog = new Grid { IsVisible = false, Children = { PasswordDialogInput } };
+        foreach (var overlay in new View[] { GameMenuDimOverlay, BottomMenuOverlay, MessageCenterOverlay, AdiUnknownFrame, AnswerDialog, AlertDialog, RequestDialog, TradeDialog, PasswordDialog })
+        {
+            rootGrid.Children.Add(overlay);
+        }
+
+        // Screens and controls of the other front-end layouts; kept hidden, they only carry the
+        // state their code reads and writes.
+        pnlReconnect = new StackLayout { Children = { (btnReconnectYes = new Button()), (btnReconnectNo = new Button()), (btnReconnectLogout = new Button()), (btnReconnectSettings = new Button()), (btnReconnectExit = new Button()) } };
+        pnlAccount = new StackLayout { Children = { (btnAssignCharName = new Button()), (btnAccountBack = new Button()), (btnAccountApply = new Button()) } };
+        pnlUpdate = new StackLayout { Children = { (btnStartUpdate = new Button()), (btnRestartApp = new Button()), (btnRestartNowNotification = new Button()) } };
+        pnlSettings = new StackLayout { Children = { (btnSettingsBack = new Button()) } };
+        pnlMainButtons = new StackLayout();
+        pnlHud = new StackLayout { Children = { (btnHUDSettings = new Button()), (btnHUDLogout = new Button()), pnlMainButtons, (lblBasicInstruction = new Label()) } };
+        mainLayout = new StackLayout();
+        mainMenu = new StackLayout();
+        nameScreen = new StackLayout();
+        createScreen = new StackLayout();
+        extendScreen = new StackLayout();
+        connectingScreen = new StackLayout();
+        registerScreen = new StackLayout();
+        accountHeaderLayout = new StackLayout();
+        _serverDropdown = new Grid();
+        _serverDropdownBackdrop = new Grid();
+        var holder = new StackLayout
+        {
+            IsVisible = false,
+            Children =
+            {
+                pnlReconnect, pnlAccount, pnlUpdate, pnlSettings, pnlHud,
+                (txtNewAccountName = new Entry()), (chkShowPassword = new CheckBox()), (chkRegisterShowPassword = new CheckBox()),
+                (chkHonorPledge = new CheckBox()), (sldPlayerSprite = new Slider()), (btnClassAssassin = new Button()), (btnClassMage = new Button()),
+                (btnPlayChar = new Button()), (pickerHairType = new Picker()), (pickerHairStyle = new Picker()),
+                mainLayout, mainMenu, nameScreen, createScreen, extendScreen, connectingScreen, registerScreen, accountHeaderLayout,
+                (closeButton = new Button()), (backButton = new Button()), _serverDropdown, _serverDropdownBackdrop,
+                (_registerServerAddressEntry = new Entry()), (_registerServerPortEntry = new Entry { Keyboard = Keyboard.Numeric }),
+                (_registerInviteKeyEntry = new Entry()), (_enterInviteKeyEntry = new Entry()), (_enterConfirmed = new Button())
+            }
+        };
+        rootGrid.Children.Add(holder);
+
+        // Names the partials look up with FindByName. Several names may reach one element.
+        RegisterElementName("CharacterSelectPanel", CharSelectPanel);
+        RegisterElementName("txtCreateCharName", NewCharNameEntry);
+        RegisterElementName("SkillSearchEntry", OtpEntry);
+        RegisterElementName("InventorySearchEntry", NewPassEntry);
+        RegisterElementName("InventoryItemsEntry", ConfirmNewPassEntry);
+        RegisterElementName(MainMenuStackName, MainMenuPanel);
+        RegisterElementName(RegisterEmailEntryName, RegEmailEntry);
+        RegisterElementName(RegisterPasswordEntryName, RegPassEntry);
+        RegisterElementName(RegisterConfirmEntryName, RegConfirmEntry);
+        RegisterElementName(ForgotEmailEntryName, ResetEmailEntry);
+        RegisterElementName(AppConstants.AuthRegEmailEntry, RegEmailEntry);
+        RegisterElementName(AppConstants.AuthRegPasswordEntry, RegPassEntry);
+        RegisterElementName(AppConstants.AuthRegPasswordRepeatEntry, RegConfirmEntry);
+        RegisterElementName(AppConstants.AuthResetEmailEntry, ResetEmailEntry);
+        RegisterElementName(AppConstants.AuthOtpEntry, OtpEntry);
+        RegisterElementName(AppConstants.AuthNewPassPhase1Entry, NewPassEntry);
+        RegisterElementName(AppConstants.AuthNewPassPhase2Entry, ConfirmNewPassEntry);
+        RegisterElementName(c.fx.bzk(), RegEmailEntry);
+        RegisterElementName(c.fx.bzl(), RegPassEntry);
+        RegisterElementName(c.fx.bzm(), RegConfirmEntry);
+        RegisterElementName(c.fx.cqe(), ResetEmailEntry);
+        RegisterElementName(c.fx.bzn(), OtpEntry);
+        RegisterElementName(c.fx.bzo(), NewPassEntry);
+        RegisterElementName(c.fx.bzp(), ConfirmNewPassEntry);
+        RegisterElementName(c.fx.dov(), NewCharNameEntry);
+        RegisterElementName(c.fx.dba(), OtpPanel);
+        RegisterElementName(c.fx.dbb(), LoginPanel);
+        RegisterElementName(c.fx.dbc(), RegisterPanel);
+        RegisterElementName(c.fx.dbd(), ResetPassPanel);
+        RegisterElementName(c.fx.dbe(), NewPassPanel);
+        RegisterElementName(UiFormAssembler.RegisterUserFieldName, RegEmailEntry);
+        RegisterElementName(UiFormAssembler.CreateCharNameFieldName, NewCharNameEntry);
+        RegisterElementName(UiFormAssembler.EnterInviteFieldName, _enterInviteKeyEntry);
+        foreach (var name in new[] { "txtAccountCharName", "txtKOTH", "txtNoRankings", "charRow",
+            UiFormAssembler.EnterCharNameFieldName, UiFormAssembler.EnterPasswordFieldName,
+            UiFormAssembler.CreateCharPasswordFieldName, UiFormAssembler.CreateCharConfirmFieldName })
+        {
+            View view = name == "charRow" ? new StackLayout() : new Entry();
+            holder.Children.Add(view);
+            RegisterElementName(name, view);
+        }
+    }
+
+    private void RegisterElementName(string name, object element)
+    {
+        var scope = NameScope.GetNameScope(this);
+        if (!string.IsNullOrEmpty(name) && scope.FindByName(name) == null)
+        {
+            scope.RegisterName(name, element);
+        }
     }
 
 }
