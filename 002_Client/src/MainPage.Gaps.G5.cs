@@ -129,6 +129,17 @@ public partial class MainPage
 
     private void agi(string name, int current, int max, string info1, string info2) => ShowPlayerActionMenu(name, current, max, info1, info2);
 
+    /// <summary>
+    /// The toggles persist themselves as they change; the language is the one choice of the
+    /// options menus stored here.
+    /// </summary>
+    private void SaveUserConfig() => Microsoft.Maui.Storage.Preferences.Default.Set("language", LangManager.CurrentLang);
+
+    /// <summary>The mode is ud itself: no other part keeps a copy to bring in step.</summary>
+    private void ApplySkillPointerMode()
+    {
+    }
+
     // ---- Friends and character sheet (MainPage.9; lists filled by MainPage.12) ----
     private List<string> xi = new();                               // friends
     private List<string> xj = new();                               // blocked players
@@ -221,6 +232,22 @@ public partial class MainPage
         else return false;
         return true;
     }
+
+    // MainPage.10's names for the account-screen state and routines MainPage.11 reaches under
+    // its short names (same key maps in ProcessNonEntryKey and MainPage.11's OnKeyDown).
+    private bool _isAccountMenuOpen { get => acl; set => acl = value; }
+    private bool _isCreatingCharacter { get => acy; set => acy = value; }
+    private bool _settingsOverlayActive => acp;
+    private void AnnounceHoveredItem(string key) => ahx(key);
+    private void TriggerShortcut(VisualElement? sender, string shortcut) => agi(sender, shortcut);
+    private void ClosePanel() => aje();
+    private void UpdateAnnouncement(string direction) => ahp(direction);
+    private void AdjustAnnouncement(string direction) => aho(direction);
+    private void ApplyAccountMenu() => aix();
+    private void sldDown() => ajq();
+    private void sldUp() => ajr();
+    private void SaveSettings(object? sender, EventArgs e) => agq(sender, e);
+    private void CloseCurrentModal(object? sender, EventArgs e) => agr(sender, e);
 
     private void HandleMenuKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agp(e);
     private bool HandleGameModeKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agq(e);
