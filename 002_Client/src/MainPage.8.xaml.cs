@@ -485,10 +485,10 @@ public partial class MainPage
             "store", "gift_shop", "party", "target", "target_list", "chat", "backpack"
         })
         {
-            Microsoft.Maui.Storage.Preferences.Default.Remove("keybind_" + action);
+            Microsoft.Maui.Storage.Preferences.Default.Remove("KeyBinding_" + action);
         }
 
-        // Ability bindings are stored under the same "keybind_" prefix and are cleared here as
+        // Ability bindings are stored under the same "KeyBinding_" prefix and are cleared here as
         // well, even though the controls menu does not list them.
         foreach (string ability in new[]
         {
@@ -498,7 +498,7 @@ public partial class MainPage
             "ABILITY_AUTO_TRAVEL", "ABILITY_ZOOM_IN", "ABILITY_ZOOM_OUT", "ABILITY_MINIMAP_LOBBY"
         })
         {
-            Microsoft.Maui.Storage.Preferences.Default.Remove("keybind_" + ability);
+            Microsoft.Maui.Storage.Preferences.Default.Remove("KeyBinding_" + ability);
         }
 
         AudioManager.Play2D("opt_confirm_toggle", 1f, false, SoundGroup.Sfx);
