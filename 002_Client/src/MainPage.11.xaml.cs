@@ -7,8 +7,6 @@ using Microsoft.Maui.Graphics;
 using System;
 using System.Windows.Input;
 using System.Collections.Generic;
-using WinRT.Interop;
-using Windows.Storage;
 using System.Linq;
 using Button = Microsoft.Maui.Controls.Button;
 using TextAlignment = Microsoft.Maui.TextAlignment;

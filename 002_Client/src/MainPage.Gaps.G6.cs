@@ -20,7 +20,6 @@ public partial class MainPage
     private string ack = string.Empty;                 // pending request kind
     private string aco = string.Empty;                 // character pending deletion
     private List<string> acm = new();                  // character list of the account
-    private List<string> act = new();                  // cleared before each account request
     private int acw = -1;                              // index into the saved e-mails, -1 = none
     private string vc = string.Empty;                  // typed code
     private string vd = string.Empty;                  // new password
