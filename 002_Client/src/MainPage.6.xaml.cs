@@ -174,7 +174,7 @@ public partial class MainPage
 
         if (action.StartsWith(ItemDetailsPrefix))
         {
-            var parts = action.Split('|');
+            var parts = action.Split('|', ':');
             if (parts.Length >= 2 && int.TryParse(parts[1], out int detailSlot))
             {
                 ClearItemActionMenu();

@@ -83,6 +83,9 @@ public partial class MainPage
 
     private static bool agx(string a, string b) => NamesMatch(a, b);
 
+    /// <summary>Yes/no menu whose yes item runs the action (MainPage.g.cs's OpenConfirmMenu).</summary>
+    private void agn(string title, string confirmAction) => OpenConfirmMenu(title, confirmAction);
+
     /// <summary>After leaving a guild, the menu closes.</summary>
     private void agk(bool playSound) => CloseGameMenu(playSound);
 
@@ -179,6 +182,8 @@ public partial class MainPage
     private string vg = string.Empty;
     private string vh = string.Empty;
     private string vi = string.Empty;
+    /// <summary>When BeginGame was sent (UTC); party joins shortly after it are not announced.</summary>
+    private DateTime we;
     /// <summary>The inquiry was opened from the escape menu.</summary>
     private bool vl;
     /// <summary>The built-in UI action handlers are registered.</summary>
@@ -280,14 +285,14 @@ public partial class MainPage
     // ── MainPage.6: inventory item actions ──────────────────────────────────
 
     private const string MenuBackSentinel = "ITEM_MENU_BACK";
-    // Parsed with Split('|') and parts[1]: each prefix ends with '|'.
+    // Parsed with Split('|') and parts[1]: each prefix ends with '|' (ItemDetailsPrefix's ':' too).
     private const string UseItemPrefix = "USE_ITEM|";
     private const string HotkeySelectPrefix = "HOTKEY_SELECT|";
     private const string SellDialogPrefix = "SELL_DIALOG|";
     private const string InspectItemSlotPrefix = "INSPECT_SLOT|";
     private const string BindSelectPrefix = "BIND_SELECT|";
     private const string SlotQuantityPrefix = "SLOT_QUANTITY|";
-    /// <summary>The inventory menu's item rows (MainPage.Menu.cs) carry this prefix and the slot.</summary>
+    /// <summary>The inventory menu's item rows (MainPage.Menu.cs) carry this prefix and the slot ("INV:" + slot).</summary>
     private const string ItemDetailsPrefix = Constants.MENU_ACTION_INSPECT_ITEM_PREFIX;
     private const string ReturnToInventoryAction = "RETURN_TO_INVENTORY";
     // Inventory key actions.
