@@ -82,6 +82,7 @@ namespace Microsoft.UI.Xaml.Controls
         public string Text { get; set; } = "";
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
+        public void SelectAll() { SelectionStart = 0; SelectionLength = Text.Length; }
     }
 }
 
