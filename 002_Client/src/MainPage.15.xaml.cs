@@ -645,6 +645,9 @@ public partial class MainPage : ContentPage
     private Entry _registerInviteKeyEntry;
     private Entry _enterInviteKeyEntry;
     private Button _enterConfirmed;
+    private Button _loginQuitButton;
+    private Button _registerBackButton;
+    private Button _createCharConfirmed;
 
     private void InitializeComponent()
     {
@@ -1358,7 +1361,7 @@ public partial class MainPage : ContentPage
 
     private void InitializeNamedElements(Grid rootGrid)
     {
-        NameScope.SetNameScope(this, new NameScope());
+        Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, new Microsoft.Maui.Controls.Internals.NameScope());
 
         // Game HUD handed to the frontend: stats, chat stats (the coordinate label sits at
         // Constants.C_PLAYER_COORDS_INDEX), minimap and the caution box.
@@ -1467,7 +1470,8 @@ public partial class MainPage : ContentPage
                 mainLayout, mainMenu, nameScreen, createScreen, extendScreen, connectingScreen, registerScreen, accountHeaderLayout,
                 (closeButton = new Button()), (backButton = new Button()), _serverDropdown, _serverDropdownBackdrop,
                 (_registerServerAddressEntry = new Entry()), (_registerServerPortEntry = new Entry { Keyboard = Keyboard.Numeric }),
-                (_registerInviteKeyEntry = new Entry()), (_enterInviteKeyEntry = new Entry()), (_enterConfirmed = new Button())
+                (_registerInviteKeyEntry = new Entry()), (_enterInviteKeyEntry = new Entry()), (_enterConfirmed = new Button()),
+                (_loginQuitButton = new Button()), (_registerBackButton = new Button()), (_createCharConfirmed = new Button())
             }
         };
         rootGrid.Children.Add(holder);
@@ -1518,7 +1522,7 @@ public partial class MainPage : ContentPage
 
     private void RegisterElementName(string name, object element)
     {
-        var scope = NameScope.GetNameScope(this);
+        var scope = Microsoft.Maui.Controls.Internals.NameScope.GetNameScope(this);
         if (!string.IsNullOrEmpty(name) && scope.FindByName(name) == null)
         {
             scope.RegisterName(name, element);

@@ -78,14 +78,12 @@ public partial class MainPage
     private CheckBox chkSaveLogin => chkRememberMe;
     private Button btnLogin => LoginSubmitBtn;
     private Button _loginButton => LoginSubmitBtn;
-    private Button _loginQuitButton => CancelBtn1;
     private StackLayout pnlAccountCreate => RegisterPanel;
     private StackLayout _createAccountLayout => RegisterPanel;
     private Entry _registerConfirmPasswordEntry => RegConfirmEntry;
     private Button btnRegisterConfirm => RegSubmitBtn;
     private Button _registerConfirmed => RegSubmitBtn;
     private Button btnRegisterCancel => CancelBtn2;
-    private Button _registerBackButton => CancelBtn2;
     private StackLayout pnlForgotPassword => ResetPassPanel;
     private StackLayout _forgotPasswordLayout => ResetPassPanel;
     private Entry txtForgotEmail => ResetEmailEntry;
@@ -103,7 +101,256 @@ public partial class MainPage
     private Entry entryCreateCharName => NewCharNameEntry;
     private Picker pickerGender => GenderPicker;
     private Button btnCreateConfirm => ConfirmCreateBtn;
-    private Button _createCharConfirmed => ConfirmCreateBtn;
     private Grid pnlMenu => GameMenuOverlay;
     private Button btnMenuBack => GameMenuCloseBtn;
+
+    // ---- MainPage.15: start-up, frontend and the code-built panels ----
+    private const string C_PLAYER_COORDS_MARKER = "";
+    private string _currentAdminAccountName = string.Empty;
+    private GameFrontend80? GameFront;
+    private GameFrontState GameFrontState = new GameFrontState();
+
+    /// <summary>The App routes the console into the client log file.</summary>
+    private void LogToFile(string message) => Console.WriteLine(message);
+
+    private void EnsureGameFocusActive() => FocusCatcher();
+
+    /// <summary>The input entries get their style ids and key handling.</summary>
+    private void StyleInputEntries() => ConfigureUiStyle();
+
+    private void SetMiniMapGraphicVisibility(bool visible) => MiniMapOuterBorder.IsVisible = visible;
+
+    // No minimap image manifest ships with the client, so there is nothing to prepare.
+    private void PrepareCorrectMiniMapGraphicImageManifest()
+    {
+    }
+
+    /// <summary>Both academy pickers list "name code"; the code is read back after the last space.</summary>
+    private void RefreshAcademyPickerSource()
+    {
+        var items = (_academyCode ?? Array.Empty<(string Code, string Name)>()).Select(a => $"{a.Name} {a.Code}").ToList();
+        AcademyPicker.ItemsSource = items;
+        AddCharAcademyPicker.ItemsSource = items;
+    }
+
+    /// <summary>Fills the roster bound to the character slots; the initial load starts from an empty roster.</summary>
+    private void PopulateRosterFromSource(List<string> names, bool initialLoadBypass)
+    {
+        if (!initialLoadBypass) _roster.Clear();
+        foreach (var name in names) _roster.Add(name);
+        CharContainer.BindingContext = _roster;
+    }
+
+    private void OpenCharacterSelectionPanel()
+    {
+        AddCharPanel.IsVisible = false;
+        _showingAddCharPanel = false;
+        StartCharacterSelection();
+    }
+
+    private void SelectedCharacterChangeOnSelectionScreen()
+    {
+        if (!string.IsNullOrEmpty(_selectedCharacterSlotOnSelectionScreen))
+            ScreenReader.Announce(_selectedCharacterSlotOnSelectionScreen);
+    }
+
+    /// <summary>One slot of the character list: a border around the character card.</summary>
+    private object CreateCharacterSlotTemplate() => new Border { Content = new CharacterCardView() };
+
+    private void HideChatInputPanel() => CloseChatBoxUI();
+
+    // Activating the focus catcher does nothing: it only holds keyboard focus for the game keys.
+    private void OnGlobalFocusCatcherClicked(object? sender, EventArgs e)
+    {
+    }
+
+    private void OnHiddenButtonClicked(object? sender, EventArgs e) => OpenMainMenu(true);
+
+    /// <summary>Cancel on any account panel returns to the main menu panel.</summary>
+    private void OnAuthPanelCancelClicked(object? sender, EventArgs e)
+    {
+        LoginPanel.IsVisible = false;
+        RegisterPanel.IsVisible = false;
+        ResetPassPanel.IsVisible = false;
+        OtpPanel.IsVisible = false;
+        NewPassPanel.IsVisible = false;
+        MainMenuPanel.IsVisible = true;
+        FocusCatcher();
+    }
+
+    /// <summary>Typing in a text field keeps the game keys off.</summary>
+    private void OnTextInputActivity(object? sender, EventArgs e) => InputManager.IsGameMode = false;
+
+    private void OnCustomInputCompleted(object? sender, EventArgs e) => OnCustomInputConfirmClicked(sender, e);
+
+    /// <summary>Confirms the text input opened by ShowTextInput: the dialog closes, then the callback gets the text.</summary>
+    private void OnCustomInputConfirmClicked(object? sender, EventArgs e)
+    {
+        var callback = textInputCallback;
+        string text = CustomInputEntry.Text ?? string.Empty;
+        CloseCustomInputDialog();
+        callback?.Invoke(text);
+    }
+
+    private void OnCustomInputCancelClicked(object? sender, EventArgs e) => CloseCustomInputDialog();
+
+    private void CloseCustomInputDialog()
+    {
+        textInputCallback = null;
+        CustomInputDialog.IsVisible = false;
+        FocusCatcher();
+    }
+
+    // Menu openers handed to the game frontend.
+    private void OpenGameChatInputDialog() => OpenChatInput(string.Empty, string.Empty);
+    private void OpenGameInventoryMenu() => OpenInventoryMenu();
+    private void OpenGameEquipmentModMenu() => OpenInventoryMenu();
+    private void OpenGameModuleMenu() => OpenEscapeMenu();
+    // Nothing in the client says what these three open; they open nothing.
+    private void OpenGameSanitizeMenu() { }
+    private void OpenShortNumberInputDialog() { }
+    private void OpenGameLootMenu() { }
+
+    // ---- Menus: one current menu under every name the partials use ----
+    private GameMenu? _activeGameMenu;
+    private GameMenu? vm { get => _activeGameMenu; set => _activeGameMenu = value; }
+    private GameMenu? _activeMenu { get => _activeGameMenu; set => _activeGameMenu = value; }
+    private GameMenu? _actMenu { get => _activeGameMenu; set => _activeGameMenu = value; }
+    private GameMenu? activeGameMenu { get => _activeGameMenu; set => _activeGameMenu = value; }
+
+    // The player's inventory as the last inventory packet gave it.
+    private static readonly List<ClientInventoryItem> Inventory = new List<ClientInventoryItem>();
+
+    private void DismissTopMenu(bool playSound) => CloseGameMenu(playSound);
+    private void CloseTopMenu(bool playSound) => CloseGameMenu(playSound);
+    private void UpdateMenuHelpButtons() => RefreshGameMenuOverlayVisuals();
+
+    /// <summary>A short notice that needs no menu of its own.</summary>
+    private void ShowTemporaryMenu(string text) => ScreenReader.Announce(text);
+
+    private void ShowInputPrompt(string title, string prompt, string text, bool isPassword, Action<string> callback) =>
+        ShowTextInput(title, prompt, text, isPassword, callback);
+
+    /// <summary>Trimmed input; null when there is none (the prompt was dismissed).</summary>
+    private static string? ValidateDialogInput(string? value) => value?.Trim();
+
+    // ---- MainPage.Trade: trade state (MainPage.2.cs writes it under the obfuscated names) ----
+    private string _tradePartner = string.Empty;
+    private bool _tradePartnerConfirmed;
+    private bool _tradeSelfConfirmed;
+    private long _tradePartnerCoins;
+    private long _tradeSelfCoins;
+    private List<ClientTradeItemOffer> _tradePartnerOffers = new List<ClientTradeItemOffer>();
+    private List<ClientTradeItemOffer> _tradeSelfOffers = new List<ClientTradeItemOffer>();
+    private string xs { get => _tradePartner; set => _tradePartner = value; }
+    private bool xt { get => _tradePartnerConfirmed; set => _tradePartnerConfirmed = value; }
+    private bool xu { get => _tradeSelfConfirmed; set => _tradeSelfConfirmed = value; }
+    private long xv { get => _tradePartnerCoins; set => _tradePartnerCoins = value; }
+    private long xw { get => _tradeSelfCoins; set => _tradeSelfCoins = value; }
+    private List<ClientTradeItemOffer> xx { get => _tradePartnerOffers; set => _tradePartnerOffers = value; }
+    private List<ClientTradeItemOffer> xy { get => _tradeSelfOffers; set => _tradeSelfOffers = value; }
+    private MapEntity? _tradeNearbyRequest;
+    private string _tradeConfirmValue1 = string.Empty;
+    private string _tradeConfirmValue2 = string.Empty;
+    private string _tradeConfirmValue3 = string.Empty;
+    private string _tradeConfirmValue4 = string.Empty;
+    private string _tradeConfirmValue5 = string.Empty;
+
+    /// <summary>Offers the entered coins (a whole number from 0) and redraws the trade menu.</summary>
+    private void SetTradeOfferCoins(string value)
+    {
+        string? validated = ValidateDialogInput(value);
+        if (validated != null && long.TryParse(validated, out var coins) && coins >= 0)
+        {
+            NetworkManager.SendPacket(CommonPackets.TradeOfferCoins + coins, 0, reliable: true);
+        }
+        OpenTradeMenu(true);
+    }
+
+    // ---- MainPage.Trade: account forms ----
+    private readonly Dictionary<string, int> _lastRevealedCount = new Dictionary<string, int>();
+
+    private void OnLoginClicked(object? sender, EventArgs e) => SubmitLoginForm();
+    private void OnRegisterConfirmedClicked(object? sender, EventArgs e) => SubmitRegisterForm();
+    private void OnLoginQuitClicked(object? sender, EventArgs e) => OnAuthPanelCancelClicked(sender, e);
+    private void OnRegisterBackClicked(object? sender, EventArgs e) => OnAuthPanelCancelClicked(sender, e);
+    private void OnCreateCharConfirmedClicked(object? sender, EventArgs e) => OnConfirmCreateClicked(sender, e);
+    // The enter form (character name, invite key, password) has no submit code anywhere.
+    private void OnCharConfirmedClicked(object? sender, EventArgs e)
+    {
+    }
+
+    private static void FocusEntry(Entry? entry) => entry?.Focus();
+
+    private void AdvanceFromServerPort() => FocusEntry(this.FindByName<Entry>(UiFormAssembler.RegisterUserFieldName));
+    private void AdvanceRegisterFromUser() => FocusEntry(RegPassEntry);
+    private void AdvanceRegisterFromConfirmPassword() => SubmitRegisterForm();
+    private void SubmitEnterForm() => OnCharConfirmedClicked(_enterConfirmed, EventArgs.Empty);
+    private void SubmitCreateCharacter() => OnCreateCharConfirmedClicked(_createCharConfirmed, EventArgs.Empty);
+
+    // The native key handlers are anonymous lambdas, so there is nothing that could be detached.
+    private void DetachWindowsNativeKeyHandler(Entry entry)
+    {
+    }
+
+    // ---- MainPage.Trade: nearby players and remote footsteps ----
+    private readonly List<MapEntity> _nearbyPlayers = new List<MapEntity>();
+    private static readonly Dictionary<string, MaterialKind> _footstepNameToKind =
+        Enum.GetValues<MaterialKind>().ToDictionary(kind => kind.ToString().ToLowerInvariant());
+    private static readonly Dictionary<MaterialKind, long> _footstepCooldownFor =
+        Enum.GetValues<MaterialKind>().ToDictionary(kind => kind, _ => 300L);
+    private readonly Dictionary<string, long> _footstepLastPlayMs = new Dictionary<string, long>();
+    private readonly Dictionary<string, long> _walkSoundLastPlayMs = new Dictionary<string, long>();
+    private Microsoft.Maui.Dispatching.IDispatcherTimer? _tweenTimer;
+
+    /// <summary>A player name without the health part the server appends ("Name (80%)" or "Name [80%]").</summary>
+    private static string StripPlayerNameHp(string name)
+    {
+        if (string.IsNullOrEmpty(name)) return string.Empty;
+        int cut = name.IndexOfAny(new[] { '(', '[' });
+        return (cut > 0 ? name[..cut] : name).Trim();
+    }
+
+    private static bool HasSoundSample(string sample) => AudioManager.HasSound(sample) || PackagedAssets.Exists(sample);
+
+    /// <summary>The sample "category/name.ogg" when it exists, else the fallback.</summary>
+    private static string ResolveSoundSample(string name, string category, string fallback)
+    {
+        string sample = category + "/" + StripPlayerNameHp(name) + CommonAudio.OggExtension;
+        return HasSoundSample(sample) ? sample : fallback;
+    }
+
+    /// <summary>The position of a packet's x and y fields; a field that does not parse counts as 0.</summary>
+    private static System.Numerics.Vector3 PlayerEntityVisibilityGuards(string x, string y)
+    {
+        float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float px);
+        float.TryParse(y, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float py);
+        return new System.Numerics.Vector3(px, py, 0f);
+    }
+
+    // Nothing in the client says what the tween timer drives.
+    private void OnTweenTimerTick(object? sender, EventArgs e)
+    {
+    }
+}
+
+/// <summary>Ground material of a footstep sound.</summary>
+public enum MaterialKind
+{
+    Grass,
+    Stone,
+    Wood,
+    Sand,
+    Water,
+    Snow,
+    Metal
+}
+
+public static class ClientInventoryItemTradeExtensions
+{
+    extension(ClientInventoryItem item)
+    {
+        /// <summary>An item bound to its owner: it never leaves the inventory, so trade lists leave it out.</summary>
+        public bool IsFullyUnbound => item.Bound;
+    }
 }

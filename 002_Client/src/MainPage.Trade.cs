@@ -1,10 +1,4 @@
 using System.Numerics;
-using Client.Content.UI.AppData;
-using Client.Shared.AudioSubsystem;
-using Client.Shared.GameDialogs;
-using Client.Content.UI.Sounds;
-using Client.Shared.UI.Main;
-using Client.Shared.UI.Layout;
 
 namespace Client;
 
@@ -35,7 +29,7 @@ public partial class MainPage : ContentPage
         dialog.AddItem(string.Format(LangManager.Get(Lang.TradeConfirmRequest), targetName), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
         dialog.AddItem(LangManager.Get(Lang.TradeConfirmYes), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.TradeRequestAcceptPrefix + targetName, announceHeader: false);
         dialog.AddItem(LangManager.Get(Lang.TradeConfirmNo), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.TradeRequestDecline, announceHeader: false);
-        ShowMenu(dialog, pushCurrent: true, cancelable: true);
+        ShowMenu(dialog, true, true);
     }
 
     public void OpenTradeMenu(bool preserveIndex = false)
@@ -95,7 +89,7 @@ public partial class MainPage : ContentPage
         // Repeated refreshes then do not stack copies of the trade menu.
         if (preserveIndex)
         {
-            ShowMenu(menu, pushCurrent: false, cancelable: true);
+            ShowMenu(menu, false, true);
             if (_activeMenu != null)
             {
                 // The old index is clamped into the rebuilt list, because offers may have been
@@ -107,7 +101,7 @@ public partial class MainPage : ContentPage
         }
         else
         {
-            ShowMenu(menu, pushCurrent: true, cancelable: true);
+            ShowMenu(menu, true, true);
         }
     }
 
@@ -133,7 +127,7 @@ public partial class MainPage : ContentPage
             return label;
         }
 
-        string detail = ItemInstanceDetail(item, compact: true);
+        string detail = ItemInstanceDetail(item, includeBase: false);
         if (!string.IsNullOrEmpty(detail))
         {
             label += CommonPackets.FolderSeparator + detail;
@@ -175,7 +169,7 @@ public partial class MainPage : ContentPage
             menu.AddItem(LangManager.Get(Lang.ActionMenuClose), LangManager.Get(Lang.TradeSelectCancelHint), CommonActions.TradeSelectCancel, announceHeader: false);
         }
 
-        ShowMenu(menu, pushCurrent: true, cancelable: true);
+        ShowMenu(menu, true, true);
     }
 
     public bool HandleTradeMenuAction(string actionId)
@@ -670,8 +664,8 @@ public partial class MainPage : ContentPage
         }
 
         AudioManager.Play3D(sample, new Vector3(px, py, pz),
-            alignTo3dScale: 0.8f, rollOff: 1.5f, maxDistance: 40f, armored: false,
-            group: SoundGroup.Sfx, source: null, falloff: DistanceFalloff.Inverse);
+            volume: 0.8f, refDistance: 1.5f, maxDistance: 40f, loop: false,
+            group: SoundGroup.Sfx, tag: null, falloff: DistanceFalloff.Inverse);
     }
 
     private void PlayWalkSoundAt(string[] packet)
@@ -697,8 +691,8 @@ public partial class MainPage : ContentPage
         }
 
         AudioManager.Play3D(resolved, PlayerEntityVisibilityGuards(packet[2], packet[3]),
-            alignTo3dScale: 1f, rollOff: 2f, maxDistance: 50f, armored: false,
-            group: SoundGroup.Sfx, source: null, falloff: DistanceFalloff.Inverse);
+            volume: 1f, refDistance: 2f, maxDistance: 50f, loop: false,
+            group: SoundGroup.Sfx, tag: null, falloff: DistanceFalloff.Inverse);
     }
 
 

@@ -1,0 +1,6 @@
+namespace Client;
+
+/// <summary>Per-character profile figures kept by the page (by character name).</summary>
+public class CharacterProfileStatistic
+{
+}
