@@ -4,5 +4,5 @@ public static class CommonSecurity
 {
     // Characters removed from a player name to build its race key.
     public const string NonAlphaCharsPattern = "[^A-Za-z]";
-    public const string PlayerEntityType = Loc.TypePlayer;
+    public const string PlayerEntityType = Client.Scripts.Loc.TypePlayer;
 }
