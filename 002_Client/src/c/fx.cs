@@ -475,7 +475,8 @@ public static class fx
     public static string eug() => "fx.eug";
     public static string euh() => "fx.euh";
     public static string eui() => "fx.eui";
-    public static string euj() => "fx.euj";
+    /// <summary>Forced: NetworkManager.cs:322 hands listeners `c.fx.euj() + code`; every message they get is `type|fields` (NetworkManager.DispatchMessage takes the type before the first '|'), so the code must follow a '|'.</summary>
+    public static string euj() => "fx.euj" + bqn();
     public static string euk() => "fx.euk";
     public static string eul() => "fx.eul";
     public static string eum() => "fx.eum";
