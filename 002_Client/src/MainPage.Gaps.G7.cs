@@ -1,3 +1,5 @@
+using Client.Utility;
+
 namespace Client;
 
 public partial class MainPage
@@ -332,6 +334,104 @@ public partial class MainPage
     private void OnTweenTimerTick(object? sender, EventArgs e)
     {
     }
+
+    // ---- MainPage.Menu: game menu overlay, escape, duel and inventory menus ----
+    private GameMenu? _connectionLostMenu;
+    private GameMenu? _serverMessageCenterMenu;
+    private bool _isServerMessageUiLocked;
+    private bool _connectionLostOverlaysVisible;
+    private long _lastGameMenuNavSoundTime;
+    // Chatting is the chat panel being open; waiting for input is the text input dialog being open.
+    private bool _isChatting => InputManager.IsChatVisible;
+    private bool _isAppleWaitingForInput => CustomInputDialog.IsVisible;
+
+    private int _duelMode;
+    private string _duelOpponentName = string.Empty;
+    private string[] _duelOptionLabels = { "1", "2", "3", "4", "5" };
+    private int _duelPrimaryIndex;
+    private int _duelSecondaryIndex;
+    private bool _duelFirstFlag = true;
+    private bool _duelSecondFlag;
+    private MapEntity? _duelTarget;
+
+    private static int _mainEquipSlotIndex;
+    private static int _extraEquipSlotIndex;
+
+    private void NotifyMenuInteraction() => StopCurrentItemReadout();
+
+    /// <summary>Screen readers see an overlay only while it is shown.</summary>
+    private static void ApplyGameMenuMirroredState(VisualElement? element, bool visible)
+    {
+        if (element != null) AutomationProperties.SetIsInAccessibleTree(element, visible);
+    }
+
+    /// <summary>The connection-lost menu stays open while the connection is lost.</summary>
+    private bool ShouldPreventGameMenuClose() => ConnectionLost && _connectionLostMenu != null && _activeGameMenu == _connectionLostMenu;
+
+    private void SetGameMode(bool enabled, string? announcement)
+    {
+        InputManager.IsGameMode = enabled;
+        if (enabled) FocusCatcher();
+        if (!string.IsNullOrEmpty(announcement)) ScreenReader.Announce(announcement);
+    }
+
+    private void ShowConnectionLostOverlays(bool isInitialShow)
+    {
+        _connectionLostOverlaysVisible = true;
+        if (_connectionLostMenu != null) OpenGameMenu(_connectionLostMenu, isInitialShow, true);
+    }
+
+    private void ToggleEscapeMenu(bool playSound)
+    {
+        if (IsActiveExclusiveMenu(_activeGameMenu, Constants.MENU_ACTION_ESCAPE)) CloseGameMenu(playSound);
+        else OpenEscapeMenu();
+    }
+
+    private void OpenLevelUpMenu(bool isReload) => ShowExpMenu(isReload);
+    private void OpenGameOptionsMenu(bool preserveIndex) => ShowMainOptionsMenu(!preserveIndex);
+    private void OpenWorldMapMenu(bool preserveIndex) => OpenMapNavigationMenu(preserveIndex);
+    private void ReturnToTitle(bool announce) => OpenMainMenu(announce);
+    private void ShowLogoutDelayOverlay(bool silent)
+    {
+        if (!silent) ScreenReader.Announce(LangManager.Get("logout_in_progress"));
+    }
+    // The client has no cash shop screen.
+    private void OpenCashShop()
+    {
+    }
+
+    private void OnDuelMenuAdjust(GameMenu menu, string direction)
+    {
+        if (menu.Items.Count > 0) AdjustDuelSetting(menu.Items[menu.CurrentIndex].ActionId, direction);
+    }
+
+    private void OnInventoryIndexChanged(GameMenu menu) => RememberInventoryIndex();
+
+    /// <summary>Left and right move the slot cursor of the equipment rows, then the row is read again.</summary>
+    private void OnInventoryAdjust(GameMenu menu, string direction)
+    {
+        int step = direction == Constants.INPUT_RIGHT || direction == Constants.INPUT_INCREASE ? 1
+                 : direction == Constants.INPUT_LEFT || direction == Constants.INPUT_DECREASE ? -1 : 0;
+        if (step == 0 || menu.Items.Count == 0) return;
+        string action = menu.Items[menu.CurrentIndex].ActionId;
+        if (action == Constants.MENU_ACTION_EQUIP_MAIN)
+            _mainEquipSlotIndex = Math.Clamp(_mainEquipSlotIndex + step, 0, GetMainEquipSlots().Count - 1);
+        else if (action == Constants.MENU_ACTION_EQUIP_EXTRA)
+            _extraEquipSlotIndex = Math.Clamp(_extraEquipSlotIndex + step, 0, GetExtraEquipSlots().Count - 1);
+        else
+            return;
+        OpenInventoryMenu(true, false);
+    }
+
+    /// <summary>Items that take a place in the bag: everything not worn.</summary>
+    private static bool IsCountedInventoryItem(ClientInventoryItem item) => !item.IsEquipped;
+
+    private static int CompareInventoryItems(ClientInventoryItem a, ClientInventoryItem b) => ClientItemManager.CompareInventoryItems(a, b);
+
+    private static int CompareEquipCandidates(ClientInventoryItem a, ClientInventoryItem b) => a.SlotIndex.CompareTo(b.SlotIndex);
+
+    private static bool IsEquippedInSlot(ClientInventoryItem item, ClientEquipSlot slot) =>
+        item.IsEquipped && ClientItemManager.GetTemplate(item.ItemId)?.Slot == slot;
 }
 
 /// <summary>Ground material of a footstep sound.</summary>

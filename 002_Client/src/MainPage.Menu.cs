@@ -1,11 +1,5 @@
-using Client.Game;
-using Client.Game.InGame;
-using Client.Game.UI;
-using Client.Network;
-using Client.Platform;
 using Client.Utility;
-using Client.Utils;
-using Client.Views;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.Shapes;
 using Constants = Client.Utility.Constants;
 
@@ -194,7 +188,7 @@ public partial class MainPage
             if (now - _lastGameMenuNavSoundTime >= 200)
             {
                 _lastGameMenuNavSoundTime = now;
-                AudioManager.Play2D(Constants.SOUND_CURSOR, sound_group: SoundGroup.Sfx);
+                AudioManager.Play2D(Constants.SOUND_CURSOR, group: SoundGroup.Sfx);
             }
         }
 
@@ -272,7 +266,7 @@ public partial class MainPage
         }
 
         if (playSound)
-            AudioManager.Play2D(Constants.SOUND_CLOSE_MENU, sound_group: SoundGroup.Sfx);
+            AudioManager.Play2D(Constants.SOUND_CLOSE_MENU, group: SoundGroup.Sfx);
 
         // Z-order is restored after a 100 ms delay on the main thread, after the close has taken
         // effect. The continuation runs off the UI thread, so every visual change is marshalled
@@ -515,11 +509,11 @@ public partial class MainPage
 
         if (!changed)
         {
-            AudioManager.Play2D(Constants.SOUND_BUTTON_CLICK, sound_group: SoundGroup.Sfx);
+            AudioManager.Play2D(Constants.SOUND_BUTTON_CLICK, group: SoundGroup.Sfx);
             return;
         }
 
-        AudioManager.Play2D(Constants.SOUND_ADJUST, sound_group: SoundGroup.Sfx);
+        AudioManager.Play2D(Constants.SOUND_ADJUST, group: SoundGroup.Sfx);
         // The menu is redrawn silently, then only the new value is spoken instead of the whole
         // row.
         OpenDuelMenu(true);
@@ -606,7 +600,7 @@ public partial class MainPage
             CloseGameMenu(false);
         }
 
-        AudioManager.Play2D(Constants.SOUND_ERROR, sound_group: SoundGroup.Sfx);
+        AudioManager.Play2D(Constants.SOUND_ERROR, group: SoundGroup.Sfx);
         ScreenReader.Announce(message);
     }
 
