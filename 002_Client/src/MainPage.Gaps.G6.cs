@@ -32,6 +32,8 @@ public partial class MainPage
     private void agi(TimeSpan duration) => StartResendCooldown(duration);
     private void ahx(string action) => HandleModalNavigation(action);
     private void agk(object? sender, EventArgs e) => OnChatCancelButtonClicked(sender, e);
+    private void agm(object? sender, EventArgs e) => OnCustomInputConfirmClicked(sender, e);
+    private void agn(object? sender, EventArgs e) => OnCustomInputCancelClicked(sender, e);
     private void ago() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
     private void ajq() => SelectNextMainMenuItem();
     private void ajr() => SelectPreviousMainMenuItem();
