@@ -432,6 +432,97 @@ public partial class MainPage
 
     private static bool IsEquippedInSlot(ClientInventoryItem item, ClientEquipSlot slot) =>
         item.IsEquipped && ClientItemManager.GetTemplate(item.ItemId)?.Slot == slot;
+
+    // ---- MainPage.Menu.2: skills, hotkeys, timed effects, ground loot, deferred hit packets ----
+    private static readonly List<ClientSkill> aba = new List<ClientSkill>();
+    private static readonly List<ClientSkillInfo> abb = new List<ClientSkillInfo>();
+    private static int abe;
+    // Hotkey ("N1".."N10", "F1".."F12") → "kind:id".
+    private readonly Dictionary<string, string> abf = new Dictionary<string, string>();
+    // Sub-state of the skills menu ("" or a "SKILL…" row).
+    private string abd = string.Empty;
+    // Gold shown by the ground-loot menu.
+    private long aap;
+    // Packet ops held back while the player's own attack animation plays, and the animation
+    // length of each object type; the server sends neither, so both start empty.
+    private static readonly HashSet<string> aat = new HashSet<string>();
+    private static readonly Dictionary<string, int> aaz = new Dictionary<string, int>();
+    private readonly Queue<string> aav = new Queue<string>();
+    private long aaw;
+    private long aax;
+    private bool aay;
+    private bool yy;
+    private readonly List<string> yr = new List<string>();
+    private Microsoft.Maui.Dispatching.IDispatcherTimer? ys;
+    private Microsoft.Maui.Dispatching.IDispatcherTimer? ze;
+    // Timed status effects: (effect, target) → end tick.
+    private readonly Dictionary<(string Effect, string Target), long> _timedEffects = new Dictionary<(string Effect, string Target), long>();
+
+    private enum am
+    {
+        Tum,
+        Sonrasi
+    }
+
+    private bool akf(string name) => IsSelf(name);
+    private void agy(bool playSound) => CloseGameMenu(playSound);
+    private void agi(string title, string prompt, string text, bool isPassword, Action<string> callback) =>
+        ShowTextInput(title, prompt, text, isPassword, callback);
+    private bool agj(int slotIndex) => IsItemQuantityUsing(slotIndex);
+    private bool agi(ClientSkill skill) => TryWalkToSkillTarget(skill);
+    private static void agi(double x, double y) => lookAtPosition(x, y);
+    private bool agm(int slotIndex) => IsEquippingItem(slotIndex);
+    private bool ags(int slotIndex) => IsUnequippingItem(slotIndex);
+
+    private void agi(string effectId, string target, int durationMs) =>
+        _timedEffects[(effectId, target)] = Environment.TickCount64 + durationMs;
+
+    private void aha(string effectId, string target) => _timedEffects.Remove((effectId, target));
+
+    /// <summary>An object the server reports is kept as a map entity at its position.</summary>
+    private void agj(string name, string type, System.Numerics.Vector3 position)
+    {
+        var entity = acz.Find(e => e.Name == name);
+        if (entity == null)
+        {
+            entity = new MapEntity { Name = name, Type = type };
+            acz.Add(entity);
+        }
+        entity.SetPrecise(position.X, position.Y);
+    }
+
+    /// <summary>A hotkey binding "kind:id" read as the skill or item name.</summary>
+    private static string akv(string binding)
+    {
+        var parts = binding.Split(':');
+        if (parts.Length < 2) return binding;
+        return parts[0] == "skill" ? SkillName(parts[1]) : ClientItemManager.GetItemName(parts[1]);
+    }
+
+    /// <summary>Redraws the skills menu (ToggleAction "SKILLS", rows "SKILL:id") where the cursor was.</summary>
+    private void akw()
+    {
+        var menu = new GameMenu(LangManager.Get("skills")) { ToggleAction = "SKILLS" };
+        foreach (var skill in Skills)
+            menu.AddItem($"{skill.Name} {skill.Level}/{skill.MaxLevel}", string.Empty, "SKILL:" + skill.Id, sendResponse: false);
+        menu.AddItem(LangManager.Get("skillMenuBack"), string.Empty, "CLOSE", sendResponse: false);
+        if (_activeGameMenu != null) menu.CurrentIndex = Math.Clamp(_activeGameMenu.CurrentIndex, 0, menu.Items.Count - 1);
+        OpenGameMenu(menu, false, false);
+    }
+
+    // The roles of these three could not be settled from the code: agj(bool) and akx() are resets
+    // called with the inventory state reset, agy(menuId, arg) answers a server "open menu" dialog.
+    private void agj(bool enabled)
+    {
+    }
+
+    private void akx()
+    {
+    }
+
+    private void agy(string menuId, string argument)
+    {
+    }
 }
 
 /// <summary>Ground material of a footstep sound.</summary>

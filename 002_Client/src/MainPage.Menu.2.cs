@@ -15,17 +15,6 @@ namespace Client;
 
 public partial class MainPage
 {
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint hWnd);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ShowWindow(nint hWnd, int nCmdShow);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern void SwitchToThisWindow(nint hWnd, bool fAltTab);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(nint hWnd, nint lpdwProcessId);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
-
     public static List<ClientSkill> Skills => aba;
 
     public static List<ClientSkillInfo> SkillCatalog => abb;
