@@ -39,6 +39,9 @@ public partial class MainPage
     private MapEntity? _currentTarget;
     private MapEntity? st { get => _currentTarget; set => _currentTarget = value; }
 
+    /// <summary>Entity type the scan keeps, c.fx.cil() for all (the target type MainPage.2.xaml.cs cycles).</summary>
+    private string adk => _targetType;
+
     /// <summary>Interacting runs the game action c.fx.cig() instead of acting on st.</summary>
     private bool adf;
     /// <summary>Direction of the last scan; a new direction restarts the cycle.</summary>
