@@ -1510,14 +1510,36 @@ public partial class MainPage : ContentPage
         RegisterElementName(UiFormAssembler.RegisterUserFieldName, RegEmailEntry);
         RegisterElementName(UiFormAssembler.CreateCharNameFieldName, NewCharNameEntry);
         RegisterElementName(UiFormAssembler.EnterInviteFieldName, _enterInviteKeyEntry);
-        foreach (var name in new[] { "txtAccountCharName", "txtKOTH", "txtNoRankings", "charRow",
+        RegisterElementName(EmailEntryName, txtEmail);
+        RegisterElementName(PasswordEntryName, txtPassword);
+        RegisterElementName(LoginButtonName, LoginSubmitBtn);
+        RegisterElementName(RegisterBackButtonName, CancelBtn2);
+        foreach (var name in new[] { "txtAccountCharName", "txtKOTH", "txtNoRankings",
             UiFormAssembler.EnterCharNameFieldName, UiFormAssembler.EnterPasswordFieldName,
             UiFormAssembler.CreateCharPasswordFieldName, UiFormAssembler.CreateCharConfirmFieldName })
         {
-            View view = name == "charRow" ? new StackLayout() : new Entry();
-            holder.Children.Add(view);
-            RegisterElementName(name, view);
+            RegisterHeldElement(holder, name, new Entry());
         }
+        foreach (var name in new[] { TitleLabelName, SubtitleLabelName, HostHeaderLabelName, JoinHeaderLabelName,
+            IpJoinHeaderLabelName, CreateHeaderLabelName, ExtendHeaderLabelName, ConnectingHeaderLabelName,
+            NameHintLabelName, CreateHintLabelName, ExtendHintLabelName, AccountLabelName })
+        {
+            RegisterHeldElement(holder, name, new Label());
+        }
+        foreach (var name in new[] { NameBackButtonName, CreateBackButtonName, ExtendBackButtonName, ConnectingBackButtonName,
+            HostButtonName, JoinButtonName, ContinueButtonName, CreateButtonName, ExtendButtonName, IpJoinButtonName,
+            OptionsButtonName, AccountBackButtonName, RegisterButtonName })
+        {
+            RegisterHeldElement(holder, name, new Button());
+        }
+        RegisterHeldElement(holder, "charRow", new StackLayout());
+        RegisterHeldElement(holder, AccountRowName, new StackLayout());
+    }
+
+    private void RegisterHeldElement(StackLayout holder, string name, View view)
+    {
+        holder.Children.Add(view);
+        RegisterElementName(name, view);
     }
 
     private void RegisterElementName(string name, object element)

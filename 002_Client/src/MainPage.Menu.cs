@@ -1,5 +1,4 @@
 using Client.Utility;
-using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.Shapes;
 using Constants = Client.Utility.Constants;
 
