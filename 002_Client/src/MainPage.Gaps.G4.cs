@@ -214,13 +214,7 @@ public partial class MainPage
 
     private void UpdateModalUi() => RefreshGameMenuOverlayVisuals();
 
-    /// <summary>Speaks the modal's current item.</summary>
-    private void UpdateModalAccessibility()
-    {
-        if (vm == null || vm.Items.Count == 0) return;
-        GameMenuItem item = vm.Items[Math.Clamp(vm.CurrentIndex, 0, vm.Items.Count - 1)];
-        ScreenReader.Announce(string.IsNullOrEmpty(item.Description) ? item.Name : item.Name + Constants.TTS_DELIMITER + item.Description);
-    }
+    private void UpdateModalAccessibility() => AnnounceCurrentMenuItem();
 
     private void ExecuteMenuAction(string actionId) => OnMenuItemClicked(actionId);
 
