@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Numerics;
 using Constants = Client.Utility.Constants;
 
 namespace Client;
@@ -109,7 +108,7 @@ public partial class MainPage
     private static readonly Dictionary<string, MapEntity> _activeGroundItems = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Names of the ground items whose loop is playing.</summary>
     private static readonly HashSet<string> _aliveGroundItemTags = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Names of the ground items announced as spawned.</summary>
+    /// <summary>Names of the ground items spawned on the map.</summary>
     private static readonly HashSet<string> _spawnedTags = new(StringComparer.OrdinalIgnoreCase);
 
     private static double DistanceSquared(MapEntity item, int x, int y) =>
@@ -194,7 +193,7 @@ public partial class MainPage
     /// <summary>Spoken texts of the register panel's fields, and the focused one.</summary>
     private string[] acf = new string[4];
     private int acg;
-    /// <summary>Time spent in the character creation form; restarted when the form is left.</summary>
+    /// <summary>Reset when the character creation form is left.</summary>
     private readonly Stopwatch ieh = new();
     /// <summary>The bank was unlocked in this session.</summary>
     private bool IsBankSessionAuthorized { get; set; }
