@@ -300,4 +300,45 @@ public static class Strings
         public static readonly string End = c.fx.bxv();
         public static readonly string Backslash = c.fx.bxt();
     }
+
+    // ---- Flat names of MainPage.16 (its chat title is Chat.Title) ----
+    public const string ChatTarget = "chat_target";
+    public const string PrivateMessage = "chat_private_message";
+    /// <summary>The whisper mode key of SendChatText.</summary>
+    public const string PrivateChannel = Chat.WhisperKey;
+    public const string ChatLabelSeparator = " - ";
+    public const string ChatLabelSuffix = ":";
+    public const string ChatAnnounceSeparator = " ";
+    public const string Space = " ";
+    /// <summary>
+    /// "!" + target + " " is the whisper form SendChatText parses (text.StartsWith('!'), split at
+    /// the first space); OpenChatInput widens MaxLength by these two characters.
+    /// </summary>
+    public const string PrivateMessagePrefix = "!";
+    public const string PrivateMessageSeparator = " ";
+    public const string ItemTextTitle = "item_text_title";
+    public const string ItemTextMessage = "item_text_message";
+    /// <summary>The cancel label MenuEngine reads as a cancel row.</summary>
+    public const string Cancel = "cancel";
+    /// <summary>Stripped before a typed quantity is parsed, so "1,500" reads as 1500.</summary>
+    public const string ThousandsSeparator = ",";
+    public const string NumberFormat = "N0";
+    public const string ErrorSound = global::Client.Sounds.Error;
+    public const string InvalidQuantity = "invalid_quantity";
+    /// <summary>{0} maximum.</summary>
+    public const string QuantityAboveMaximum = "quantity_above_maximum";
+    /// <summary>{0} maximum.</summary>
+    public const string PurchaseAboveMaximum = "purchase_above_maximum";
+    public const string ConfirmPurchase = "confirm_purchase";
+    /// <summary>{0} item, {1} quantity, {2} units, {3} price.</summary>
+    public const string ConfirmPurchaseText = "confirm_purchase_text";
+    public const string ItemTextPacket = "itx ";
+    /// <summary>menu_confirm/menu_cancel ids make the purchase menu a confirm/cancel request.</summary>
+    public const string BuyCommand = "menu_confirm_buy|";
+    public const string BuyCommandSeparator = "|";
+    public const string CloseMenuCommand = "menu_cancel";
+    /// <summary>Spoken as it is (MainPage.16 AnnouncePartyMember).</summary>
+    public const string PartyMemberNotFound = "Party member not found.";
+    public const string MainThreadLagPrefix = "[LAG] main thread waited ";
+    public const string MainThreadLagSuffix = " ms";
 }
