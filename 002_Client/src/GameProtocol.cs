@@ -158,6 +158,10 @@ public static class GameProtocol
     /// <summary>CommonActions.WeddingProposeDecline must be this value.</summary>
     public const string PAYLOAD_REJECT_MARRY = "wedding_decline|";
 
+    // Outgoing.
+    /// <summary>Auction purchase: shop|item|price|quantity follow.</summary>
+    public const string OUT_AUCTION_BUY = "AUCTION_BUY|";
+
     // Separators, formats, chat metadata and log prefixes.
     public const string APOS = "'";
     public const string BRACKET_CLOSE = "]";

@@ -90,7 +90,7 @@ public partial class MainPage : ContentPage
                 lines.Clear();
             if (tpl.AllStatsBonus > 0) lines.Add(string.Format(LangManager.Get("Item.StatAllAttr"), tpl.AllStatsBonus));
             // Percent stats are listed only when non-zero, so negative values are shown too.
-            void R(string k, int v) { if (v != 0 && k.Length > 0) lines.Add(string.Format(LangManager.Get("P.ItemStat." + k), v)); }
+            void R(string k, float v) { if (v != 0 && k.Length > 0) lines.Add(string.Format(LangManager.Get("P.ItemStat." + k), v)); }
             R("CritPct", tpl.CritPct);
             R("ArmorPenPct", tpl.ArmorPenPct);
             R("CritDefPct", tpl.CritDefPct);
@@ -121,7 +121,7 @@ public partial class MainPage : ContentPage
     /// <summary>Total qty across all inventory stacks with this id.</summary>
     static int InvCount(string id)
     {
-        return Inventory.Where(x => x.ItemId == id).Sum(x => x.Qty);
+        return Inventory.Where(x => x.ItemId == id).Sum(x => x.Quantity);
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ public partial class MainPage : ContentPage
         {
             if (InvCount(_invCat) > 0)
                 DoInvSelect(_invCat, _actMenu.CurrentIndex, instant: true);
-            else OpenInventoryMenu(fromKey: true, instant: true, selectCat: _invSel); // no carryover -> back to inventory root
+            else OpenInventoryMenu(preserveIndex: true, silentRefresh: true, restoreIndex: _invSel); // no carryover -> back to inventory root
             return true;
         }
         // The item-options menu is recognised by the part of its localized title before the first
@@ -294,7 +294,7 @@ public partial class MainPage : ContentPage
             // not reopened and the inventory is shown instead.
             if (Inventory.Any(x => x.SlotIndex == ci) && act != Strings.Act.HellSlainOk)
                 ShowGear(ci);
-            else OpenInventoryMenu(fromKey: false);
+            else OpenInventoryMenu(preserveIndex: false);
         }
         return true;
     }
@@ -358,7 +358,7 @@ public partial class MainPage : ContentPage
 
     void DoCurrentPosition()
     {
-        ScreenReader.Announce($"{PlayerController.X}{Strings.Label.C}{PlayerController.Y}{Strings.Label.C}{PlayerController.Z}{Strings.Label.Sep}{MapManager.ZoneDisplayName(MapManager.CheckCollision(PlayerController.X, PlayerController.Y, PlayerController.Z))}{Strings.Label.Sep}{LangManager.Get(Strings.Key.Key.MapPrefix + MapManager.CurrentMapName)}");
+        ScreenReader.Announce($"{PlayerController.X}{Strings.Label.C}{PlayerController.Y}{Strings.Label.C}{PlayerController.Z}{Strings.Label.Sep}{MapManager.ZoneDisplayName(MapManager.CheckCollision(PlayerController.X, PlayerController.Y, PlayerController.Z))}{Strings.Label.Sep}{LangManager.Get(Strings.Key.MapPrefix + MapManager.CurrentMapName)}");
     }
 
     void CopyLastSpoken()
@@ -451,7 +451,7 @@ public partial class MainPage : ContentPage
     {
         string cat = _chatCats[_chatCatIndex];
         // Scrolling is per category; -1 means "at latest message" and is not an index.
-        var msgs = _chatMessages.FindAll(x => x.Category == cat);
+        var msgs = _chatMessages.FindAll(x => x.Channel == cat);
         if (msgs.Count == 0)
         {
             ScreenReader.Announce(LangManager.Get(Strings.Key.ChatEmpty) != Strings.Key.ChatEmptyMissing

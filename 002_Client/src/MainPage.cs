@@ -154,7 +154,7 @@ public partial class MainPage : ContentPage
 
     private static double navRange()
     {
-        if (Inventory.Any(item => item.SlotType == ItemSlotType.Armament && item.Message.StartsWith(Strings.Common.Equipped, StringComparison.OrdinalIgnoreCase))
+        if (Inventory.Any(item => item.IsEquipped && ClientItemManager.GetTemplate(item.ItemId)?.Slot == ClientEquipSlot.Weapon)
             && string.Equals(PlayerController.ClassName, Strings.Classes.Warrior, StringComparison.OrdinalIgnoreCase))
         {
             return 15d;
@@ -699,7 +699,7 @@ public partial class MainPage : ContentPage
     private static string GetExpName(string serverExp)
     {
         string text = LangManager.Get(Strings.Sounds.ExpPrefix + serverExp);
-        if (!text.StartsWith(Strings.Common.MissingPrefix))
+        if (text != Strings.Sounds.ExpPrefix + serverExp)
         {
             return text;
         }
@@ -902,7 +902,7 @@ public partial class MainPage : ContentPage
 
     private bool handleQuickItemKey(int key)
     {
-        ClientInventoryItem? item = Inventory.FirstOrDefault((slot) => slot.SlotNum == key);
+        ClientInventoryItem? item = Inventory.FirstOrDefault((slot) => slot.SlotIndex == key);
         if (item == null || item.ItemId != Strings.Potions.Health)
         {
             return false;
