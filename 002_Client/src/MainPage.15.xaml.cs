@@ -16,8 +16,8 @@ namespace Client;
 
 public partial class MainPage : ContentPage
 {
-    private IDialogService _dialogService;
-    private ISystemInfoService _systemInfoService;
+    private IDialogService _dialogService = new PageDialogService();
+    private ISystemInfoService _systemInfoService = new SystemInfoService();
 
     private bool _isWarmupCompleted;
     private bool _isWarmupInProgress;
@@ -239,9 +239,9 @@ public partial class MainPage : ContentPage
         HiddenBtn.IsVisible = false;
 
         await WarmupOverlay.FadeToAsync(1, 250, Easing.SpringOut);
-        // Runs after a 250 ms fade, when GameFront may still be null on the first warmup if the
-        // frontend has not been built yet.
-        GameFront.StyleCursorPositioner(GlobalFocusCatcher, GameFrontState.GameCursorThickness);
+        // Runs after a 250 ms fade; on the first warmup the frontend may not be built yet, and then
+        // the cursor keeps its default frame.
+        GameFront?.StyleCursorPositioner(GlobalFocusCatcher, GameFrontState.GameCursorThickness);
     }
 
     /// <summary>
@@ -652,7 +652,7 @@ public partial class MainPage : ContentPage
     private void InitializeComponent()
     {
         Title = "";
-        Resources[""] = new CharacterEntryTextConverter();
+        Resources[CharacterConverterKey] = new CharacterEntryTextConverter();
 
         var rootGrid = new Grid { BackgroundColor = Colors.Black };
 
@@ -713,7 +713,7 @@ public partial class MainPage : ContentPage
             Spacing = 8,
             Margin = new Thickness(0, 0, 0, 10)
         };
-        CharContainer.SetBinding(BindableLayout.ItemsSourceProperty, new Binding(""));
+        CharContainer.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("."));
         BindableLayout.SetItemTemplate(CharContainer, new DataTemplate(CreateCharacterSlotTemplate));
         CharSelectPanel.Children.Add(CharContainer);
         BtnCreateNewCharSlot = new Button
@@ -1187,7 +1187,7 @@ public partial class MainPage : ContentPage
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
             StrokeThickness = 2,
-            Stroke = new BrushTypeConverter().ConvertFromInvariantString("") as Brush,
+            Stroke = new BrushTypeConverter().ConvertFromInvariantString("#00D2FF") as Brush,
             BackgroundColor = Color.FromArgb("#12121E"),
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(12) }
         };
@@ -1261,7 +1261,7 @@ public partial class MainPage : ContentPage
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
             StrokeThickness = 2,
-            Stroke = new BrushTypeConverter().ConvertFromInvariantString("") as Brush,
+            Stroke = new BrushTypeConverter().ConvertFromInvariantString("#00D2FF") as Brush,
             BackgroundColor = Color.FromArgb("#12121E"),
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(12) }
         };
@@ -1475,6 +1475,13 @@ public partial class MainPage : ContentPage
             }
         };
         rootGrid.Children.Add(holder);
+
+        // The account panels' submit buttons run the forms of MainPage.4 (login and register are
+        // wired with the other form entries by ConfigureUiStyle).
+        RequestOtpBtn.Clicked += (_, _) => SubmitResetForm();
+        VerifyBtn.Clicked += (_, _) => SubmitOtpForm();
+        ResendOtpBtn.Clicked += OnResendOtpClicked;
+        NewPassSubmitBtn.Clicked += (_, _) => SubmitNewPasswordForm();
 
         // Names the partials look up with FindByName. Several names may reach one element.
         RegisterElementName("CharacterSelectPanel", CharSelectPanel);

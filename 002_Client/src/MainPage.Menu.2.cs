@@ -61,7 +61,7 @@ public partial class MainPage
                         // The count is shown when it is above 1 or when the item type always shows
                         // one.
                         var suffix = count > 1 || ClientItemManager.ShowsCount(item[0]) ? " [" + count.ToString("N0") : string.Empty;
-                        menu.AddItem(ClientItemManager.GetItemName(item[0]) + suffix + "&TUM;" + string.Format(LangManager.Get("itemCost"), item[1]), ClientItemManager.GetItemDescription(item[0]), $"LOOT:{item[0]},{itemCost},{count}", false);
+                        menu.AddItem(ClientItemManager.GetItemName(item[0]) + suffix + "&TUM;" + string.Format(LangManager.Get("itemCost"), item[1]), ClientItemManager.GetItemDescription(item[0]), $"LOOT:|{item[0]}|{itemCost}|{count}", false);
                     }
                 }
             }
@@ -150,7 +150,7 @@ public partial class MainPage
                 "offer" when parameters.Length >= 4 => string.Format(LangManager.Get("tradeOffer"), parameters[2], parameters[3]),
                 "done" when parameters.Length >= 5 => string.IsNullOrEmpty(parameters[4])
                     ? string.Format(LangManager.Get("tradeDone"), parameters[2], parameters[3])
-                    : string.Format(LangManager.Get("tradeDoneItem"), parameters[2], parameters[3], LangManager.Get("item_" + parameters[4])),
+                    : string.Format(LangManager.Get("tradeDoneItem"), parameters[2], parameters[3], LangManager.Get("Item_" + parameters[4])),
                 _ => parameters[1],
             };
             AudioManager.Play2D("messenger", 0.8f, false);
