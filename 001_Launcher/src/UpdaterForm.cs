@@ -28,11 +28,11 @@ namespace Launcher
         private const string DefaultServerHost = "play.example";
 
         // Thumbprint of the only certificate whose signatures are accepted.
-        private const string TrustedSignerThumbprint = "C1C81456BF54802AE6CED92F11458D87F17F8808";
+        private const string TrustedSignerThumbprint = "FC6EB95E837AC5FC366B8FAB6E0521E7237752B2";
 
         // The certificate that matches TrustedSignerThumbprint, so a machine
         // that has never imported it can still check files the server signed.
-        private const string TrustedSignerCertBase64 = "MIIDADCCAeigAwIBAgIQR/Hcd+mmZLpLWFijNiC1MzANBgkqhkiG9w0BAQsFADAYMRYwFAYDVQQDDA1OdWxsU2VjdG9yRGV2MB4XDTI2MDcwMzAyMDYwOVoXDTI3MDcwMzAyMjYwOVowGDEWMBQGA1UEAwwNTnVsbFNlY3RvckRldjCCASIwDQYJKoZIhvcNAQEBBQADggEPADCCAQoCggEBAK2Ynb6BmGu7HCQkJMaUk/di4aAQMIzFYiQwmjrs7qKZnU5LnfFJ6fnAEFlAT0pG1hDt3InPrYwuJiqxrqy8Um3n+YINIL22I5ePCyNIkRtG9BB1ZpYOv8HrvQmr4/Dd4l27un+Al9/4GDYXRlNZHK4HnpL5M4wCwrKCaLaeglxycCz1EWhjCMThG1iNb6zWEInhCzOvW251TqAJN4RLVt//7Q4UBPqoJHi4TSICoRyoCRK8LJJm7FtB2DFqPlTGOaHGA0wipIEcYMDo3mMEMkRQX0QqOhOX5GBy+UecjaWghSWvf12tkYQZ274ZRhXPR/THz4Qggqv21UlsRmlryCECAwEAAaNGMEQwDgYDVR0PAQH/BAQDAgeAMBMGA1UdJQQMMAoGCCsGAQUFBwMDMB0GA1UdDgQWBBRBUYCrOAQQqIdKGlPkNvM0R2viXTANBgkqhkiG9w0BAQsFAAOCAQEAAJxgTim/Bs1GHFqmRbEmsiE58pYw00lITZj0o7XPPgzR5P/AvRlCd9Kc2bh10fHY+SI5BefupbIBw7I7JKvSw3jkpYg9Dwob0QUVson7QexCFpjKUFHU/eMGC6NyVXK7pGjAKdpPQp9l8gSBGtvgCnmahfa73il+McY6B9doDeHiZhuIeDNkO9UUdgLJtsN0CBKa/XgS1vVH1xu/E0Ait79XvV/fMmhucKDrHj2lkkQlccvAonXYZifxDM942JcVAy3rTs1IU8LEEZetOsMj20VhDnwxaHHB9pTbbRejWJS5AyuqFtAGg5StEUCaFFF3yZxCFrOhryubwr4XwOrkJw==";
+        private const string TrustedSignerCertBase64 = "MIIDSDCCAjCgAwIBAgIUCbb2vosM2SJ1j7Nu/X3611UJTeswDQYJKoZIhvcNAQELBQAwITEfMB0GA1UEAwwWU3RhbmQtaW4gdXBkYXRlIHNpZ25lcjAeFw0yNjEyMTQwMjM5NDVaFw0zNjEyMTEwMjM5NDVaMCExHzAdBgNVBAMMFlN0YW5kLWluIHVwZGF0ZSBzaWduZXIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCJ9ZFXNYzUziYsc0QJ+raEgQOt3ExSCr/X5vFoXMTmQn8+f7wuT85mTJSOPFbrxvc6OufjCykGcg3ymDoG14UnT6eNFAbJ8ZNhGoUsG6H8yyVnHzv2ptExxsdNEo0hLfRzOvn270qMJtzNDIkNMIYZA/9c8DEpp9Fc30lrxmGEG1rAcsn/PMeD7zdE1xHkjKcpFsJmqhNm+B0wu+zL2MxgqFe+PdmvhCjKoiCsU8fEE4QyXGMTPnCGAqev97BaJlOi5ZBOzODreYAHHGrfGEK92+LhzFMgzvcrh3NwD/sWtC8TXISRzlnYGPyt+ksKh22iv0ZciFTIUMgf05O1+G5bAgMBAAGjeDB2MB0GA1UdDgQWBBSTuNtEh0f0j/LLuMl+18Gnn828ozAfBgNVHSMEGDAWgBSTuNtEh0f0j/LLuMl+18Gnn828ozAPBgNVHRMBAf8EBTADAQH/MA4GA1UdDwEB/wQEAwIHgDATBgNVHSUEDDAKBggrBgEFBQcDAzANBgkqhkiG9w0BAQsFAAOCAQEACI3KyLyZkCt+VDA365jDwDRuqemFnTpqIxqw9xCx/1BqF9qBwqVBnyW2UGfUBPHvavue9CPQqyLooDproFLTR0XCg3q7ACIs/vkAkokiWTDbRFYcWOYQLPPlUNhdYG+A+01nJurWzpDEGgOKTImgj6+WzQ3PCsm43zncEBPPgH7/4JCvs1F2wO4/gMfD2hp9PWAuYc1We9ZXTzSe4pLaU/7v9OWMWmdfaKEyGHJm+lcQadkPR9p02kT4QkR2HZBxR2MX0IhNdP3AZcoRaitPw5Lut59D6lo0Cjwgy1Bqjri4Uej9cPvN5Xo6wGMZv543PMSma3mtqkFgqY/PaNt/gA==";
 
         // The retired patch manifest, and the signed game manifest.
         private const string PatchManifestName = "update_manifest.txt";
@@ -735,7 +735,7 @@ namespace Launcher
             string gameClient = Path.Combine(BaseDir, "GameData", "Client.exe");
             if (!File.Exists(gameClient))
             {
-                SpeakAndDisplay(Loc[currentLang]["no_client"]);
+                ShowStartBlocked("no_client");
                 return;
             }
             var proc = Process.Start(new ProcessStartInfo { FileName = gameClient, WorkingDirectory = Path.GetDirectoryName(gameClient)! });
