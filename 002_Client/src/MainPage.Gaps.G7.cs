@@ -402,14 +402,15 @@ public partial class MainPage
 
     private void OnDuelMenuAdjust(GameMenu menu, string direction)
     {
-        if (menu.Items.Count > 0) AdjustDuelSetting(menu.Items[menu.CurrentIndex].ActionId, direction);
+        if (menu.Items.Count > 0) AdjustDuelSetting(menu.Items[menu.CurrentIndex].ActionId, AdjustToken(direction, Constants.INPUT_RIGHT, Constants.INPUT_LEFT));
     }
 
     private void OnInventoryIndexChanged(GameMenu menu) => RememberInventoryIndex();
 
-    /// <summary>Left and right move the slot cursor of the equipment rows, then the row is read again.</summary>
+    /// <summary>Left and right (from any key router) move the slot cursor of the equipment rows, then the row is read again.</summary>
     private void OnInventoryAdjust(GameMenu menu, string direction)
     {
+        direction = AdjustToken(direction, Constants.INPUT_RIGHT, Constants.INPUT_LEFT);
         int step = direction == Constants.INPUT_RIGHT || direction == Constants.INPUT_INCREASE ? 1
                  : direction == Constants.INPUT_LEFT || direction == Constants.INPUT_DECREASE ? -1 : 0;
         if (step == 0 || menu.Items.Count == 0) return;
