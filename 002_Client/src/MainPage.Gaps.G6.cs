@@ -241,7 +241,7 @@ public partial class MainPage
     private void ShowTextPrompt(string title, string prompt, string text, bool isPassword, Action<string> callback, string? confirmText, string? cancelText, int maxLength) =>
         ShowTextInput(title, prompt, text, isPassword, callback, confirmText, cancelText, maxLength);
 
-    private void ClosePrompt(bool playSound) => TextInputOverlay.IsVisible = false;
+    private void ClosePrompt(bool playSound) => CloseCustomInputDialog();
 
     private void SpeakText(string text) => ScreenReader.Announce(text);
 
