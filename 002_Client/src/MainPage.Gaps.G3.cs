@@ -114,7 +114,13 @@ public partial class MainPage
     private readonly HashSet<string> _unreadChannels = new();
 
     private void RefreshChatLog() => OnChatMessageAdded();
-    private void OnSendButtonClicked() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
+    /// <summary>Sends the typed line (aft) to the whisper target (afs) or the selected channel and keeps it in the history.</summary>
+    private void OnSendButtonClicked()
+    {
+        string text = aft.Text ?? string.Empty;
+        AddToChatInputHistory(text);
+        SendChatText(text, afs.Text ?? string.Empty);
+    }
     private void ShowWhisperChat(string mode, string target) => OpenChatInput(mode, target);
     private void AnnounceChat(ChatMessage message, string line) => AnnounceChatLine(message, line);
     private void MarkSystemChannelUnread() => _unreadChannels.Add("System");
@@ -268,12 +274,8 @@ public partial class MainPage
         AddSystemChatMessage(text);
     }
 
-    /// <summary>The vitals are spoken on demand (CheckStatus); a refreshed status menu shows them.</summary>
-    private void UpdateVitalsDisplay()
-    {
-        if (activeGameMenu != null && activeGameMenu.Title == LangManager.Get("menu_status"))
-            RefreshStatusMenu(true);
-    }
+    /// <summary>The vitals are heard, not drawn: the low-health cue follows the new HP.</summary>
+    private void UpdateVitalsDisplay() => UpdateLowHealthWarning();
 
     /// <summary>The status menu: HP, MP and SP with their maxima.</summary>
     private void RefreshStatusMenu(bool keepPosition)
@@ -287,7 +289,11 @@ public partial class MainPage
             activeGameMenu.CurrentIndex = Math.Clamp(index, 0, activeGameMenu.Items.Count - 1);
     }
 
-    private void RefreshStatus() => UpdateVitalsDisplay();
+    private void RefreshStatus()
+    {
+        if (activeGameMenu != null && activeGameMenu.Title == LangManager.Get("menu_status"))
+            RefreshStatusMenu(true);
+    }
 
     private void ResetCombatState()
     {
