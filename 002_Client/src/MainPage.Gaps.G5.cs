@@ -148,6 +148,8 @@ public partial class MainPage
     private int xm, xn, xo, xp, xq;                                // pending STR, DEX, INT, VIT, STM
     private int xr;                                                // free points left
 
+    private void agi(string title, string prompt, string text, bool isPassword, Action<string> callback, string? confirmText, string? cancelText, int maxLength) =>
+        ShowTextInput(title, prompt, text, isPassword, callback, confirmText, cancelText, maxLength);
     private void agv(bool isReload) => ShowFriendManagerMenu(isReload);
     private void agw(bool isReload) => ShowExpMenu(isReload);
     private bool HandleFriendsAction(string action) => HandleBlockPromptAction(action) || HandleFriendManagerAction(action);
@@ -208,6 +210,7 @@ public partial class MainPage
     private void UpdateAdjustValue() => RefreshGameMenuOverlayVisuals();
 
     // ---- Ground audio, focus and key routing (MainPage.10) ----
+    private List<MapEntity> _activeMapEntities => _mapEntities;
     private readonly Dictionary<string, long> _nextGroundAudioTime = new();
     private readonly Dictionary<string, string> _imageToSoundFile = new();
     private readonly Dictionary<string, string> _underwayAudioFile = new();
