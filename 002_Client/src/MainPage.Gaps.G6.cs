@@ -131,7 +131,7 @@ public partial class MainPage
     private DateTime zu;                               // time
     private int zv, zw;                                // player position when asked
     private long zx;                                   // tick of the last where-is request
-    private static readonly Dictionary<string, bool> aad = new();
+    private static Dictionary<string, bool> aad => debugSoundPathCache;   // sound path -> file exists
     private bool aaa, aab, zy, zz;                     // re-announce, describe, menu, summon check pending
     private readonly Dictionary<string, string> aan = new(StringComparer.OrdinalIgnoreCase);   // class -> voice folder
     private readonly Dictionary<string, string> aao = new(StringComparer.OrdinalIgnoreCase);   // gender -> voice folder
