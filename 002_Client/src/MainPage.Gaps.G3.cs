@@ -32,7 +32,6 @@ public partial class MainPage
     /// <summary>Name of the beacon's entity target.</summary>
     private string rz => ss?.Name ?? string.Empty;
     private MapEntity? zs;                             // placeholder of a followed player out of sight
-    public static List<ClientInventoryItem> Inventory { get; } = new();
 
     // ---- Auto-walk (MainPage.cs) ----
     private AutoAction rk;                             // kind of the current walk
