@@ -279,7 +279,8 @@ public static class Strings
             public static readonly string RIGHT = c.fx.cst();
             public static readonly string ENTER = c.fx.cwa();
             public static readonly string ESCAPE = c.fx.cwc();
-            public const string SPACE = "SPACE";
+            // MainPage.11 pairs cvv with cwa as Space with Enter (aje: "cwa() || cvv()").
+            public static readonly string SPACE = c.fx.cvv();
             public const string DELETE = "DELETE";
             public const string CTRLLEFT = "CTRLLEFT";
             public const string CTRLRIGHT = "CTRLRIGHT";
