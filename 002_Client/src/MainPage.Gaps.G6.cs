@@ -30,7 +30,7 @@ public partial class MainPage
     private void agn() => OnChatMessageAdded();
     private void agi(int delta) => RecallChatHistory(delta);
     private void agi(TimeSpan duration) => StartResendCooldown(duration);
-    private void ahx(string action) => HandleModalNavigation(action);
+    private void ahx(string key) => HandleModalNavigation(MenuToken(key));
     private void agk(object? sender, EventArgs e) => OnChatCancelButtonClicked(sender, e);
     private void agm(object? sender, EventArgs e) => OnCustomInputConfirmClicked(sender, e);
     private void agn(object? sender, EventArgs e) => OnCustomInputCancelClicked(sender, e);
@@ -39,8 +39,24 @@ public partial class MainPage
     private void ajr() => SelectPreviousMainMenuItem();
     private void agr(object? sender, EventArgs e) => OnTitleBackClicked(sender, e);
     private void aje() => OnLogoutButtonClickedAction();
-    private void ahp(string action) => MoveCharacterSelection(action);
-    private void aho(string action) => HandleCharacterMenuAdjust(action);
+    private void ahp(string key) => MoveCharacterSelection(MenuToken(key));
+    private void aho(string key) => HandleCharacterMenuAdjust(MenuToken(key));
+
+    /// <summary>
+    /// MainPage.11 (and MainPage.10 through it) names keys with the fx tokens; MainPage.5's menu
+    /// routines compare MENU_* and UI_* actions. Any other key name passes unchanged.
+    /// </summary>
+    private static string MenuToken(string key)
+    {
+        if (key == c.fx.cta() || key == c.fx.cvy() || key == c.fx.dpn()) return "MENU_PREV";
+        if (key == c.fx.csz() || key == c.fx.cvz() || key == c.fx.dpm()) return "MENU_NEXT";
+        if (key == c.fx.csy() || key == c.fx.cvw() || key == c.fx.dpt()) return "MENU_LEFT";
+        if (key == c.fx.cst() || key == c.fx.cvx() || key == c.fx.dpu()) return "MENU_RIGHT";
+        if (key == c.fx.cwa()) return "UI_CONFIRM";
+        if (key == c.fx.cvv()) return "MENU_ACTIVATE";
+        if (key == c.fx.cwc()) return "UI_BACK";
+        return key;
+    }
     private void aix() => ActivateSelectedCharacterEntry();
     private void aiy() => ConfirmDeleteSelectedCharacter();
     private void ahn(string? successMessage) => StartCharacterSelection(successMessage);
