@@ -431,7 +431,12 @@ public partial class MainPage
     private bool HandleMailAction(string? action) => action != null && HandleMailNetworkAction(action);
     private bool HandleInventoryActionWrapper(string action) => HandleItemActionMenuClick(action);
     private bool HandleProfileMenuActionWrapper(string action) => HandlePlayerOptionsAction(action);
-    private void HandleProfileAction(string action) => ShowPlayerProfile(action[CultureKeys.BtnProfile.Length..]);
+    /// <summary>The profile button: the named player's profile, or the own one when no name follows.</summary>
+    private void HandleProfileAction(string action)
+    {
+        string name = action[CultureKeys.BtnProfile.Length..];
+        ShowPlayerProfile(name.Length > 0 ? name : PlayerController.CharName);
+    }
 
     private void HandleHudMenuAction(string action)
     {
