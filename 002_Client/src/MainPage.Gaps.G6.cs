@@ -122,7 +122,8 @@ public partial class MainPage
     private void ako() => RefreshAuctionInventory();
     private void ahz() => ClearGroundItems();
     private void aia() => ClearQueuedSounds();
-    private void agi(bool remember) => StopNavigation(remember);
+    // An authoritative position (every O.ml packet) ends the loading state MainPage.3 starts.
+    private void agi(bool loading) => SetLoading(loading);
     private void aho(string[] args) => ShowPartyMessage(args[1], args[2], args.Length > 3 ? args[3] : string.Empty);
 
     private void agu() => OnPlayerStatsChanged();
