@@ -15,6 +15,9 @@ namespace Microsoft.UI.Xaml
 
         /// <summary>Adds a child element (the tree VisualTreeHelper walks).</summary>
         public void AddChild(DependencyObject child) { child.Parent = this; Children.Add(child); }
+
+        /// <summary>Removes a child element (the host stand-in, when a layout loses a view).</summary>
+        public void RemoveChild(DependencyObject child) { if (Children.Remove(child) && child.Parent == this) child.Parent = null; }
     }
 
     /// <summary>The focus scope of one window's content.</summary>
