@@ -26,9 +26,7 @@ public class LauncherJobTests
     public void L2_UpToDateStartsTheClientAndCloses()
     {
         using var run = new LauncherRun();
-        string game = run.Game("1.0.0", true, Map, "map one");
-        run.Publish(game, "1.0.0");
-        run.InstallGame(game, "1.0.0");
+        run.Current("1.0.0", true, Map, "map one");
         run.Serve();
         run.Start();
         Assert.True(run.WaitSaid("Game is up to date. Launching game."), run.Transcript);
@@ -48,6 +46,7 @@ public class LauncherJobTests
         run.Start();
         Assert.True(run.WaitSaid("Update complete. Launching game."), run.Transcript);
         Assert.Contains("Found new version 1.0.1. Downloading 2 file(s), 0.29 MB.", run.Said);
+        Assert.Contains("Downloaded 100 percent", run.Said);
         Assert.Contains("Download complete. Installing.", run.Said);
         Assert.True(run.Exited(), run.Transcript);
         Assert.True(run.ClientStarted(), run.Transcript);
@@ -75,9 +74,7 @@ public class LauncherJobTests
     public void L4_MissingAndAlteredFilesAreRepaired()
     {
         using var run = new LauncherRun();
-        string game = run.Game("1.0.0", true, Map, "map one", Sound, "step");
-        run.Publish(game, "1.0.0");
-        run.InstallGame(game, "1.0.0");
+        run.Current("1.0.0", true, Map, "map one", Sound, "step");
         File.Delete(Path.Combine(run.Install, Sound));
         File.WriteAllText(Path.Combine(run.Install, Map), "map 1!!");
         run.Serve();
@@ -94,9 +91,7 @@ public class LauncherJobTests
     public void L5_UnreachableServer_CCopiesTheAddress_EnterRetriesOnceTheServerIsBack()
     {
         using var run = new LauncherRun();
-        string game = run.Game("1.0.0", true, Map, "map one");
-        run.Publish(game, "1.0.0");
-        run.InstallGame(game, "1.0.0");
+        run.Current("1.0.0", true, Map, "map one");
         run.Start();
         Assert.True(run.WaitSaid(BlockedServer), run.Transcript);
         run.Key("c");
@@ -148,14 +143,23 @@ public class LauncherJobTests
     public void L5_MissingClientIsReported_EscapeExits()
     {
         using var run = new LauncherRun();
-        string game = run.Game("1.0.0", false, Map, "map one");
-        run.Publish(game, "1.0.0");
-        run.InstallGame(game, "1.0.0");
+        run.Current("1.0.0", false, Map, "map one");
         run.Serve();
         run.Start();
         Assert.True(run.WaitSaid("Client.exe is missing and could not be repaired. Please download the full game again."), run.Transcript);
         run.Key("Escape");
         Assert.True(run.Exited(), run.Transcript);
+    }
+
+    [Fact]
+    public void L6_StatusesGoThroughNvdaWhenItRuns()
+    {
+        using var run = new LauncherRun();
+        File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "nvda", "nvdaControllerClient64.dll"), Path.Combine(run.Install, "GameData", "nvdaControllerClient64.dll"));
+        run.Start();
+        Assert.True(run.WaitSaid(BlockedServer, voice: "nvda: "), run.Transcript);
+        Assert.Equal("Checking for update version.", run.Spoken("nvda: ")[0]);
+        Assert.Empty(run.Said);
     }
 
     [Fact]

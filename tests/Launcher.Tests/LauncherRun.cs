@@ -45,6 +45,14 @@ internal sealed class LauncherRun : IDisposable
     public void Publish(string gameDir, string version) =>
         UpdateServer.Build(gameDir, version, Served, Path.Combine(Bin, "update-signer.pfx"));
 
+    // A version that is both published and installed (the install is up to date).
+    public void Current(string version, bool withClient, params string[] pathsAndTexts)
+    {
+        string game = Game(version, withClient, pathsAndTexts);
+        Publish(game, version);
+        InstallGame(game, version);
+    }
+
     // Installs a game folder as the full game download would: its files and version.txt.
     public void InstallGame(string gameDir, string version)
     {
@@ -92,15 +100,17 @@ internal sealed class LauncherRun : IDisposable
 
     public string Transcript { get { lock (_output) return string.Join("\n", _output) + "\n--- server\n" + ServerLog; } }
 
-    public List<string> Said { get { lock (_output) return _output.Where(l => l.StartsWith("say: ")).Select(l => l.Substring(5)).ToList(); } }
+    // What was spoken through SAPI ("say: " lines of the stand-in) or NVDA ("nvda: ").
+    public List<string> Said => Spoken("say: ");
+    public List<string> Spoken(string voice) { lock (_output) return _output.Where(l => l.StartsWith(voice)).Select(l => l.Substring(voice.Length)).ToList(); }
 
     // Waits until the launcher has spoken the text (30 s at most).
-    public bool WaitSaid(string text, int seconds = 30)
+    public bool WaitSaid(string text, int seconds = 30, string voice = "say: ")
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
         {
-            if (Said.Contains(text)) return true;
+            if (Spoken(voice).Contains(text)) return true;
             Thread.Sleep(50);
         }
         return false;
