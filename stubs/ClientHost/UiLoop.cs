@@ -38,14 +38,12 @@ sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
 
     public override SynchronizationContext CreateCopy() => this;
 
-    /// <summary>Runs the action on the UI thread and waits for it; its exception is rethrown here.</summary>
+    /// <summary>Runs the action on the UI thread (its exception ends the program there, see Run) and waits for it.</summary>
     public void Invoke(Action action)
     {
         if (!IsDispatchRequired) { action(); return; }
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (!Dispatch(() => { try { action(); done.SetResult(); } catch (Exception ex) { done.SetException(ex); } }))
-            return;
-        done.Task.GetAwaiter().GetResult();
+        using var done = new ManualResetEventSlim();
+        if (Dispatch(() => { try { action(); } finally { done.Set(); } })) done.Wait();
     }
 
     /// <summary>Ends the loop once the items queued so far have run.</summary>
