@@ -30,6 +30,8 @@ public partial class MainPage
 
     private void ago(bool a) => ShowPartyMenu(a);
     private void ShowCreatePartyPrompt(string a, bool b) => ShowPartySettingsMenu(a, b);
+    // The party menu's follow row (MainPage.13's FollowPlayer checks the party list wh).
+    private void ajx(string name) => FollowPlayer(name);
     private void agn(GameMenu a, string b)
     {
         if (a.CurrentIndex < 0 || a.CurrentIndex >= a.Items.Count) return;
