@@ -266,7 +266,7 @@ public partial class MainPage : ContentPage
             }
             else
             {
-                PartyMember partyMember2 = wh.FirstOrDefault((PartyMember m) => m.Name.Equals(PlayerController.CharName, StringComparison.OrdinalIgnoreCase));
+                PartyMember partyMember2 = wh.FirstOrDefault((PartyMember m) => m.Name.Equals(wg, StringComparison.OrdinalIgnoreCase));
                 string value3;
                 if (partyMember2 != null)
                 {
