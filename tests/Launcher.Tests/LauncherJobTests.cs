@@ -41,6 +41,9 @@ public class LauncherJobTests
         using var run = new LauncherRun();
         run.InstallGame(run.Game("1.0.0", true, Map, "map one"), "1.0.0");
         string game = run.Game("1.0.1", true, Map, "map one, version two", Sound, new string('s', 300000));
+        // The running launcher is listed as it is, so no launcher update is fetched.
+        Directory.CreateDirectory(Path.Combine(game, "Launcher"));
+        File.Copy(Path.Combine(run.Install, "EvreVo.exe"), Path.Combine(game, "Launcher", "EvreVo.exe"));
         run.Publish(game, "1.0.1");
         run.Serve();
         run.Start();
