@@ -65,6 +65,8 @@ namespace Client
             get { return _isEnemy; }
             set { _isEnemy = value; }
         }
+        /// <summary>Non-zero when the entity has ground audio (MainPage.CheckGroundAudio).</summary>
+        public int Data1 { get; set; }
     }
 
     public class MapZone
