@@ -100,7 +100,8 @@ public static class O
     public const string vh = "O.vh";
     public const string vi = "O.vi";
     public const string vj = "O.vj";
-    public const string vk = "O.vk";
+    /// <summary>Forced: MainPage.12.xaml.cs (op O.vh) finds inventory rows by `ActionId.StartsWith(O.vk)`; MainPage.Menu.cs builds them with this prefix (Constants.MENU_ACTION_INSPECT_ITEM_PREFIX, kept as a literal so the server stand-in links this file alone).</summary>
+    public const string vk = "INV:";
     public const string vl = "O.vl";
     public const string vm = "O.vm";
     public const string vn = "O.vn";

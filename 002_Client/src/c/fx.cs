@@ -133,7 +133,8 @@ public static class fx
     public static string cic() => "fx.cic";
     public static string cig() => "fx.cig";
     public static string cik() => "fx.cik";
-    public static string cil() => "fx.cil";
+    /// <summary>Forced: MainPage.3.xaml.cs `adk != c.fx.cil()` compares MainPage.2.xaml.cs's _targetType, whose all-value is Strings.Target.All (kept as a literal so the server stand-in links this file alone).</summary>
+    public static string cil() => "all";
     public static string cir() => "fx.cir";
     public static string cis() => "fx.cis";
     public static string cix() => "fx.cix";
