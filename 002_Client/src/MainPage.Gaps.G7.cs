@@ -465,19 +465,6 @@ public partial class MainPage
         Sonrasi
     }
 
-    /// <summary>
-    /// Takes one incoming "type|fields" message (the deferred packets come back through here).
-    /// It reaches the skill, ground-loot and trade-notice handlers of MainPage.Menu.2; the other
-    /// areas' handlers are not routed yet.
-    /// </summary>
-    private void ajh(string packet)
-    {
-        var parts = packet.Split('|');
-        if (HandleSkillPacket(parts[0], parts)) return;
-        if (OpenItemOptionsIfNeeded(parts[0], parts)) return;
-        ApplyItemMenuResult(parts[0], parts);
-    }
-
     private bool akf(string name) => IsSelf(name);
     private void agy(bool playSound) => CloseGameMenu(playSound);
     private void agi(string title, string prompt, string text, bool isPassword, Action<string> callback) =>

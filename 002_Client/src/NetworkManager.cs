@@ -48,6 +48,7 @@ public static class NetworkManager
     /// it and Shutdown spins on it.
     /// </summary>
     private static volatile bool disconnectPending = false;
+    private static Task? serviceLoop;
 
     /// <summary>
     /// Messages of these types log only their type, not their payload.
@@ -157,9 +158,9 @@ public static class NetworkManager
 
     public static void Connect()
     {
-        // Fire and forget: the loop never returns, and calling Connect twice would start two loops
+        // The loop returns only after Shutdown, and calling Connect twice would start two loops
         // sharing one host.
-        _ = Task.Run(ConnectLoop);
+        serviceLoop = Task.Run(ConnectLoop);
     }
 
     // Queues an outgoing message; when offline the listeners get a notice instead.
@@ -177,14 +178,14 @@ public static class NetworkManager
     }
 
     // Stops reconnecting, disconnects from the server and waits up to 500 ms
-    // for the service thread to carry out the disconnect.
+    // for the service thread to carry out the disconnect and stop.
     public static void Shutdown()
     {
         shuttingDown = true;
         Disconnect();
         // Returns after 500 ms even if the service thread never ran the disconnect, so shutdown
         // cannot hang on it.
-        SpinWait.SpinUntil(() => !disconnectPending, 500);
+        SpinWait.SpinUntil(() => !disconnectPending && serviceLoop is not { IsCompleted: false }, 500);
     }
 
     // Marks the connection for a graceful disconnect on the service thread
@@ -251,6 +252,8 @@ public static class NetworkManager
         while (true)
         {
             ProcessPendingDisconnect();
+            // Once shutting down, the loop leaves the host alone, so Deinitialize can release it.
+            if (shuttingDown) return;
             // Retries at most once every five seconds, and never while shutting down, after a lost
             // connection, or with an attempt in flight.
             if (!shuttingDown && !connectionLost && !connected && !connecting && (DateTime.Now - lastConnectAttempt).TotalSeconds > 5)
