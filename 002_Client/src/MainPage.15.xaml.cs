@@ -97,6 +97,8 @@ public partial class MainPage : ContentPage
             StartNativeGameLifetimeRunnerOnce();
 
             EnsureGameFocusActive();
+            HideWarmupOverlay();
+            OpenMainMenu(true);
         }
         catch (Exception ex)
         {
@@ -1442,13 +1444,15 @@ public partial class MainPage : ContentPage
 
         // Screens and controls of the other front-end layouts; kept hidden, they only carry the
         // state their code reads and writes.
-        pnlReconnect = new StackLayout { Children = { (btnReconnectYes = new Button()), (btnReconnectNo = new Button()), (btnReconnectLogout = new Button()), (btnReconnectSettings = new Button()), (btnReconnectExit = new Button()) } };
-        pnlAccount = new StackLayout { Children = { (btnAssignCharName = new Button()), (btnAccountBack = new Button()), (btnAccountApply = new Button()) } };
-        pnlUpdate = new StackLayout { Children = { (btnStartUpdate = new Button()), (btnRestartApp = new Button()), (btnRestartNowNotification = new Button()) } };
-        pnlSettings = new StackLayout { Children = { (btnSettingsBack = new Button()) } };
+        pnlReconnect = new StackLayout { IsVisible = false, Children = { (btnReconnectYes = new Button()), (btnReconnectNo = new Button()), (btnReconnectLogout = new Button()), (btnReconnectSettings = new Button()), (btnReconnectExit = new Button()) } };
+        pnlAccount = new StackLayout { IsVisible = false, Children = { (btnAssignCharName = new Button()), (btnAccountBack = new Button()), (btnAccountApply = new Button()) } };
+        pnlUpdate = new StackLayout { IsVisible = false, Children = { (btnStartUpdate = new Button()), (btnRestartApp = new Button()), (btnRestartNowNotification = new Button()) } };
+        // MainPage.10 routes the title keys through pnlSettings, as MainPage.11 does through adq.
+        pnlSettings = MainMenuPanel;
+        btnSettingsBack = new Button();
         pnlMainButtons = new StackLayout();
         pnlHud = new StackLayout { Children = { (btnHUDSettings = new Button()), (btnHUDLogout = new Button()), pnlMainButtons, (lblBasicInstruction = new Label()) } };
-        mainLayout = new StackLayout();
+        mainLayout = MainMenuPanel;                    // the title menu MainPage.6 opens
         mainMenu = new StackLayout();
         nameScreen = new StackLayout();
         createScreen = new StackLayout();
@@ -1463,11 +1467,11 @@ public partial class MainPage : ContentPage
             IsVisible = false,
             Children =
             {
-                pnlReconnect, pnlAccount, pnlUpdate, pnlSettings, pnlHud,
+                pnlReconnect, pnlAccount, pnlUpdate, btnSettingsBack, pnlHud,
                 (txtNewAccountName = new Entry()), (chkShowPassword = new CheckBox()), (chkRegisterShowPassword = new CheckBox()),
                 (chkHonorPledge = new CheckBox()), (sldPlayerSprite = new Slider()), (btnClassAssassin = new Button()), (btnClassMage = new Button()),
                 (btnPlayChar = new Button()), (pickerHairType = new Picker()), (pickerHairStyle = new Picker()),
-                mainLayout, mainMenu, nameScreen, createScreen, extendScreen, connectingScreen, registerScreen, accountHeaderLayout,
+                mainMenu, nameScreen, createScreen, extendScreen, connectingScreen, registerScreen, accountHeaderLayout,
                 (closeButton = new Button()), (backButton = new Button()), _serverDropdown, _serverDropdownBackdrop,
                 (_registerServerAddressEntry = new Entry()), (_registerServerPortEntry = new Entry { Keyboard = Keyboard.Numeric }),
                 (_registerInviteKeyEntry = new Entry()), (_enterInviteKeyEntry = new Entry()), (_enterConfirmed = new Button()),

@@ -70,11 +70,12 @@ public partial class MainPage
     /// </summary>
     private void agi(VisualElement? sender, string action) => HandleAction(sender, action);
 
-    /// <summary>Enter on the title menu: a sub-level option runs as a menu action.</summary>
+    /// <summary>Enter on the title menu: a sub-level option runs as a menu action, a main option opens its page.</summary>
     private void agq(object? sender, EventArgs e)
     {
         if (subMenuActive && subMenuIndex >= 0 && subMenuIndex < subMenuOptions.Length)
             HandleActionAsync(subMenuOptions[subMenuIndex]);
+        else if (!subMenuActive) ActivateSelectedMenuItem();
     }
 
     /// <summary>Moves focus to the control; false when there is none or it cannot take focus.</summary>

@@ -1,0 +1,35 @@
+using Microsoft.Maui.ApplicationModel;
+
+namespace Client;
+
+/// <summary>
+/// The page's constructor: it builds the page and sets it going (DESIGN "The client's start").
+/// </summary>
+public partial class MainPage
+{
+    public MainPage()
+    {
+        InitializeComponent();
+        Instance = this;
+
+        // Each incoming message reaches the one dispatcher on the UI thread.
+        NetworkManager.OnMessageReceived += m => MainThread.BeginInvokeOnMainThread(() => ajh(m));
+        // Game-mode actions (InputManager's bindings) go to the page's action handler.
+        InputManager.OnActionKeyPressed += HandleAction;
+        // Keys arrive at the native window content: presses to the page router, releases to the
+        // game-mode release handler. The content exists once the page has its platform handler.
+        HandlerChanged += (s, e) =>
+        {
+            if ((Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window)?.Content is not { } content) return;
+            content.KeyDown -= MainPage_KeyDown;
+            content.KeyDown += MainPage_KeyDown;
+            content.KeyUp -= agj;
+            content.KeyUp += agj;
+        };
+
+        PlayerController.Initialize();
+        AudioController.Initialize();
+        NetworkManager.Initialize();
+        NetworkManager.Connect();
+    }
+}
