@@ -112,6 +112,7 @@ public static class O
     public const string vs = "O.vs";
     public const string vt = "O.vt";
     public const string vu = "O.vu";
-    public const string vv = "O.vv";
+    /// <summary>Forced: MainPage.12.xaml.cs (op O.vf) closes the inventory menu on a warp item by `vm.ToggleAction == O.vv`; MainPage.Menu.cs gives that menu Constants.MENU_ACTION_INVENTORY (kept as a literal so the server stand-in links this file alone).</summary>
+    public const string vv = "INVENTORY";
     public const string vw = "O.vw";
 }
