@@ -354,6 +354,7 @@ public partial class MainPage : ContentPage
         if (IsKnownUIAction(actCode)) { ToggleUI(actCode); return; }
         if (actCode.StartsWith(Strings.Packet.Acc)) { DoAcc(actCode); return; }
         if (actCode.StartsWith(Strings.Key.BoardJoin)) { DoBoardJoin(actCode); return; }
+        HandleWorldAction(actCode);
     }
 
     void DoCurrentPosition()

@@ -215,7 +215,10 @@ public partial class MainPage
 
     private void UpdateModalAccessibility() => AnnounceCurrentMenuItem();
 
-    private void ExecuteMenuAction(string actionId) => OnMenuItemClicked(actionId);
+    private void ExecuteMenuAction(string actionId)
+    {
+        if (!HandleWorldMenuAction(actionId)) OnMenuItemClicked(actionId);
+    }
 
     /// <summary>The achievements list only reads: confirm and back close it.</summary>
     private void HandleAchievementsNavigation(string action)
@@ -224,8 +227,8 @@ public partial class MainPage
             CloseModal(true);
     }
 
-    /// <summary>No modal of the page is a magic list, so no action is taken here.</summary>
-    private bool HandleMagicListNavigation(string action) => false;
+    /// <summary>The skills menu is the page's magic list: an F key there binds the skill row to it.</summary>
+    private bool HandleMagicListNavigation(string action) => AssignFunctionHotkey(action);
 
     private bool IsAnyModalActivityPanelVisible() => IsAnyDialogVisible();
 

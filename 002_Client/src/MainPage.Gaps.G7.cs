@@ -484,12 +484,15 @@ public partial class MainPage
     private void agj(string name, string type, System.Numerics.Vector3 position)
     {
         var entity = acz.Find(e => e.Name == name);
+        bool isNew = entity == null;
         if (entity == null)
         {
             entity = new MapEntity { Name = name, Type = type };
             acz.Add(entity);
         }
+        bool moved = entity.PX != position.X || entity.PY != position.Y;
         entity.SetPrecise(position.X, position.Y);
+        OnEntitySeen(entity, isNew, moved);
     }
 
     /// <summary>A hotkey binding "kind:id" read as the skill or item name.</summary>

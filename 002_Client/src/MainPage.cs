@@ -670,7 +670,7 @@ public partial class MainPage : ContentPage
                 return true;
             }
             message = string.Format(LangManager.Get(Strings.Sounds.KillMessage), (object)tokens[3], (object)tokens[2], (object)GetExpName(tokens[4]));
-            AudioManager.Play2D(Sounds.Arrived, 0.9f, loop: false, SoundGroup.Sfx);
+            AudioManager.Play2D(Sounds.Kill, 0.9f, loop: false, SoundGroup.Sfx);
         }
         else if (subtype == Strings.Sounds.Arrived)
         {
@@ -684,7 +684,7 @@ public partial class MainPage : ContentPage
                 return true;
             }
             message = string.Format(LangManager.Get(Strings.Sounds.HitMessage), (object)tokens[2]);
-            AudioManager.Play2D(Sounds.Arrived, 0.9f, loop: false, SoundGroup.Sfx);
+            AudioManager.Play2D(Sounds.Hit, 0.9f, loop: false, SoundGroup.Sfx);
         }
         else
         {

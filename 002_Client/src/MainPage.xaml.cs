@@ -360,6 +360,7 @@ public partial class MainPage : ContentPage
                     StopTargetSpeech("");
 
                 localEntities.RemoveAll(e => e.Name == ss[1]);
+                OnEntityGone(ss[1]);
                 ForgetEntityState(ss[1]);
                 return true;
             }
@@ -548,7 +549,7 @@ public partial class MainPage : ContentPage
                     return;
 
                 var isCritical = ss[4] == "1";
-                PlayHitSounds(PlayerController.CharName, isCritical, ParseDebugVector(ss[6], ss[7]));
+                PlayHitSounds(ss[2], isCritical, ParseDebugVector(ss[6], ss[7]));
                 var attackText = string.Format(LangManager.Get(isCritical ? "attack_result_critical" : "attack_result"), GetMapAnnouncementItem(ss[2]), ss[3], ss[5]);
                 var target = localEntities.Find(e => e.Name == ss[2]);
                 if (target != null && int.TryParse(ss[5], out var targetHp))
@@ -573,7 +574,7 @@ public partial class MainPage : ContentPage
                     StopNavigation(navigationMode == NavigationMode.AutoWalk);
 
                 var isCriticalHit = ss[4] == "1";
-                PlayHitSounds(ss[2], isCriticalHit, null);
+                PlayHitSounds(PlayerController.CharName, isCriticalHit, null);
                 ShowEntityEffect(PlayerController.CharName, EntityEffect.Hurt, Vector3.Zero);
                 var hitText = string.Format(LangManager.Get(isCriticalHit ? "hit_received_critical" : "hit_received"), GetMapAnnouncementItem(ss[2]), ss[3]);
 

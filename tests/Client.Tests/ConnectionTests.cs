@@ -16,7 +16,7 @@ namespace Client.Tests;
 /// </summary>
 public sealed class ConnectionTests : IDisposable
 {
-    private static readonly string Repo = FindRepo();
+    internal static readonly string Repo = FindRepo();
     private static readonly string ConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
@@ -184,7 +184,7 @@ public sealed class ConnectionTests : IDisposable
         ServerPrints($"* listening on UDP port {port}{(args.Length > 0 ? ", 1 rules" : "")}");
     }
 
-    private static int FreeUdpPort()
+    internal static int FreeUdpPort()
     {
         using var socket = new UdpClient(0);
         return ((System.Net.IPEndPoint)socket.Client.LocalEndPoint!).Port;

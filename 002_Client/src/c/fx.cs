@@ -148,7 +148,8 @@ public static class fx
     /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.cjd()) != c.fx.cje()`: the marker of a missing key is the key itself.</summary>
     public static string cje() => cjd();
     public static string cjf() => "fx.cjf";
-    public static string cjg() => "fx.cjg";
+    /// <summary>Forced: MainPage.3.xaml.cs stops the beacon with StopSound(cjg()); the beep its loop plays is cjo().</summary>
+    public static string cjg() => cjo();
     public static string cjh() => "fx.cjh";
     public static string cji() => "fx.cji";
     /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.cji()) != c.fx.cjj()`: the marker of a missing key is the key itself.</summary>

@@ -1,0 +1,69 @@
+namespace Client;
+
+/// <summary>
+/// Jobs C14–C18 joined to the keys, menus and entity packets: the world actions InputManager raises
+/// that HandleAction leaves, the menu actions of the map navigation, death and skills menus, and
+/// what an entity's arrival or departure means for the beacon, ground-item loops and nearby players.
+/// </summary>
+public partial class MainPage
+{
+    /// <summary>
+    /// The scan keys are InputManager's own action names (ScanDirection compares them). Enter acts
+    /// on the focused entity, Space attacks it, Home toggles the beacon, End the target speech, Tab
+    /// opens the skills menu; F1–F12 and the number row use their hotkeys (F1..F12, N1..N10: the
+    /// names AssignHotkey gives).
+    /// </summary>
+    private void HandleWorldAction(string action)
+    {
+        if (action == c.fx.bxl() || action == c.fx.bxm() || action == c.fx.bxn() || action == c.fx.bxo()) ScanDirection(action);
+        else if (action == "Confirm") InteractWithFocusedEntity();
+        else if (action == "ActionSpace") DoAttack();
+        else if (action == "ActionHome") ToggleEntityNavigation();
+        else if (action == "ActionEnd") ToggleTargetSpeech();
+        else if (action == "ActionTabPlain") { akw(); AnnounceCurrentMenuItem(); }
+        else if (action.StartsWith("ActionF")) UseHotkey(action["Action".Length..]);
+        else if (action.StartsWith("ActionNumber")) UseHotkey("N" + action["ActionNumber".Length..]);
+    }
+
+    /// <summary>The actions of the map navigation, death and skills menus (skill rows "SKILL:id", "CLOSE").</summary>
+    private bool HandleWorldMenuAction(string actionId)
+    {
+        if (HandleMapNavigationAction(actionId) || HandleDeathMenuAction(actionId)) return true;
+        if (vm?.ToggleAction != "SKILLS") return false;
+        CloseGameMenu(true);
+        if (actionId.StartsWith("SKILL:")) UseSkill(actionId["SKILL:".Length..]);
+        return true;
+    }
+
+    /// <summary>
+    /// An entity the server reports: a returning name rebinds the beacon, a ground item gets its
+    /// loop, a player entering is announced and a known player's step is heard where it lands.
+    /// </summary>
+    private void OnEntitySeen(MapEntity entity, bool isNew, bool moved)
+    {
+        if (isNew) OnEntitySpawned(entity);
+        if (entity.Type == Strings.Target.Item)
+        {
+            lock (_groundItemSyncLock) _activeGroundItems[entity.Name] = entity;
+            RefreshGroundItemSounds();
+        }
+        else if (entity.Type == c.fx.cad() && !IsSelf(entity.Name))
+        {
+            if (isNew)
+            {
+                _nearbyPlayers.Add(entity);
+                TryMoveToNearbyPlayer(entity);
+            }
+            else if (moved)
+                AudioController.PlayFootstep3D(MapManager.CheckCollision(entity.X, entity.Y, entity.Z), new System.Numerics.Vector3((float)entity.PX, (float)entity.PY, entity.Z));
+        }
+    }
+
+    /// <summary>An entity gone from the map (killed, picked up, out of sight).</summary>
+    private void OnEntityGone(string name)
+    {
+        OnEntityDespawned(name);
+        RemoveGroundItem(name);
+        _nearbyPlayers.RemoveAll(e => e.Name == name);
+    }
+}
