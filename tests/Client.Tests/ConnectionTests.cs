@@ -162,6 +162,9 @@ public sealed class ConnectionTests : IDisposable
     // What a fresh process starts with: Shutdown and a lost connection leave these set for good.
     private static void StartClient()
     {
+        // A page an earlier test built may have started the connection already.
+        NetworkManager.Shutdown();
+        NetworkManager.Deinitialize();
         foreach (var name in new[] { "shuttingDown", "connectionLost", "suppressConnectedNotice" })
             typeof(NetworkManager).GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, false);
         NetworkManager.Initialize();
