@@ -605,6 +605,8 @@ namespace Client
             // Without this, the next real press of the key would be treated as an auto-repeat and
             // ignored.
             recentlyPressed.Remove(key);
+            // A lost Escape release (the escape menu took the key) must still stop the hold-to-quit timer.
+            if (key == VirtualKey.Escape) ResetEscapeQuitAttempt();
         }
 
         /// <summary>

@@ -1,0 +1,34 @@
+namespace Client.Tests;
+
+/// <summary>Job C3: keys typed into the host reach the title menu and, in the world, InputManager.</summary>
+public sealed class KeysTests : IDisposable
+{
+    private readonly ClientRun run = new();
+
+    public void Dispose() => run.Dispose();
+
+    [Fact]
+    public void C3_TitleMenuArrowsAndEnterThenGameBindingsModifiersRepeatAndEscapeHeldExits()
+    {
+        run.Serve("login => fx.dpx|Ann");
+        // Map is rebound from M to N (78) in the saved preferences.
+        Directory.CreateDirectory(Path.Combine(run.AppRoot, "Settings"));
+        File.WriteAllText(Path.Combine(run.AppRoot, "Settings", "preferences.dat"), """{"":{"KeyBinding_Map":"78"}}""");
+        string map = c.fx.cjw(), escapeMenu = "menu_title_esc";
+
+        var (said, took) = run.Run([
+            "wait 1500", "Down", "Down", "Up", "Up", .. ClientRun.LogInAndPlay[1..],
+            "M", "Shift+N", "Ctrl+N", "wait 300",      // the old key and other modifiers: nothing
+            "hold N 1500", "wait 300", "N", "wait 300", // opens once while held (repeats ignored), then closes
+            "Escape", "wait 3500",                      // a short press opens the escape menu and does not quit
+            "hold Escape 3500", "wait 4000", "N", "wait 500"]);
+
+        Assert.Equal(["Main menu, Log in", "Create account", "Forgot password", "Create account", "Log in"],
+            said.Where(s => s != "Connected to the server").Take(5));
+        var inGame = said.SkipWhile(s => s != "Press F1 for help").Skip(1).ToList();
+        Assert.Equal(map, inGame[0].Split(',')[0]);
+        Assert.Equal([escapeMenu, escapeMenu], inGame.Skip(1).Select(s => s.Split(',')[0]));
+        Assert.Equal(3, inGame.Count);
+        Assert.True(took < TimeSpan.FromSeconds(16), $"ran {took}: still running after Escape was held 3 s");
+    }
+}

@@ -1,0 +1,23 @@
+namespace Client.Tests;
+
+/// <summary>Job C5: announcements reach the system announcer; chat and passwords stay out of the log.</summary>
+public sealed class SpeechTests : IDisposable
+{
+    private readonly ClientRun run = new();
+
+    public void Dispose() => run.Dispose();
+
+    [Fact]
+    public void C5_ChatIsSpokenAndThePasswordAndChatTextAreNotLogged()
+    {
+        run.Serve("login => fx.dpx|Ann", "BeginGame => fx.dqo|Bob|hello there");
+
+        var (said, _) = run.Run([.. ClientRun.LogInAndPlay, "wait 500"]);
+
+        Assert.Contains("Press F1 for help", said);
+        Assert.Contains(said, s => s.StartsWith("Bob") && s.EndsWith("hello there"));
+        Assert.Contains("Speak: Press F1 for help", run.Log);
+        Assert.DoesNotContain("secret1", run.Log);
+        Assert.DoesNotContain("hello there", run.Log);
+    }
+}
