@@ -51,7 +51,7 @@ public static class AudioController
                 if (result.IsEdgeCollision)
                 {
                     AudioManager.Play3D(
-                        MapManager.EdgeWallSound(result.IntendedX, result.IntendedY, result.NewZ),
+                        MapManager.EdgeWallSound(result.IntendedX, result.IntendedY, result.NewZ) is { Length: > 0 } edgeSnd ? edgeSnd : ResolvedWallSound,
                         new Vector3(result.IntendedX, result.IntendedY, result.NewZ),
                         1.0f,
                         1.0f,

@@ -351,6 +351,10 @@ public partial class MainPage : ContentPage
         if (actCode == Strings.Key.ChatTab) { DoSelfChatInput(); return; }
         if (actCode == Strings.Key.ReportPause) { DoReportPause(); return; }
         if (actCode == Strings.Key.WinP1) { DoWinP1(); return; }
+        // Turning: InputManager's Shift+A/D/S actions (the controls menu's turn_left/right/back).
+        if (actCode == c.fx.byi()) { DecreaseFacingAngle(); return; }
+        if (actCode == c.fx.byj()) { IncreaseFacingAngle(); return; }
+        if (actCode == "ActionShiftS") { TurnAround(); return; }
         if (IsKnownUIAction(actCode)) { ToggleUI(actCode); return; }
         if (actCode.StartsWith(Strings.Packet.Acc)) { DoAcc(actCode); return; }
         if (actCode.StartsWith(Strings.Key.BoardJoin)) { DoBoardJoin(actCode); return; }

@@ -287,25 +287,25 @@ public static class PlayerController
         int totalDx = 0;
         int totalDy = 0;
 
-        if (keys.Contains(VirtualKey.W))
+        if (keys.Contains(VirtualKey.W) || keys.Contains(VirtualKey.Up))
         {
             var dir = GetDirectionVector(FacingAngle);
             totalDx += dir.dx;
             totalDy += dir.dy;
         }
-        if (keys.Contains(VirtualKey.S))
+        if (keys.Contains(VirtualKey.S) || keys.Contains(VirtualKey.Down))
         {
             var dir = GetDirectionVector(FacingAngle + 180);
             totalDx += dir.dx;
             totalDy += dir.dy;
         }
-        if (keys.Contains(VirtualKey.A))
+        if (keys.Contains(VirtualKey.A) || keys.Contains(VirtualKey.Left))
         {
             var dir = GetDirectionVector(FacingAngle - 90);
             totalDx += dir.dx;
             totalDy += dir.dy;
         }
-        if (keys.Contains(VirtualKey.D))
+        if (keys.Contains(VirtualKey.D) || keys.Contains(VirtualKey.Right))
         {
             var dir = GetDirectionVector(FacingAngle + 90);
             totalDx += dir.dx;

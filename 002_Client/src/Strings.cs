@@ -124,11 +124,13 @@ public static class Strings
     public static class Key
     {
         // Action codes handled by HandleAction.
-        public const string CurrentPosition = "CurrentPosition";
+        // The where-am-I codes are InputManager's C, V and R actions, which the movement tutorial (step 2:
+        // move, turn, V, C) and step 4 (R, inventory) present beside moving and turning.
+        public const string CurrentPosition = "Terrain";
         public const string Copy = "Copy";
         public const string Paste = "Paste";
-        public const string Facing = "Facing";
-        public const string CheckStatus = "CheckStatus";
+        public const string Facing = "DetailDown";
+        public const string CheckStatus = "DetailUp";
         public const string FocusLock = "FocusLock";
         public const string Attack = "Attack";
         public const string TargetTypeToggle = "TargetTypeToggle";

@@ -115,7 +115,8 @@ public static class fx
     public static string cbd() => "fx.cbd";
     public static string cbf() => "fx.cbf";
     public static string cbg() => "fx.cbg";
-    public static string cbx() => "fx.cbx";
+    /// <summary>Forced: PlayerController.cs SendPosition `PosX.ToString(c.fx.cbx(), CultureInfo.InvariantCulture)` puts the position in the position packet: a numeric format.</summary>
+    public static string cbx() => "0.##";
     public static string ccz() => "fx.ccz";
     public static string cdf() => "fx.cdf";
     public static string cdk() => "fx.cdk";
