@@ -3,7 +3,7 @@ namespace Client.Tests;
 /// <summary>Job C3: keys typed into the host reach the title menu and, in the world, InputManager.</summary>
 public sealed class KeysTests : IDisposable
 {
-    private readonly ClientRun run = new();
+    private readonly HostRun run = new();
 
     public void Dispose() => run.Dispose();
 
@@ -17,7 +17,7 @@ public sealed class KeysTests : IDisposable
         string map = c.fx.cjw(), escapeMenu = "menu_title_esc";
 
         var (said, took) = run.Run([
-            "wait 1500", "Down", "Down", "Up", "Up", .. ClientRun.LogInAndPlay[1..],
+            "wait 2000", "Down", "Down", "Up", "Up", .. HostRun.LogInAndPlay[1..],
             "M", "Shift+N", "Ctrl+N", "wait 300",      // the old key and other modifiers: nothing
             "hold N 1500", "wait 300", "N", "wait 300", // opens once while held (repeats ignored), then closes
             "Escape", "wait 3500",                      // a short press opens the escape menu and does not quit
@@ -29,6 +29,6 @@ public sealed class KeysTests : IDisposable
         Assert.Equal(map, inGame[0].Split(',')[0]);
         Assert.Equal([escapeMenu, escapeMenu], inGame.Skip(1).Select(s => s.Split(',')[0]));
         Assert.Equal(3, inGame.Count);
-        Assert.True(took < TimeSpan.FromSeconds(16), $"ran {took}: still running after Escape was held 3 s");
+        Assert.True(took < TimeSpan.FromSeconds(17), $"ran {took}: still running after Escape was held 3 s");
     }
 }

@@ -3,7 +3,7 @@ namespace Client.Tests;
 /// <summary>Job C5: announcements reach the system announcer; chat and passwords stay out of the log.</summary>
 public sealed class SpeechTests : IDisposable
 {
-    private readonly ClientRun run = new();
+    private readonly HostRun run = new();
 
     public void Dispose() => run.Dispose();
 
@@ -12,7 +12,7 @@ public sealed class SpeechTests : IDisposable
     {
         run.Serve("login => fx.dpx|Ann", "BeginGame => fx.dqo|Bob|hello there");
 
-        var (said, _) = run.Run([.. ClientRun.LogInAndPlay, "wait 500"]);
+        var (said, _) = run.Run([.. HostRun.LogInAndPlay, "wait 500"]);
 
         Assert.Contains("Press F1 for help", said);
         Assert.Contains(said, s => s.StartsWith("Bob") && s.EndsWith("hello there"));

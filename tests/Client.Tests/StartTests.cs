@@ -3,7 +3,7 @@ namespace Client.Tests;
 /// <summary>Job C1: the client starts in the host stand-in as the README says.</summary>
 public sealed class StartTests : IDisposable
 {
-    private readonly ClientRun run = new();
+    private readonly HostRun run = new();
 
     public void Dispose() => run.Dispose();
 

@@ -9,7 +9,7 @@ namespace Client.Tests;
 /// user's data folder (XDG_DATA_HOME) under Root/data, and a key script on stdin. Optionally the
 /// game-server stand-in answers on that port with a rules file.
 /// </summary>
-public sealed class ClientRun : IDisposable
+public sealed class HostRun : IDisposable
 {
     public static readonly string Repo = FindRepo();
     private static readonly string HostOut = Path.Combine(Repo, "stubs/ClientHost/bin/Debug/net10.0");
@@ -23,7 +23,7 @@ public sealed class ClientRun : IDisposable
     private readonly int port = FreeUdpPort();
     private Process? server;
 
-    public ClientRun()
+    public HostRun()
     {
         if (!File.Exists(Path.Combine(HostOut, "ClientHost.dll")))
             Process.Start("dotnet", ["build", Path.Combine(Repo, "stubs/ClientHost/ClientHost.csproj")])!.WaitForExit(300_000);
@@ -76,7 +76,7 @@ public sealed class ClientRun : IDisposable
     /// <summary>Opens "Log in" on the title menu, logs in and enters the world with the first character.</summary>
     public static readonly string[] LogInAndPlay =
     [
-        "wait 1500", "Enter", "wait 300", "type ann@example.com", "Tab", "type secret1", "Tab", "Tab", "Enter", "wait 1000", "Enter", "wait 500",
+        "wait 2000", "Enter", "wait 300", "type ann@example.com", "Tab", "type secret1", "Tab", "Tab", "Enter", "wait 1500", "Enter", "wait 500",
     ];
 
     public void Dispose()
