@@ -142,6 +142,38 @@ public class WorldRulesTests
         finally { Directory.Delete(Path.GetDirectoryName(packs)!, true); AudioManager.SfxVolume = 1f; }
     }
 
+    [Fact]
+    public void NpcVoicesGreetAndBidFarewellAtTheRadiusAndTalkPicksTheNpcInRange()
+    {
+        using var data = new AppData();
+        setenv("ALSOFT_DRIVERS", "null", 0);
+        AudioManager.Initialize();
+        var npc = PlayerController.NPCs[0];
+        string packs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SoundPacks");
+        Directory.CreateDirectory(packs);
+        byte[] ogg = File.ReadAllBytes(Path.Combine(ConnectionTests.Repo, "tests/Client.Tests/silence.ogg"));
+        File.WriteAllBytes(Path.Combine(packs, npc.GreetSound), ogg);
+        File.WriteAllBytes(Path.Combine(packs, npc.FarewellSound), ogg);
+        try
+        {
+            MapManager.SetServerMapData(npc.Map, "1", 500, 500, Row("plaza", "walkable", 200, 300, 200, 300));
+            MapManager.LoadMap(npc.Map);
+            PlayerController.ResetNpcProximity();
+            PlayerController.SyncPosition(npc.X, npc.Y - 7, 0);   // out of range: no voice
+            PlayerController.InteractWithNPC();
+            Assert.Equal(LangManager.Get(c.fx.faw()), ScreenReader.LastSpokenText);
+            PlayerController.AutoStep(0, 1);
+            PlayerController.AutoStep(0, 1);                      // 5 tiles away: the greeting
+            Assert.True(SpinWait.SpinUntil(() => AudioManager.HasSound(npc.GreetSound), 5000));
+            Assert.False(AudioManager.HasSound(npc.FarewellSound));
+            PlayerController.InteractWithNPC();                   // talk to the one in range
+            Assert.Equal(LangManager.Get(c.fx.fav()) + c.fx.bqo() + LangManager.Get(npc.Name), ScreenReader.LastSpokenText);
+            PlayerController.AutoStep(0, -1);                     // leaving: the farewell
+            Assert.True(SpinWait.SpinUntil(() => AudioManager.HasSound(npc.FarewellSound), 5000));
+        }
+        finally { Directory.Delete(packs, true); PlayerController.ResetNpcProximity(); }
+    }
+
     [System.Runtime.InteropServices.DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
