@@ -230,8 +230,8 @@ public partial class MainPage : ContentPage
     private static Vector3 ParseDebugVector(string x, string y)
     {
         // Unparsable coordinates become 0, so the sound plays at the origin instead of throwing.
-        int.TryParse(x, out var parsedX);
-        int.TryParse(y, out var parsedY);
+        float.TryParse(x, CultureInfo.InvariantCulture, out var parsedX);
+        float.TryParse(y, CultureInfo.InvariantCulture, out var parsedY);
         return new Vector3(parsedX, parsedY, 0f);
     }
 
