@@ -169,7 +169,7 @@ public partial class MainPage : ContentPage
 
     static int WardGemIndex(string sl)
     {
-        return Array.FindIndex(SlotNames, x => x == sl);
+        return Array.FindIndex(SlotNames, x => Strings.Gyro.AddonPrefix + x.ToLowerInvariant() + Strings.Gyro.AddonSuffix == sl);
     }
 
     bool TryCarryOver(int confIndex)

@@ -894,6 +894,9 @@ namespace Client
             RegisterUIAction("OpenMail", OpenMailUi);
             RegisterUIAction("OpenMap", OpenMapUi);
             RegisterUIAction("OpenInventory", OpenInventoryUi);
+            // InputManager names the inventory key (I) and the equipment key (Shift+I) by these actions.
+            RegisterUIAction("GlanceSelf", OpenInventoryUi);
+            RegisterUIAction("ActionShiftI", OpenInventoryUi);
             RegisterUIAction("OpenSkills", OpenSkillsUi);
             RegisterUIAction("OpenBank", OpenBankUi);
         }

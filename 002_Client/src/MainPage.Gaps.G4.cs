@@ -217,7 +217,7 @@ public partial class MainPage
 
     private void ExecuteMenuAction(string actionId)
     {
-        if (!HandleWorldMenuAction(actionId)) OnMenuItemClicked(actionId);
+        if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId)) OnMenuItemClicked(actionId);
     }
 
     /// <summary>The achievements list only reads: confirm and back close it.</summary>
@@ -371,6 +371,8 @@ public partial class MainPage
     {
         if (!int.TryParse(input?.Trim(), out int quantity) || quantity < 1 || quantity > item.Quantity)
         {
+            // The item menu was left for the prompt: the inventory comes back (silently) under the message.
+            OpenInventoryMenu(true, true, Math.Max(0, selectedInventoryIndex));
             AudioManager.Play2D(DeniedSound, 1f, false, SoundGroup.Sfx);
             ScreenReader.Announce(string.Format(LangManager.Get(BindQuantityPromptKey), item.Quantity));
             return;
@@ -378,8 +380,9 @@ public partial class MainPage
         OpenBindConfirmation(slotIndex, itemName, quantity);
     }
 
-    // No code reports a pending quantity use, equip or unequip yet, so none blocks a Use.
-    private bool IsItemQuantityUsing(int slotIndex) => false;
+    // No code reports a pending equip or unequip yet, so neither blocks a Use. An enhance stone or a
+    // ward gem is used through its target picker (TryCarryOver) instead of the Use packet.
+    private bool IsItemQuantityUsing(int slotIndex) => TryCarryOver(slotIndex);
     private bool IsEquippingItem(int slotIndex) => false;
     private bool IsUnequippingItem(int slotIndex) => false;
 

@@ -1,0 +1,26 @@
+namespace Client;
+
+/// <summary>
+/// Jobs C19–C22 joined to the menus: the rows of the inventory, item-action, upgrade, ground-loot
+/// and shop menus reach their handlers (MainPage.6, MainPage.2.xaml, MainPage.Menu.2, MainPage.13).
+/// </summary>
+public partial class MainPage
+{
+    /// <summary>
+    /// A menu row's action when it belongs to an item menu: the item actions (inventory rows, use,
+    /// inspect, bind, hotkey, sell), the upgrade picker rows, the ground-loot rows and the shop rows.
+    /// </summary>
+    private bool HandleItemMenuAction(string actionId)
+    {
+        if (actionId.StartsWith(HotkeySelectPrefix)) { HandleInventoryExtraAction(actionId); return true; }
+        if (actionId.StartsWith(SellDialogPrefix)) { SellInventoryItem(actionId); return true; }
+        return HandleItemActionMenuClick(actionId) || HandleSlotCat(actionId) || HandleLootMenuAction(actionId) || HandleShopAction(actionId);
+    }
+
+    /// <summary>The item menu's Sell is the shop's sell dialog for the slot's stack (MainPage.13: quantity 1 or all).</summary>
+    private void SellInventoryItem(string actionId)
+    {
+        var item = int.TryParse(actionId.Split('|')[1], out int slot) ? Inventory.Find(i => i.SlotIndex == slot) : null;
+        if (item != null) HandleShopAction($"{c.fx.ech()}|{zp}|{item.ItemId}|{item.Quantity}");
+    }
+}
