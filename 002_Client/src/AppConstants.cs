@@ -21,7 +21,9 @@ public static class AppConstants
 
     // Which flow a one-time code belongs to.
     public const string FlowRegister = "register";
-    public const string FlowReset = "reset";
+    // MainPage.11 opens the new-password panel when the pending flow (ack) is fx.cqf after a code
+    // is verified: the reset flow is that value.
+    public static readonly string FlowReset = c.fx.cqf();
     public const string FlowLogin = "login";
 
     public const string EmailAt = "@";

@@ -120,9 +120,9 @@ namespace Client
             }
             if (action == CultureKeys.BtnCreateAccount)
             {
-                SetLoading(true);
-                NetworkManager.Shutdown();
-                Application.Current?.Quit();
+                // Opens the register page, as the title menu's create-account row does.
+                _selectedMenuIndex = 1;
+                ActivateSelectedMenuItem();
             }
         }
 

@@ -484,6 +484,11 @@ namespace Client
 
         private void HandleSelectionMenuAction(string action)
         {
+            // The creation menus' ids in the forms below: a gender opens the appearance menu, the
+            // hair row the hair menu with its style (HairStyle_*), a hair type the name entry.
+            if (action.StartsWith("CreateGender_")) action = "Open_Appearance#" + action.Substring(13);
+            else if (action == "CreateHair_OpenStyle" || action.StartsWith("HairStyle_")) action = "Open_Hair#" + (action.StartsWith("HairStyle_") ? action.Substring(10) : vh);
+            else if (action.StartsWith("HairType_")) action = "Set_Hair#" + action.Substring(9);
             // Prefixed actions carry their chosen value after '#'. Everything after the first
             // prefix is kept as-is, including any further '#'.
             if (action.StartsWith("Open_Appearance#"))
@@ -502,6 +507,8 @@ namespace Client
             {
                 vi = action.Substring("Set_Hair#".Length);
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
+                // The hair menu closes under the name entry, or its Enter would run this row again.
+                CloseModal(false);
                 AnnounceCreateCharEntryNameFocus(string.Empty, null);
             }
             else if (action == "CreateAppearance_Back") { AudioManager.Play2D("buy.wav", 1.0f, false, SoundGroup.Sfx); ShowCreationMenu(); }
@@ -561,6 +568,8 @@ namespace Client
             }
 
             ieh.Reset();
+            // Creation is over (as the created reply ends it): keys reach character select again.
+            acy = false;
 
             StartCharacterSelection();
         }

@@ -499,5 +499,16 @@ public partial class MainPage
     private void ExitLanguageSelection() => _isChoosingLanguage = false;
     private void UpdateNavigationState() => UpdateUIFocusTabStops();
     private void OpenSettingsMenu(bool fromGame) => ShowOptionsMenu(fromGame);
-    private void RefreshMenuTexts(bool announce, object? sender) => ApplyMainMenuTexts();
+    private void RefreshMenuTexts(bool announce, object? sender)
+    {
+        ApplyMainMenuTexts();
+        if (announce) ScreenReader.Announce(mainMenuData[mainMenuIndex]);
+    }
+
+    /// <summary>Moves the language choice, wrapping at the ends, and reads it.</summary>
+    private void StepLanguage(int delta)
+    {
+        _languageIndex = (_languageIndex + delta + _languageCodes.Length) % _languageCodes.Length;
+        ScreenReader.Announce(_languageNames[_languageIndex]);
+    }
 }

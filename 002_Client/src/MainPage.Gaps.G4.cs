@@ -217,6 +217,9 @@ public partial class MainPage
 
     private void ExecuteMenuAction(string actionId)
     {
+        // MainPage.4's account menus, and MainPage.5's creation menus while a character is made.
+        if (ExecuteCustomAction(actionId)) return;
+        if (acy) { HandleSelectionMenuAction(actionId); return; }
         if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId)) OnMenuItemClicked(actionId);
     }
 
@@ -271,7 +274,18 @@ public partial class MainPage
     private void ClearSoundPoses() => ClearGroundItems();
 
     /// <summary>The login screen is the title menu.</summary>
-    private void ShowLoginScreen(bool announce, string message) => OpenMainMenu(announce, message);
+    /// <summary>
+    /// The login page (logout): character select ends and the title menu's login row opens its
+    /// page, with the last account filled in.
+    /// </summary>
+    private void ShowLoginScreen(bool announce, string message)
+    {
+        acl = false;
+        adt.IsVisible = false;
+        _selectedMenuIndex = 0;
+        ActivateSelectedMenuItem();
+        if (announce && !string.IsNullOrEmpty(message)) ScreenReader.Announce(message);
+    }
 
     /// <summary>Sends the inquiry: its subject and body texts. Fails when not connected.</summary>
     private bool TrySubmitInquiry(string subjectKey, string bodyKey)
@@ -519,5 +533,10 @@ public partial class MainPage
     /// <summary>The loading state of MainPage.3.cs.</summary>
     private void ShowLoadingScreen() => SetLoading(true);
 
-    private void ShowTitleScreen(string message) => OpenMainMenu(true, message);
+    /// <summary>Back to the title menu: the account panels close as their Cancel buttons close them.</summary>
+    private void ShowTitleScreen(string message)
+    {
+        OnAuthPanelCancelClicked(null, EventArgs.Empty);
+        OpenMainMenu(true, message);
+    }
 }

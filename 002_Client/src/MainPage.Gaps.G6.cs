@@ -17,7 +17,7 @@ public partial class MainPage
     private bool acl;                                  // character select is open
     private bool acy;                                  // creating a character
     private bool acp => subMenuActive;                 // title menu shows its sub-level (MainPage.6)
-    private string ack = string.Empty;                 // pending request kind
+    private string ack { get => _otpFlowAction; set => _otpFlowAction = value; } // pending request kind: MainPage.4's flow
     private string aco = string.Empty;                 // character pending deletion
     private List<string> acm = new();                  // character list of the account
     private int acw = -1;                              // index into the saved e-mails, -1 = none
@@ -35,8 +35,9 @@ public partial class MainPage
     private void agm(object? sender, EventArgs e) => OnCustomInputConfirmClicked(sender, e);
     private void agn(object? sender, EventArgs e) => OnCustomInputCancelClicked(sender, e);
     private void ago() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
-    private void ajq() => SelectNextMainMenuItem();
-    private void ajr() => SelectPreviousMainMenuItem();
+    // While a language is being chosen (MainPage.3), Down and Up step through the languages.
+    private void ajq() { if (_isChoosingLanguage) StepLanguage(1); else SelectNextMainMenuItem(); }
+    private void ajr() { if (_isChoosingLanguage) StepLanguage(-1); else SelectPreviousMainMenuItem(); }
     private void agr(object? sender, EventArgs e) => OnTitleBackClicked(sender, e);
     private void aje() => OnLogoutButtonClickedAction();
     private void ahp(string key) => MoveCharacterSelection(MenuToken(key));
