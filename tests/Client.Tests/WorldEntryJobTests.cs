@@ -1,14 +1,14 @@
 namespace Client.Tests;
 
-// Jobs C4, C11, C12, C13 through the client as the host starts it (ClientRun, WorldSession).
+// Jobs C4, C11, C12, C13 through the client as the host starts it (HostRun, WorldSession).
 
 public class AudioJobTest
 {
     [Fact]
     public void C4_TitleSoundsDecodeFromSoundPacksAndThePackageAndPlay()
     {
-        using var run = new ClientRun();
-        byte[] ogg = File.ReadAllBytes(Path.Combine(ClientRun.Repo, "tests/Client.Tests/silence.ogg"));
+        using var run = new HostRun();
+        byte[] ogg = File.ReadAllBytes(Path.Combine(HostRun.Repo, "tests/Client.Tests/silence.ogg"));
         Directory.CreateDirectory(Path.Combine(run.Client, "SoundPacks"));
         File.WriteAllBytes(Path.Combine(run.Client, "SoundPacks", "buy.wav"), ogg.Select(b => (byte)(b ^ 0x8A)).ToArray()); // scrambled
         File.WriteAllBytes(Path.Combine(run.Client, "menu_theme.mp3"), ogg);                                             // in the package
