@@ -230,8 +230,12 @@ public partial class MainPage
             CloseModal(true);
     }
 
-    /// <summary>The skills menu is the page's magic list: an F key there binds the skill row to it.</summary>
-    private bool HandleMagicListNavigation(string action) => AssignFunctionHotkey(action);
+    /// <summary>
+    /// The skills menu is the page's magic list: an F key there binds the skill row to it; a number-pad
+    /// key on an inventory row binds the item (the menus name the key NUMBERPADn, AssignNumberHotkey reads NumPadn).
+    /// </summary>
+    private bool HandleMagicListNavigation(string action) =>
+        AssignFunctionHotkey(action) || AssignNumberHotkey(action.Replace("NUMBERPAD", "NumPad"));
 
     private bool IsAnyModalActivityPanelVisible() => IsAnyDialogVisible();
 
