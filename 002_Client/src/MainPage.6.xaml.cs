@@ -326,7 +326,7 @@ public partial class MainPage
             return;
         }
 
-        if (action == AllowSelectAction)
+        if (action == AllowSelectAction || action == AllowInspectAction)
         {
             // CurrentIndex is bounds-checked because the list can shrink between key presses.
             if(inventMenu?.Items.Count > 0 && inventMenu.CurrentIndex < inventMenu.Items.Count)
@@ -354,7 +354,7 @@ public partial class MainPage
             return;
         }
 
-        if (action == AllowInspectAction || action == EquipItemAction || action == AllowBindAction || IsAlternateUseAction(action))
+        if (action == EquipItemAction || IsAlternateUseAction(action))
         {
             if(inventMenu?.Items.Count > 0 && inventMenu.CurrentIndex < inventMenu.Items.Count)
             {
@@ -388,7 +388,7 @@ public partial class MainPage
             return;
         }
 
-        if (action == BindItemAction)
+        if (action == BindItemAction || action == AllowBindAction)
         {
             if (inventMenu.Items.Count > 0 && inventMenu.CurrentIndex < inventMenu.Items.Count)
             {
