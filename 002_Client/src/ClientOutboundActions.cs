@@ -15,6 +15,8 @@ public static class ClientOutboundActions
     public const string PartyInvite = "PartyInvite|";
     public const string FriendUnblock = "FriendUnblock|";
     public const string FriendBlock = "FriendBlock|";
+    // The character sheet's allocation: pending STR|DEX|INT|VIT|STM points.
+    public const string AllocateAttributes = "AllocateStats|";
     // Followed by player|option|value.
     public const string PlayerOption = "PlayerOption|";
 }

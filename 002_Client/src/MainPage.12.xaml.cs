@@ -142,14 +142,14 @@ namespace Client
       string u = pa[1];
       var os = PlayerController.CharName.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? PlayerController.CharName.Substring(3) : PlayerController.CharName;
       if (u.Equals(PlayerController.CharName, StringComparison.OrdinalIgnoreCase) || u.Equals(os, StringComparison.OrdinalIgnoreCase)) { wd = false; agk(); wh.Clear(); wg = O.bm16; wf = false; AudioManager.Play2D(O.cc, 1f, false, SoundGroup.Sfx); ScreenReader.Announce(LangManager.Get(O.nc)); if (vm != null && (vm.Title == LangManager.Get(O.cy) || vm.Title == LangManager.Get(O.can))) ago(false); }
-      else { var un = u.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? u.Substring(3) : u; wh.RemoveAll(m => m.Name == u || m.Name == un); ScreenReader.Announce(u + O.bm32 + LangManager.Get(O.nd)); if (vm != null && vm.Title == LangManager.Get(O.cy)) ago(true); }
+      else { var un = u.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? u.Substring(3) : u; wh.RemoveAll(m => m.Name.Equals(u, StringComparison.OrdinalIgnoreCase) || m.Name.Equals(un, StringComparison.OrdinalIgnoreCase)); ScreenReader.Announce(u + O.bm32 + LangManager.Get(O.nd)); if (vm != null && vm.Title == LangManager.Get(O.cy)) ago(true); }
     }
     private void HandlePartyMemberKicked(string[] pa)
     {
       string u = pa[1];
       var os = PlayerController.CharName.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? PlayerController.CharName.Substring(3) : PlayerController.CharName;
       if (u.Equals(PlayerController.CharName, StringComparison.OrdinalIgnoreCase) || u.Equals(os, StringComparison.OrdinalIgnoreCase)) { wd = false; agk(); wh.Clear(); wg = O.bm16; wf = false; AudioManager.Play2D(O.vo, 1f, false, SoundGroup.Sfx); ScreenReader.Announce(LangManager.Get(O.ne)); if (vm != null && (vm.Title == LangManager.Get(O.cy) || vm.Title == LangManager.Get(O.can))) ago(false); }
-      else { var un = u.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? u.Substring(3) : u; wh.RemoveAll(m => m.Name == u || m.Name == un); ScreenReader.Announce(u + O.bm32 + LangManager.Get(O.nf)); if (vm != null && vm.Title == LangManager.Get(O.cy)) ago(true); }
+      else { var un = u.StartsWith(O.cq, StringComparison.OrdinalIgnoreCase) ? u.Substring(3) : u; wh.RemoveAll(m => m.Name.Equals(u, StringComparison.OrdinalIgnoreCase) || m.Name.Equals(un, StringComparison.OrdinalIgnoreCase)); ScreenReader.Announce(u + O.bm32 + LangManager.Get(O.nf)); if (vm != null && vm.Title == LangManager.Get(O.cy)) ago(true); }
     }
     private void AddPartyLootMessage(string fm, string tx, string cr)
     {
@@ -240,7 +240,7 @@ namespace Client
     }
     private void HandleFriendRequest(string[] pa)
     {
-      string fn = pa[1];
+      string fn = pa[1]; if (!_friendRequests.Contains(fn)) _friendRequests.Add(fn);
       ScreenReader.Announce(string.Format(LangManager.Get(O.ow), fn));
     }
     private static string BuildCharacterInfo(string cm, string cl, string en, string gn, string hn, string rp, string fm)

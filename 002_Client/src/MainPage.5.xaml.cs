@@ -906,6 +906,9 @@ namespace Client
             // InputManager names the inventory key (I) and the equipment key (Shift+I) by these actions.
             RegisterUIAction("GlanceSelf", OpenInventoryUi);
             RegisterUIAction("ActionShiftI", OpenInventoryUi);
+            // InputManager names the party key (P) and the friends key (F) by these actions.
+            RegisterUIAction("Cancel", page => page.ShowPartyMenu(false));
+            RegisterUIAction("Friendlist", OpenFriendsUi);
             RegisterUIAction("OpenSkills", OpenSkillsUi);
             RegisterUIAction("OpenBank", OpenBankUi);
         }

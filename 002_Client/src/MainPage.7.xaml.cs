@@ -535,16 +535,16 @@ public partial class MainPage : ContentPage
     {
         MainThread.BeginInvokeOnMainThread(delegate
         {
-            // Confirming sends one of two packet ids depending on Active. Cancelling carries the
-            // applicant's name.
-            string text = (Active ? c.fx.dcv() : c.fx.dcw());
+            // Confirming sends one of two packet ids depending on Active (through the dco/dcr
+            // branches of HandlePartyAction). Cancelling carries the applicant's name (dct).
+            string text = (Active ? c.fx.dco() : c.fx.dcr());
             GameMenu gameMenu = new GameMenu(string.Format(LangManager.Get(c.fx.dcu()), applicantName))
             {
                 ConfirmActionId = text,
-                CancelActionId = c.fx.dcx() + applicantName
+                CancelActionId = c.fx.dct() + applicantName
             };
             gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), text, false);
-            gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dcx() + applicantName, false);
+            gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dct() + applicantName, false);
             agi(gameMenu, true, true);
         });
     }

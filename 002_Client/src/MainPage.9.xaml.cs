@@ -49,18 +49,18 @@ public partial class MainPage
         string refreshLabel = LangManager.Get(UIStrings.FriendManagerRefreshLists);
         menu.AddItem(refreshLabel, UIStrings.EmptyString, UIMenuActions.RefreshManagedFriendLists, false);
 
-        // The account-request scope lists the entries of xj directly. The other scopes list xi,
-        // and the server-request scope keeps only names that pass IsPendingServerRequest.
+        // The account-request scope lists the friend requests received (_friendRequests). The other
+        // scopes list xi, and the server-request scope keeps only names that pass IsPendingServerRequest.
         if (xl == UIMenuActions.FriendManagerScopeAccountRequests)
         {
-            if (xj.Count == 0)
+            if (_friendRequests.Count == 0)
             {
                 string emptyKey = "menu_friends_no_account_requests";
                 menu.AddItem(LangManager.Get(emptyKey), UIStrings.EmptyString, UIMenuActions.Blank, false);
             }
             else
             {
-                foreach (string requester in xj)
+                foreach (string requester in _friendRequests)
                 {
                     string actionId = UIMenuActions.OpenFriendAccountRequest + requester;
                     menu.AddItem(requester, UIStrings.EmptyString, actionId, false);
@@ -88,13 +88,13 @@ public partial class MainPage
                 foreach (string friendName in namesToRender)
                 {
                     bool favorite;
-                    // A name counts as favourite only if it is present in xk and mapped to true.
-                    // Missing names get the normal suffix.
+                    // xk holds the online flag the server reports; a name missing from it (not yet
+                    // reported) reads as offline.
                     string favSuffix = xk.TryGetValue(friendName, out favorite) && favorite
-                        ? LangManager.Get("menu_friends_favorite_suffix")
-                        : LangManager.Get("menu_friends_normal_suffix");
+                        ? LangManager.Get("menu_friends_online_suffix")
+                        : LangManager.Get("menu_friends_offline_suffix");
 
-                    // The blocked suffix is added on top of the favourite suffix, so one row can
+                    // The blocked suffix is added on top of the online suffix, so one row can
                     // show both.
                     string blockSuffix = xj.Contains(friendName)
                         ? LangManager.Get("menu_friends_blocked_suffix")
@@ -180,6 +180,7 @@ public partial class MainPage
             // Split('|')[1] requires a '|' in the action. The action ids built for these prompts
             // put the name right after that delimiter, and nothing after a second '|' is used.
             string name = action.Split('|')[1];
+            _friendRequests.Remove(name);
             CloseMenu(true);
             AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
             ScreenReader.Announce(LangManager.Get(UIStrings.FriendRequestAccepted));
@@ -209,6 +210,7 @@ public partial class MainPage
             if (action.Contains(UIStrings.ActionDelimiter))
             {
                 string name = action.Split('|')[1];
+                _friendRequests.Remove(name);
                 NetworkManager.SendPacket(ClientOutboundActions.FriendRequestDecline + name, 0, true);
             }
             return true;
@@ -311,7 +313,7 @@ public partial class MainPage
         if (action.StartsWith(UIMenuActions.OpenFriendAccountRequest))
         {
             string name = action.Split('|')[1];
-            ShowManagedBlockedOptions(name);
+            ShowFriendRequestPrompt(name);
             return true;
         }
         if (action.StartsWith(UIMenuActions.ManagedFriendDirectMessage))
@@ -512,11 +514,11 @@ public partial class MainPage
     {
         bool changed = false;
 
-        // Both the decrease action and MinMapExpSlider move one point out of the free pool (xr)
+        // Both the increase action and MinMapExpSlider move one point out of the free pool (xr)
         // into the pending counter for the chosen attribute. The pool check keeps xr from going
         // below zero, so the pending total plus xr always equals the StatusPoints captured when
         // the sheet was opened.
-        if (previousAction == UIMenuActions.AdjustExpSliderDecrease || previousAction == UIMenuActions.MinMapExpSlider)
+        if (previousAction == UIMenuActions.AdjustExpSliderIncrease || previousAction == UIMenuActions.MinMapExpSlider)
         {
             if (xr > 0)
             {
@@ -525,8 +527,8 @@ public partial class MainPage
                 else if (expAction == UIMenuActions.AdjustInt) xo++;
                 else if (expAction == UIMenuActions.AdjustVit) xp++;
                 else if (expAction == UIMenuActions.AdjustStm) xq++;
-                // xr drops only when an attribute counter was raised. An unrecognised expAction
-                // would still spend a point here, so new attributes need their own branch above.
+                else return;
+                // xr drops only when an attribute counter was raised; any other row spends nothing.
                 xr--;
                 changed = true;
             }
@@ -537,7 +539,7 @@ public partial class MainPage
                 AudioManager.Play2D(SoundPaths.SfxItemToggle, 1f, false, SoundGroup.Sfx);
             }
         }
-        else if (previousAction == UIMenuActions.AdjustExpSliderIncrease || previousAction == UIMenuActions.MinMapExpSliderBack)
+        else if (previousAction == UIMenuActions.AdjustExpSliderDecrease || previousAction == UIMenuActions.MinMapExpSliderBack)
         {
             bool hasPoints = false;
             if (expAction == UIMenuActions.AdjustStr && xm > 0) { xm--; hasPoints = true; }

@@ -200,7 +200,7 @@ public partial class MainPage
         NetworkManager.SendPacket(ClientOutboundActions.PlayerOption + player + UIStrings.ActionDelimiter + option + UIStrings.ActionDelimiter + value, 0, true);
 
     private void AdjustExpMenuValue(GameMenu menu, string key) =>
-        AdjustExpSliderValue(AdjustedItemId(menu), AdjustToken(key, UIMenuActions.AdjustExpSliderDecrease, UIMenuActions.AdjustExpSliderIncrease));
+        AdjustExpSliderValue(AdjustedItemId(menu), AdjustToken(key, UIMenuActions.AdjustExpSliderIncrease, UIMenuActions.AdjustExpSliderDecrease));
 
     private Task AnnounceCurrentItemAsync()
     {

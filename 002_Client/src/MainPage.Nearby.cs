@@ -11,7 +11,7 @@ public partial class MainPage
     /// The scan keys are InputManager's own action names (ScanDirection compares them). Enter acts
     /// on the focused entity, Space attacks it, Home toggles the beacon, End the target speech, Tab
     /// opens the skills menu; F1–F12 and the number row use their hotkeys (F1..F12, N1..N10: the
-    /// names AssignHotkey gives).
+    /// names AssignHotkey gives). Shift+C opens the character sheet.
     /// </summary>
     private void HandleWorldAction(string action)
     {
@@ -23,12 +23,13 @@ public partial class MainPage
         else if (action == "ActionTabPlain") { akw(); AnnounceCurrentMenuItem(); }
         else if (action.StartsWith("ActionF")) UseHotkey(action["Action".Length..]);
         else if (action.StartsWith("ActionNumber")) UseHotkey("N" + action["ActionNumber".Length..]);
+        else if (action == "ActionShiftC") ToggleUI(UIMenuActions.ToggleBackAttributesMenu);
     }
 
-    /// <summary>The actions of the map navigation, death and skills menus (skill rows "SKILL:id", "CLOSE").</summary>
+    /// <summary>The actions of the map navigation, death, party, friends, player and character sheet menus, and the skills menu (skill rows "SKILL:id", "CLOSE").</summary>
     private bool HandleWorldMenuAction(string actionId)
     {
-        if (HandleMapNavigationAction(actionId) || HandleDeathMenuAction(actionId)) return true;
+        if (HandleMapNavigationAction(actionId) || HandleDeathMenuAction(actionId) || HandleSocialMenuAction(actionId)) return true;
         if (vm?.ToggleAction != "SKILLS") return false;
         CloseGameMenu(true);
         if (actionId.StartsWith("SKILL:")) UseSkill(actionId["SKILL:".Length..]);

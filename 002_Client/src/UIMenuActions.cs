@@ -19,8 +19,8 @@ public static class UIMenuActions
     public const string FriendManagerCategoryAccountRequests = FriendManagerCategoryPrefix + FriendManagerScopeAccountRequests;
 
     // Toggle actions: the UI actions registered in EnsureBuiltInUiActionHandlersRegistered, so
-    // the same hotkey closes the menu it opened.
-    public const string ToggleBackFriends = "OpenFriends";
+    // the same hotkey closes the menu it opened (the friends key F is InputManager's "Friendlist").
+    public const string ToggleBackFriends = "Friendlist";
     public const string ToggleBackAttributesMenu = "OpenStats";
 
     // "none" is the placeholder id MenuEngine never takes as confirm or cancel: an inert row.
@@ -74,10 +74,10 @@ public static class UIMenuActions
     public const string CharacterDetailsStmBinary = AdjustStm;
     public const string ExpTransferConfirmAttributes = "exp_confirm_attributes";
 
-    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.5). "Decrease"
-    // lowers the free pool: it moves a point into the attribute.
-    public const string AdjustExpSliderDecrease = "MENU_RIGHT";
+    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.5): right raises
+    // the attribute by a point of the free pool, left gives it back.
+    public const string AdjustExpSliderIncrease = "MENU_RIGHT";
     public const string MinMapExpSlider = "UI_HORIZONTAL_NEXT";
-    public const string AdjustExpSliderIncrease = "MENU_LEFT";
+    public const string AdjustExpSliderDecrease = "MENU_LEFT";
     public const string MinMapExpSliderBack = "UI_HORIZONTAL_PREVIOUS";
 }

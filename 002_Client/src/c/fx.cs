@@ -38,7 +38,8 @@ public static class fx
     public static string bvs() => "fx.bvs";
     public static string bvt() => "fx.bvt";
     public static string bvx() => "fx.bvx";
-    public static string bws() => "fx.bws";
+    /// <summary>Forced: the party menus' ToggleAction (MainPage.7.xaml.cs) must be the action ToggleUI gets for the party key, InputManager.GetUIAction's "Cancel" (P), for that key to close them (IsActiveExclusiveMenu).</summary>
+    public static string bws() => "Cancel";
     /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftI").</summary>
     public static string bwt() => "ActionShiftI";
     /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceSelf").</summary>
@@ -257,10 +258,12 @@ public static class fx
     public static string dck() => "fx.dck";
     public static string dcl() => "fx.dcl";
     public static string dcm() => "fx.dcm";
-    public static string dcn() => "fx.dcn";
+    /// <summary>Forced: MainPage.12.xaml.cs reopens the party menu on a disband while `vm.Title == LangManager.Get(O.cal)`; the leader's confirm (MainPage.7.xaml.cs ConfirmLeaveParty, the disband request) is titled `LangManager.Get(c.fx.dcn())`.</summary>
+    public static string dcn() => Client.O.cal;
     public static string dco() => "fx.dco";
     public static string dcp() => "fx.dcp";
-    public static string dcq() => "fx.dcq";
+    /// <summary>Forced: MainPage.12.xaml.cs reopens the party menu when the player leaves or is kicked while `vm.Title == LangManager.Get(O.can)`; a member's confirm (MainPage.7.xaml.cs ConfirmDisbandParty, the leave request) is titled `LangManager.Get(c.fx.dcq())`.</summary>
+    public static string dcq() => Client.O.can;
     public static string dcr() => "fx.dcr";
     public static string dcs() => "fx.dcs";
     public static string dct() => "fx.dct";

@@ -1,0 +1,57 @@
+namespace Client;
+
+/// <summary>
+/// Jobs C26–C28 joined to the menus: the actions of the party menus (MainPage.7), the friend
+/// manager and player options (MainPage.9), the player action menu (MainPage.8) and the
+/// character sheet's confirm row, and the friend requests the server reports.
+/// </summary>
+public partial class MainPage
+{
+    /// <summary>Friend requests received (MainPage.12), listed by the account-requests scope.</summary>
+    private readonly List<string> _friendRequests = new();
+
+    private bool HandleSocialMenuAction(string a)
+    {
+        // The back rows of the party menu and its settings menu.
+        if (a == c.fx.buh() && vm?.ToggleAction == c.fx.bws()) { agm(true); return true; }
+        if (a == UIMenuActions.ExpTransferConfirmAttributes) { ConfirmAttributeAllocation(); return true; }
+        return HandlePartyAction(a) || HandleFriendsAction(a) || HandlePlayerMenuAction(a);
+    }
+
+    /// <summary>
+    /// The rows of the player action menu, each its id followed by the player's name: chat and
+    /// reply whisper, add as friend, party invite and block go on as the player options do.
+    /// </summary>
+    private bool HandlePlayerMenuAction(string a)
+    {
+        string name = a[(a.IndexOf('_') + 1)..];
+        if (a.StartsWith("ChatTo_") || a.StartsWith("Whisper_")) { CloseMenu(true); OpenWhisperFor(name); return true; }
+        if (a.StartsWith("AddFavorite_")) return HandlePlayerOptionsAction(UIMenuActions.PlayerOptionsFriendRequest + name);
+        if (a.StartsWith("Invite_")) return HandlePlayerOptionsAction(UIMenuActions.PlayerOptionsPartyInvite + name);
+        if (a.StartsWith("UserMenu_")) return HandlePlayerOptionsAction(UIMenuActions.PlayerOptionsBlock + name);
+        if (a == "ActionBackCloseMenu") { CloseMenu(true); return true; }
+        return false;
+    }
+
+    /// <summary>A friend request received: accept it, decline it, or go back to the manager.</summary>
+    private void ShowFriendRequestPrompt(string name)
+    {
+        var menu = new GameMenu(LangManager.Get(UIStrings.ManagedFriendOptionsTitle) + UIStrings.TitleNameSeparator + name) { ToggleAction = UIMenuActions.ToggleBackFriends };
+        menu.AddItem(LangManager.Get("friends_request_accept"), UIStrings.EmptyString, UIMenuActions.ManagedFriendRequestAccept + name);
+        menu.AddItem(LangManager.Get("friends_request_decline"), UIStrings.EmptyString, UIMenuActions.ManagedFriendRequestDecline + UIStrings.ActionDelimiter + name);
+        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.BackFromManagedFriendOptions);
+        agi(menu, true, true);
+    }
+
+    /// <summary>
+    /// Sends the pending points of the character sheet; they leave the sheet, whose pool already
+    /// counts them spent, and the server's stats reply refreshes the attributes.
+    /// </summary>
+    private void ConfirmAttributeAllocation()
+    {
+        AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
+        NetworkManager.SendPacket($"{ClientOutboundActions.AllocateAttributes}{xm}|{xn}|{xo}|{xp}|{xq}", 0, true);
+        xm = xn = xo = xp = xq = 0;
+        ShowExpMenu(true);
+    }
+}
