@@ -177,8 +177,12 @@ public static class GameProtocol
     public const string PREFIX_ALERT = "!!! ";
     public const string SENDER_ALERT = "chat_sender_alert";
     public const string SENDER_SYSTEM = "chat_sender_system";
-    /// <summary>Auction menu data is rejoined with it and auction rows carry comma-separated fields.</summary>
-    public const string SEP_COMMA = ",";
+    /// <summary>
+    /// The message field separator: the dispatcher (ajh) splits every message on '|', so the
+    /// auction menu data, which may hold it, is rejoined with it; the auction rows' action ids
+    /// carry their fields with it too. Item entries keep their commas inside one field.
+    /// </summary>
+    public const string SEP_COMMA = "|";
     public const string SEP_LABEL = ": ";
     public const string SEP_SPACE = " ";
     public const string SUFFIX_STOCK_COIN = " (stack)";

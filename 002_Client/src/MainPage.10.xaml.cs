@@ -698,6 +698,10 @@ public partial class MainPage : ContentPage
             return;
         }
 
+        // The chat box, and a text prompt opened over a menu, take their keys before the menu.
+        if (afq.IsVisible) { ago(e); return; }
+        if (TextInputOverlay.IsVisible && pnlMenu.IsVisible) { agn(e); return; }
+
         // From here on pnlMenu, pnlLogin and pnlSettings are used without null checks, unlike the
         // panels above, so they must already exist when keys arrive.
         if (pnlMenu.IsVisible)

@@ -1143,6 +1143,7 @@ public partial class MainPage : ContentPage
             BackgroundColor = Color.FromArgb("#222222")
         };
         ChatInputEntry.Completed += OnTextInputActivity;
+        ChatInputEntry.Completed += OnChatEntryCompleted;
         ChatInputEntry.Focused += OnTextInputActivity;
         ChatInputEntry.TextChanged += OnTextInputActivity;
         ChatInputPanel.Children.Add(ChatInputEntry);

@@ -39,6 +39,8 @@ public partial class MainPage
         if (ProcessTradeNetworkPacket(type, parts)) return;
         if (ProcessWeddingNetworkPacket(type, parts)) return;
         if (HandleAuctionPacket(type, parts)) return;
+        // MainPage.Exchange: the duel setup and request.
+        if (HandleDuelPacket(type, parts)) return;
         // MainPage.g: guild, board and server notices.
         if (HandleUtilityPacket(type, parts)) return;
         // MainPage.Menu.2: skills, dialogs, objects and effects; ground loot; trade notices.

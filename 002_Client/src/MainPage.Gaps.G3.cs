@@ -113,12 +113,12 @@ public partial class MainPage
     private readonly HashSet<string> _unreadChannels = new();
 
     private void RefreshChatLog() => OnChatMessageAdded();
-    /// <summary>Sends the typed line (aft) to the whisper target (afs) or the selected channel and keeps it in the history.</summary>
+    /// <summary>Sends the typed line (afs) to the whisper target (aft) or the selected channel and keeps it in the history.</summary>
     private void OnSendButtonClicked()
     {
-        string text = aft.Text ?? string.Empty;
+        string text = afs.Text ?? string.Empty;
         AddToChatInputHistory(text);
-        SendChatText(text, afs.Text ?? string.Empty);
+        SendChatText(text, aft.Text ?? string.Empty);
     }
     private void ShowWhisperChat(string mode, string target) => OpenChatInput(mode, target);
     private void AnnounceChat(ChatMessage message, string line) => AnnounceChatLine(message, line);

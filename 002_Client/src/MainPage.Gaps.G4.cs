@@ -220,7 +220,7 @@ public partial class MainPage
         // MainPage.4's account menus, and MainPage.5's creation menus while a character is made.
         if (ExecuteCustomAction(actionId)) return;
         if (acy) { HandleSelectionMenuAction(actionId); return; }
-        if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId)) OnMenuItemClicked(actionId);
+        if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId) && !HandleExchangeMenuAction(actionId)) OnMenuItemClicked(actionId);
     }
 
     /// <summary>The achievements list only reads: confirm and back close it.</summary>
@@ -269,9 +269,11 @@ public partial class MainPage
         return Task.CompletedTask;
     }
 
+    /// <summary>Hides the chat box; the keys go back to the game.</summary>
     private void CloseChatBoxUI()
     {
         if (afq != null) afq.IsVisible = false;
+        SetGameMode(true, null);
     }
 
     /// <summary>The looping sounds placed at ground items are stopped and forgotten.</summary>

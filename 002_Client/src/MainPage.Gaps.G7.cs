@@ -41,8 +41,10 @@ public partial class MainPage
     private Button afo => ConfirmCreateBtn;
     private Button afp => CancelCreateBtn;
     private StackLayout afq => ChatInputPanel;
-    private Entry afs => ChatWhisperTargetEntry;
-    private Entry aft => ChatInputEntry;
+    // afs is the message entry: MainPage.cs recalls sent lines into it, and MainPage.11 steps
+    // through them with Up/Down while it has the focus; aft is the whisper target.
+    private Entry afs => ChatInputEntry;
+    private Entry aft => ChatWhisperTargetEntry;
     private Button afv => ChatCancelBtn;
     private Grid afw => GameMenuOverlay;
     private Grid agb => CustomInputDialog;

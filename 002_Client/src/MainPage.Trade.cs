@@ -34,9 +34,9 @@ public partial class MainPage : ContentPage
 
     public void OpenTradeMenu(bool preserveIndex = false)
     {
-        // The cursor index is read before ShowMenu replaces _activeMenu. Reading it afterwards
-        // would give the new menu's index.
-        int previousIndex = preserveIndex && _activeMenu != null ? _activeMenu.CurrentIndex : 0;
+        // The cursor index is read before ShowMenu replaces _activeMenu, and only from the trade
+        // menu itself (the item list or a prompt may be the active menu).
+        int previousIndex = preserveIndex && _activeMenu != null && _activeMenu.ToggleAction == CommonActions.TradeMenuToggle ? _activeMenu.CurrentIndex : 0;
 
         var menu = new GameMenu(LangManager.Get(Lang.TradeTitle) + CommonPackets.MenuHeaderSeparator + _tradePartner) { ToggleAction = CommonActions.TradeMenuToggle, IsStrictModalRequest = true, CancelActionId = CommonActions.TradeMenuCancel };
         string selfStatus = _tradeSelfConfirmed ? LangManager.Get(Lang.TradeStatusConfirmed) : LangManager.Get(Lang.TradeStatusWaiting);
@@ -53,11 +53,11 @@ public partial class MainPage : ContentPage
         {
             foreach (var offer in _tradeSelfOffers)
             {
-                menu.AddItem(DescribeTradeOffer(offer, true), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
+                menu.AddItem(DescribeTradeOffer(offer, true), LangManager.Get(Lang.TradeRemoveHint), CommonActions.TradeRemovePrefix + offer.SlotIndex, announceHeader: false);
             }
         }
 
-        menu.AddItem(LangManager.Get(Lang.TradeAddItem), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
+        menu.AddItem(LangManager.Get(Lang.TradeAddItem), LangManager.Get(Lang.TradeOfferByInspect), CommonActions.TradeAddItem, announceHeader: false);
 
         string partnerHeader = $"{LangManager.Get(Lang.TradeCoinsLabel)}{CommonPackets.MenuHeaderSeparator}{_tradePartnerCoins:N0}";
         menu.AddItem(partnerHeader, CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
@@ -70,18 +70,18 @@ public partial class MainPage : ContentPage
         {
             foreach (var offer in _tradePartnerOffers)
             {
-                menu.AddItem(DescribeTradeOffer(offer, false), LangManager.Get(Lang.TradeRemoveHint), CommonActions.TradeRemovePrefix + offer.SlotIndex, announceHeader: false);
+                menu.AddItem(DescribeTradeOffer(offer, false), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
             }
         }
-        menu.AddItem(LangManager.Get(Lang.TradePartnerHint), LangManager.Get(Lang.TradeOfferByInspect), CommonActions.TradeAddItem, announceHeader: false);
+        menu.AddItem(LangManager.Get(Lang.TradePartnerHint), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
         menu.AddItem(LangManager.Get(Lang.TradeCoinsHeader), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
 
         menu.AddItem($"{LangManager.Get(Lang.TradeCoinsLabel)}{CommonPackets.MenuHeaderSeparator}{_tradeSelfCoins:N0}{CommonPackets.CoinsUnitPrefix}{LangManager.Get(Lang.TradeCoinsUnit)}{CommonPackets.CoinsUnitSuffix}", LangManager.Get(Lang.TradeEditCoinsHint), CommonActions.TradeEditCoins, announceHeader: false);
         menu.AddItem(LangManager.Get(Lang.TradeActionsHeader), CommonMenus.GameDialogNameIsEmptyItem, CommonActions.GameMenuCancel, announceHeader: false);
 
-        // Once the partner has confirmed, the confirm entry is swapped for a reopen entry. The
+        // Once this player has confirmed, the confirm entry is swapped for a reopen entry. The
         // menu never shows both at once.
-        if (!_tradePartnerConfirmed) { menu.AddItem(LangManager.Get(Lang.TradeConfirm), LangManager.Get(Lang.TradeConfirmHint), CommonActions.TradeConfirm, announceHeader: false); }
+        if (!_tradeSelfConfirmed) { menu.AddItem(LangManager.Get(Lang.TradeConfirm), LangManager.Get(Lang.TradeConfirmHint), CommonActions.TradeConfirm, announceHeader: false); }
         else { menu.AddItem(LangManager.Get(Lang.TradeWaitingPartner), LangManager.Get(Lang.TradeReopenHint), CommonActions.TradeReopen, announceHeader: false); }
         menu.AddItem(LangManager.Get(Lang.TradeCancel), LangManager.Get(Lang.TradeCancelConfirmNotice), CommonActions.TradeMenuCancel, announceHeader: false);
 
@@ -405,9 +405,10 @@ public partial class MainPage : ContentPage
 
     private void WireEntry(Entry entry)
     {
-        // A native key handler is attached again on text change, on focus and when the page first
+        // A native key handler is attached on text change, on focus and when the page first
         // wires the entry. AttachNative also subscribes on HandlerChanged and Loaded, so the
-        // platform view gets the handler even if it is created after this call.
+        // platform view gets the handler even if it is created after this call; each native
+        // view gets it once.
         entry.TextChanged += (_, _) => AttachWindowsNativeKeyHandler(entry);
         entry.Focused += (_, _) => AttachWindowsNativeKeyHandler(entry);
         entry.Unfocused += (_, _) => DetachWindowsNativeKeyHandler(entry);
@@ -421,7 +422,7 @@ public partial class MainPage : ContentPage
         {
             // PlatformView is only a WinUI UIElement on Windows. On other platforms the cast fails
             // and nothing is attached.
-            if (entry.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement nativeView)
+            if (entry.Handler?.PlatformView is Microsoft.UI.Xaml.UIElement nativeView && _nativeKeyViews.Add(nativeView))
             {
                 nativeView.KeyDown += (sender, e) => OnWindowsNativeKeyDown(entry, sender, e);
             }

@@ -835,11 +835,6 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            if (key == Strings.Common.All)
-            {
-                return;
-            }
-
             if (key == Strings.Chat.WhisperKey)
             {
                 if (!string.IsNullOrWhiteSpace(whisperTarget))

@@ -57,7 +57,8 @@ public static class O
     public const string ne = "O.ne";
     public const string nf = "O.nf";
     public const string ng = "O.ng";
-    public const string nh = "O.nh";
+    /// <summary>Forced: MainPage.12 files party lines under it and speaks them on the tab `adb[adc] == O.nh`, with the party toggles wu/xa MainPage.11 uses for fx.cay: the party channel.</summary>
+    public const string nh = "fx.cay";
     public const string ni = "O.ni";
     public const string nk = "O.nk";
     public const string nl = "O.nl";

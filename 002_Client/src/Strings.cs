@@ -24,9 +24,12 @@ public static class Strings
     public static class Chat
     {
         public const string Title = "chat";
-        public const string AreaKey = "area";
-        public const string GlobalKey = "global";
-        public const string PartyKey = "party";
+        // Forced: the chat tab list holds these keys, and MainPage.11's receive chain compares the
+        // selected tab with fx.cay/cba/cbc (`adb[adc] == fx.cay()`) where SendChatText compares it
+        // with these (in SendChatText's order: party, area, global).
+        public static readonly string AreaKey = c.fx.cba();
+        public static readonly string GlobalKey = c.fx.cbc();
+        public static readonly string PartyKey = c.fx.cay();
         public const string WhisperKey = "whisper";
         /// <summary>{0} text, {1} position, {2} count.</summary>
         public const string HistoryEntry = "chat_history_entry";
@@ -140,14 +143,17 @@ public static class Strings
         public const string ScanPref = "ScanCat";
         public const string Posture = "Posture";
         public const string ChatChannel = "ChatChannel";
-        public const string ChatCatPrev = "ChatCatPrev";
-        public const string ChatCatNext = "ChatCatNext";
+        // The chat keys: MainPage.8's controls list binds "chat" to Tab and lets it take the
+        // shifted Tab too, which InputManager raises as ActionTabShifted (plain Tab opens skills);
+        // Page Up / Page Down step through the chat channels.
+        public const string ChatCatPrev = "ActionPageUp";
+        public const string ChatCatNext = "ActionPageDown";
         public const string ChatScrollUp = "ChatScrollUp";
         public const string ChatScrollDown = "ChatScrollDown";
         public const string Run = "Run";
         public const string Talk = "Talk";
         public const string ChatLast = "ChatLast";
-        public const string Caption = "Caption";
+        public const string Caption = "ActionTabShifted";
         public const string ChatTab = "ChatTab";
         public const string ReportPause = "ReportPause";
         public const string WinP1 = "WinP1";
