@@ -108,7 +108,7 @@ public partial class MainPage
             }
         }
 
-        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.Blank, false);
+        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.CloseMenuBack, false);
 
         // On a reload the menu replaces the current one instead of being opened again.
         agi(menu, !isReload, true);
@@ -492,7 +492,7 @@ public partial class MainPage
             menu.AddItem(LangManager.Get(UIStrings.ConfirmAllocation), LangManager.Get(UIStrings.HintConfirmAllocation), UIMenuActions.ExpTransferConfirmAttributes, !hasChanges);
         }
 
-        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.Blank, false);
+        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.CloseMenuBack, false);
 
         menu.OnAdjust = AdjustExpMenuValue;
         // A reload passes false for both flags so the rebuilt sheet replaces the current one in

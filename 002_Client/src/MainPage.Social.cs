@@ -12,8 +12,9 @@ public partial class MainPage
 
     private bool HandleSocialMenuAction(string a)
     {
-        // The back rows of the party menu and its settings menu.
+        // The back rows of the party menu and its settings menu, the friend manager and the sheet.
         if (a == c.fx.buh() && vm?.ToggleAction == c.fx.bws()) { agm(true); return true; }
+        if (a == UIMenuActions.CloseMenuBack) { CloseMenu(true); return true; }
         if (a == UIMenuActions.ExpTransferConfirmAttributes) { ConfirmAttributeAllocation(); return true; }
         return HandlePartyAction(a) || HandleFriendsAction(a) || HandlePlayerMenuAction(a);
     }

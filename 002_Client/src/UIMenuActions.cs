@@ -26,6 +26,8 @@ public static class UIMenuActions
     // "none" is the placeholder id MenuEngine never takes as confirm or cancel: an inert row.
     public const string Blank = "none";
     public const string AttributesNoop = "none";
+    // The back row of the friend manager and of the character sheet: it closes the menu.
+    public const string CloseMenuBack = "menu_close_back";
 
     public const string StartEmailFriendRequest = "fm_start_email_request";
     public const string RefreshManagedFriendLists = "fm_refresh_lists";

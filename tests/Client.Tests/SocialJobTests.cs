@@ -91,6 +91,11 @@ public class FriendsJobTest
         s.Push("O.mi|Dan");
         s.Said("O.ow");                                                         // a friend request
         s.Key("F");
+        s.Said("O.cv (friends), Show list");
+        s.Key("Up");
+        s.Said("Back, Back to the previous menu");
+        s.Key("Enter");                                                         // closes the manager
+        s.Key("F");
         Assert.Equal("O.cv (friends), Show list", s.Said("O.cv"));
         s.Key("Down");
         s.Key("Down");
@@ -158,8 +163,9 @@ public class FriendsJobTest
         s.Key("Down");
         s.Key("Down");
         s.Key("Enter");
+        s.Said("Friend: Bob, Send a message");
         s.Key("Enter");
-        s.Said("chat_target Bob");                                              // a message to Bob
+        Assert.EndsWith(" Bob", s.Said("Bob"));                                 // the chat box, to Bob
     }
 }
 
@@ -228,7 +234,8 @@ public class PlayerAndSheetJobTest
         s.Key("Escape");
         s.Key("Enter");
         s.Got("fx.ekmBob");
+        s.Said("Player, Bob");
         s.Key("Enter");
-        s.Said("chat_target Bob");                                              // whisper
+        Assert.EndsWith(" Bob", s.Said("Bob"));                                 // whisper: the chat box, to Bob
     }
 }
