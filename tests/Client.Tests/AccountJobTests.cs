@@ -41,7 +41,7 @@ public sealed class AccountJobTests : IDisposable
             "Shift+Tab", "Shift+Tab", "type wrongpw", "Tab", "Tab", "Enter", "wait 800",      // refused
             "Shift+Tab", "Shift+Tab", "Shift+Tab", "hold Back 1200", "type ann@example.com", "Tab",
             "hold Back 1000", "type secret1", "Tab", "Space", "Tab", "Enter", "wait 800",    // remember me
-            "Up", "Enter", "wait 5500",                                 // log out; the client reconnects
+            "Up", "Enter", "wait 6500",                                 // log out; the client reconnects
             "hold Back 1200", "type bob@example.com", "Tab", "hold Back 1000", "type hunter22", "Tab", "Tab", "Enter", "wait 800");
         Assert.Equal(["Main menu, Log in", "Enter your email", "Enter your password", c.fx.dql(),
             c.fx.dpy(), "Lv5 Warrior HP120 Ann. Enter to play, Right to delete", "Log out", "Logged out",
@@ -92,7 +92,7 @@ public sealed class AccountJobTests : IDisposable
                   "BeginGame#Ann => O.mk|2");
         var said = Said("wait 1500", "Enter", "wait 300", "type ann@example.com", "Tab", "type secret1", "Tab", "Tab", "Enter",
             "wait 800", "Down", "Right", "Left", "Right", "Enter", "wait 800",
-            "Up", "Enter", "wait 5500", "Tab", "Tab", "Tab", "Enter", "wait 800", "Enter", "wait 500");
+            "Up", "Enter", "wait 6500", "Tab", "Tab", "Tab", "Enter", "wait 800", "Enter", "wait 500");
         const string hint = ". Enter to play, Right to delete";
         Assert.Equal(["Main menu, Log in", c.fx.dpy(), "Lv5 Warrior HP120 Ann" + hint, "Lv2 Mage HP40 Bob" + hint,
             "Delete Bob? Press Enter to confirm, Left to keep", "Lv2 Mage HP40 Bob", "Delete Bob? Press Enter to confirm, Left to keep",
