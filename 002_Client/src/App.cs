@@ -111,6 +111,8 @@ public partial class App : Application
 		{
 			IsExiting = true;
 			KeyboardHook.Stop();
+			NetworkManager.Shutdown();
+			NetworkManager.Deinitialize();
 		};
 
 		// Held-key state is cleared on both focus gain and loss, so a key released while unfocused
