@@ -147,14 +147,25 @@ public class FriendsJobTest
         s.Key("Down");
         s.Said("No friend requests");                                           // answered
         s.Key("Up");
-        s.Key("Up");
+        s.Key("Enter");                                                         // add a friend by name
+        s.Key("wait 500");
+        s.Key("Enter");                                                         // no name: nothing is sent
+        s.Key("wait 500");
+        s.Key("Enter");
+        s.Key("wait 500");
+        s.Key("type Eve");
+        s.Key("wait 300");
+        s.Key("Enter");
+        Assert.Equal("FriendAdd|Eve", s.Got("FriendAdd"));
+        s.Said("Friend request sent to Eve");
+        s.Key("F");
         s.Key("Enter");
         s.Key("Down");
         s.Key("Enter");
         s.Said("O.cv (sent requests)");
         s.Key("Down");
         s.Key("Down");
-        s.Said("No requests waiting");
+        s.Said("Eve, offline");                                                 // not answered yet
         s.Key("Up");
         s.Key("Up");
         s.Key("Enter");
