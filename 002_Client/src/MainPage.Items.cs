@@ -1,3 +1,5 @@
+using Constants = Client.Utility.Constants;
+
 namespace Client;
 
 /// <summary>
@@ -7,11 +9,19 @@ namespace Client;
 public partial class MainPage
 {
     /// <summary>
-    /// A menu row's action when it belongs to an item menu: the item actions (inventory rows, use,
+    /// A menu row's action when it belongs to an item menu: the item actions (inventory and equipment rows, use,
     /// inspect, bind, hotkey, sell), the upgrade picker rows, the ground-loot rows and the shop rows.
     /// </summary>
     private bool HandleItemMenuAction(string actionId)
     {
+        // Worn items are listed only in the equipment rows: Enter there opens the item menu of the
+        // item under the slot cursor (its Unequip is reached nowhere else).
+        if (actionId == Constants.MENU_ACTION_EQUIP_MAIN || actionId == Constants.MENU_ACTION_EQUIP_EXTRA)
+        {
+            var worn = actionId == Constants.MENU_ACTION_EQUIP_MAIN ? GetSelectedMainEquipItem() : GetSelectedExtraEquipItem();
+            if (worn != null) OpenItemActionMenu(worn.SlotIndex);
+            return true;
+        }
         if (actionId.StartsWith(HotkeySelectPrefix)) { HandleInventoryExtraAction(actionId); return true; }
         if (actionId.StartsWith(SellDialogPrefix)) { SellInventoryItem(actionId); return true; }
         return HandleItemActionMenuClick(actionId) || HandleSlotCat(actionId) || HandleLootMenuAction(actionId) || HandleShopAction(actionId);
