@@ -56,6 +56,13 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
+    public void LoginWithoutAConnectionIsRefusedWithItsMessage()
+    {
+        var said = Said("wait 1500", "Enter", "wait 300", "type ann@example.com", "Tab", "type secret1", "Tab", "Tab", "Enter", "wait 300");
+        Assert.Equal(["Main menu, Log in", "Connect to the server first"], said);
+    }
+
+    [Fact]
     public void C8_RegisterWithCodeAndResendCooldownThenResetByCodeAndNewPassword()
     {
         run.Serve("register|carol@example.com|en => fx.dqe|2",
