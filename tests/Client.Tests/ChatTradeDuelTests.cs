@@ -94,8 +94,15 @@ public class ChatTradeDuelTests
         s.Push("fx.dqq|Eve|area again");
         s.Push("fx.dqo|Cat|room again");
         s.Silent();
-        s.Push("fx.dqp|Dan|party again");
-        s.Said("party again");
+        string tag = Guid.NewGuid().ToString("N")[..8];
+        s.Push("fx.dqp|Dan|party " + tag);
+        s.Said("party " + tag);
+
+        // Every line received lands in the character's log of the day.
+        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Client", "Client", "Data", "Logs", "chat", "ann", DateTime.Now.ToString("yyyyMMdd") + ".txt");
+        for (int i = 0; i < 30 && !(File.Exists(log) && File.ReadAllText(log).Contains("Dan]party " + tag)); i++) Thread.Sleep(100);
+        Assert.Contains("Dan]party " + tag, File.ReadAllText(log));
     }
 
     [Fact]
