@@ -89,7 +89,8 @@ public class FriendsJobTest
         s.Push("O.mb|Bob:O.vu,Cid:0");
         s.Push("O.mf|Eve");
         s.Push("O.mi|Dan");
-        s.Said("O.ow");                                                         // a friend request
+        s.Push("O.mi|Fay");
+        s.Said("O.ow");                                                         // two friend requests
         s.Key("F");
         s.Said("O.cv (friends), Show list");
         s.Key("Up");
@@ -145,7 +146,15 @@ public class FriendsJobTest
         s.Key("F");
         s.Key("Down");
         s.Key("Down");
-        s.Said("No friend requests");                                           // answered
+        s.Key("Enter");
+        s.Said("Friend: Fay, Accept the request");
+        s.Key("Down");
+        s.Key("Enter");
+        s.Got("FriendDecline|Fay");
+        s.Key("F");
+        s.Key("Down");
+        s.Key("Down");
+        s.Said("No friend requests");                                           // both answered
         s.Key("Up");
         s.Key("Enter");                                                         // add a friend by name
         s.Key("wait 500");
@@ -183,7 +192,7 @@ public class FriendsJobTest
 public class PlayerAndSheetJobTest
 {
     [Fact]
-    public void C28_PlayerMenuFromEntityAndListAndAttributePointsSent()
+    public void C28_PlayerMenuFromEntityAndListInviteBlockDisbandAndAttributePointsSent()
     {
         using var s = new WorldSession("fx.ekmBob => O.pa|Bob|0|0|x|y\n");
         s.Push("OBJECT_SEEN|Bob|player|x|0|10|12|0");
@@ -213,6 +222,15 @@ public class PlayerAndSheetJobTest
         s.Key("Down");
         s.Key("Enter");
         s.Got("fx.ddlBob|0|4");
+        s.Push("O.nv|Ann|0|4|Ann,100,120,map1,O.vu");                          // the party, Bob not in it yet
+        s.Sync();
+        s.Key("Enter");
+        s.Got("fx.ekmBob");
+        s.Said("Player, Bob");
+        s.Key("Down");
+        s.Key("Enter");                                                         // the leader invites
+        Assert.Equal("PartyInvite|Bob", s.Got("PartyInvite"));
+        s.Said("Party invitation sent");
         s.Key("Enter");
         s.Got("fx.ekmBob");
         s.Said("Player, Bob");
@@ -222,6 +240,16 @@ public class PlayerAndSheetJobTest
         s.Said("Block Bob?");
         s.Key("Enter");
         s.Got("FriendBlock|Bob");
+        s.Key("P");
+        for (int i = 0; i < 4; i++) s.Key("Down");
+        s.Key("Enter");
+        s.Said("O.cal, fx.bud");                                                // the leader disbands
+        s.Key("Enter");
+        s.Got("fx.dcv");
+        s.Push("O.nw");
+        s.Said("O.nb");
+        s.Said("O.cy, fx.dbg");
+        s.Key("P");
         s.Key("Shift+C");                                                       // the character sheet, 3 points
         s.Said("O.bg, Name Ann (Class_warrior)");
         for (int i = 0; i < 3; i++) s.Key("Up");
