@@ -108,7 +108,8 @@ public static class fx
     public static string cad() => Client.Scripts.Loc.TypePlayer;
     public static string cae() => "fx.cae";
     public static string caf() => "fx.caf";
-    public static string cag() => "fx.cag";
+    /// <summary>Forced: MainPage.3.xaml.cs sends a focused entity of this type through ago to WalkToAndInteract, whose InteractWith acts on EntityType.Npc ("npc").</summary>
+    public static string cag() => "npc";
     public static string cav() => "fx.cav";
     public static string cay() => "fx.cay";
     public static string cba() => "fx.cba";
