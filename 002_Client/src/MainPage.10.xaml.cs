@@ -789,8 +789,9 @@ public partial class MainPage : ContentPage
     bool TryHandleGlobalKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e, bool isAnyEntryActive)
     {
         // The update and account-creation panels are skipped so that their own handlers in
-        // MainPage_KeyDown get the key.
-        if (!isAnyEntryActive && !(pnlUpdate?.IsVisible ?? false) && !(pnlAccountCreate?.IsVisible ?? false))
+        // MainPage_KeyDown get the key, and so is the text prompt, whose buttons take their keys
+        // there too (Tab and Enter on them must not reach the menu behind it).
+        if (!isAnyEntryActive && !(pnlUpdate?.IsVisible ?? false) && !(pnlAccountCreate?.IsVisible ?? false) && !TextInputOverlay.IsVisible)
         {
             bool shift = GetAsyncKeyState(0x10) < 0;
             bool ctrl = GetAsyncKeyState(0x11) < 0;

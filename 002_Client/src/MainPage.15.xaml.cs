@@ -1309,6 +1309,7 @@ public partial class MainPage : ContentPage
         };
         CustomInputEntry.Completed += OnCustomInputCompleted;
         CustomInputEntry.TextChanged += OnTextInputActivity;
+        CustomInputEntry.TextChanged += OnEntryTextChanged;
         Grid.SetRow(CustomInputEntry, 2);
         customInputGrid.Children.Add(CustomInputEntry);
         var customInputButtonGrid = new Grid

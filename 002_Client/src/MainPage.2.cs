@@ -55,9 +55,9 @@ namespace Client
             {
                 string template = LangManager.Get(parts[1]);
                 string announcement;
-                // A bracketed result means the key has no translation, so the raw arguments are
-                // joined and read instead.
-                if (template.StartsWith(GameProtocol.BRACKET_OPEN) && template.EndsWith(GameProtocol.BRACKET_CLOSE))
+                // The key itself coming back means it has no translation (LangManager.Get), so the
+                // raw arguments are joined and read instead.
+                if (template == parts[1])
                 {
                     announcement = string.Join(GameProtocol.SEP_SPACE, parts.Skip(1));
                 }

@@ -18,6 +18,7 @@ public partial class MainPage
             handler(this);
             return;
         }
+        if (HandleNoticeMenuAction(actionId)) return;
 
         // The id is upper-cased before matching, so the MENU_ACTION constants must be upper-case
         // to be reached. Unknown ids do nothing.

@@ -142,7 +142,7 @@ public partial class MainPage : ContentPage
         else
         {
             menu.AddItem(
-                string.Format(LangManager.Get(LS.RankingsUserRow), _rankingsType, RankingTitle(_rankingsValue), _rankingsName, _rankingsEntries.Count, _rankingsGuildRank),
+                string.Format(LangManager.Get(LS.RankingsUserRow), _rankingsValue, RankingTitle(_rankingsType), _rankingsName, _rankingsEntries.Count, _rankingsGuildRank),
                 "", MenuAction.NoAction);
             menu.AddItem(LangManager.Get(LS.RankingsTop10Entries), "", MenuAction.OpenMarket);
             foreach (var (name, online, permissions) in _rankingsEntries)
@@ -158,7 +158,7 @@ public partial class MainPage : ContentPage
             if (IsGuildLeader())
             {
                 if (_rankingsGuildName.Length > 0)
-                    menu.AddItem(string.Format(LangManager.Get(LS.RankingsGuildTitle), _rankingsGuildName, _rankingsGuildFounded.ToString(Culture.InvariantDate)), "", MenuAction.NoAction);
+                    menu.AddItem(string.Format(LangManager.Get(LS.RankingsGuildTitle), _rankingsGuildName, DateTimeOffset.FromUnixTimeSeconds(_rankingsGuildFounded).ToLocalTime().ToString(Culture.InvariantDate)), "", MenuAction.NoAction);
                 else
                     menu.AddItem(LangManager.Get(LS.RankingsNotGuilded), "", MenuAction.NoAction);
                 if (_rickandomEntries.Count > 0)
@@ -193,13 +193,13 @@ public partial class MainPage : ContentPage
             LangManager.Get(LS.GuildPromptInfo),
             "",
             false,
-            _ => { },
+            text => HandleNetworkActionPrefixed(action + PacketOps.PartDelim + text.Trim()),
             maxLength: int.MaxValue);
     }
 
     private void OpenGuildRequestMenu(string characterName)
     {
-        var menu = new GameMenu(string.Format(LangManager.Get(LS.GuildRequestTitle), _rankingsGuildName, _rankingsGuildFounded.ToString(Culture.InvariantDate)));
+        var menu = new GameMenu(string.Format(LangManager.Get(LS.GuildRequestTitle), _rankingsGuildName, DateTimeOffset.FromUnixTimeSeconds(_rankingsGuildFounded).ToLocalTime().ToString(Culture.InvariantDate)));
         menu.AddItem(LangManager.Get(LS.MenuYes), "", MenuAction.GuildRequestAcceptPrefix + characterName);
         menu.AddItem(LangManager.Get(LS.MenuNo), "", MenuAction.OpenCitizenMenu);
         ShowMenuInternal(menu, selectBest: true, announceMenu: true);
@@ -255,7 +255,7 @@ public partial class MainPage : ContentPage
                 OpenRankingsMenu(false);
                 return true;
             case MenuAction.GuildInvite when parts.Length >= 2:
-                var menu = new GameMenu(string.Format(LangManager.Get(LS.GuildInviteConfirm), parts[1], _rankingsType));
+                var menu = new GameMenu(string.Format(LangManager.Get(LS.GuildInviteConfirm), parts[1], _rankingsGuildName));
                 menu.AddItem(LangManager.Get(LS.MenuYes), "", MenuAction.GuildInviteSendPrefix + parts[1]);
                 menu.AddItem(LangManager.Get(LS.MenuNo), "", MenuAction.OpenCitizenMenu);
                 ShowMenuInternal(menu, selectBest: true, announceMenu: true);
