@@ -9,14 +9,14 @@ public partial class MainPage
 {
     /// <summary>
     /// The scan keys are InputManager's own action names (ScanDirection compares them). Enter acts
-    /// on the focused entity, Shift+X walks up to it, Space attacks it, Home toggles the beacon, End
+    /// on the focused entity (with none focused it talks to the nearest NPC), Shift+X walks up to it, Space attacks it, Home toggles the beacon, End
     /// the target speech, Tab opens the skills menu; F1–F12 and the number row use their hotkeys
     /// (F1..F12, N1..N10: the names AssignHotkey gives). Shift+C opens the character sheet.
     /// </summary>
     private void HandleWorldAction(string action)
     {
         if (action == c.fx.bxl() || action == c.fx.bxm() || action == c.fx.bxn() || action == c.fx.bxo()) ScanDirection(action);
-        else if (action == "Confirm") InteractWithFocusedEntity();
+        else if (action == "Confirm") { if (st == null) PlayerController.InteractWithNPC(); else InteractWithFocusedEntity(); }
         else if (action == "ActionShiftX") { if (st != null) ApproachEntity(st); }
         else if (action == "ActionSpace") DoAttack();
         else if (action == "ActionHome") ToggleEntityNavigation();
