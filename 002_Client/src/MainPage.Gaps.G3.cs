@@ -120,7 +120,11 @@ public partial class MainPage
         AddToChatInputHistory(text);
         SendChatText(text, aft.Text ?? string.Empty);
     }
-    private void ShowWhisperChat(string mode, string target) => OpenChatInput(mode, target);
+    // A whisper to the target (OpenChatInput's private form "!target "), whatever the tab (mode);
+    // opened 100 ms later, as ShowTextInput focuses its entry, so the release of the Enter that
+    // chose it does not complete the box at once.
+    private void ShowWhisperChat(string mode, string target) =>
+        Task.Delay(100).ContinueWith(_ => MainThread.BeginInvokeOnMainThread(() => OpenChatInput(Strings.PrivateChannel, target)));
     private void AnnounceChat(ChatMessage message, string line) => AnnounceChatLine(message, line);
     private void MarkSystemChannelUnread() => _unreadChannels.Add("System");
 

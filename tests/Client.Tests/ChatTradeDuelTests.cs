@@ -62,6 +62,15 @@ public class ChatTradeDuelTests
         s.Said("meet at the gate, 3 of 4");
         s.Key("Enter");
         Assert.Equal("gu -meet at the gate", s.Got("gu "));
+
+        // The player menu's whisper row whispers whatever the channel.
+        s.Push("O.pa|Bob|0|0|x|y");
+        s.Said("Player, Bob");
+        s.Key("Enter");
+        s.Said("Chat Bob");
+        s.Key("type hi");
+        s.Key("Enter");
+        Assert.Equal("fw Bob", s.Got("fw "));
     }
 
     [Fact]
