@@ -8,7 +8,7 @@ public static class fx
 {
     public static string bnq() => "fx.bnq";
     public static string boa() => "fx.boa";
-    /// <summary>Forced: MainPage.7.xaml.cs `a.Replace(c.fx.dcc(), c.fx.bpn())` and MainPage.13.xaml.cs `.Replace(c.fx.bnq(), c.fx.bpn())` strip a part with it: empty.</summary>
+    /// <summary>Forced: MainPage.7.xaml.cs opens a new party's settings with `ShowPartySettingsMenu(c.fx.bpn(), false)`, which titles it by `string.IsNullOrEmpty(a)`; `a.Replace(c.fx.dcc(), c.fx.bpn())` (MainPage.7) and `.Replace(c.fx.bnq(), c.fx.bpn())` (MainPage.13) strip a part with it: empty.</summary>
     public static string bpn() => "";
     public static string bpo() => "fx.bpo";
     public static string bqd() => "fx.bqd";
@@ -40,24 +40,24 @@ public static class fx
     public static string bvx() => "fx.bvx";
     /// <summary>Forced: the party menus' ToggleAction (MainPage.7.xaml.cs) must be the action ToggleUI gets for the party key, InputManager.GetUIAction's "Cancel" (P), for that key to close them (IsActiveExclusiveMenu).</summary>
     public static string bws() => "Cancel";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftI").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftI" with the same default key: `GetBindingKeyName(fx.bwt(), 65609)`, Shift+I).</summary>
     public static string bwt() => "ActionShiftI";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceSelf").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceSelf" with the same default key: `GetBindingKeyName(fx.bwu(), 73)`, I).</summary>
     public static string bwu() => "GlanceSelf";
     public static string bwv() => "fx.bwv";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionU").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionU" with the same default key: `GetBindingKeyName(fx.bww(), 85)`, U).</summary>
     public static string bww() => "ActionU";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Map").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Map" with the same default key: `GetBindingKeyName(fx.bwz(), 77)`, M).</summary>
     public static string bwz() => "Map";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Mail").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Mail" with the same default key: `GetBindingKeyName(fx.bxa(), 84)`, T).</summary>
     public static string bxa() => "Mail";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveUp").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveUp" with the same default key: `GetBindingKeyName(fx.bxb(), 87)`, W).</summary>
     public static string bxb() => "MoveUp";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveDown").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveDown" with the same default key: `GetBindingKeyName(fx.bxc(), 83)`, S).</summary>
     public static string bxc() => "MoveDown";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveLeft").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveLeft" with the same default key: `GetBindingKeyName(fx.bxd(), 65)`, A).</summary>
     public static string bxd() => "MoveLeft";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveRight").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveRight" with the same default key: `GetBindingKeyName(fx.bxe(), 68)`, D).</summary>
     public static string bxe() => "MoveRight";
     public static string bxf() => "fx.bxf";
     public static string bxg() => "fx.bxg";
@@ -65,28 +65,28 @@ public static class fx
     public static string bxi() => "fx.bxi";
     public static string bxj() => "fx.bxj";
     public static string bxk() => "fx.bxk";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceOther").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceOther" with the same default key: `GetBindingKeyName(fx.bxl(), 79)`, O).</summary>
     public static string bxl() => "GlanceOther";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionL").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionL" with the same default key: `GetBindingKeyName(fx.bxm(), 76)`, L).</summary>
     public static string bxm() => "ActionL";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionK").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionK" with the same default key: `GetBindingKeyName(fx.bxn(), 75)`, K).</summary>
     public static string bxn() => "ActionK";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionOem1").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionOem1" with the same default key: `GetBindingKeyName(fx.bxo(), 186)`, ;).</summary>
     public static string bxo() => "ActionOem1";
     public static string bxt() => "fx.bxt";
     public static string bxu() => "fx.bxu";
     public static string bxv() => "fx.bxv";
     public static string bxw() => "fx.bxw";
     public static string bxx() => "fx.bxx";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Terrain").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Terrain" with the same default key: `GetBindingKeyName(fx.bxy(), 67)`, C).</summary>
     public static string bxy() => "Terrain";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailDown").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailDown" with the same default key: `GetBindingKeyName(fx.bxz(), 86)`, V).</summary>
     public static string bxz() => "DetailDown";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailUp").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailUp" with the same default key: `GetBindingKeyName(fx.bya(), 82)`, R).</summary>
     public static string bya() => "DetailUp";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftA").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftA" with the same default key: `GetBindingKeyName(fx.byi(), 65601)`, Shift+A).</summary>
     public static string byi() => "ActionShiftA";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftD").</summary>
+    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftD" with the same default key: `GetBindingKeyName(fx.byj(), 65604)`, Shift+D).</summary>
     public static string byj() => "ActionShiftD";
     public static string bza() => "fx.bza";
     public static string bzk() => "fx.bzk";
@@ -482,7 +482,7 @@ public static class fx
     public static string eug() => "fx.eug";
     public static string euh() => "fx.euh";
     public static string eui() => "fx.eui";
-    /// <summary>Forced: NetworkManager.cs:322 hands listeners `c.fx.euj() + code`; every message they get is `type|fields` (NetworkManager.DispatchMessage takes the type before the first '|'), so the code must follow a '|'.</summary>
+    /// <summary>Forced: NetworkManager.cs `messageReceived?.Invoke(c.fx.euj() + code)` hands listeners the code after it; every message they get is `type|fields` (NetworkManager.DispatchMessage takes the type before the first '|'), so the code must follow a '|'.</summary>
     public static string euj() => "fx.euj" + bqn();
     public static string euk() => "fx.euk";
     public static string eul() => "fx.eul";
@@ -652,7 +652,7 @@ public static class fx
     public static string faw() => "fx.faw";
     public static string fax() => "fx.fax";
     public static string fay() => "fx.fay";
-    /// <summary>Forced: PlayerController.cs:725 `LangManager.Get(c.fx.fay()) != c.fx.faz()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: PlayerController.cs `LangManager.Get(c.fx.fay()) != c.fx.faz()`: the marker of a missing key is the key itself.</summary>
     public static string faz() => fay();
     public static string fba() => "fx.fba";
     public static string fbb() => "fx.fbb";
