@@ -147,28 +147,9 @@ public partial class MainPage
     /// <summary>The new-password menu's submit: SubmitNewPasswordForm on the menu's fields.</summary>
     private void ExecuteNewPassSubmit()
     {
-        if (!NetworkManager.IsConnected) {
-            AudioManager.Play2D(SoundPaths.Error, 1f, false, SoundGroup.Sfx);
-            ScreenReader.Announce(LangManager.Get("error_connection_required"));
-            return;
-        }
-        if (string.IsNullOrWhiteSpace(_newPassPhase1)) {
-            return;
-        }
-        if (_newPassPhase1.Length < 6) {
-            AudioManager.Play2D(SoundPaths.Error, 1f, false, SoundGroup.Sfx);
-            ScreenReader.Announce(LangManager.Get("error_password_too_short"));
-            return;
-        }
-        if (_newPassPhase1 != _newPassPhase2) {
-            AudioManager.Play2D(SoundPaths.Error, 1f, false, SoundGroup.Sfx);
-            ScreenReader.Announce(LangManager.Get("error_password_mismatch"));
-            return;
-        }
-
-        _recentClientRequests.Clear();
-        AudioManager.Play2D(SoundPaths.Bell, 1f, false, SoundGroup.Sfx);
-        NetworkManager.SendPacket(AppConstants.ActionNewPassword + _pendingEmail + AppConstants.PacketSeparator + _newPassPhase1 + AppConstants.PacketSeparator + _verifiedResetOtp, 0, true);
+        if (FindByName(AppConstants.AuthNewPassPhase1Entry) is Microsoft.Maui.Controls.Entry first) first.Text = _newPassPhase1;
+        if (FindByName(AppConstants.AuthNewPassPhase2Entry) is Microsoft.Maui.Controls.Entry second) second.Text = _newPassPhase2;
+        SubmitNewPasswordForm();
     }
 
     // ── MainPage.5: login, character selection and creation ─────────────────
@@ -220,6 +201,7 @@ public partial class MainPage
         // MainPage.4's account menus, and MainPage.5's creation menus while a character is made.
         if (ExecuteCustomAction(actionId)) return;
         if (acy) { HandleSelectionMenuAction(actionId); return; }
+        if (HandleOptionsMenuAction(actionId)) return;
         if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId) && !HandleExchangeMenuAction(actionId)) OnMenuItemClicked(actionId);
     }
 

@@ -117,7 +117,7 @@ public static class fx
     public static string cbd() => "fx.cbd";
     public static string cbf() => "fx.cbf";
     public static string cbg() => "fx.cbg";
-    /// <summary>Forced: PlayerController.cs SendPosition `PosX.ToString(c.fx.cbx(), CultureInfo.InvariantCulture)` puts the position in the position packet: a numeric format.</summary>
+    /// <summary>Forced: PlayerController.cs SendPosition `PosX.ToString(c.fx.cbx(), CultureInfo.InvariantCulture)` puts the position in the position packet: a numeric format (its digits are a choice, not the hidden text).</summary>
     public static string cbx() => "0.##";
     public static string ccz() => "fx.ccz";
     public static string cdf() => "fx.cdf";
