@@ -45,7 +45,7 @@ namespace Client
             // Each action gets its own preferences key, e.g. "KeyBinding_Map". An action with no
             // stored value falls back to the caller's default, so every call site must pass the
             // same default for an action.
-            string key = KeyPrefix + actionId;
+            string key = KeyPrefix + BindingId(actionId);
             return Preferences.Default.Get<int>(key, defaultCombined);
         }
 
@@ -54,9 +54,25 @@ namespace Client
         /// </summary>
         public static void SetCombinedBinding(string actionId, int combinedValue)
         {
-            string key = KeyPrefix + actionId;
+            string key = KeyPrefix + BindingId(actionId);
             Preferences.Default.Set<int>(key, combinedValue);
         }
+
+        // The controls menu (MainPage.8) names the actions move_up, party, …; a binding is stored
+        // under the name this class reads it by (same default key on both sides).
+        private static readonly Dictionary<string, string> MenuActionIds = new()
+        {
+            ["move_up"] = "MoveUp", ["move_down"] = "MoveDown", ["move_left"] = "MoveLeft", ["move_right"] = "MoveRight",
+            ["account"] = "GlanceOther", ["assets"] = "ActionL", ["skills"] = "ActionK", ["quick_menu"] = "ActionOem1",
+            ["map"] = "Map", ["turn_left"] = "ActionShiftA", ["turn_right"] = "ActionShiftD", ["turn_back"] = "ActionShiftS",
+            ["camera_left"] = "Terrain", ["camera_right"] = "DetailDown", ["rank"] = "DetailUp", ["rank_list"] = "ActionShiftR",
+            ["help"] = "ActionH", ["inventory"] = "GlanceSelf", ["equipment"] = "ActionShiftI", ["friends"] = "Friendlist",
+            ["guild"] = "Rafflebox", ["store"] = "ActionU", ["gift_shop"] = "ActionShiftU", ["party"] = "Cancel",
+            ["target"] = "Mail", ["target_list"] = "ActionShiftT", ["chat"] = "ActionTab", ["backpack"] = "ActionB",
+        };
+
+        /// <summary>The name a binding is stored under: the menu's names map to this class's.</summary>
+        public static string BindingId(string actionId) => MenuActionIds.TryGetValue(actionId, out var id) ? id : actionId;
 
         /// <summary>
         /// Get a display-friendly name for a combined key code, e.g. "Ctrl+E".
@@ -118,7 +134,7 @@ namespace Client
                 VirtualKey.NumberPad9 => "Num+9",
                 VirtualKey.Insert     => "Ins",
                 VirtualKey.Delete     => "Del",
-                VirtualKey.Back       => "Borrar",
+                VirtualKey.Back       => "Backspace",
                 _                     => vkKey.ToString()
             };
 

@@ -798,7 +798,8 @@ public partial class MainPage : ContentPage
             bool alt = GetAsyncKeyState(0x12) < 0;
 
             // WasKeyDown is true for auto-repeat, and it is passed on as isRepeat.
-            if (ProcessNonEntryKey(PhysicalKeys.FromEvent(e), e.KeyStatus.WasKeyDown, shift, ctrl, alt))
+            // While a key is being recorded (the controls menu) it goes to InputManager, not the menu.
+            if (string.IsNullOrEmpty(InputManager.RecordingAction) && ProcessNonEntryKey(PhysicalKeys.FromEvent(e), e.KeyStatus.WasKeyDown, shift, ctrl, alt))
             {
                 e.Handled = true;
                 return true;

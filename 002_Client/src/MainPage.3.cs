@@ -110,7 +110,7 @@ namespace Client
             if (HandleQuestAction(action)) return;
             if (HandlePartyAction(action)) return;
             
-            if (action == CultureKeys.EscMenuResume) { OpenEscapeMenu(); return; }
+            if (action == CultureKeys.EscMenuResume) { CloseGameMenu(true); return; }
             if (action == CultureKeys.BtnPlay) { AudioManager.Play2D(SfxPlay, 1f, false, SoundGroup.Sfx); return; }
             if (action == CultureKeys.EscMenuMainMenu)
             {

@@ -417,6 +417,8 @@ public partial class MainPage
 
         menu.AddItem(LangManager.Get("opt_reset_all"), LangManager.Get("tip_recommended"), "ActionResetAllBindings");
         menu.AddItem(LangManager.Get("opt_back"), LangManager.Get("tip_back"), "menu_options");
+        // Escape goes back too (GetBackAction would take the turn_back row for its "_back" suffix).
+        menu.CancelActionId = "menu_options";
         ShowMenu(menu, animate: !reset, push: true);
 
         if (vm != null)
@@ -485,7 +487,7 @@ public partial class MainPage
             "store", "gift_shop", "party", "target", "target_list", "chat", "backpack"
         })
         {
-            Microsoft.Maui.Storage.Preferences.Default.Remove("KeyBinding_" + action);
+            Microsoft.Maui.Storage.Preferences.Default.Remove("KeyBinding_" + InputManager.BindingId(action));
         }
 
         // Ability bindings are stored under the same "KeyBinding_" prefix and are cleared here as

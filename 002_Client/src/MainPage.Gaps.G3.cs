@@ -467,7 +467,7 @@ public partial class MainPage
     private void SetFriendsMenuVisible(bool visible) => SetMenuVisible(visible, () => ShowFriendManagerMenu());
     private void SetShopMenuVisible(bool visible) => SetMenuVisible(visible, null);
     private void SetHouseMenuVisible(bool visible) => SetMenuVisible(visible, null);
-    private void SetSettingsMenuVisible(bool visible) => SetMenuVisible(visible, () => ShowOptionsMenu(false));
+    private void SetSettingsMenuVisible(bool visible) => SetMenuVisible(visible, OpenOptionsMenu);
     private void SetMarketMenuVisible(bool visible) => SetMenuVisible(visible, () => HandleBoardAction(MenuAction.OpenMarket));
 
     /// <summary>The warm-up overlay doubles as the loading screen.</summary>
@@ -499,10 +499,10 @@ public partial class MainPage
     }
 
     private void FocusChatEntry() => _chatEntry.Focus();
-    private void ConfirmLanguageSelection() => ApplySelectedLanguage();
+    private void ConfirmLanguageSelection() { ApplySelectedLanguage(); SaveUserConfig(); }
     private void ExitLanguageSelection() => _isChoosingLanguage = false;
     private void UpdateNavigationState() => UpdateUIFocusTabStops();
-    private void OpenSettingsMenu(bool fromGame) => ShowOptionsMenu(fromGame);
+    private void OpenSettingsMenu(bool fromGame) => OpenOptionsMenu();
     private void RefreshMenuTexts(bool announce, object? sender)
     {
         ApplyMainMenuTexts();

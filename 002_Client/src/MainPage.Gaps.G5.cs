@@ -89,11 +89,15 @@ public partial class MainPage
     private void ajh() => Refresh();
 
     // ---- Options, chat flags and key bindings (MainPage.8; chat flags read by MainPage.11) ----
-    private bool wr;                                               // chat timestamps
-    private bool ws = true, wt = true, wu = true, wv = true, ww = true, wx = true;   // channel sounds
-    private bool wy = true, wz = true, xa = true, xb = true, xc = true, xd = true;   // channel speech
-    private bool xg, xh, ud;
-    private bool aam = true;                                       // voices (MainPage.13 PlayVoice)
+    // Each starts from the preference MainPage.8's toggle writes.
+    private bool wr = Pref("chat_filter_online", false);          // chat timestamps
+    private bool ws = Pref("chat_filter_room"), wt = Pref("chat_filter_pvp"), wu = Pref("chat_filter_duel"),
+        wv = Pref("chat_filter_clan"), ww = Pref("chat_filter_khun"), wx = Pref("chat_filter_group");   // channel sounds
+    private bool wy = Pref("chat_tab_private"), wz = Pref("chat_tab_kingdom"), xa = Pref("chat_tab_alliance"),
+        xb = Pref("chat_tab_world"), xc = Pref("chat_tab_hunt"), xd = Pref("chat_quick_access");        // channel speech
+    private bool xg = Pref("use_mask_files", false), xh = Pref("opt_reduce_particles", false), ud = Pref("use_7_skill_pointer_mode", false);
+    private bool aam = Pref("use_wide_distance");                  // voices (MainPage.13 PlayVoice)
+    private static bool Pref(string name, bool fallback = true) => Microsoft.Maui.Storage.Preferences.Default.Get(name, fallback);
     private string sd = string.Empty;                              // quest line of the player menu
     private bool tn, to;                                           // reply / clan rows of the player menu
 

@@ -390,12 +390,17 @@ public partial class MainPage
     }
 
     private void OpenLevelUpMenu(bool isReload) => ShowExpMenu(isReload);
-    private void OpenGameOptionsMenu(bool preserveIndex) => ShowMainOptionsMenu(!preserveIndex);
+    private void OpenGameOptionsMenu(bool preserveIndex) => OpenOptionsMenu();
     private void OpenWorldMapMenu(bool preserveIndex) => OpenMapNavigationMenu(preserveIndex);
     private void ReturnToTitle(bool announce) => OpenMainMenu(announce);
-    private void ShowLogoutDelayOverlay(bool silent)
+    /// <summary>The quit request goes out first; a moment later the session ends (logout) on the title screen.</summary>
+    private async void ShowLogoutDelayOverlay(bool silent)
     {
         if (!silent) ScreenReader.Announce(LangManager.Get("logout_in_progress"));
+        await Task.Delay(1000);
+        CloseGameMenu(false);
+        OnLogoutButtonClickedAction();
+        ShowTitleScreen(null);
     }
     // The client has no cash shop screen.
     private void OpenCashShop()

@@ -42,7 +42,7 @@ public partial class MainPage
 
             case Constants.MENU_ACTION_LOGOUT:
                 // Logout sends the quit request reliably before the delay overlay is shown; the
-                // client does not leave until the server answers.
+                // overlay ends the session a moment later, once the request has gone out.
                 NetworkManager.SendPacket(PacketHelper.CreateQuitRequestString(), 0, true);
                 ShowLogoutDelayOverlay(false);
                 break;

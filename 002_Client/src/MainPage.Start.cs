@@ -9,6 +9,8 @@ public partial class MainPage
 {
     public MainPage()
     {
+        // The language the options menu saved (SaveUserConfig).
+        LangManager.CurrentLang = Microsoft.Maui.Storage.Preferences.Default.Get("language", LangManager.CurrentLang);
         InitializeComponent();
         Instance = this;
 
