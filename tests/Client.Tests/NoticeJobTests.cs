@@ -200,6 +200,26 @@ public class NoticeJobTests
     }
 
     [Fact]
+    public void ThePlayerMenusGuildRowInvitesToTheGuild()
+    {
+        // The character info the server sends for Bob allows a guild invite (field 10).
+        using var s = new WorldSession("fx.ekmBob => O.pa|Bob|0|0|x|y|a|b|c|d|O.vu");
+        s.Push("GUILD_INFO|level|12|Ann|3|Wolves|1700000000|Ann|Ann,1,|");
+        s.Push("OBJECT_SEEN|Bob|player|x|0|10|12|0");
+        s.Sync();
+        s.Key("O");
+        s.Said("Bob");
+        s.Key("Enter");
+        s.Said("Player, Bob");
+        Press(s, "Up", 5);
+        s.Said("Invite to guild");
+        s.Key("Enter");
+        s.Said("Invite Bob to Wolves?");
+        s.Key("Enter");
+        Assert.Equal("GUILD_INVITE|Bob", s.Got("GUILD_INVITE"));
+    }
+
+    [Fact]
     public void LeaderRowsAnswerRequestsAndTheBoardDeletesOwnPosts()
     {
         using var s = new WorldSession(Guild);
