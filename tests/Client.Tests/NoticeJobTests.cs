@@ -319,5 +319,21 @@ public class NoticeJobTests
         s.Said("fx.eek");
     }
 
+    [Fact]
+    public void InteractingWithAPetDescribesItFromTheStatusReplyWhenItIsOwn()
+    {
+        using var s = new WorldSession("fx.cic => " + PetStatus);
+        s.Push("OBJECT_SEEN|fxbztRex@Ann|player|x|0|10|12|0");
+        s.Sync();
+        s.Key("O");
+        s.Said("Rex");
+        s.Key("Enter");
+        s.Got("fx.cic");
+        s.Said("fx.edk");
+        // The describe reply opens no menu: Down stays in the game and walks.
+        s.Key("Down");
+        s.Got("fx.fax");
+    }
+
     private static string Local(long unix) => DateTimeOffset.FromUnixTimeSeconds(unix).ToLocalTime().ToString("HH:mm");
 }
