@@ -64,7 +64,8 @@ public sealed class OptionsJobTests : IDisposable
             "Escape", "wait 300", "Down", "Enter", "wait 300", "Escape", "wait 300",   // rules, back
             "Down", "Down", "Down", "Enter", "wait 2000",                      // back to title
             "Down", "Down", "Down", "Down", "Down", "Enter", "wait 20000"]);    // exit
-        var after = said.SkipWhile(s => !s.StartsWith("map_map1")).Skip(1).ToList();
+        // In the world (the zone and the greeting may come in either order).
+        var after = said.SkipWhile(s => s != "Press F1 for help").Skip(1).Where(s => s != "Floor" && s != "map_map1").ToList();
         Assert.Equal(["menu_title_esc, Resume", "10, 10, 0, Floor, map_map1", "menu_title_esc, Resume", "10, 10, 0, Floor, map_map1",
             "menu_title_esc, Resume", "Rules", "Rules, Be kind to other players", "menu_title_esc, Resume",
             "Rules", "Contact the developers", "Back to title", "Logging out", "9 seconds left", "Logged out", "Main menu, Log in"], after.Take(15));
