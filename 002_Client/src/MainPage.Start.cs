@@ -18,6 +18,7 @@ public partial class MainPage
         NetworkManager.OnMessageReceived += m => MainThread.BeginInvokeOnMainThread(() => ajh(m));
         // Game-mode actions (InputManager's bindings) go to the page's action handler.
         InputManager.OnActionKeyPressed += HandleAction;
+        InputManager.OnActionKeyPressed += (s, action) => HandleVolumeAction(action);
         // Keys arrive at the native window content: presses to the page router, releases to the
         // game-mode release handler. The content exists once the page has its platform handler.
         HandlerChanged += (s, e) =>

@@ -32,9 +32,9 @@ public sealed class OptionsJobTests : IDisposable
             "Down", "Enter", .. Enumerable.Repeat("Down", 7), "Left", "Escape",      // speech for room chat off
             "Down", "Down", "Down", "Down", "Enter", .. Enumerable.Repeat("Down", 12),
             "Enter", "N", "wait 300", "Down", "Enter", "N", "wait 300",              // Position -> N; Facing -> N refused
-            "Escape", "Escape", "Escape", "wait 300", "W", "wait 500", "N", "wait 300"]);
+            "Escape", "Escape", "Escape", "wait 300", "W", "wait 500", "N", "wait 300", "Shift+F5", "wait 300"]);   // music 94%
         Assert.Contains("95 percent", said);
-        Assert.Contains("\"MusicVolume\":\"0.95\"", File.ReadAllText(Path.Combine(run.AppRoot, "Settings", "preferences.dat")));
+        Assert.Contains("\"MusicVolume\":\"0.94\"", File.ReadAllText(Path.Combine(run.AppRoot, "Settings", "preferences.dat")));
         Assert.Contains(said, s => s.StartsWith("Bob"));
         Assert.Contains("Speech for room chat - off", said);
         Assert.Contains("Key saved", said);

@@ -59,12 +59,13 @@ public static class fx
     public static string bxd() => "MoveLeft";
     /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveRight" with the same default key: `GetBindingKeyName(fx.bxe(), 68)`, D).</summary>
     public static string bxe() => "MoveRight";
-    public static string bxf() => "fx.bxf";
-    public static string bxg() => "fx.bxg";
-    public static string bxh() => "fx.bxh";
-    public static string bxi() => "fx.bxi";
-    public static string bxj() => "fx.bxj";
-    public static string bxk() => "fx.bxk";
+    /// <summary>Forced: bxf..bxk are action ids MainPage.14.xaml.cs HandleVolumeAction compares with the game actions InputManager raises; its six steps (music, ambience, sfx down/up by 1 %) are the six Shift+F5..F10 actions, the one family InputManager repeats while held (CheckShiftConvertibleAction).</summary>
+    public static string bxf() => "ActionShiftF5";
+    public static string bxg() => "ActionShiftF6";
+    public static string bxh() => "ActionShiftF7";
+    public static string bxi() => "ActionShiftF8";
+    public static string bxj() => "ActionShiftF9";
+    public static string bxk() => "ActionShiftF10";
     /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceOther" with the same default key: `GetBindingKeyName(fx.bxl(), 79)`, O).</summary>
     public static string bxl() => "GlanceOther";
     /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionL" with the same default key: `GetBindingKeyName(fx.bxm(), 76)`, L).</summary>
