@@ -108,8 +108,7 @@ public class ChatTradeDuelTests
         s.Said("party " + tag);
 
         // Every line received lands in the character's log of the day.
-        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Client", "Client", "Data", "Logs", "chat", "ann", DateTime.Now.ToString("yyyyMMdd") + ".txt");
+        string log = Path.Combine(s.AppDataDirectory, "Logs", "chat", "ann", DateTime.Now.ToString("yyyyMMdd") + ".txt");
         for (int i = 0; i < 30 && !(File.Exists(log) && File.ReadAllText(log).Contains("Dan]party " + tag)); i++) Thread.Sleep(100);
         Assert.Contains("Dan]party " + tag, File.ReadAllText(log));
     }

@@ -10,7 +10,8 @@ namespace Client.Tests;
 /// config.json of its own points it at the server's free port). Keys go to the host's stdin, server
 /// pushes to the server's stdin; what the host prints (`say:` lines) and what the server receives
 /// (`< ` lines) are waited for. Enter plays the first character of the list the server sends, so a
-/// session starts in the world on map1 (40×40 walkable, a warp "gate"), at (10,10) facing +Y.
+/// session starts in the world on map1 (40×40 walkable, a warp "gate"), at (10,10) facing +Y. The
+/// user's data folder (XDG_DATA_HOME) is the session's own, so no preference or log outlives it.
 /// </summary>
 internal sealed class WorldSession : IDisposable
 {
@@ -34,7 +35,7 @@ internal sealed class WorldSession : IDisposable
             else if (line.StartsWith("* listening")) got.Add(line);
         });
         Assert.StartsWith("* listening", Next(got, "listening"));
-        var env = new Dictionary<string, string> { ["ALSOFT_DRIVERS"] = "null" };
+        var env = new Dictionary<string, string> { ["ALSOFT_DRIVERS"] = "null", ["XDG_DATA_HOME"] = Path.Combine(dir, "data") };
         host = Start(Path.Combine(bin, "ClientHost.dll"), [], bin, line => { if (line.StartsWith("say: ")) said.Add(line[5..]); }, env);
         Said("Connected");
         Push("fx.dpz|Ann,Bob");
@@ -46,6 +47,8 @@ internal sealed class WorldSession : IDisposable
         Said("map_map1");
     }
 
+    /// <summary>The app data folder of this session (the user's data folder is its own, as in HostRun).</summary>
+    public string AppDataDirectory => Path.Combine(dir, "data", "Client", "Client", "Data");
     public void Key(string key) => host.StandardInput.WriteLine(key);
     private int syncs;
     /// <summary>Waits until the client has taken every message pushed so far (a TIK notice after them is spoken).</summary>
