@@ -17,11 +17,11 @@ public sealed class KeysTests : IDisposable
         string map = c.fx.cjw(), escapeMenu = "menu_title_esc";
 
         var (said, took) = run.Run([
-            "wait 2000", "Down", "Down", "Up", "Up", .. HostRun.LogInAndPlay[1..],
+            .. HostRun.Connected, "Down", "Down", "Up", "Up", .. HostRun.LogInAndPlay[HostRun.Connected.Length..],
             "M", "Shift+N", "Ctrl+N", "wait 300",      // the old key and other modifiers: nothing
             "hold N 1500", "wait 300", "N", "wait 300", // opens once while held (repeats ignored), then closes
-            "Escape", "wait 3500",                      // a short press opens the escape menu and does not quit
-            "hold Escape 3500", "wait 4000", "N", "wait 500"]);
+            "Escape", "until " + escapeMenu, "wait 3500", // a short press opens the escape menu and does not quit
+            "hold Escape 4500", "wait 8000", "N", "wait 500"]);
 
         Assert.Equal(["Main menu, Log in", "Create account", "Forgot password", "Create account", "Log in"],
             said.Where(s => s != "Connected to the server").Take(5));
@@ -29,6 +29,6 @@ public sealed class KeysTests : IDisposable
         Assert.Equal(map, inGame[0].Split(',')[0]);
         Assert.Equal([escapeMenu, escapeMenu], inGame.Skip(1).Select(s => s.Split(',')[0]));
         Assert.Equal(3, inGame.Count);
-        Assert.True(took < TimeSpan.FromSeconds(17), $"ran {took}: still running after Escape was held 3 s");
+        Assert.True(took - run.Reached < TimeSpan.FromSeconds(11), $"ran {took - run.Reached} after the escape menu: still running after Escape was held 3 s");
     }
 }

@@ -12,7 +12,7 @@ public sealed class SpeechTests : IDisposable
     {
         run.Serve("login => fx.dpx|Ann", "BeginGame => fx.dqo|Bob|hello there");
 
-        var (said, _) = run.Run([.. HostRun.LogInAndPlay, "wait 500"]);
+        var (said, _) = run.Run([.. HostRun.LogInAndPlay, "until hello there", "wait 500"]);
 
         Assert.Contains("Press F1 for help", said);
         Assert.Contains(said, s => s.StartsWith("Bob") && s.EndsWith("hello there"));

@@ -17,7 +17,7 @@ public sealed class StartTests : IDisposable
         File.WriteAllText(Path.Combine(run.Client, FileNames.UpdateBackupExe), "launcher 2");
         File.WriteAllText(Path.Combine(run.Root, FileNames.MainClientExeNew), "left over");
 
-        var (said, _) = run.Run("wait 1500");
+        var (said, _) = run.Run([.. HostRun.Started, "wait 300"]);
 
         Assert.Equal("Main menu, Log in", said.First());
         Assert.Equal("previous run", File.ReadAllText(Path.Combine(run.Root, "client_last.log")));
@@ -29,7 +29,7 @@ public sealed class StartTests : IDisposable
 
         // The second start keeps the first one's log and copies nothing more from the old folder.
         File.WriteAllText(Path.Combine(legacy, "Accounts", "bob.txt"), "saved later");
-        run.Run("wait 1000");
+        run.Run([.. HostRun.Started, "wait 300"]);
         Assert.Contains(LogMessages.LogStarted, File.ReadAllText(Path.Combine(run.Root, "client_last.log")));
         Assert.False(File.Exists(Path.Combine(run.AppRoot, "Accounts", "bob.txt")));
     }
