@@ -22,6 +22,7 @@ public class ChatTradeDuelTests
     {
         s.Key("Shift+Tab");
         s.Said("Chat to");
+        s.Key("wait 300");                  // the box takes the focus a moment after it is spoken
         s.Key("type " + text);
         s.Key("Enter");
     }
@@ -55,6 +56,7 @@ public class ChatTradeDuelTests
 
         s.Key("Shift+Tab");
         s.Said("Chat to");
+        s.Key("wait 300");
         s.Key("Down");
         s.Said("!Bob psst, 1 of 4");
         s.Key("Down");

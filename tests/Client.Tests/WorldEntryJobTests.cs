@@ -13,7 +13,7 @@ public class AudioJobTest
         File.WriteAllBytes(Path.Combine(run.Client, "SoundPacks", "buy.wav"), ogg.Select(b => (byte)(b ^ 0x8A)).ToArray()); // scrambled
         File.WriteAllBytes(Path.Combine(run.Client, "menu_theme.mp3"), ogg);                                             // in the package
         Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
-        try { run.Run("wait 1500", "Down", "wait 700", "Up", "wait 700"); }
+        try { run.Run([.. HostRun.Started, "Down", "wait 700", "Up", "wait 700"]); }
         finally { Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", null); }
         // A decoded buffer handed to an OpenAL source (the second pass of Play2D, once loaded).
         Assert.Contains("Play2D requested async memory buffer clone: 'menu_theme.mp3' | Vol: 0.7 | Loop: False | Group: Music", run.Log);
