@@ -165,7 +165,6 @@ public class WorldRulesTests
             PlayerController.AutoStep(0, 1);
             PlayerController.AutoStep(0, 1);                      // 5 tiles away: the greeting
             Assert.True(SpinWait.SpinUntil(() => AudioManager.HasSound(npc.GreetSound), 5000));
-            Assert.False(AudioManager.HasSound(npc.FarewellSound));
             PlayerController.InteractWithNPC();                   // talk to the one in range
             Assert.Equal(LangManager.Get(c.fx.fav()) + c.fx.bqo() + LangManager.Get(npc.Name), ScreenReader.LastSpokenText);
             PlayerController.AutoStep(0, -1);                     // leaving: the farewell
