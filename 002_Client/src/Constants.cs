@@ -63,6 +63,7 @@ public static class Constants
     public const string MENU_ITEM_DEV_PAGE = "menu_item_dev_page";
     public const string MENU_ITEM_BACK_TO_TITLE = "menu_item_back_to_title";
     public const string MENU_ITEM_CONFIG_ADJUST = "menu_item_config_adjust";
+    public const string MENU_ITEM_INVENTORY = "action_inventory";
     public const string MENU_ITEM_DUEL_PRIMARY = "menu_item_duel_primary";
     public const string MENU_ITEM_DUEL_SECONDARY = "menu_item_duel_secondary";
     public const string MENU_ITEM_CONFIRM = "menu_item_confirm";

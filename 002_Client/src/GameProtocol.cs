@@ -150,17 +150,15 @@ public static class GameProtocol
     public const string PAYLOAD_ACCEPT_MARRY = "wedding_accept|";
     public const string PAYLOAD_AUCTION_DETAIL = "auction_detail|";
     public const string PAYLOAD_AUCTION_GROUP = "auction_group|";
-    public const string PAYLOAD_AUCTION_ITEM = "auction_item|";
+    /// <summary>Forced: a shop row is `PAYLOAD_AUCTION_ITEM + shop|item|price`, the id MainPage.13's HandleShopAction
+    /// buys from (first '|' field == c.fx.ecf()).</summary>
+    public const string PAYLOAD_AUCTION_ITEM = "fx.ecf|";
     public const string PAYLOAD_INV = "auction_sell|";
     public const string PAYLOAD_NONE = "";
     /// <summary>Prefix of the reject row + requester (CommonActions.TradeDecline must be this value).</summary>
     public const string PAYLOAD_REJECT = "trade_decline|";
     /// <summary>CommonActions.WeddingProposeDecline must be this value.</summary>
     public const string PAYLOAD_REJECT_MARRY = "wedding_decline|";
-
-    // Outgoing.
-    /// <summary>Auction purchase: shop|item|price|quantity follow.</summary>
-    public const string OUT_AUCTION_BUY = "AUCTION_BUY|";
 
     // Separators, formats, chat metadata and log prefixes.
     public const string APOS = "'";

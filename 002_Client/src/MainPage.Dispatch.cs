@@ -26,6 +26,7 @@ public partial class MainPage
         // character info, stats.
         if (HandleItemPacket(type, parts, packet)) return;
         if (HandleMapPacket(type, parts, packet)) return;
+        if (type == DayPhasePacket && parts.Length >= 2) { PlayerController.SetDayPhase(parts[1]); return; }
         if (HandleMovementPacket(type, parts, packet)) return;
         if (HandlePartyPacket(type, parts, packet)) return;
         if (HandleSocialPacket(type, parts, packet)) return;
@@ -79,6 +80,8 @@ public partial class MainPage
     }
 
     private const string ConnectionLostExitAction = "ConnectionLostExit";
+    /// <summary>DAY_PHASE|phase: the server's day phase (c.fx.fal() is night) picks each zone's ambience.</summary>
+    private const string DayPhasePacket = "DAY_PHASE";
 
     /// <summary>
     /// While ConnectionLost is set only this menu opens and it cannot be closed; Up, Down and Enter

@@ -30,19 +30,12 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// An auction row: a priced item asks how many (its id is PAYLOAD_AUCTION_ITEM + shop, item
-    /// and price, the arguments PromptAuctionQuantity takes); Return closes the list.
+    /// Return closes the shop list; its priced rows are MainPage.13's buy rows (HandleShopAction).
     /// </summary>
     private bool HandleAuctionMenuAction(string actionId)
     {
-        if (actionId == GameProtocol.ACTION_BACK)
-        {
-            CloseGameMenu(true);
-            return true;
-        }
-        if (!actionId.StartsWith(GameProtocol.PAYLOAD_AUCTION_ITEM)) return false;
-        string[] p = actionId[GameProtocol.PAYLOAD_AUCTION_ITEM.Length..].Split(GameProtocol.SEP_COMMA);
-        if (p.Length >= 3 && long.TryParse(p[2], out long price)) PromptAuctionQuantity(p[0], p[1], price);
+        if (actionId != GameProtocol.ACTION_BACK) return false;
+        CloseGameMenu(true);
         return true;
     }
 

@@ -384,7 +384,7 @@ public partial class MainPage
 
     private void AnnounceMenuItem() => AnnounceCurrentMenuItem();
 
-    /// <summary>Checks the typed quantity (1..cap) and sends the purchase.</summary>
+    /// <summary>Checks the typed quantity (1..cap), then asks to confirm the purchase (MainPage.13).</summary>
     private void SubmitAuctionQuantity(string shopKey, string itemId, long price, long cap, string input)
     {
         if (!long.TryParse((input ?? string.Empty).Trim(), out long quantity) || quantity < 1 || quantity > cap)
@@ -393,7 +393,7 @@ public partial class MainPage
             ScreenReader.Announce(LangManager.Get(GameProtocol.TXT_NO_COINS));
             return;
         }
-        NetworkManager.SendPacket(GameProtocol.OUT_AUCTION_BUY + shopKey + "|" + itemId + "|" + price + "|" + quantity, 0, true);
+        ConfirmPurchase(shopKey, itemId, price, (int)quantity);
     }
 
     // ---- Title menu and panels (MainPage.3.cs) ----

@@ -173,24 +173,8 @@ public partial class MainPage
     private void OpenNpcSellMenu(string npcId) => NetworkManager.SendPacket(c.fx.cmr() + npcId + c.fx.bqn() + c.fx.eck(), 0, true);
     private void ReopenSellMenu(string shopId, bool playSound) => OpenNpcSellMenu(shopId);
 
-    /// <summary>Asks how many to buy (at most what the coins and the stack allow), then confirms.</summary>
-    private void AskPurchaseQuantity(string shopId, string itemId, long price)
-    {
-        long max = ClientItemManager.GetTemplate(itemId)?.MaxStack ?? 1;
-        if (price > 0) max = Math.Min(max, PlayerController.Coins / price);
-        if (max < 1)
-        {
-            PlayError(Strings.InvalidQuantity);
-            return;
-        }
-        ShowTextInput(ClientItemManager.GetItemName(itemId), LangManager.Get("text_input_prompt"), "1", false, input =>
-        {
-            if (int.TryParse((input ?? string.Empty).Trim(), out int quantity) && quantity >= 1 && quantity <= max)
-                ConfirmPurchase(shopId, itemId, price, quantity);
-            else
-                PlayError(Strings.InvalidQuantity);
-        });
-    }
+    /// <summary>The shop list's quantity prompt (MainPage.2), which then confirms the purchase.</summary>
+    private void AskPurchaseQuantity(string shopId, string itemId, long price) => PromptAuctionQuantity(shopId, itemId, price);
 
     private void SetBeaconTarget(string target)
     {

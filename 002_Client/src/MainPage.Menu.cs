@@ -391,6 +391,7 @@ public partial class MainPage
         menu.AddItem(LangManager.Get(Constants.MENU_ITEM_DEV_PAGE), Constants.MENU_DEFAULT_DESC, Constants.MENU_ACTION_DEV_PAGE, sendResponse: false);
         menu.AddItem(LangManager.Get(Constants.MENU_ITEM_BACK_TO_TITLE), Constants.MENU_DEFAULT_DESC, Constants.MENU_ACTION_LOGOUT, sendResponse: false);
         menu.AddItem(LangManager.Get(Constants.MENU_ITEM_CONFIG_ADJUST), Constants.MENU_DEFAULT_DESC, Constants.MENU_ACTION_GAMEOPTION, sendResponse: false);
+        menu.AddItem(LangManager.Get(Constants.MENU_ITEM_INVENTORY), Constants.MENU_DEFAULT_DESC, CultureKeys.HudMenuInventory, sendResponse: false);
 
         OpenGameMenu(menu, playSound: true, announce: true);
     }

@@ -27,6 +27,7 @@ public partial class MainPage
         else if (vm?.OnAdjust == OnMiscToggled) HandleMiscToggle(actionId);
         else if (actionId == Constants.MENU_ACTION_RESUME_GAME) CloseGameMenu(true);
         else if (actionId == Constants.MENU_ACTION_VIEW_RULE_PAGE) ShowRulesPage();
+        else if (actionId == CultureKeys.HudMenuInventory) OpenEscapeMenu_Inventory();
         else return false;
         return true;
     }

@@ -182,11 +182,10 @@ public class ChatTradeDuelTests
     }
 
     [Fact]
-    public void TradeDeclineCancelWeddingAnswersAndAuctionQuantity()
+    public void TradeDeclineCancelWeddingAnswersAndAuctionMenu()
     {
         using var s = new WorldSession("");
         s.Push(Catalogue);
-        s.Push("O.pb|Knight|5|100|100|50|50|40|40|0|100|" + string.Join("|", Enumerable.Repeat("0", 17)) + "|f|m|id1|1000");
         s.Push("TRADE_REQUEST|Cid");
         s.Said("Cid wants to trade with you");
         s.Key("Escape");
@@ -210,15 +209,6 @@ public class ChatTradeDuelTests
         Assert.Equal("WEDDING_RESPONSE|Cid|decline", s.Got("WEDDING_RESPONSE"));
         s.Said("You declined the proposal");
 
-        // 1000 coins buy at most two at 500: five is refused, two are bought.
-        s.Push("AUCTION_ITEMS|shop1|sword1,500;pot,30");
-        s.Said("Iron Sword 500 coins");
-        s.Key("Enter");
-        Answer(s, "5");
-        s.Said("Not possible with your coins");
-        s.Key("Enter");
-        Answer(s, "2");
-        Assert.Equal("AUCTION_BUY|shop1|sword1|500|2", s.Got("AUCTION_BUY"));
         // Menu data holding the field separator is rejoined with it.
         s.Push("AUCTION_MENU|auc_main|value_coin~5|000~none");
         s.Said("auc_main, 5|000 coins");

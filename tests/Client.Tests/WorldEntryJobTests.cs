@@ -59,6 +59,24 @@ public class WorldAndMovementJobTest
     }
 }
 
+public class DayPhaseJobTest
+{
+    [Fact]
+    public void C11_TheZonesDayAmbienceLoopsAndTheServersNightPhaseSwapsInItsNightClip()
+    {
+        using var s = new WorldSession("");
+        byte[] ogg = File.ReadAllBytes(Path.Combine(HostRun.Repo, "tests/Client.Tests/silence.ogg"));
+        Directory.CreateDirectory(Path.Combine(s.Client, "SoundPacks", "amb"));
+        foreach (var clip in new[] { "day", "night" }) File.WriteAllBytes(Path.Combine(s.Client, "SoundPacks", "amb", clip + ".ogg"), ogg);
+        s.Push("O.mj|town|1|20|20|0,square,walkable,rect,1,20,1,20,0,0,0,,,,amb/day.ogg,amb/night.ogg,,,,,0,0,0,0,,Square");
+        s.Push("O.ml|3|3|0|town");
+        s.Said("Square");
+        s.Logged("'amb/day.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
+        s.Push("DAY_PHASE|fx.fal");
+        s.Logged("'amb/night.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
+    }
+}
+
 public class WhereAmIJobTest
 {
     [Fact]

@@ -49,6 +49,8 @@ internal sealed class WorldSession : IDisposable
 
     /// <summary>The app data folder of this session (the user's data folder is its own, as in HostRun).</summary>
     public string AppDataDirectory => Path.Combine(dir, "data", "Client", "Client", "Data");
+    /// <summary>The folder the client runs from (its SoundPacks/; the log is one folder up).</summary>
+    public string Client => Path.Combine(dir, "net10.0");
     public void Key(string key) => host.StandardInput.WriteLine(key);
     private int syncs;
     /// <summary>Waits until the client has taken every message pushed so far (a TIK notice after them is spoken).</summary>
@@ -63,6 +65,15 @@ internal sealed class WorldSession : IDisposable
     public string Said(string part) => Next(said, part);
     /// <summary>The next client message starting with <paramref name="prefix"/>.</summary>
     public string Got(string prefix) => Next(got, prefix, startsWith: true);
+
+    /// <summary>Waits until the client's log holds <paramref name="text"/> (a sound that plays logs its name).</summary>
+    public void Logged(string text)
+    {
+        var deadline = DateTime.UtcNow + Wait;
+        string log;
+        while (!(log = File.ReadAllText(Path.Combine(dir, "client.log"))).Contains(text) && DateTime.UtcNow < deadline) Thread.Sleep(100);
+        Assert.Contains(text, log);
+    }
 
     /// <summary>Nothing spoken within the time (lines already queued count).</summary>
     public void Silent(int ms = 700) => Assert.False(said.TryTake(out var line, ms), $"spoke: {line}");
