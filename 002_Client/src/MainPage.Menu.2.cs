@@ -94,7 +94,7 @@ public partial class MainPage
             agy(false);
             return true;
         }
-        if (actionId == "CLOSE") { NetworkManager.SendPacket("PICKUP_CLOSE"); return true; }
+        if (actionId == "CLOSE") { NetworkManager.SendPacket("PICKUP_CLOSE"); agy(true); return true; }
         if (actionId.StartsWith("LOOT:"))
         {
             var payload = actionId.Split('|');
