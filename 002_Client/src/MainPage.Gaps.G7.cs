@@ -521,8 +521,8 @@ public partial class MainPage
         OpenGameMenu(menu, false, false);
     }
 
-    // The roles of these three could not be settled from the code: agj(bool) and akx() are resets
-    // called with the inventory state reset, agy(menuId, arg) answers a server "open menu" dialog.
+    // agj(bool) and akx() are called by ResetInventoryMenuState beside its other resets; the page keeps
+    // nothing more for them to reset.
     private void agj(bool enabled)
     {
     }
@@ -531,9 +531,8 @@ public partial class MainPage
     {
     }
 
-    private void agy(string menuId, string argument)
-    {
-    }
+    /// <summary>A server dialog "open menu": the menu of that id opens as its action id does (OnMenuItemClicked).</summary>
+    private void agy(string menuId, string argument) => OnMenuItemClicked(menuId);
 }
 
 /// <summary>Ground material of a footstep sound.</summary>

@@ -39,7 +39,8 @@ public partial class MainPage
 
     /// <summary>
     /// An entity the server reports: a returning name rebinds the beacon, a ground item gets its
-    /// loop, a player entering is announced and a known player's step is heard where it lands.
+    /// loop, a player entering is announced and a known player's step is heard where it lands (a
+    /// pet's through PlayPetStep, at the pet volume).
     /// </summary>
     private void OnEntitySeen(MapEntity entity, bool isNew, bool moved)
     {
@@ -56,6 +57,8 @@ public partial class MainPage
                 _nearbyPlayers.Add(entity);
                 TryMoveToNearbyPlayer(entity);
             }
+            else if (moved && entity.Name.StartsWith(c.fx.bzt(), StringComparison.OrdinalIgnoreCase))
+                PlayPetStep(entity.Name, MapManager.CheckCollision(entity.X, entity.Y, entity.Z), entity.X, entity.Y, entity.Z);
             else if (moved)
                 AudioController.PlayFootstep3D(MapManager.CheckCollision(entity.X, entity.Y, entity.Z), new System.Numerics.Vector3((float)entity.PX, (float)entity.PY, entity.Z));
         }

@@ -643,6 +643,7 @@ public partial class MainPage : ContentPage
         isPlayerDead = true;
         StopTargetSpeech("");
         PlayerController.Hp = 0;
+        PlayDeathCue();
         AudioManager.Play2D("Audio/Combat/death.mp3", 1f, false, SoundGroup.Sfx);
         ResetCombatState();
 

@@ -321,7 +321,11 @@ public static class PlayerController
         {
             double delayMs = StepDelayMs(dx, dy);
             if (!TryReserveMove(delayMs))
+            {
+                // An auto-walk reserves the slot on every step: the held key stops it, and steps once the slot frees.
+                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => MainPage.Instance?.OnManualControlDuringAutoWalk());
                 return;
+            }
 
             // The timer interval follows the step delay. With SpeedMultiplier 2 the held-key loop
             // ticks every 125 ms.

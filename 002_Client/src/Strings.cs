@@ -136,8 +136,10 @@ public static class Strings
         public const string CheckStatus = "DetailUp";
         public const string FocusLock = "FocusLock";
         public const string Attack = "Attack";
-        public const string TargetTypeToggle = "TargetTypeToggle";
-        public const string TargetTypeToggleRev = "TargetTypeToggleRev";
+        // MainPage.8's controls list binds "target" to T and "target_list" to Shift+T, which InputManager
+        // raises as Mail and ActionShiftT: they step the target type forward and back.
+        public const string TargetTypeToggle = "Mail";
+        public const string TargetTypeToggleRev = "ActionShiftT";
         public const string MotionMenu = "MotionMenu";
         /// <summary>7 characters: HandleAction passes actCode[7..] on as the scan category.</summary>
         public const string ScanPref = "ScanCat";

@@ -14,7 +14,7 @@ public sealed class KeysTests : IDisposable
         // Map is rebound from M to N (78) in the saved preferences.
         Directory.CreateDirectory(Path.Combine(run.AppRoot, "Settings"));
         File.WriteAllText(Path.Combine(run.AppRoot, "Settings", "preferences.dat"), """{"":{"KeyBinding_Map":"78"}}""");
-        string map = c.fx.cjw(), escapeMenu = "menu_title_esc";
+        string map = c.fx.cjw(), escapeMenu = "Game menu";
 
         var (said, took) = run.Run([
             .. HostRun.Connected, "Down", "Down", "Up", "Up", .. HostRun.LogInAndPlay[HostRun.Connected.Length..],

@@ -108,6 +108,10 @@ public class NearbyRuleTests
         Call(page, "ajh", "ENTITYREMOVED|coin|3|4|0");
         Assert.DoesNotContain(coin, entities);
         Assert.False(ground.ContainsKey("coin"));
+        var soundPaths = (Dictionary<string, bool>)Get(null, "debugSoundPathCache")!;
+        Call(page, "ajh", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|4|0");
+        Call(page, "ajh", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|5|0");   // a pet's step: its own step sound is looked up
+        Assert.Contains(soundPaths.Keys, path => path.Contains("rex") && path.Contains(c.fx.edg()));
     }
 
     [Theory]

@@ -49,7 +49,7 @@ public sealed class OptionsJobTests : IDisposable
             .. Options, "Down", "Down", "Down", "Down", "Enter", "Up", "Up", "Enter", "wait 200", "Enter", "wait 300",
             "Escape", "Escape", "Escape", "wait 300", "C", "wait 300"]);
         Assert.DoesNotContain(said, s => s.StartsWith("Bob"));
-        int menu = said.IndexOf("menu_title_esc, Resume");
+        int menu = said.IndexOf("Game menu, Resume");
         Assert.Equal([menu + 1, said.Count - 1], Enumerable.Range(0, said.Count).Where(i => said[i].StartsWith("10, 10, 0")));
         Assert.Contains("All keys reset", said);
     }
@@ -66,8 +66,8 @@ public sealed class OptionsJobTests : IDisposable
             "Down", "Down", "Down", "Down", "Down", "Enter", "wait 20000"]);    // exit
         // In the world (the zone and the greeting may come in either order).
         var after = said.SkipWhile(s => s != "Press F1 for help").Skip(1).Where(s => s != "Floor" && s != "map_map1").ToList();
-        Assert.Equal(["menu_title_esc, Resume", "10, 10, 0, Floor, map_map1", "menu_title_esc, Resume", "10, 10, 0, Floor, map_map1",
-            "menu_title_esc, Resume", "Rules", "Rules, Be kind to other players", "menu_title_esc, Resume",
+        Assert.Equal(["Game menu, Resume", "10, 10, 0, Floor, map_map1", "Game menu, Resume", "10, 10, 0, Floor, map_map1",
+            "Game menu, Resume", "Rules", "Rules, Be kind to other players", "Game menu, Resume",
             "Rules", "Contact the developers", "Back to title", "Logging out", "9 seconds left", "Logged out", "Main menu, Log in"], after.Take(15));
         Assert.Equal("Exiting", after.Last());
         Assert.True(took < TimeSpan.FromSeconds(20), $"ran {took}: Exit did not end the program");

@@ -117,5 +117,7 @@ public class NpcJobTest
         s.Push("DIALOG|NOTICE");                                 // too short: not a dialog
         s.Push("DIALOG|NOTICE|Come back at night");
         Assert.Equal("Come back at night", s.Said("night"));
+        s.Push("DIALOG|OPEN_MENU_ID|x|INVENTORY|0");             // a dialog that opens a menu by its id
+        s.Said("O.da");
     }
 }
