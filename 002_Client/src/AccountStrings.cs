@@ -42,5 +42,5 @@ public static class LangKeys
 public static class SecretKeys
 {
     /// <summary>Pass phrase of the fallback password key (PBKDF2), used only when LocalSecretProtector fails.</summary>
-    public const string LocalKeyPassphrase = "EvreVo.Client.LocalPasswordKey.v1";
+    public const string LocalKeyPassphrase = "Client.LocalPasswordKey.v1";
 }

@@ -3,7 +3,7 @@ namespace Client;
 /// <summary>Window title.</summary>
 public static class AppSettings
 {
-    public const string AppTitle = "EvreVo";
+    public const string AppTitle = "Game";
 }
 
 /// <summary>
@@ -17,24 +17,24 @@ public static class AppStrings
     public const string ScreenReaderInitialized = "Screen reader initialized";
 
     // NVDA keeps its user configuration in %APPDATA%\nvda; the speech dictionaries live in
-    // speechDicts. The files carry the game's name, so no dictionary of the user's is replaced.
+    // speechDicts. The files carry names of their own, so no dictionary of the user's is replaced.
     public const string NvdaConfigFolder = "nvda";
     public const string NvdaDictionaryFolder = "speechDicts";
-    public const string NvdaDictionaryContent = "# EvreVo speech dictionary\r\n";
-    public const string NvdaDictionaryFile1 = "evrevo.dic";
-    public const string NvdaDictionaryFile2 = "evrevo-espeak.dic";
-    public const string NvdaDictionaryFile3 = "evrevo-onecore.dic";
-    public const string NvdaDictionaryFile4 = "evrevo-sapi5.dic";
+    public const string NvdaDictionaryContent = "# Game speech dictionary\r\n";
+    public const string NvdaDictionaryFile1 = "game.dic";
+    public const string NvdaDictionaryFile2 = "game-espeak.dic";
+    public const string NvdaDictionaryFile3 = "game-onecore.dic";
+    public const string NvdaDictionaryFile4 = "game-sapi5.dic";
     public const string NvdaDictionaryWrittenLog = "NVDA dictionary written: ";
 
     // JAWS: %APPDATA%\Freedom Scientific\JAWS\<version>\Settings\<language>\, one application
-    // dictionary for the client and one for the launcher.
+    // dictionary for the client and one for the launcher, each named after its executable.
     public const string JawsVendorFolder = "Freedom Scientific";
     public const string JawsProductFolder = "JAWS";
     public const string JawsSettingsFolder = "Settings";
-    public const string JawsDictionaryContent = "; EvreVo speech dictionary\r\n";
+    public const string JawsDictionaryContent = "; Game speech dictionary\r\n";
     public const string JawsDictionaryFile1 = "Client.jdf";
-    public const string JawsDictionaryFile2 = "EvreVo.jdf";
+    public const string JawsDictionaryFile2 = ProcessNames.MainClient + ".jdf";
     public const string JawsDictionaryWrittenLog = "JAWS dictionary written: ";
     public const string JawsSayStringMethod = "SayString";
     public const string JawsStopSpeechMethod = "StopSpeech";
@@ -70,7 +70,7 @@ public static class UIMessages
 }
 
 /// <summary>
-/// The launcher's files that App's update clean-up handles. The launcher (EvreVo.exe, one folder
+/// The launcher's files that App's update clean-up handles. The launcher (MainClientExe, one folder
 /// above the client's GameData folder) cannot replace itself, so it leaves its new build as
 /// GameData/LauncherUpdate.tmp; the client copies it over the launcher once the launcher has
 /// exited and removes the leftovers of older update schemes.

@@ -457,7 +457,7 @@ namespace Client
 
                 agi(isOk ? TimeSpan.FromMinutes(Math.Max(1, mins)) : us);
 
-                AudioManager.Play2D(isOk ? fx.cdk() : fx.caa(), 1.0f);
+                AudioManager.Play2D((isOk && isUpdateActive) ? fx.caa() : fx.cdk(), 1.0f);
                 string msgKey = (!isOk && args.Length > 1 && args[1] == fx.chm()) ? fx.dqg() : fx.dqf();
                 ScreenReader.Announce(isOk ? string.Format(LangManager.Get(fx.dqh()), (object)(args.Length > 1 ? args[1] : fx.bvx())) : LangManager.Get(msgKey));
 

@@ -240,9 +240,8 @@ namespace Client
     }
     private void HandleFriendRequest(string[] pa)
     {
-      string fn = pa[1]; if (!_friendRequests.Contains(fn)) _friendRequests.Add(fn);
+      string fn = pa[1];
       ScreenReader.Announce(string.Format(LangManager.Get(O.ow), fn));
-      if (vm != null && vm.Title.StartsWith(LangManager.Get(O.cv))) agv(true);
     }
     private static string BuildCharacterInfo(string cm, string cl, string en, string gn, string hn, string rp, string fm)
     {

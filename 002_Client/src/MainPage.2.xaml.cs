@@ -244,6 +244,13 @@ public partial class MainPage : ContentPage
             NetworkManager.SendPacket($"{Strings.Packet.InvQb}{sw[1]}_{sw[2]}");
             return true;
         }
+        if (selId == Strings.Act.Back)
+        {
+            // Back: from the target picker to the stone's item menu; any other menu closes.
+            var stone = _actMenu != null && _actMenu == _invMenu ? Inventory.Find(x => x.ItemId == _invCat) : null;
+            if (stone != null) OpenItemActionMenu(stone.SlotIndex); else CloseGameMenu(true);
+            return true;
+        }
         return false;
     }
 

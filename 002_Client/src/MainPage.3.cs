@@ -110,7 +110,7 @@ namespace Client
             if (HandleQuestAction(action)) return;
             if (HandlePartyAction(action)) return;
             
-            if (action == CultureKeys.EscMenuResume) { CloseGameMenu(true); return; }
+            if (action == CultureKeys.EscMenuResume) { OpenEscapeMenu(); return; }
             if (action == CultureKeys.BtnPlay) { AudioManager.Play2D(SfxPlay, 1f, false, SoundGroup.Sfx); return; }
             if (action == CultureKeys.EscMenuMainMenu)
             {
@@ -120,9 +120,9 @@ namespace Client
             }
             if (action == CultureKeys.BtnCreateAccount)
             {
-                // Opens the register page, as the title menu's create-account row does.
-                _selectedMenuIndex = 1;
-                ActivateSelectedMenuItem();
+                SetLoading(true);
+                NetworkManager.Shutdown();
+                Application.Current?.Quit();
             }
         }
 

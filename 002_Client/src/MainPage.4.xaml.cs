@@ -170,11 +170,12 @@ namespace Client
                 ScreenReader.Announce(LangManager.Get("error_password_required"));
                 return;
             }
-            // With remember-me on, the password is stored locally and the email becomes the
-            // default next time. With it off, any stored password for that email is cleared.
+            // The email is the account's the session plays (a new character is created for it).
+            // With remember-me on, the password is stored locally. With it off, any stored
+            // password for that email is cleared.
+            AccountStorageManager.LastUsedEmail = email;
             if (rememberMeCheckBox.IsChecked) {
                 AccountStorageManager.SavePasswordLocally(email, pwd);
-                AccountStorageManager.LastUsedEmail = email;
             } else {
                 AccountStorageManager.ClearPasswordLocally(email);
             }

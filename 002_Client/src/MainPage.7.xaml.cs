@@ -603,12 +603,16 @@ public partial class MainPage : ContentPage
         {
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(c.fx.dcv(), 0, true);
+            // The party menu is redrawn in place of the prompt or the confirmation, as after a kick.
+            ShowPartyMenu(true);
             return true;
         }
         if (a == c.fx.dcr())
         {
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(c.fx.dcw(), 0, true);
+            // The party menu is redrawn in place of the prompt or the confirmation, as after a kick.
+            ShowPartyMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.dct()))

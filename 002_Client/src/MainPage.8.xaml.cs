@@ -531,6 +531,7 @@ public partial class MainPage
         if (tn) menu.AddItem(LangManager.Get("player_menu_reply"), "", "Whisper_" + name);
         if (to) menu.AddItem(LangManager.Get("player_menu_clan_follow"), "", "GuildInvite_" + name);
 
+        _duelTarget = acz.Find(e => e.Name == name);
         menu.AddItem(LangManager.Get("msg_duel_propose"), LangManager.Get("msg_duel_propose_hint"), "DuelPropose_" + name);
         menu.AddItem(LangManager.Get("player_menu_guard"), LangManager.Get("player_menu_guard_hint"), "UserMenu_" + name);
         menu.AddItem(LangManager.Get("player_menu_more"), "", "ActionBBFirst_" + name);

@@ -49,18 +49,18 @@ public partial class MainPage
         string refreshLabel = LangManager.Get(UIStrings.FriendManagerRefreshLists);
         menu.AddItem(refreshLabel, UIStrings.EmptyString, UIMenuActions.RefreshManagedFriendLists, false);
 
-        // The account-request scope lists the friend requests received (_friendRequests). The other
-        // scopes list xi, and the server-request scope keeps only names that pass IsPendingServerRequest.
+        // The account-request scope lists the entries of xj directly. The other scopes list xi,
+        // and the server-request scope keeps only names that pass IsPendingServerRequest.
         if (xl == UIMenuActions.FriendManagerScopeAccountRequests)
         {
-            if (_friendRequests.Count == 0)
+            if (xj.Count == 0)
             {
                 string emptyKey = "menu_friends_no_account_requests";
                 menu.AddItem(LangManager.Get(emptyKey), UIStrings.EmptyString, UIMenuActions.Blank, false);
             }
             else
             {
-                foreach (string requester in _friendRequests)
+                foreach (string requester in xj)
                 {
                     string actionId = UIMenuActions.OpenFriendAccountRequest + requester;
                     menu.AddItem(requester, UIStrings.EmptyString, actionId, false);
@@ -180,7 +180,6 @@ public partial class MainPage
             // Split('|')[1] requires a '|' in the action. The action ids built for these prompts
             // put the name right after that delimiter, and nothing after a second '|' is used.
             string name = action.Split('|')[1];
-            _friendRequests.Remove(name);
             CloseMenu(true);
             AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
             ScreenReader.Announce(LangManager.Get(UIStrings.FriendRequestAccepted));
@@ -210,7 +209,6 @@ public partial class MainPage
             if (action.Contains(UIStrings.ActionDelimiter))
             {
                 string name = action.Split('|')[1];
-                _friendRequests.Remove(name);
                 NetworkManager.SendPacket(ClientOutboundActions.FriendRequestDecline + name, 0, true);
             }
             return true;
@@ -313,7 +311,7 @@ public partial class MainPage
         if (action.StartsWith(UIMenuActions.OpenFriendAccountRequest))
         {
             string name = action.Split('|')[1];
-            ShowFriendRequestPrompt(name);
+            ShowManagedBlockedOptions(name);
             return true;
         }
         if (action.StartsWith(UIMenuActions.ManagedFriendDirectMessage))
@@ -514,11 +512,11 @@ public partial class MainPage
     {
         bool changed = false;
 
-        // Both the increase action and MinMapExpSlider move one point out of the free pool (xr)
+        // Both the decrease action and MinMapExpSlider move one point out of the free pool (xr)
         // into the pending counter for the chosen attribute. The pool check keeps xr from going
         // below zero, so the pending total plus xr always equals the StatusPoints captured when
         // the sheet was opened.
-        if (previousAction == UIMenuActions.AdjustExpSliderIncrease || previousAction == UIMenuActions.MinMapExpSlider)
+        if (previousAction == UIMenuActions.AdjustExpSliderDecrease || previousAction == UIMenuActions.MinMapExpSlider)
         {
             if (xr > 0)
             {
@@ -539,7 +537,7 @@ public partial class MainPage
                 AudioManager.Play2D(SoundPaths.SfxItemToggle, 1f, false, SoundGroup.Sfx);
             }
         }
-        else if (previousAction == UIMenuActions.AdjustExpSliderDecrease || previousAction == UIMenuActions.MinMapExpSliderBack)
+        else if (previousAction == UIMenuActions.AdjustExpSliderIncrease || previousAction == UIMenuActions.MinMapExpSliderBack)
         {
             bool hasPoints = false;
             if (expAction == UIMenuActions.AdjustStr && xm > 0) { xm--; hasPoints = true; }

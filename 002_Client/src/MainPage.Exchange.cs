@@ -3,7 +3,7 @@ using Client.Utility;
 namespace Client;
 
 /// <summary>
-/// Jobs C24–C25 joined to the menus and the dispatcher: the rows of the trade, wedding, duel and
+/// The exchange menus and their messages: the rows of the trade, wedding, duel and
 /// auction menus reach their handlers (MainPage.Trade, MainPage.Menu, MainPage.2), and the duel
 /// setup and request come from the server.
 /// </summary>

@@ -3,8 +3,8 @@ using Constants = Client.Utility.Constants;
 namespace Client;
 
 /// <summary>
-/// Jobs C19–C22 joined to the menus: the rows of the inventory, item-action, upgrade, ground-loot
-/// and shop menus reach their handlers (MainPage.6, MainPage.2.xaml, MainPage.Menu.2, MainPage.13).
+/// The item menus: the rows of the inventory, item-action, upgrade, ground-loot and shop menus
+/// reach their handlers (MainPage.6, MainPage.2.xaml, MainPage.Menu.2, MainPage.13).
 /// </summary>
 public partial class MainPage
 {

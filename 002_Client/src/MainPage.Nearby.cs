@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Jobs C14–C18 joined to the keys, menus and entity packets: the world actions InputManager raises
+/// The world's keys, menus and entity packets: the world actions InputManager raises
 /// that HandleAction leaves, the menu actions of the map navigation, death and skills menus, and
 /// what an entity's arrival or departure means for the beacon, ground-item loops and nearby players.
 /// </summary>

@@ -1,15 +1,12 @@
 namespace Client;
 
 /// <summary>
-/// Jobs C26–C28 joined to the menus: the actions of the party menus (MainPage.7), the friend
+/// The social menus: the actions of the party menus (MainPage.7), the friend
 /// manager and player options (MainPage.9), the player action menu (MainPage.8) and the
-/// character sheet's confirm row, and the friend requests the server reports.
+/// character sheet's confirm row.
 /// </summary>
 public partial class MainPage
 {
-    /// <summary>Friend requests received (MainPage.12), listed by the account-requests scope.</summary>
-    private readonly List<string> _friendRequests = new();
-
     private bool HandleSocialMenuAction(string a)
     {
         // The back rows of the party menu and its settings menu, the friend manager and the sheet.
@@ -32,16 +29,6 @@ public partial class MainPage
         if (a.StartsWith("UserMenu_")) return HandlePlayerOptionsAction(UIMenuActions.PlayerOptionsBlock + name);
         if (a == "ActionBackCloseMenu") { CloseMenu(true); return true; }
         return false;
-    }
-
-    /// <summary>A friend request received: accept it, decline it, or go back to the manager.</summary>
-    private void ShowFriendRequestPrompt(string name)
-    {
-        var menu = new GameMenu(LangManager.Get(UIStrings.ManagedFriendOptionsTitle) + UIStrings.TitleNameSeparator + name) { ToggleAction = UIMenuActions.ToggleBackFriends };
-        menu.AddItem(LangManager.Get("friends_request_accept"), UIStrings.EmptyString, UIMenuActions.ManagedFriendRequestAccept + name);
-        menu.AddItem(LangManager.Get("friends_request_decline"), UIStrings.EmptyString, UIMenuActions.ManagedFriendRequestDecline + UIStrings.ActionDelimiter + name);
-        menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.BackFromManagedFriendOptions);
-        agi(menu, true, true);
     }
 
     /// <summary>

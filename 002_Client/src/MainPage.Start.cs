@@ -3,7 +3,8 @@ using Microsoft.Maui.ApplicationModel;
 namespace Client;
 
 /// <summary>
-/// The page's constructor: it builds the page and sets it going (DESIGN "The client's start").
+/// The page's constructor: it builds the page, hands the network messages and the keys to their
+/// handlers, and starts the movement timer, the audio and the connection.
 /// </summary>
 public partial class MainPage
 {

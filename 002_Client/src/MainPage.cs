@@ -804,7 +804,7 @@ public partial class MainPage : ContentPage
 
     private void SendChatText(string text, string whisperTarget = "")
     {
-        afq.IsVisible = false;
+        HideChatInputPanel();
         InputManager.IsChatVisible = false;
         ClearEntriesSilently(new Entry[] { aft, afs });
 
@@ -832,6 +832,11 @@ public partial class MainPage : ContentPage
                     AudioManager.Play2D(Sounds.Error, 1f, loop: false, SoundGroup.Sfx);
                     ScreenReader.Announce(LangManager.Get(Strings.Chat.Usage));
                 }
+                return;
+            }
+
+            if (key == Strings.Common.All)
+            {
                 return;
             }
 

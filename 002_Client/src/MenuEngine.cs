@@ -149,7 +149,7 @@ namespace Client
             Title = title;
         }
 
-        /// <summary>sendResponse and announceHeader are hints some callers pass; no code reads them yet.</summary>
+        /// <summary>sendResponse and announceHeader are hints some callers pass; no code reads them.</summary>
         public void AddItem(string name, string description, string actionId, bool isDisabled = false, bool sendResponse = true, bool announceHeader = true)
         {
             Items.Add(new GameMenuItem(name, description, actionId, isDisabled));

@@ -76,8 +76,9 @@ public static class UIMenuActions
     public const string CharacterDetailsStmBinary = AdjustStm;
     public const string ExpTransferConfirmAttributes = "exp_confirm_attributes";
 
-    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.5): right raises
-    // the attribute by a point of the free pool, left gives it back.
+    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.5). The sheet pairs
+    // AdjustExpSliderDecrease with MinMapExpSlider (a point of the free pool goes on the attribute)
+    // and AdjustExpSliderIncrease with MinMapExpSliderBack (it comes back).
     public const string AdjustExpSliderIncrease = "MENU_RIGHT";
     public const string MinMapExpSlider = "UI_HORIZONTAL_NEXT";
     public const string AdjustExpSliderDecrease = "MENU_LEFT";

@@ -140,8 +140,6 @@ public struct Peer
 
     internal Peer(IntPtr peer) { nativePeer = peer; }
 
-    public bool IsSet => nativePeer != IntPtr.Zero;
-
     /// <summary>Queues the packet; ENet then owns it. A refused packet is freed here.</summary>
     public bool Send(byte channelID, ref Packet packet)
     {

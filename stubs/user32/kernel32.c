@@ -2,13 +2,7 @@
  * client imports through [DllImport("kernel32.dll")]. Built as `kernel32.dll.so`, the first name
  * .NET probes for "kernel32.dll" on Linux; it must lie beside Client.dll.
  */
-#define _GNU_SOURCE
 #include <stdint.h>
-#include <unistd.h>
-
-/* The calling thread's Linux thread id; the main thread's equals the pid, which
- * user32's GetWindowThreadProcessId reports as the window's thread. */
-uint32_t GetCurrentThreadId(void) { return (uint32_t)gettid(); }
 
 /* Any module name (or NULL, the program itself) gives one non-zero module handle: it is only
  * passed on to SetWindowsHookEx, which ignores it. */

@@ -15,8 +15,8 @@
  *       non-zero (the key is swallowed: the held state stays as it was), else 0 after updating the
  *       held state that GetAsyncKeyState reads (as on Windows, a hook still sees the old state).
  *
- * Hook procedures run on the caller's thread (the host's input thread). Window and focus calls
- * succeed on one fake window; the keyboard layout is always US English (0x04090409).
+ * Hook procedures run on the caller's thread (the host's input thread). The foreground window is
+ * one fake window; the keyboard layout is always US English (0x04090409).
  */
 #include <stdint.h>
 #include <pthread.h>
@@ -223,46 +223,22 @@ uint32_t GetWindowThreadProcessId(intptr_t hWnd, uint32_t *processId)
     return (uint32_t)getpid();
 }
 
-int AttachThreadInput(uint32_t idAttach, uint32_t idAttachTo, int fAttach)
-{
-    (void)idAttach;
-    (void)idAttachTo;
-    (void)fAttach;
-    return 1;
-}
-
-int SetForegroundWindow(intptr_t hWnd) { (void)hWnd; return 1; }
-
-void SwitchToThisWindow(intptr_t hWnd, int fAltTab) { (void)hWnd; (void)fAltTab; }
-
-/* Returns whether the window was visible before: it always is. */
-int ShowWindow(intptr_t hWnd, int nCmdShow) { (void)hWnd; (void)nCmdShow; return 1; }
-
-/* Returns the window that had the focus before: the one fake window. */
-intptr_t SetFocus(intptr_t hWnd) { (void)hWnd; return FAKE_WINDOW; }
-
 intptr_t GetKeyboardLayout(uint32_t idThread) { (void)idThread; return US_LAYOUT; }
 
-/* Map types 0 VK_TO_VSC, 1 VSC_TO_VK, 2 VK_TO_CHAR, 3 VSC_TO_VK_EX, 4 VK_TO_VSC_EX; US layout. */
+/* Map types 2 VK_TO_CHAR and 3 VSC_TO_VK_EX (the two the client passes); US layout. */
 uint32_t MapVirtualKeyEx(uint32_t uCode, uint32_t uMapType, intptr_t dwhkl)
 {
     (void)dwhkl;
     switch (uMapType) {
-    case 0:
-    case 4:
-        return uCode < 256 ? scanOf[uCode] : 0;
-    case 1:
     case 3:
         /* Main-block keys win over numpad keys with the same scan code; modifiers give their
-         * generic code (type 1) or their left/right code (type 3). */
+         * left/right code. */
         for (int pass = 0; pass < 2 && uCode != 0; pass++)
             for (uint32_t vk = 1; vk < 256; vk++) {
                 if (scanOf[vk] != uCode || (pass == 0 && vk >= 0x60 && vk <= 0x6F))
                     continue;
                 if (vk == 0x10 || vk == 0x11 || vk == 0x12 || vk == 0xA3 || vk == 0xA5)
                     continue;
-                if (uMapType == 1 && vk >= 0xA0 && vk <= 0xA5)
-                    return vk <= 0xA1 ? 0x10 : vk <= 0xA3 ? 0x11 : 0x12;
                 return vk;
             }
         return 0;

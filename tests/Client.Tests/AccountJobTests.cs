@@ -114,7 +114,7 @@ public sealed class AccountJobTests : IDisposable
     {
         run.Serve("login|eve@example.com|secret1 => fx.dpx|",
                   "NewChar#eve@example.com#Erin1#Female#Short#None => fx.dpz|Lv1 Novice HP20 Erin1");
-        var said = Said([.. HostRun.Connected, "Enter", "wait 300", "type eve@example.com", "Tab", "type secret1", "Tab", "Space", "Tab", "Enter",
+        var said = Said([.. HostRun.Connected, "Enter", "wait 300", "type eve@example.com", "Tab", "type secret1", "Tab", "Tab", "Enter",   // remember-me off
             "until OK, Male", "wait 300", "Up", "Enter", "wait 500",                                           // cancel: the empty list
             "Enter", "wait 300", "Down", "Enter", "wait 300", "Down", "Enter", "wait 300",   // female, hair
             "Up", "Up", "Enter", "wait 300", "Down", "Enter", "wait 500",                     // no style, short

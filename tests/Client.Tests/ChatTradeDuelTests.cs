@@ -37,12 +37,11 @@ public class ChatTradeDuelTests
     }
 
     [Fact]
-    public void C23_ChatSendsOnAllAndPartyAsWhisperAndFromHistory()
+    public void C23_ChatSendsOnThePartyTabNotOnAllAsWhisperAndFromHistory()
     {
         using var s = new WorldSession("");
         s.Sync();
-        OpenChat(s, "hello all");
-        Assert.Equal("gu hello all", s.Got("gu "));
+        OpenChat(s, "hello all");                                               // the All tab sends nothing
         s.Key("PageDown");
         s.Said("Whisper");
         s.Key("PageDown");
@@ -73,6 +72,12 @@ public class ChatTradeDuelTests
         s.Key("type hi");
         s.Key("Enter");
         Assert.Equal("fw Bob", s.Got("fw "));
+        s.Key("Shift+Tab");
+        s.Said("Chat to");
+        s.Key("wait 300");
+        s.Key("Enter");                                                         // an empty line: the keys come back
+        s.Key("C");
+        s.Said("10, 10, 0");
     }
 
     [Fact]
@@ -231,8 +236,15 @@ public class ChatTradeDuelTests
         s.Key("Enter");
         Assert.Equal("DUEL_SETTINGS|Bob|1|0|0|0", s.Got("DUEL_SETTINGS"));
 
+        s.Push("OBJECT_SEEN|Bob|player|x|0|10|20|0");
         s.Push("O.pa|Bob|0|0|x|y");
-        s.Said("Bob");
+        s.Said("Player, Bob");
+        for (int i = 0; i < 3; i++) s.Key("Down");
+        s.Key("Enter");
+        s.Said("Too far away for a duel");                           // Bob stands 10 away
+        s.Push("OBJECT_SEEN|Bob|player|x|0|10|13|0");
+        s.Push("O.pa|Bob|0|0|x|y");
+        s.Said("Player, Bob");
         for (int i = 0; i < 3; i++) s.Key("Down");
         s.Key("Enter");
         Assert.Equal("DUEL_CHALLENGE|Bob", s.Got("DUEL_CHALLENGE"));

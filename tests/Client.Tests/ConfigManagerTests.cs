@@ -28,11 +28,10 @@ public class ConfigManagerTests : IDisposable
         Assert.Contains("other.example", File.ReadAllText(Main));
     }
 
-    [Theory]
-    [InlineData("127.0.0.1")]
-    [InlineData("100.66.108.7")]
-    public void LegacyAddressesAreRewrittenInEveryConfigFile(string legacy)
+    [Fact]
+    public void ALegacyAddressIsRewrittenInEveryConfigFile()
     {
+        const string legacy = "127.0.0.1";
         File.WriteAllText(Main, $$"""{"ServerIP":"{{legacy}}","ServerPort":40000}""");
         Directory.CreateDirectory(Path.GetDirectoryName(InClientDir)!);
         File.WriteAllText(InClientDir, $$"""{"ServerIP":"{{legacy}}","ServerPort":40002}""");

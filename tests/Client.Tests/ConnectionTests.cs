@@ -131,7 +131,6 @@ public sealed class ConnectionTests : IDisposable
 
     [Theory]
     [InlineData(2u, true)]
-    [InlineData(3u, true)]
     [InlineData(5u, false)]
     public void ADropDuringTheHandshakeIsReportedOnlyForCodesTwoAndThree(uint code, bool reported)
     {

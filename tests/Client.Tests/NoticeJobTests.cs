@@ -74,6 +74,14 @@ public class NoticeJobTests
         s.Said("Casino, Zed: big|win");
         s.Push("ERROR_MESSAGE|err_inventory_full");
         s.Said("Your inventory is full");
+        s.Push("WHISPER|Lee|hall3");
+        s.Said("Lee whispers to");
+        s.Key("Down");
+        s.Key("Enter");                                                         // Reply: the chat box, to Lee
+        s.Said("Chat Lee");
+        s.Key("type see you");
+        s.Key("Enter");
+        Assert.Equal("fw Lee", s.Got("fw "));
     }
 
     // Rex, level 5, 40 of 100 exp, summoned, skills 1 and 3 on, auto delay 30, following.

@@ -10,8 +10,7 @@ public class PartyJobTest
     {
         using var s = new WorldSession(
             "fx.ddk => O.nv|Ann|1|3|Ann,100,120,map1,O.vu;Bob,80,90,map1,O.vu;Cid,50,60,town,O.vu\n" +
-            "fx.dcxCid => O.nz|cid\n" +
-            "fx.dcw => O.nx|Ann\n");
+            "fx.dcxCid => O.nz|cid\n");
         s.Key("P");
         s.Got("fx.dbf");                                                        // the menu asks for the party
         s.Said("O.cy, fx.dbg");                                                 // not in a party
@@ -75,8 +74,18 @@ public class PartyJobTest
         s.Said("O.can, fx.bud");                                                // leave?
         s.Key("Enter");
         s.Got("fx.dcw");
+        s.Push("O.nx|Ann");
         s.Said("O.nc");
         s.Said("O.cy, fx.dbg");                                                 // the menu shows no party
+        s.Push("O.nq|Ivy");
+        s.Said("fx.dcu, fx.bud");
+        s.Key("Enter");                                                         // accepted: back to the party menu
+        s.Got("fx.dcw");
+        s.Push("O.nv|Ann|1|3|Ann,100,120,map1,O.vu;Ivy,50,60,map1,O.vu");
+        s.Sync();
+        s.Key("Escape");                                                        // closes it, declining no one
+        s.Key("P");
+        Assert.Equal("fx.dbf", s.Got(""));
     }
 }
 
@@ -85,12 +94,11 @@ public class FriendsJobTest
     [Fact]
     public void C27_FriendManagerScopesBlockUnblockForceReplyRequestsAndMessages()
     {
-        using var s = new WorldSession("FriendBlock|Cid => O.mg|Cid\nFriendUnblock|Cid => O.mh|Cid\nFriendAccept|Dan => O.md|Dan|O.vu\n");
+        using var s = new WorldSession("FriendBlock|Cid => O.mg|Cid\nFriendUnblock|Cid => O.mh|Cid\n");
         s.Push("O.mb|Bob:O.vu,Cid:0");
         s.Push("O.mf|Eve");
         s.Push("O.mi|Dan");
-        s.Push("O.mi|Fay");
-        s.Said("O.ow");                                                         // two friend requests
+        s.Said("O.ow");                                                         // a friend request
         s.Key("F");
         s.Said("O.cv (friends), Show list");
         s.Key("Up");
@@ -135,26 +143,19 @@ public class FriendsJobTest
         s.Key("Down");
         s.Key("Down");
         s.Key("Enter");
-        s.Said("O.cv (requests received), Show list");
+        s.Said("O.cv (blocked), Show list");
         s.Key("Down");
         s.Key("Down");
         s.Key("Enter");
-        s.Said("Friend: Dan, Accept the request");
+        s.Said("Friend: Eve, Unblock");                                         // blocked, and no friend
         s.Key("Enter");
-        s.Got("FriendAccept|Dan");
-        s.Said("Friend request accepted");
+        s.Got("FriendUnblock|Eve");
+        s.Push("O.mh|Eve");
+        s.Said("O.ov");
         s.Key("F");
         s.Key("Down");
         s.Key("Down");
-        s.Key("Enter");
-        s.Said("Friend: Fay, Accept the request");
-        s.Key("Down");
-        s.Key("Enter");
-        s.Got("FriendDecline|Fay");
-        s.Key("F");
-        s.Key("Down");
-        s.Key("Down");
-        s.Said("No friend requests");                                           // both answered
+        s.Said("No blocked players");
         s.Key("Up");
         s.Key("Enter");                                                         // add a friend by name
         s.Key("wait 500");
@@ -162,11 +163,11 @@ public class FriendsJobTest
         s.Key("wait 500");
         s.Key("Enter");
         s.Key("wait 500");
-        s.Key("type Eve");
+        s.Key("type Dan");                                                      // answers Dan's request
         s.Key("wait 300");
         s.Key("Enter");
-        Assert.Equal("FriendAdd|Eve", s.Got("FriendAdd"));
-        s.Said("Friend request sent to Eve");
+        Assert.Equal("FriendAdd|Dan", s.Got("FriendAdd"));
+        s.Said("Friend request sent to Dan");
         s.Key("F");
         s.Key("Enter");
         s.Key("Down");
@@ -174,7 +175,7 @@ public class FriendsJobTest
         s.Said("O.cv (sent requests)");
         s.Key("Down");
         s.Key("Down");
-        s.Said("Eve, offline");                                                 // not answered yet
+        s.Said("Dan, offline");                                                 // not answered yet
         s.Key("Up");
         s.Key("Up");
         s.Key("Enter");

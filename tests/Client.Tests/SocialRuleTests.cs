@@ -27,7 +27,6 @@ public class SocialRuleTests
         Set(page, "xi", new List<string>());
         Set(page, "xj", new List<string>());
         Set(page, "xk", new Dictionary<string, bool>());
-        Set(page, "_friendRequests", new List<string>());
         return page;
     }
 
@@ -59,7 +58,7 @@ public class SocialRuleTests
     }
 
     [Fact]
-    public void FriendPacketsFillFriendsOnlineFlagsBlockListAndRequests()
+    public void FriendPacketsFillFriendsOnlineFlagsAndBlockList()
     {
         var page = Page();
         Packet(page, "HandleSocialPacket", "O.mb|Bob:O.vu,Cid:0,bad");
@@ -77,8 +76,6 @@ public class SocialRuleTests
         Packet(page, "HandleSocialPacket", "O.mh|Eve");
         Assert.Equal(["Fay", "Gus"], Get<List<string>>(page, "xj"));
         Packet(page, "HandleSocialPacket", "O.mi|Hal");
-        Packet(page, "HandleSocialPacket", "O.mi|Hal");                       // asked twice, listed once
-        Assert.Equal(["Hal"], Get<List<string>>(page, "_friendRequests"));
         Assert.False((bool)Call(page, "HandleSocialPacket", "O.mc", new[] { "O.mc", "Cid" }, "O.mc|Cid")!);  // too short
     }
 
@@ -97,10 +94,10 @@ public class SocialRuleTests
     {
         var page = Page();
         Set(page, "xr", 0);
-        Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderIncrease);   // empty pool
+        Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderDecrease);   // empty pool
         Set(page, "xr", 2);
-        Call(page, "AdjustExpSliderValue", UIMenuActions.AttributesNoop, UIMenuActions.AdjustExpSliderIncrease); // not an attribute
-        Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderDecrease);   // nothing pending
+        Call(page, "AdjustExpSliderValue", UIMenuActions.AttributesNoop, UIMenuActions.AdjustExpSliderDecrease); // not an attribute
+        Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderIncrease);   // nothing pending
         Assert.Equal((0, 2), (Get<int>(page, "xm"), Get<int>(page, "xr")));
     }
 }

@@ -11,7 +11,7 @@ public sealed class StartTests : IDisposable
     public void C1_StartLogsKeepsThePreviousLogSpeaksTheTitleMenuRestoresTheUpdateAndMigratesOnce()
     {
         File.WriteAllText(Path.Combine(run.Root, "client.log"), "previous run");
-        string legacy = Path.Combine(run.Data, "EvreVo", "Client");   // the old app's folder (PatchStrings)
+        string legacy = Path.Combine(run.Data, "Game", "Client");   // the old app's folder (PatchStrings)
         Directory.CreateDirectory(Path.Combine(legacy, "Accounts"));
         File.WriteAllText(Path.Combine(legacy, "Accounts", "ann.txt"), "saved");
         File.WriteAllText(Path.Combine(run.Client, FileNames.UpdateBackupExe), "launcher 2");

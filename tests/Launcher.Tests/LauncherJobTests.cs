@@ -187,7 +187,7 @@ public class LauncherJobTests
     public void L7_ThaiTexts_LegacyAddressRewritten_LeftoversCleaned()
     {
         using var run = new LauncherRun("{\"Language\":\"th\",\"ServerIP\":\"10.159.34.25\",\"Volume\":3}");
-        string[] leftovers = { "update_staging/x", "repair_staging/y", "EvreVo.pdb", "GameData/obfuscar.xml", "game_update_1.zip", "update_manifest.txt", "update_manifest.sig" };
+        string[] leftovers = { "update_staging/x", "repair_staging/y", "Launcher.pdb", "GameData/obfuscar.xml", "game_update_1.zip", "update_manifest.txt", "update_manifest.sig" };
         foreach (var f in leftovers) LauncherRun.Write(Path.Combine(run.Install, f), "old");
         run.Start();
         Assert.True(run.WaitSaid("กำลังตรวจสอบหาเวอร์ชั่นอัปเดต"), run.Transcript);

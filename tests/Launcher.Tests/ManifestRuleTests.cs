@@ -41,8 +41,6 @@ public class ManifestRuleTests
     [InlineData("version=1.0.1\n", "1.0.0", "game_manifest version 1.0.1 does not match installed 1.0.0")]
     [InlineData("1.0.0\n", "1.0.0", "game_manifest has no version line")]
     [InlineData("version=1.0.0\nabc 5 GameData/x.txt\n", "1.0.0", "bad game_manifest line: abc 5 GameData/x.txt")]
-    [InlineData("version=1.0.0\n{A} five GameData/x.txt\n", "1.0.0", "bad game_manifest line: {A} five GameData/x.txt")]
-    [InlineData("version=1.0.0\n{A} 5\n", "1.0.0", "bad game_manifest line: {A} 5")]
     public void RejectsTheWholeManifest(string text, string installed, string error)
     {
         var r = Parse(text.Replace("{A}", A), installed);

@@ -6,7 +6,7 @@ namespace Client.Patch;
 /// </summary>
 static class PatchStrings
 {
-    public const string LegacyVendorFolder = "EvreVo";
+    public const string LegacyVendorFolder = "Game";
     public const string LegacyAppFolder = "Client";
     public const string MigrationMarkerFile = "migrated_from_old_appid.txt";
     public const string ExistingDataSearchPattern = "*";

@@ -2,6 +2,10 @@ using Client.Utility;
 
 namespace Client;
 
+/// <summary>
+/// The state of MainPage.15, MainPage.Trade and MainPage.Menu / Menu.2 (code-built panels, the one
+/// current menu, trade, escape, duel, inventory, skills and loot menus) under the names they use.
+/// </summary>
 public partial class MainPage
 {
     // Obfuscated names of the code-built UI fields of MainPage.15 (same declaration order).

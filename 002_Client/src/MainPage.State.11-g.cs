@@ -7,9 +7,9 @@ using Microsoft.UI.Xaml.Input;
 namespace Client;
 
 /// <summary>
-/// Members MainPage.11, .12, .13, .14, .16 and .g use and no partial declares: their state, the
-/// forwarding names that join their obfuscated or second names to the real-named members of the
-/// other partials, and the few missing helpers, written from their callers.
+/// The state of MainPage.11, .12, .13, .14, .16 and .g (account screens, game-state packets, shop,
+/// pets, tutorial, chat input, guild), the forwarding names that join their obfuscated or second
+/// names to the real-named members of the other partials, and a few helpers they call.
 /// </summary>
 public partial class MainPage
 {
@@ -343,7 +343,8 @@ public partial class MainPage
     {
         if (item == MenuAction.OpenCitizenMenu) { OpenInGameMenu(true); return true; }
         if (item == MenuAction.OpenGuildRequests && _rickandomEntries.Count > 0) { OpenGuildRequestMenu(_rickandomEntries[0]); return true; }
-        if (item.StartsWith(MenuAction.OpenReplyWhisper)) { OpenChatInput(Strings.PrivateChannel, item.Substring(MenuAction.OpenReplyWhisper.Length)); return true; }
+        // Reply opens the whisper form as the player menu does, after the Enter that chose it is released.
+        if (item.StartsWith(MenuAction.OpenReplyWhisper)) { CloseMenu(true); OpenWhisperChatForTarget(item.Substring(MenuAction.OpenReplyWhisper.Length)); return true; }
         return false;
     }
 

@@ -3,8 +3,9 @@ using Constants = Client.Utility.Constants;
 
 namespace Client;
 
-// Members that MainPage.3, .4, .5 and .6.xaml.cs use and no other file declares: their fields,
-// the short-named members joined to their real-named twins, and the methods they call.
+// The fields of MainPage.3, .4, .5 and .6.xaml.cs (navigation beacon, scan, account forms,
+// character selection, inventory item actions, title menu), the short-named members joined to
+// their real-named twins, and the methods they call.
 public partial class MainPage
 {
     // ── MainPage.3: navigation beacon ───────────────────────────────────────
@@ -382,7 +383,7 @@ public partial class MainPage
         OpenBindConfirmation(slotIndex, itemName, quantity);
     }
 
-    // No code reports a pending equip or unequip yet, so neither blocks a Use. An enhance stone or a
+    // No code reports a pending equip or unequip, so neither blocks a Use. An enhance stone or a
     // ward gem is used through its target picker (TryCarryOver) instead of the Use packet.
     private bool IsItemQuantityUsing(int slotIndex) => TryCarryOver(slotIndex);
     private bool IsEquippingItem(int slotIndex) => false;

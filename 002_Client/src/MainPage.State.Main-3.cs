@@ -3,9 +3,9 @@ using System.Numerics;
 namespace Client;
 
 /// <summary>
-/// Members MainPage.cs, .xaml, .2, .2.xaml and .3 use and no partial declares: their state, the
-/// forwarding names that join their obfuscated or second names to one storage, and the missing
-/// helpers, written from their callers.
+/// The state of MainPage.cs, .xaml, .2, .2.xaml and .3 (entities and target, auto-walk, chat,
+/// combat, items, notices, title menu), the forwarding names that join their obfuscated or second
+/// names to one storage, and the helpers they call.
 /// </summary>
 public partial class MainPage
 {

@@ -6,8 +6,8 @@ using Microsoft.Maui.Controls;
 namespace Client;
 
 /// <summary>
-/// Members MainPage.7, .8, .9 and .10 use and no partial declares: party, option and friend state,
-/// the menu adapters, and the forwarding names that join their real-named and obfuscated twins.
+/// The party, option and friend state of MainPage.7, .8, .9 and .10, the menu adapters, and the
+/// forwarding names that join their real-named and obfuscated twins.
 /// </summary>
 public partial class MainPage
 {
@@ -203,8 +203,9 @@ public partial class MainPage
     private void HandlePlayerOptionSelection(string player, string option, string value) =>
         NetworkManager.SendPacket(ClientOutboundActions.PlayerOption + player + UIStrings.ActionDelimiter + option + UIStrings.ActionDelimiter + value, 0, true);
 
+    // Right hands on the action the sheet pairs with MinMapExpSlider (a point leaves the free pool), Left the other.
     private void AdjustExpMenuValue(GameMenu menu, string key) =>
-        AdjustExpSliderValue(AdjustedItemId(menu), AdjustToken(key, UIMenuActions.AdjustExpSliderIncrease, UIMenuActions.AdjustExpSliderDecrease));
+        AdjustExpSliderValue(AdjustedItemId(menu), AdjustToken(key, UIMenuActions.AdjustExpSliderDecrease, UIMenuActions.AdjustExpSliderIncrease));
 
     private Task AnnounceCurrentItemAsync()
     {
