@@ -3,6 +3,8 @@
 // CheckBox, ComboBox, FrameworkElement for the rest), kept in a tree that follows the MAUI tree so
 // XamlRoot, focus and key routing work as in WinUI. Nothing is drawn.
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Animations;
+using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Platform;
@@ -17,15 +19,40 @@ namespace ClientHost;
 sealed class HostServices(IServiceProvider inner, Host host) : IServiceProvider, IKeyedServiceProvider
 {
     private readonly HandlerFactory handlers = new(host, inner.GetRequiredService<IMauiHandlersFactory>());
+    private readonly IAnimationManager animations = new AnimationManager(new LoopTicker());
 
     public object? GetService(Type serviceType) =>
-        serviceType == typeof(IMauiHandlersFactory) ? handlers : inner.GetService(serviceType);
+        serviceType == typeof(IMauiHandlersFactory) ? handlers
+        : serviceType == typeof(IAnimationManager) ? animations
+        : inner.GetService(serviceType);
 
     public object? GetKeyedService(Type serviceType, object? serviceKey) =>
         (inner as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey);
 
     public object GetRequiredKeyedService(Type serviceType, object? serviceKey) =>
         ((IKeyedServiceProvider)inner).GetRequiredKeyedService(serviceType, serviceKey);
+}
+
+/// <summary>Animation frames on the UI loop, as WinUI renders them on its UI thread: MAUI's default
+/// ticker (plain net10.0) fires on pool threads, where it races the UI thread over the running animations.</summary>
+sealed class LoopTicker : Ticker
+{
+    private IDispatcherTimer? timer;
+
+    public override bool IsRunning => timer?.IsRunning ?? false;
+
+    public override void Start()
+    {
+        if (timer == null)
+        {
+            timer = Dispatcher.GetForCurrentThread()!.CreateTimer();
+            timer.Interval = TimeSpan.FromMilliseconds(1000.0 / MaxFps);
+            timer.Tick += (_, _) => Fire?.Invoke();
+        }
+        timer.Start();
+    }
+
+    public override void Stop() => timer?.Stop();
 }
 
 sealed class HandlerFactory(Host host, IMauiHandlersFactory defaults) : IMauiHandlersFactory
