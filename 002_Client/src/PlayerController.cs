@@ -78,8 +78,8 @@ public static class PlayerController
     {
         IsNight = phase == c.fx.fal();
         // The ambience is re-selected for the zone already occupied, so a day/night change takes
-        // effect without a step.
-        UpdateZoneAmbience(_lastZone);
+        // effect without a step, also after the server moved the player or resent the map.
+        UpdateZoneAmbience(MapManager.CheckCollision(X, Y, Z));
     }
 
     // Ambience loop for the zone the player currently stands in. Transitions between looping, so

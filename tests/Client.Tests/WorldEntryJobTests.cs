@@ -67,13 +67,17 @@ public class DayPhaseJobTest
         using var s = new WorldSession("");
         byte[] ogg = File.ReadAllBytes(Path.Combine(HostRun.Repo, "tests/Client.Tests/silence.ogg"));
         Directory.CreateDirectory(Path.Combine(s.Client, "SoundPacks", "amb"));
-        foreach (var clip in new[] { "day", "night" }) File.WriteAllBytes(Path.Combine(s.Client, "SoundPacks", "amb", clip + ".ogg"), ogg);
-        s.Push("O.mj|town|1|20|20|0,square,walkable,rect,1,20,1,20,0,0,0,,,,amb/day.ogg,amb/night.ogg,,,,,0,0,0,0,,Square");
+        foreach (var clip in new[] { "day", "night", "loft", "loftnight" }) File.WriteAllBytes(Path.Combine(s.Client, "SoundPacks", "amb", clip + ".ogg"), ogg);
+        s.Push("O.mj|town|1|20|20|0,square,walkable,rect,1,20,1,20,0,0,0,,,,amb/day.ogg,amb/night.ogg,,,,,0,0,0,0,,Square;1,loft,walkable,rect,1,20,1,20,0,0,0,,,,amb/loft.ogg,amb/loftnight.ogg,,,,,0,0,0,0,,Loft");
         s.Push("O.ml|3|3|0|town");
         s.Said("Square");
         s.Logged("'amb/day.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
         s.Push("DAY_PHASE|fx.fal");
         s.Logged("'amb/night.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
+        s.Push("O.ml|3|3|1|town");                               // up to the loft: the next phase is the loft's
+        s.Logged("'amb/loftnight.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
+        s.Push("DAY_PHASE|day");
+        s.Logged("'amb/loft.ogg' | Vol: 0.6 | Loop: True | Group: Ambience");
     }
 }
 
