@@ -65,9 +65,10 @@ public static class ChatLogStore
         string line;
         if (string.IsNullOrEmpty(msg.Sender))
         {
-            // Unlike sender lines, system text keeps its line breaks, so one message can span
-            // several lines in the file.
-            line = $"{DateTime.Now:yyyyMMdd}|{msg.Timestamp}|{msg.Text}";
+            // As in sender lines, line breaks in system text become '|', so one message stays one
+            // line in the file.
+            line = $"{DateTime.Now:yyyyMMdd}|{msg.Timestamp}|{msg.Text}"
+                .Replace("\r\n", "|").Replace("\n", "|");
         }
         else // 发言内容里的换行替换掉，保证一条一行
         {

@@ -459,7 +459,7 @@ namespace Client
             }
 
             // Record held keys for PlayerController
-            if (!isDown || !IsUnboundMoveLetter(key))
+            if (!IsUnboundMoveLetter(key))
                 UpdateKeyTracking(isDown, isShiftHardHeld, isMovementKey, mappedKey);
 
             // Shift plus a held F5..F10 keeps firing its action

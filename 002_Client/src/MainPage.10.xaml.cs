@@ -525,7 +525,7 @@ public partial class MainPage : ContentPage
             bool isRightCtrl = (GetAsyncKeyState(0xA3) < 0);
             return isRightCtrl ? Strings.Input.Access.CTRLRIGHT : Strings.Input.Access.CTRLLEFT;
         }
-        if (key == Windows.System.VirtualKey.Application)
+        if (key == Windows.System.VirtualKey.Menu)
         {
             return Strings.Input.Access.AltKey;
         }

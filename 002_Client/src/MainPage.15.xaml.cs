@@ -414,6 +414,8 @@ public partial class MainPage : ContentPage
         }
         else
         {
+            AddCharPanel.IsVisible = false;
+            _showingAddCharPanel = false;
             MainMenuPanel.IsVisible = true;
         }
     }

@@ -120,9 +120,7 @@ namespace Client
             }
             if (action == CultureKeys.BtnCreateAccount)
             {
-                SetLoading(true);
-                NetworkManager.Shutdown();
-                Application.Current?.Quit();
+                OpenCustomRegisterMenu();
             }
         }
 

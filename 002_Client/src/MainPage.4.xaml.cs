@@ -488,9 +488,9 @@ namespace Client
                 // Each text-input callback stores the result and then reopens its menu with the
                 // index preserved, so the spoken list refreshes in place.
                 ShowTextInput(LangManager.Get("title_account"), LangManager.Get("menu_email"), _savedEmail, false, (res) => {
-                    string val = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    string val = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     _savedEmail = val;
-                    AccountStorageManager.SavePasswordLocally(_savedEmail, _savedPassword);
+                    if (_rememberMe) AccountStorageManager.SavePasswordLocally(_savedEmail, _savedPassword);
                     AccountStorageManager.LastUsedEmail = _savedEmail;
                     OpenCustomLoginMenu(true);
                 });
@@ -499,9 +499,9 @@ namespace Client
 
             if (action == AppConstants.BtnLoginPassAction) {
                 ShowTextInput(LangManager.Get("title_account"), LangManager.Get("menu_password"), _savedPassword, true, (res) => {
-                    string val = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    string val = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     _savedPassword = val;
-                    AccountStorageManager.SavePasswordLocally(_savedEmail, _savedPassword);
+                    if (_rememberMe) AccountStorageManager.SavePasswordLocally(_savedEmail, _savedPassword);
                     OpenCustomLoginMenu(true);
                 });
                 return true;
@@ -523,7 +523,7 @@ namespace Client
 
             if (action == AppConstants.BtnRegEmailAction) {
                 ShowTextInput(LangManager.Get("menu_register"), LangManager.Get("menu_email"), _registerEmail, false, (res) => {
-                    _registerEmail = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _registerEmail = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomRegisterMenu(true);
                 });
                 return true;
@@ -531,7 +531,7 @@ namespace Client
 
             if (action == AppConstants.BtnRegPassAction) {
                 ShowTextInput(LangManager.Get("menu_register"), LangManager.Get("menu_password"), _registerPassword, true, (res) => {
-                    _registerPassword = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _registerPassword = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomRegisterMenu(true);
                 });
                 return true;
@@ -539,7 +539,7 @@ namespace Client
 
             if (action == AppConstants.BtnRegPassRepeatAction) {
                 ShowTextInput(LangManager.Get("menu_register"), LangManager.Get("menu_password_repeat")??AppConstants.DefaultPasswordRepeat, _registerPasswordRepeat, true, (res) => {
-                    _registerPasswordRepeat = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _registerPasswordRepeat = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomRegisterMenu(true);
                 });
                 return true;
@@ -552,7 +552,7 @@ namespace Client
 
             if (action == AppConstants.BtnResetEmailAction) {
                 ShowTextInput(LangManager.Get("menu_reset_password"), LangManager.Get("menu_email"), _postOtpResetEmail, false, (res) => {
-                    _postOtpResetEmail = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _postOtpResetEmail = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomResetPassMenu(true);
                 });
                 return true;
@@ -565,7 +565,7 @@ namespace Client
 
             if (action == AppConstants.BtnOtpEntryAction) {
                 ShowTextInput(LangManager.Get("menu_otp"), LangManager.Get("hint_otp_title") ?? AppConstants.DefaultOtpPrompt, _currentOtp, false, (res) => {
-                    _currentOtp = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _currentOtp = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomOtpMenu(true);
                 });
                 return true;
@@ -584,7 +584,7 @@ namespace Client
 
             if (action == AppConstants.BtnNewPassP1Action) {
                 ShowTextInput(LangManager.Get("menu_new_password_title"), LangManager.Get("menu_password"), _newPassPhase1, true, (res) => {
-                    _newPassPhase1 = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _newPassPhase1 = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomNewPassMenu(true);
                 });
                 return true;
@@ -592,7 +592,7 @@ namespace Client
 
             if (action == AppConstants.BtnNewPassP2Action) {
                 ShowTextInput(LangManager.Get("menu_new_password_title"), LangManager.Get("menu_password_repeat") ?? AppConstants.DefaultPasswordRepeat, _newPassPhase2, true, (res) => {
-                    _newPassPhase2 = string.IsNullOrWhiteSpace(res) ? LangManager.Get("menu_not_set") : res;
+                    _newPassPhase2 = string.IsNullOrWhiteSpace(res) ? string.Empty : res;
                     OpenCustomNewPassMenu(true);
                 });
                 return true;

@@ -594,7 +594,7 @@ public partial class MainPage : ContentPage
         }
         if (a.StartsWith(c.fx.dcc()))
         {
-            string charName2 = a.Replace(c.fx.dcc(), c.fx.bpn());
+            string charName2 = a.Substring(c.fx.dcc().Length);
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             ConfirmKickMember(charName2);
             return true;
@@ -617,7 +617,7 @@ public partial class MainPage : ContentPage
         }
         if (a.StartsWith(c.fx.dct()))
         {
-            string applicantName = a.Replace(c.fx.dct(), c.fx.bpn());
+            string applicantName = a.Substring(c.fx.dct().Length);
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.dcx(), applicantName), 0, true);
             // After a kick is sent, the party menu is redrawn with the selection kept. The removed

@@ -60,7 +60,7 @@ public partial class MainPage
                         var count = item.Length >= 3 && int.TryParse(item[2], out var parsedCount) ? Math.Max(1, parsedCount) : 1;
                         // The count is shown when it is above 1 or when the item type always shows
                         // one.
-                        var suffix = count > 1 || ClientItemManager.ShowsCount(item[0]) ? " [" + count.ToString("N0") : string.Empty;
+                        var suffix = count > 1 || ClientItemManager.ShowsCount(item[0]) ? " [" + count.ToString("N0") + "]" : string.Empty;
                         menu.AddItem(ClientItemManager.GetItemName(item[0]) + suffix + "&TUM;" + string.Format(LangManager.Get("itemCost"), item[1]), ClientItemManager.GetItemDescription(item[0]), $"LOOT:|{item[0]}|{itemCost}|{count}", false);
                     }
                 }

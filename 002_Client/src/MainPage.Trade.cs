@@ -428,8 +428,12 @@ public partial class MainPage : ContentPage
             }
         }
 
-        entry.HandlerChanged += (_, _) => AttachNative();
-        entry.Loaded += (_, _) => AttachNative();
+        // The entry's own events are subscribed once, however often this runs.
+        if (_nativeKeyViews.Add(entry))
+        {
+            entry.HandlerChanged += (_, _) => AttachNative();
+            entry.Loaded += (_, _) => AttachNative();
+        }
 
         // The entry may already have its native view, and in that case HandlerChanged and Loaded
         // may not fire again. This call covers that case.

@@ -809,7 +809,7 @@ public partial class MainPage : ContentPage
     private void OpenTextInput(string title, string prompt, string text, bool isPassword, Action<string> callback)
     {
         AudioManager.Play2D("Audio/Ui/popup.mp3", 1f, false, SoundGroup.Sfx);
-        ShowTextInput(title, LangManager.Get("text_input_prompt"), text, isPassword, callback, null, null, int.MaxValue);
+        ShowTextInput(title, prompt, text, isPassword, callback, null, null, int.MaxValue);
     }
 
     private void ShowTextInput(string title, string prompt, string text, bool isPassword, Action<string> callback, string? confirmText = null, string? cancelText = null, int maxLength = int.MaxValue)

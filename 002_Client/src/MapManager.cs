@@ -363,9 +363,8 @@ namespace Client
                 // Top/bottom edge: a one-row wall at y <= 1 or y >= MapHeight
                 bool isTopBottomEdge = (zone.MinY == zone.MaxY) && (zone.MinY <= 1 || zone.MinY >= MapHeight);
 
-                // The first matching edge zone in list order wins, regardless of how far it is
-                // from (x, y).
-                if (isLeftRightEdge || isTopBottomEdge)
+                // The first matching edge zone in list order that lies next to (x, y) wins.
+                if ((isLeftRightEdge || isTopBottomEdge) && x >= zone.MinX - 1 && x <= zone.MaxX + 1 && y >= zone.MinY - 1 && y <= zone.MaxY + 1)
                     return zone.WallSound;
             }
 

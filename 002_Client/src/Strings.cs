@@ -294,7 +294,7 @@ public static class Strings
             public const string DELETE = "DELETE";
             public const string CTRLLEFT = "CTRLLEFT";
             public const string CTRLRIGHT = "CTRLRIGHT";
-            public const string AltKey = "APPLICATION";
+            public const string AltKey = "ALT";
             public const string IWindowToggle = "F";
         }
     }

@@ -85,6 +85,12 @@ public class WorldRulesTests
         PlayerController.AutoStep(-1, 0);                         // off the map's west edge
         Assert.True(steps[^1].IsEdgeCollision);
         Assert.Equal(1, PlayerController.X);
+
+        // an edge bump sounds the border wall beside it, not the first one listed
+        MapManager.SetServerMapData("Edge", "1", 10, 10, "0,west,wall,rect,1,1,1,10,0,0,0,,west.ogg,,,,,,,,0,0,0,0;0,north,wall,rect,1,10,1,1,0,0,0,,north.ogg,,,,,,,,0,0,0,0");
+        MapManager.LoadMap("edge");
+        Assert.Equal("north.ogg", MapManager.EdgeWallSound(5, 0, 0));
+        Assert.Equal("west.ogg", MapManager.EdgeWallSound(0, 5, 0));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ static class PatchManager
 				// Runs at most once: a marker file or any existing matching data in the new root
 				// stops migration.
 				if (File.Exists(Path.Combine(currentRoot, PatchStrings.MigrationMarkerFile))) return;
-				if (Directory.EnumerateFiles(currentRoot, PatchStrings.ExistingDataSearchPattern, SearchOption.AllDirectories).GetEnumerator().MoveNext()) return;
+				if (Directory.EnumerateFiles(currentRoot, PatchStrings.ExistingDataSearchPattern, SearchOption.AllDirectories).Any()) return;
 			}
 
 			CopyDirectoryRecursive(oldInstallRoot, currentRoot);
