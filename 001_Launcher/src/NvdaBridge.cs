@@ -45,7 +45,10 @@ internal static class NvdaBridge
 					return;
 
 				// Each load copies the library to a uniquely named temp file and loads that copy,
-				// so the file in the game folder is never held open by this process.
+				// so the file in the game folder is never held open by this process. Copies left by
+				// earlier launches are deleted first (one still loaded elsewhere stays).
+				foreach (string old in Directory.GetFiles(Path.GetTempPath(), "NullSectorLauncher_*_nvdaControllerClient64.dll"))
+					try { File.Delete(old); } catch (Exception) { }
 				string tmpPath = Path.Combine(Path.GetTempPath(), "NullSectorLauncher_" + Guid.NewGuid().ToString("N") + "_nvdaControllerClient64.dll");
 
 				try
@@ -61,6 +64,7 @@ internal static class NvdaBridge
 
 				if (!NativeLibrary.TryLoad(tmpPath, out nint intPtr))
 				{
+					File.Delete(tmpPath);
 					return;
 				}
 				// All three exports must resolve or none of the delegates are set, leaving
