@@ -120,9 +120,9 @@ public static class AccountStorageManager
     }
 
     /// <summary>
-    /// Fallback key used only when LocalSecretProtector returns null. It is derived with
-    /// PBKDF2-SHA256 over 50000 iterations into 32 bytes, an AES-256 key. It is recomputed on every
-    /// call.
+    /// Key of the older IV-plus-AES password files, read only so that they move to the protector's
+    /// format. It is derived with PBKDF2-SHA256 over 50000 iterations into 32 bytes, an AES-256
+    /// key. It is recomputed on every call.
     /// </summary>
     private static byte[] GetLocalKey()
     {
@@ -136,24 +136,12 @@ public static class AccountStorageManager
         {
             byte[] pwdData = Encoding.UTF8.GetBytes(password);
             byte[] blob = LocalSecretProtector.Protect(pwdData);
+            // Without the protector the password is not saved: the older layout's key is built
+            // into the program, so anyone with the program could read it.
             if (blob != null)
             {
                 File.WriteAllBytes(Path.Combine(dir, email + FileExtensionsAndPrefixes.PasswordExtension), blob);
-                return;
             }
-            // Fallback file layout: a fresh random 16-byte IV, then the AES ciphertext.
-            // LoadPasswordLocally splits the file at byte 16 to match.
-            byte[] key = GetLocalKey();
-            using Aes aes = Aes.Create();
-            aes.Key = key;
-            aes.GenerateIV();
-            byte[] iv = aes.IV;
-            using ICryptoTransform encryptor = aes.CreateEncryptor();
-            byte[] cipherBytes = encryptor.TransformFinalBlock(pwdData, 0, pwdData.Length);
-            byte[] outData = new byte[iv.Length + cipherBytes.Length];
-            Array.Copy(iv, 0, outData, 0, iv.Length);
-            Array.Copy(cipherBytes, 0, outData, iv.Length, cipherBytes.Length);
-            File.WriteAllBytes(Path.Combine(dir, email + FileExtensionsAndPrefixes.PasswordExtension), outData);
         }
         catch (Exception ex)
         {

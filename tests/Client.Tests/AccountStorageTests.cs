@@ -30,15 +30,23 @@ public class AccountStorageTests : IDisposable
     }
 
     [Fact]
-    public void PasswordSavedWithoutTheProtectorIsReadAndMovedToIt()
+    public void WithoutTheProtectorNoPasswordIsSavedAndAnOlderFileIsReadAndMovedToIt()
     {
-        // A key file the protector cannot use makes it fail, so the older AES layout is written.
+        // A key file the protector cannot use makes it fail: the password is not written with the
+        // program's own key.
         string keyFile = Path.Combine(appData.Dir, "local_secret.key");
         File.WriteAllBytes(keyFile, new byte[5]);
         AccountStorageManager.SavePasswordLocally("bob@example.com", "old format");
         string pwdFile = Path.Combine(Accounts, "bob@example.com" + FileExtensionsAndPrefixes.PasswordExtension);
-        Assert.False(LocalSecretProtector.HasMagic(File.ReadAllBytes(pwdFile)));
+        Assert.False(File.Exists(pwdFile));
 
+        // A file of the older layout (a 16-byte IV, then AES under that key) is still read.
+        var key = (byte[])typeof(AccountStorageManager).GetMethod("GetLocalKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null)!;
+        using (var aes = System.Security.Cryptography.Aes.Create())
+        {
+            aes.Key = key;
+            File.WriteAllBytes(pwdFile, [.. aes.IV, .. aes.EncryptCbc(Encoding.UTF8.GetBytes("old format"), aes.IV)]);
+        }
         File.Delete(keyFile);
         Assert.Equal("old format", AccountStorageManager.LoadPasswordLocally("bob@example.com"));
         Assert.True(LocalSecretProtector.HasMagic(File.ReadAllBytes(pwdFile)));
