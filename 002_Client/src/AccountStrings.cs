@@ -41,6 +41,6 @@ public static class LangKeys
 
 public static class SecretKeys
 {
-    /// <summary>Pass phrase of the fallback password key (PBKDF2), used only when LocalSecretProtector fails.</summary>
+    /// <summary>Pass phrase of the older password files' key (PBKDF2), read only to move them to LocalSecretProtector.</summary>
     public const string LocalKeyPassphrase = "Client.LocalPasswordKey.v1";
 }
