@@ -225,11 +225,14 @@ uint32_t GetWindowThreadProcessId(intptr_t hWnd, uint32_t *processId)
 
 intptr_t GetKeyboardLayout(uint32_t idThread) { (void)idThread; return US_LAYOUT; }
 
-/* Map types 2 VK_TO_CHAR and 3 VSC_TO_VK_EX (the two the client passes); US layout. */
+/* Map types 0 VK_TO_VSC (the host's key events), 2 VK_TO_CHAR and 3 VSC_TO_VK_EX (the client's);
+ * US layout. */
 uint32_t MapVirtualKeyEx(uint32_t uCode, uint32_t uMapType, intptr_t dwhkl)
 {
     (void)dwhkl;
     switch (uMapType) {
+    case 0:
+        return uCode < 256 ? scanOf[uCode] : 0;
     case 3:
         /* Main-block keys win over numpad keys with the same scan code; modifiers give their
          * left/right code. */
