@@ -66,35 +66,33 @@ internal static class WinTrust
 
 	public static uint Verify(string path)
 	{
-		IntPtr intPtr = Marshal.StringToHGlobalUni(path);
-		IntPtr intPtr2 = IntPtr.Zero;
+		IntPtr pathPtr = Marshal.StringToHGlobalUni(path);
+		IntPtr fileInfoPtr = IntPtr.Zero;
 		try
 		{
-			WINTRUST_FILE_INFO wINTRUST_FILE_INFO = default(WINTRUST_FILE_INFO);
-			wINTRUST_FILE_INFO.cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>();
-			wINTRUST_FILE_INFO.pcwszFilePath = intPtr;
-			WINTRUST_FILE_INFO structure = wINTRUST_FILE_INFO;
+			WINTRUST_FILE_INFO fileInfo = default(WINTRUST_FILE_INFO);
+			fileInfo.cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>();
+			fileInfo.pcwszFilePath = pathPtr;
 			// The file-info struct must live in unmanaged memory because WINTRUST_DATA carries
 			// only a pointer to it.
-			intPtr2 = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
-			Marshal.StructureToPtr(structure, intPtr2, fDeleteOld: false);
-			WINTRUST_DATA pWVTData = default(WINTRUST_DATA);
-			pWVTData.cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>();
-			pWVTData.dwUIChoice = 2u;
-			pWVTData.fdwRevocationChecks = 0u;
-			pWVTData.dwUnionChoice = 1u;
-			pWVTData.pFile = intPtr2;
-			pWVTData.dwStateAction = 1u;
+			fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+			Marshal.StructureToPtr(fileInfo, fileInfoPtr, fDeleteOld: false);
+			WINTRUST_DATA trustData = default(WINTRUST_DATA);
+			trustData.cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>();
+			trustData.dwUIChoice = WTD_UI_NONE;
+			trustData.fdwRevocationChecks = WTD_REVOKE_NONE;
+			trustData.dwUnionChoice = WTD_CHOICE_FILE;
+			trustData.pFile = fileInfoPtr;
+			trustData.dwStateAction = WTD_STATEACTION_VERIFY;
 			// Revocation is not checked and URL retrieval is limited to the cache, so verification
 			// makes no network fetches.
-			pWVTData.dwProvFlags = 16u | 4096u;
-			WINTRUST_DATA pWVTData2 = pWVTData;
-			Guid pgActionID = GenericVerifyV2;
-			int result = WinVerifyTrust(IntPtr.Zero, ref pgActionID, ref pWVTData2);
+			trustData.dwProvFlags = WTD_REVOCATION_CHECK_NONE | WTD_CACHE_ONLY_URL_RETRIEVAL;
+			Guid actionId = GenericVerifyV2;
+			int result = WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData);
 			// The close call releases the state data the verify call left in hWVTStateData; it
 			// reuses the same struct so that handle is passed back.
-			pWVTData2.dwStateAction = 2u;
-			WinVerifyTrust(IntPtr.Zero, ref pgActionID, ref pWVTData2);
+			trustData.dwStateAction = WTD_STATEACTION_CLOSE;
+			WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData);
 			// Zero means the signature verified; any other value is the raw HRESULT from the
 			// verify call, reinterpreted as unsigned.
 			return (uint)result;
@@ -102,11 +100,11 @@ internal static class WinTrust
 		finally
 		{
 			// Guarded because the allocation may not have happened if an earlier step threw.
-			if (intPtr2 != IntPtr.Zero)
+			if (fileInfoPtr != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(intPtr2);
+				Marshal.FreeHGlobal(fileInfoPtr);
 			}
-			Marshal.FreeHGlobal(intPtr);
+			Marshal.FreeHGlobal(pathPtr);
 		}
 	}
 }
