@@ -62,16 +62,16 @@ internal static class NvdaBridge
 					return;
 				}
 
-				if (!NativeLibrary.TryLoad(tmpPath, out nint intPtr))
+				if (!NativeLibrary.TryLoad(tmpPath, out nint library))
 				{
 					File.Delete(tmpPath);
 					return;
 				}
 				// All three exports must resolve or none of the delegates are set, leaving
 				// IsRunning false.
-				if (NativeLibrary.TryGetExport(intPtr, "nvdaController_testIfRunning", out nint addressOfTest)
-					&& NativeLibrary.TryGetExport(intPtr, "nvdaController_speakText", out nint addressOfSpeak)
-					&& NativeLibrary.TryGetExport(intPtr, "nvdaController_cancelSpeech", out nint addressOfCancel))
+				if (NativeLibrary.TryGetExport(library, "nvdaController_testIfRunning", out nint addressOfTest)
+					&& NativeLibrary.TryGetExport(library, "nvdaController_speakText", out nint addressOfSpeak)
+					&& NativeLibrary.TryGetExport(library, "nvdaController_cancelSpeech", out nint addressOfCancel))
 				{
 					_test = Marshal.GetDelegateForFunctionPointer<TestFn>(addressOfTest);
 					_speak = Marshal.GetDelegateForFunctionPointer<SpeakFn>(addressOfSpeak);
