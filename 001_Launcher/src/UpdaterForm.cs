@@ -353,8 +353,8 @@ namespace Launcher
                 // The clamp covers a retry that subtracted bytes, and a server that sends more
                 // than the listed size. For example, 300 MB done of 1200 MB gives 25.
                 int percent = (int)Math.Clamp(done * 100 / totalBytes, 0, 100);
-                double doneMB = done / 1048576.0;
-                double totalMB = totalBytes / 1048576.0;
+                double doneMB = done / BytesPerMegabyte;
+                double totalMB = totalBytes / BytesPerMegabyte;
                 RunOnUi(() => { progressBar!.Value = percent; progressLabel!.Text = $"{doneMB:F2} MB / {totalMB:F2} MB ({percent}%)"; });
                 // Speech comes in steps of ten. 47% becomes 40, and each step is announced once
                 // because LastAnnounced only grows.
@@ -597,7 +597,7 @@ namespace Launcher
                 if (TryParseGameManifest(File.ReadAllBytes(cachedManifest), File.ReadAllBytes(cachedSignature), localVersion, out var cached, out var cachedError))
                     entries = cached;
                 else
-                    LogLine("updater_error.log", "Cached game_manifest.txt: " + cachedError);
+                    LogLine("updater_error.log", "Cached " + GameManifestName + ": " + cachedError);
             }
             if (entries == null)
             {
@@ -632,7 +632,7 @@ namespace Launcher
             if (remaining > 0) return false;
 
             SpeakAndDisplay(Loc[currentLang]["repair_done"]);
-            await Task.Delay(1500);
+            await Task.Delay(UpdateDoneDelayMs);
             return true;
         }
 
@@ -791,7 +791,7 @@ namespace Launcher
             var manifest = await FetchGameManifestAsync(newest.Version);
             if (manifest == null)
             {
-                LogLine("updater_error.log", "No source has a valid game_manifest.txt for version " + newest.RawVersion);
+                LogLine("updater_error.log", "No source has a valid " + GameManifestName + " for version " + newest.RawVersion);
                 return "update_failed";
             }
             // The same damage check serves as the diff. Files that already match the new version's
@@ -815,7 +815,7 @@ namespace Launcher
                 {
                     // Size counts each distinct content hash once, matching what is actually
                     // downloaded, while the announced file count includes duplicates.
-                    double needMB = DistinctDownloads(needed).Sum(f => f.Size) / 1048576.0;
+                    double needMB = DistinctDownloads(needed).Sum(f => f.Size) / BytesPerMegabyte;
                     SpeakAndDisplay(string.Format(Loc[currentLang]["update_found"], newest.RawVersion, needed.Count, needMB));
                     int failed = await DownloadToStagingAsync(needed, manifest.Sources, stagingDir);
                     // Any failed file stops the update before anything is placed, and version.txt
@@ -847,7 +847,7 @@ namespace Launcher
             byte[]? firstSignature = null;
             List<GameFileEntry>? firstEntries = null;
             var validSources = new List<UpdateSource>();
-            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(ManifestTimeoutSeconds) };
             // Only sources that reported exactly this version are asked, in newest-first order
             // from the probe.
             foreach (var source in _reachableSources.Where(s => s.Version == version))
@@ -858,7 +858,7 @@ namespace Launcher
                     byte[] signature = await client.GetByteArrayAsync(source.BaseUrl + GameSignatureName);
                     if (!TryParseGameManifest(data, signature, version, out var entries, out var error))
                     {
-                        LogLine("updater_error.log", source.BaseUrl + "game_manifest.txt: " + error);
+                        LogLine("updater_error.log", source.BaseUrl + GameManifestName + ": " + error);
                         continue;
                     }
                     validSources.Add(source);
@@ -885,7 +885,7 @@ namespace Launcher
                 File.WriteAllBytes(Path.Combine(BaseDir, GameManifestName), manifest.Data);
                 File.WriteAllBytes(Path.Combine(BaseDir, GameSignatureName), manifest.Signature);
             }
-            catch (Exception e) { LogLine("updater_error.log", "Could not save game_manifest.txt: " + e.Message); }
+            catch (Exception e) { LogLine("updater_error.log", "Could not save " + GameManifestName + ": " + e.Message); }
         }
 
         // The running launcher cannot replace itself, so a newer copy listed in
@@ -1085,14 +1085,14 @@ namespace Launcher
                 // An update that throws is reported as update_failed, never as a server error.
                 if (outcome != "update_done") return outcome;
                 SpeakAndDisplay(Loc[currentLang]["update_done"]);
-                await Task.Delay(1500);
+                await Task.Delay(UpdateDoneDelayMs);
                 return null;
             }
 
             // The version is current. The files are still checked, because a
             // game file can be damaged while the version is current.
             SpeakAndDisplay(Loc[currentLang]["up_to_date"]);
-            await Task.Delay(IsAnyScreenReaderActive() ? 1500 : UpToDateDelayMs);
+            await Task.Delay(IsAnyScreenReaderActive() ? UpToDateDelayWithReaderMs : UpToDateDelayMs);
             try { return await CheckAndRepairGameFilesAsync() ? null : "repair_failed"; }
             catch (Exception e) { LogLine("updater_error.log", $"Game file check failed: {e}"); return "repair_failed"; }
         }
