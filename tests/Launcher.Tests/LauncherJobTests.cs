@@ -1,4 +1,4 @@
-// One test per launcher job (L1-L7), each through the launcher as Program starts it.
+// One test per launcher job, each through the launcher as Program starts it.
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +12,7 @@ public class LauncherJobTests
     private const string UpdateFailed = "The update failed, so the game cannot open. Press Enter to try again or Escape to exit.";
 
     [Fact]
-    public void L1_StartSpeaksTheCheckAndAsksTheServersVersion()
+    public void StartSpeaksTheCheckAndAsksTheServersVersion()
     {
         using var run = new LauncherRun();
         run.Serve();
@@ -23,7 +23,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L2_UpToDateStartsTheClientAndCloses()
+    public void UpToDateStartsTheClientAndCloses()
     {
         using var run = new LauncherRun();
         run.Current("1.0.0", true, Map, "map one");
@@ -36,7 +36,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L3_NewerVersionIsDownloadedInstalledAndStarted()
+    public void NewerVersionIsDownloadedInstalledAndStarted()
     {
         using var run = new LauncherRun();
         run.InstallGame(run.Game("1.0.0", true, Map, "map one"), "1.0.0");
@@ -60,7 +60,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L3_NewClientProgramIsRejectedWithoutWindowsSignatureCheck()
+    public void NewClientProgramIsRejectedWithoutWindowsSignatureCheck()
     {
         using var run = new LauncherRun();
         run.InstallGame(run.Game("1.0.0", true, Map, "map one"), "1.0.0");
@@ -74,7 +74,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L4_MissingAndAlteredFilesAreRepaired()
+    public void MissingAndAlteredFilesAreRepaired()
     {
         using var run = new LauncherRun();
         run.Current("1.0.0", true, Map, "map one", Sound, "step");
@@ -91,7 +91,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L5_UnreachableServer_CCopiesTheAddress_EnterRetriesOnceTheServerIsBack()
+    public void UnreachableServer_CCopiesTheAddress_EnterRetriesOnceTheServerIsBack()
     {
         using var run = new LauncherRun();
         run.Current("1.0.0", true, Map, "map one");
@@ -107,7 +107,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L5_BadSignatureRefusesTheUpdate_EscapeExits()
+    public void BadSignatureRefusesTheUpdate_EscapeExits()
     {
         using var run = new LauncherRun();
         run.InstallGame(run.Game("1.0.0", true, Map, "map one"), "1.0.0");
@@ -124,7 +124,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L5_FailedDownloadRefusesTheUpdate_EnterRetriesOnceTheFileIsServed()
+    public void FailedDownloadRefusesTheUpdate_EnterRetriesOnceTheFileIsServed()
     {
         using var run = new LauncherRun();
         run.InstallGame(run.Game("1.0.0", true, Map, "map one"), "1.0.0");
@@ -143,7 +143,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L5_MissingClientIsReported_EscapeExits()
+    public void MissingClientIsReported_EscapeExits()
     {
         using var run = new LauncherRun();
         run.Current("1.0.0", false, Map, "map one");
@@ -155,7 +155,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L6_StatusesGoThroughNvdaWhenItRuns()
+    public void StatusesGoThroughNvdaWhenItRuns()
     {
         using var run = new LauncherRun();
         File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "nvda", "nvdaControllerClient64.dll"), Path.Combine(run.Install, "GameData", "nvdaControllerClient64.dll"));
@@ -166,7 +166,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L6_UpAndDownSpeakTheStatusAndProgressAgain()
+    public void UpAndDownSpeakTheStatusAndProgressAgain()
     {
         using var run = new LauncherRun();
         // A server that takes the connection and never answers keeps the check going.
@@ -184,7 +184,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void L7_ThaiTexts_LegacyAddressRewritten_LeftoversCleaned()
+    public void ThaiTexts_LegacyAddressRewritten_LeftoversCleaned()
     {
         using var run = new LauncherRun("{\"Language\":\"th\",\"ServerIP\":\"10.159.34.25\",\"Volume\":3}");
         string[] leftovers = { "update_staging/x", "repair_staging/y", "Launcher.pdb", "GameData/obfuscar.xml", "game_update_1.zip", "update_manifest.txt", "update_manifest.sig" };

@@ -43,9 +43,9 @@ public class ManifestRuleTests
     [InlineData("version=1.0.0\nabc 5 GameData/x.txt\n", "1.0.0", "bad game_manifest line: abc 5 GameData/x.txt")]
     public void RejectsTheWholeManifest(string text, string installed, string error)
     {
-        var r = Parse(text.Replace("{A}", A), installed);
+        var r = Parse(text, installed);
         Assert.False(r.Ok);
-        Assert.Equal(error.Replace("{A}", A), r.Error);
+        Assert.Equal(error, r.Error);
     }
 
     [Fact]
