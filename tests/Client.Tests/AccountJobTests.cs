@@ -3,7 +3,7 @@ using System.Reflection;
 namespace Client.Tests;
 
 /// <summary>
-/// Jobs C6–C10 through the client as the host starts it (HostRun): the title menu, login with
+/// The title menu, account and character jobs through the client as the host starts it (HostRun): the title menu, login with
 /// remembered accounts, register and password reset by code, character select and creation. The
 /// server stand-in answers only the exact packet its rule names, so a spoken reply proves the packet.
 /// </summary>
@@ -17,7 +17,7 @@ public sealed class AccountJobTests : IDisposable
         run.Run(script).Said.Where(s => s != "Connected to the server").ToList();
 
     [Fact]
-    public void C6_TitleMenuRowsLanguageOptionsAndExit()
+    public void TitleMenuRowsLanguageOptionsAndExit()
     {
         run.Serve();
         var (said, took) = run.Run([.. HostRun.Connected, "Down", "Down", "Down", "Enter", "Down", "Enter", "wait 300",
@@ -31,7 +31,7 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
-    public void C7_LoginChecksRefusalRememberMeAndSavedAccountsCycled()
+    public void LoginChecksRefusalRememberMeAndSavedAccountsCycled()
     {
         run.Serve("login|ann@example.com|secret1 => fx.dpx|Lv5 Warrior HP120 Ann",
                   "login|bob@example.com|hunter22 => fx.dpx|Lv1 Archer HP30 Cid",
@@ -63,7 +63,7 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
-    public void C8_RegisterWithCodeAndResendCooldownThenResetByCodeAndNewPassword()
+    public void RegisterWithCodeAndResendCooldownThenResetByCodeAndNewPassword()
     {
         run.Serve("register|carol@example.com|en => fx.dqe|2",
                   "otp_register|carol@example.com|abcdef1|482913 => fx.dqi",
@@ -92,7 +92,7 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
-    public void C9_CharacterSelectMovesDeletesLogsOutAndEntersTheWorld()
+    public void CharacterSelectMovesDeletesLogsOutAndEntersTheWorld()
     {
         run.Serve("login|ann@example.com|secret1 => fx.dpx|Lv5 Warrior HP120 Ann,Lv2 Mage HP40 Bob",
                   "DeleteChar#en#Bob => fx.dqb|Lv5 Warrior HP120 Ann",
@@ -110,7 +110,7 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
-    public void C10_CreationStartsOnAnEmptyListChecksTheNameAndCancelReturns()
+    public void CreationStartsOnAnEmptyListChecksTheNameAndCancelReturns()
     {
         run.Serve("login|eve@example.com|secret1 => fx.dpx|",
                   "NewChar#eve@example.com#Erin1#Female#Short#None => fx.dpz|Lv1 Novice HP20 Erin1");

@@ -1,7 +1,7 @@
 namespace Client.Tests;
 
 /// <summary>
-/// Jobs C23–C25 through the client as the host starts it (WorldSession: in the world as Ann):
+/// The chat, trade and duel jobs through the client as the host starts it (WorldSession: in the world as Ann):
 /// chat on two channels, as a whisper and from the history; trade with both players' offers;
 /// the duel setup, challenge and answers; then the rules they rest on.
 /// </summary>
@@ -37,7 +37,7 @@ public class ChatTradeDuelTests
     }
 
     [Fact]
-    public void C23_ChatSendsOnThePartyTabNotOnAllAsWhisperAndFromHistory()
+    public void ChatSendsOnThePartyTabNotOnAllAsWhisperAndFromHistory()
     {
         using var s = new WorldSession("");
         s.Sync();
@@ -121,7 +121,7 @@ public class ChatTradeDuelTests
     }
 
     [Fact]
-    public void C24_TradeOffersOfBothPlayersCoinsConfirmAndDone()
+    public void TradeOffersOfBothPlayersCoinsConfirmAndDone()
     {
         using var s = new WorldSession("");
         s.Push(Catalogue);
@@ -220,7 +220,7 @@ public class ChatTradeDuelTests
     }
 
     [Fact]
-    public void C25_DuelSetupAdjustedByLeftRightThenChallengeAndAnswers()
+    public void DuelSetupAdjustedByLeftRightThenChallengeAndAnswers()
     {
         using var s = new WorldSession("");
         s.Push("DUEL_SETUP|Bob|1");

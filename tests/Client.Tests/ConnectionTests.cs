@@ -10,7 +10,7 @@ namespace Client.Tests;
 
 /// <summary>
 /// The client's transport (NetworkManager) against a server on a free local port: the game-server
-/// stand-in (stubs/GameServer, as its own process) for job C2, and a scripted ENet server here for
+/// stand-in (stubs/GameServer, as its own process) for the connection job, and a scripted ENet server here for
 /// the handshake and frame rules. NetworkManager is one connection per process, so each test
 /// starts it as a new process would and shuts it down at the end.
 /// </summary>
@@ -44,7 +44,7 @@ public sealed class ConnectionTests : IDisposable
     }
 
     [Fact]
-    public void C2_VerifiedHandshakeThenMessagesBothWaysAndLogoutReconnectsSilently()
+    public void VerifiedHandshakeThenMessagesBothWaysAndLogoutReconnectsSilently()
     {
         string rules = Path.Combine(Path.GetTempPath(), $"rules-{port}.txt");
         File.WriteAllText(rules, "fx.dpx => O.mk|2\n");

@@ -1,6 +1,6 @@
 namespace Client.Tests;
 
-/// <summary>Job C3: keys typed into the host reach the title menu and, in the world, InputManager.</summary>
+/// <summary>Keys typed into the host reach the title menu and, in the world, InputManager.</summary>
 public sealed class KeysTests : IDisposable
 {
     private readonly HostRun run = new();
@@ -8,7 +8,7 @@ public sealed class KeysTests : IDisposable
     public void Dispose() => run.Dispose();
 
     [Fact]
-    public void C3_TitleMenuArrowsAndEnterThenGameBindingsModifiersRepeatAndEscapeHeldExits()
+    public void TitleMenuArrowsAndEnterThenGameBindingsModifiersRepeatAndEscapeHeldExits()
     {
         run.Serve("login => fx.dpx|Ann");
         // Map is rebound from M to N (78) in the saved preferences.

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 namespace Client.Tests;
 
 /// <summary>
-/// The rules jobs C14–C18 rest on, through the page's own code: path-finding, the beacon's reach
+/// The rules the nearby-entity, navigation, combat and death jobs rest on, through the page's own code: path-finding, the beacon's reach
 /// and beep interval, the entity and stats packets the dispatcher hands on, and the low-health cue.
 /// </summary>
 public class NearbyRuleTests

@@ -1,7 +1,7 @@
 namespace Client.Tests;
 
 /// <summary>
-/// Jobs C29–C31 and C34 through the client as the host starts it (WorldSession: in the world as
+/// The guild, notice, pet, tutorial and dialog jobs through the client as the host starts it (WorldSession: in the world as
 /// Ann): the guild menu with its member menu and board, server notices and errors; the pet status
 /// menu and pet events; the tutorial and its key reports; the text-input dialog and the inquiry.
 /// </summary>
@@ -29,7 +29,7 @@ public class NoticeJobTests
     }
 
     [Fact]
-    public void C29_GuildMenuMemberMenuBoardAndNotices()
+    public void GuildMenuMemberMenuBoardAndNotices()
     {
         using var s = new WorldSession(Guild);
         OpenGuild(s);
@@ -88,7 +88,7 @@ public class NoticeJobTests
     private const string PetStatus = "fx.edj|Rex|0|5|40|100|80|100|fx.bvt|0|1010|30|fx.bvt|fx.bvt";
 
     [Fact]
-    public void C30_PetStatusMenuActionsAndEvents()
+    public void PetStatusMenuActionsAndEvents()
     {
         using var s = new WorldSession("");
         s.Key("U");
@@ -115,7 +115,7 @@ public class NoticeJobTests
     }
 
     [Fact]
-    public void C31_TutorialStepsHintsAndKeyReports()
+    public void TutorialStepsHintsAndKeyReports()
     {
         using var s = new WorldSession("");
         s.Push("fx.ekp|1|0");
@@ -139,7 +139,7 @@ public class NoticeJobTests
     }
 
     [Fact]
-    public void C34_TextInputDialogInquiryAndInfo()
+    public void TextInputDialogInquiryAndInfo()
     {
         using var s = new WorldSession(Guild);
         OpenGuild(s);

@@ -3,7 +3,7 @@ using Microsoft.Maui.Storage;
 
 namespace Client.Tests;
 
-// Jobs C32 (options) and C33 (escape menu and quit) through the client as the host starts it, and
+// The options job and the escape menu and quit job through the client as the host starts it, and
 // the key-binding rules they rest on.
 
 public sealed class OptionsJobTests : IDisposable
@@ -23,7 +23,7 @@ public sealed class OptionsJobTests : IDisposable
     private static readonly string[] Options = ["Escape", "wait 300", "Down", "Down", "Down", "Down", "Enter", "wait 300"];
 
     [Fact]
-    public void C32_VolumeChatSpeechAndTwoRebindsOneRefusedPersistAndTakeEffect()
+    public void VolumeChatSpeechAndTwoRebindsOneRefusedPersistAndTakeEffect()
     {
         // Bob speaks at spawn; Cat once the player has stepped north (after speech was turned off).
         run.Serve([.. Map, "fx.fax10|10 => fx.dqo|Bob|before", "fx.fax10|11 => fx.dqo|Cat|after"]);
@@ -55,7 +55,7 @@ public sealed class OptionsJobTests : IDisposable
     }
 
     [Fact]
-    public void C33_EscapeMenuClosesResumesShowsRulesLogsOutToTheTitleAndQuitEndsTheProgram()
+    public void EscapeMenuClosesResumesShowsRulesLogsOutToTheTitleAndQuitEndsTheProgram()
     {
         run.Serve([.. Map, "Logout => TIK|9"]);
         var (said, took) = run.Run([.. HostRun.LogInAndPlay, "wait 300",

@@ -1,12 +1,12 @@
 namespace Client.Tests;
 
-// Jobs C26–C28 through the client as the host starts it (WorldSession), one class each so they run
+// The party, friend and character-sheet jobs through the client as the host starts it (WorldSession), one class each so they run
 // side by side. Ann stands at (10,10) on map1; hidden texts are their tokens (fx.*, O.*).
 
 public class PartyJobTest
 {
     [Fact]
-    public void C26_PartyMenuCreateFollowKickJoinRequestAndLeave()
+    public void PartyMenuCreateFollowKickJoinRequestAndLeave()
     {
         using var s = new WorldSession(
             "fx.ddk => O.nv|Ann|1|3|Ann,100,120,map1,O.vu;Bob,80,90,map1,O.vu;Cid,50,60,town,O.vu\n" +
@@ -92,7 +92,7 @@ public class PartyJobTest
 public class FriendsJobTest
 {
     [Fact]
-    public void C27_FriendManagerScopesBlockUnblockForceReplyRequestsAndMessages()
+    public void FriendManagerScopesBlockUnblockForceReplyRequestsAndMessages()
     {
         using var s = new WorldSession("FriendBlock|Cid => O.mg|Cid\nFriendUnblock|Cid => O.mh|Cid\n");
         s.Push("O.mb|Bob:O.vu,Cid:0");
@@ -193,7 +193,7 @@ public class FriendsJobTest
 public class PlayerAndSheetJobTest
 {
     [Fact]
-    public void C28_PlayerMenuFromEntityAndListInviteBlockDisbandAndAttributePointsSent()
+    public void PlayerMenuFromEntityAndListInviteBlockDisbandAndAttributePointsSent()
     {
         using var s = new WorldSession("fx.ekmBob => O.pa|Bob|0|0|x|y\n");
         s.Push("OBJECT_SEEN|Bob|player|x|0|10|12|0");

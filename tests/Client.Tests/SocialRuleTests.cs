@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 namespace Client.Tests;
 
 /// <summary>
-/// The rules jobs C26–C28 rest on, through the page's own code: the party and friend packets the
+/// The rules the party, friend and character-sheet jobs rest on, through the page's own code: the party and friend packets the
 /// dispatcher hands on (what the menus list), the settings' Left/Right cycle, and the character
 /// sheet's point pool.
 /// </summary>

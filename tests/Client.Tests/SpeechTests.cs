@@ -1,6 +1,6 @@
 namespace Client.Tests;
 
-/// <summary>Job C5: announcements reach the system announcer; chat and passwords stay out of the log.</summary>
+/// <summary>Announcements reach the system announcer; chat and passwords stay out of the log.</summary>
 public sealed class SpeechTests : IDisposable
 {
     private readonly HostRun run = new();
@@ -8,7 +8,7 @@ public sealed class SpeechTests : IDisposable
     public void Dispose() => run.Dispose();
 
     [Fact]
-    public void C5_ChatIsSpokenAndThePasswordAndChatTextAreNotLogged()
+    public void ChatIsSpokenAndThePasswordAndChatTextAreNotLogged()
     {
         run.Serve("login => fx.dpx|Ann", "BeginGame => fx.dqo|Bob|hello there");
 

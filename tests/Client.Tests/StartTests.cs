@@ -1,6 +1,6 @@
 namespace Client.Tests;
 
-/// <summary>Job C1: the client starts in the host stand-in as the README says.</summary>
+/// <summary>The client starts in the host stand-in as the README says.</summary>
 public sealed class StartTests : IDisposable
 {
     private readonly HostRun run = new();
@@ -8,7 +8,7 @@ public sealed class StartTests : IDisposable
     public void Dispose() => run.Dispose();
 
     [Fact]
-    public void C1_StartLogsKeepsThePreviousLogSpeaksTheTitleMenuRestoresTheUpdateAndMigratesOnce()
+    public void StartLogsKeepsThePreviousLogSpeaksTheTitleMenuRestoresTheUpdateAndMigratesOnce()
     {
         File.WriteAllText(Path.Combine(run.Root, "client.log"), "previous run");
         string legacy = Path.Combine(run.Data, "Game", "Client");   // the old app's folder (PatchStrings)

@@ -1,11 +1,11 @@
 namespace Client.Tests;
 
-// Jobs C4, C11, C12, C13 through the client as the host starts it (HostRun, WorldSession).
+// The sound, map, movement and world-entry jobs through the client as the host starts it (HostRun, WorldSession).
 
 public class AudioJobTest
 {
     [Fact]
-    public void C4_TitleSoundsDecodeFromSoundPacksAndThePackageAndPlay()
+    public void TitleSoundsDecodeFromSoundPacksAndThePackageAndPlay()
     {
         using var run = new HostRun();
         byte[] ogg = File.ReadAllBytes(Path.Combine(HostRun.Repo, "tests/Client.Tests/silence.ogg"));
@@ -32,7 +32,7 @@ public class WorldAndMovementJobTest
         "0,cellar,warp,rect,5,5,11,11,0,0,0,,,,,,,,,fields,2,2,0,7,,Cellar stairs";
 
     [Fact]
-    public void C11_SpawnWalkBumpTurnCrossTheGateHitALockedWarpThenWarp()
+    public void SpawnWalkBumpTurnCrossTheGateHitALockedWarpThenWarp()
     {
         using var s = new WorldSession("fx.fax5|11|0 => O.mj|fields|1|30|30|0,meadow,walkable,rect,1,30,1,30,0,0,0,,,,,,,,,,0,0,0,0,,Meadow\n" +
                                        "fx.fax5|11|0 => O.ml|2|2|0|fields|O.nl|9\n");
@@ -62,7 +62,7 @@ public class WorldAndMovementJobTest
 public class DayPhaseJobTest
 {
     [Fact]
-    public void C11_TheZonesDayAmbienceLoopsAndTheServersNightPhaseSwapsInItsNightClip()
+    public void TheZonesDayAmbienceLoopsAndTheServersNightPhaseSwapsInItsNightClip()
     {
         using var s = new WorldSession("");
         byte[] ogg = File.ReadAllBytes(Path.Combine(HostRun.Repo, "tests/Client.Tests/silence.ogg"));
@@ -84,7 +84,7 @@ public class DayPhaseJobTest
 public class WhereAmIJobTest
 {
     [Fact]
-    public void C12_PositionFacingStatusAndTheLocationAfterATeleport()
+    public void PositionFacingStatusAndTheLocationAfterATeleport()
     {
         using var s = new WorldSession("");
         s.Key("C");
@@ -108,7 +108,7 @@ public class WhereAmIJobTest
 public class NpcJobTest
 {
     [Fact]
-    public void C13_NpcTilesBlockAndNpcDialogsAreSpoken()
+    public void NpcTilesBlockAndNpcDialogsAreSpoken()
     {
         using var s = new WorldSession("");
         s.Push("O.mj|map1|2|40|40|0,field,walkable,rect,1,40,1,40,0,0,0,,,,,,,,,,0,0,0,0;0,keeper,npc,rect,10,10,11,11,0,0,0,,,,,,,,,,0,0,0,0,,Keeper");

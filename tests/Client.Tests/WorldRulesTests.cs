@@ -5,7 +5,7 @@ using Microsoft.Maui.Storage;
 namespace Client.Tests;
 
 /// <summary>
-/// The rules jobs C4, C11 and C12 rest on, in the client's own classes: the map data the server
+/// The rules the sound, map and movement jobs rest on, in the client's own classes: the map data the server
 /// sends, Move's wall/door/warp/lock/edge/slide branches, the facing turns, and the OpenAL engine
 /// decoding and playing a file (OpenAL Soft's null output when the machine has no sound card).
 /// </summary>
