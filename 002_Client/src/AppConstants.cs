@@ -21,7 +21,7 @@ public static class AppConstants
 
     // Which flow a one-time code belongs to.
     public const string FlowRegister = "register";
-    // MainPage.11 opens the new-password panel when the pending flow (ack) is fx.cqf after a code
+    // MainPage.11 opens the new-password panel when the pending flow (_otpFlowAction) is fx.cqf after a code
     // is verified: the reset flow is that value.
     public static readonly string FlowReset = c.fx.cqf();
     public const string FlowLogin = "login";

@@ -176,7 +176,7 @@ public static class GameProtocol
     public const string SENDER_ALERT = "chat_sender_alert";
     public const string SENDER_SYSTEM = "chat_sender_system";
     /// <summary>
-    /// The message field separator: the dispatcher (ajh) splits every message on '|', so the
+    /// The message field separator: the dispatcher (DispatchPacket) splits every message on '|', so the
     /// auction menu data, which may hold it, is rejoined with it; the auction rows' action ids
     /// carry their fields with it too. Item entries keep their commas inside one field.
     /// </summary>

@@ -563,21 +563,21 @@ public partial class MainPage : ContentPage
             if (vm != null && vm.IsStrictModalRequest)
             {
                 // Strict modal request: only the dialog keys are handled
-                if (key == Windows.System.VirtualKey.PageUp) { TriggerShortcut(null, Strings.Shortcuts.PageUp); return true; }
-                if (key == Windows.System.VirtualKey.PageDown) { TriggerShortcut(null, Strings.Shortcuts.PageDown); return true; }
-                if (key == Windows.System.VirtualKey.Home) { TriggerShortcut(null, Strings.Shortcuts.Home); return true; }
-                if (key == Windows.System.VirtualKey.End) { TriggerShortcut(null, Strings.Shortcuts.End); return true; }
+                if (key == Windows.System.VirtualKey.PageUp) { HandleAction(null, Strings.Shortcuts.PageUp); return true; }
+                if (key == Windows.System.VirtualKey.PageDown) { HandleAction(null, Strings.Shortcuts.PageDown); return true; }
+                if (key == Windows.System.VirtualKey.Home) { HandleAction(null, Strings.Shortcuts.Home); return true; }
+                if (key == Windows.System.VirtualKey.End) { HandleAction(null, Strings.Shortcuts.End); return true; }
                 // 220 is the virtual key for the backslash, which has no named VirtualKey member
                 // used here.
-                if ((int)key == 220) { TriggerShortcut(null, Strings.Shortcuts.Backslash); return true; }
-                if (key == Windows.System.VirtualKey.Up) { AnnounceHoveredItem(Strings.Input.Access.UP); return true; }
-                if (key == Windows.System.VirtualKey.Down) { AnnounceHoveredItem(Strings.Input.Access.DOWN); return true; }
-                if (key == Windows.System.VirtualKey.Enter) { AnnounceHoveredItem(Strings.Input.Access.ENTER); return true; }
-                if (key == Windows.System.VirtualKey.Escape) { AnnounceHoveredItem(Strings.Input.Access.ESCAPE); return true; }
+                if ((int)key == 220) { HandleAction(null, Strings.Shortcuts.Backslash); return true; }
+                if (key == Windows.System.VirtualKey.Up) { NavigateModalByKey(Strings.Input.Access.UP); return true; }
+                if (key == Windows.System.VirtualKey.Down) { NavigateModalByKey(Strings.Input.Access.DOWN); return true; }
+                if (key == Windows.System.VirtualKey.Enter) { NavigateModalByKey(Strings.Input.Access.ENTER); return true; }
+                if (key == Windows.System.VirtualKey.Escape) { NavigateModalByKey(Strings.Input.Access.ESCAPE); return true; }
                 // Left and Right are only announced when the request has an adjust handler.
                 // Otherwise they are absorbed like any other key.
-                if (vm.OnAdjust != null && key == Windows.System.VirtualKey.Left) { AnnounceHoveredItem(Strings.Input.Access.LEFT); return true; }
-                if (vm.OnAdjust != null && key == Windows.System.VirtualKey.Right) { AnnounceHoveredItem(Strings.Input.Access.RIGHT); return true; }
+                if (vm.OnAdjust != null && key == Windows.System.VirtualKey.Left) { NavigateModalByKey(Strings.Input.Access.LEFT); return true; }
+                if (vm.OnAdjust != null && key == Windows.System.VirtualKey.Right) { NavigateModalByKey(Strings.Input.Access.RIGHT); return true; }
                 return true; // Absorb all other buttons
             }
 
@@ -591,7 +591,7 @@ public partial class MainPage : ContentPage
                 }
             }
             
-            AnnounceHoveredItem(GetFriendlyKeyName(key));
+            NavigateModalByKey(GetFriendlyKeyName(key));
             return true;
         }
 
@@ -603,14 +603,14 @@ public partial class MainPage : ContentPage
         }
 
         // 3. Account menu
-        if (_isAccountMenuOpen)
+        if (_isCharacterSelectOpen)
         {
-            if (key == Windows.System.VirtualKey.Escape) { ClosePanel(); return true; }
-            else if (key == Windows.System.VirtualKey.Down) { UpdateAnnouncement(Strings.Input.Access.DOWN); return true; }
-            else if (key == Windows.System.VirtualKey.Up) { UpdateAnnouncement(Strings.Input.Access.UP); return true; }
-            else if (key == Windows.System.VirtualKey.Left) { AdjustAnnouncement(Strings.Input.Access.LEFT); return true; }
-            else if (key == Windows.System.VirtualKey.Right) { AdjustAnnouncement(Strings.Input.Access.RIGHT); return true; }
-            else if (key == Windows.System.VirtualKey.Enter || key == Windows.System.VirtualKey.Space) { ApplyAccountMenu(); return true; }
+            if (key == Windows.System.VirtualKey.Escape) { OnLogoutButtonClickedAction(); return true; }
+            else if (key == Windows.System.VirtualKey.Down) { MoveCharacterSelectionByKey(Strings.Input.Access.DOWN); return true; }
+            else if (key == Windows.System.VirtualKey.Up) { MoveCharacterSelectionByKey(Strings.Input.Access.UP); return true; }
+            else if (key == Windows.System.VirtualKey.Left) { AdjustCharacterEntryByKey(Strings.Input.Access.LEFT); return true; }
+            else if (key == Windows.System.VirtualKey.Right) { AdjustCharacterEntryByKey(Strings.Input.Access.RIGHT); return true; }
+            else if (key == Windows.System.VirtualKey.Enter || key == Windows.System.VirtualKey.Space) { ActivateSelectedCharacterEntry(); return true; }
             return true; // Absorb all other buttons
         }
 
@@ -619,7 +619,7 @@ public partial class MainPage : ContentPage
         {
             if (key == Windows.System.VirtualKey.Escape)
             {
-                this.CloseCurrentModal(null, EventArgs.Empty);
+                this.OnTitleBackClicked(null, EventArgs.Empty);
                 return true;
             }
 
@@ -638,22 +638,22 @@ public partial class MainPage : ContentPage
         // while those panels are open.
         if ((int)key == 220)
         {
-            TriggerShortcut(null, Strings.Shortcuts.Backslash);
+            HandleAction(null, Strings.Shortcuts.Backslash);
             return true;
         }
 
         // 5. Settings Panel
-        if (_settingsOverlayActive && key == Windows.System.VirtualKey.Escape)
+        if (subMenuActive && key == Windows.System.VirtualKey.Escape)
         {
-            this.CloseCurrentModal(null, EventArgs.Empty);
+            this.OnTitleBackClicked(null, EventArgs.Empty);
             return true;
         }
 
-        if ((pnlSettings?.IsVisible ?? false) || _settingsOverlayActive)
+        if ((pnlSettings?.IsVisible ?? false) || subMenuActive)
         {
-            if (key == Windows.System.VirtualKey.Down) { sldDown(); return true; }
-            else if (key == Windows.System.VirtualKey.Up) { sldUp(); return true; }
-            else if (key == Windows.System.VirtualKey.Enter || key == Windows.System.VirtualKey.Space) { this.SaveSettings(null, EventArgs.Empty); return true; }
+            if (key == Windows.System.VirtualKey.Down) { SelectNextTitleMenuItem(); return true; }
+            else if (key == Windows.System.VirtualKey.Up) { SelectPreviousTitleMenuItem(); return true; }
+            else if (key == Windows.System.VirtualKey.Enter || key == Windows.System.VirtualKey.Space) { this.ConfirmTitleMenuSelection(null, EventArgs.Empty); return true; }
             return true; // Absorb all other buttons
         }
         return false;
@@ -699,8 +699,8 @@ public partial class MainPage : ContentPage
         }
 
         // The chat box, and a text prompt opened over a menu, take their keys before the menu.
-        if (afq.IsVisible) { ago(e); return; }
-        if (TextInputOverlay.IsVisible && pnlMenu.IsVisible) { agn(e); return; }
+        if (afq.IsVisible) { HandleChatInputKey(e); return; }
+        if (TextInputOverlay.IsVisible && pnlMenu.IsVisible) { HandleCustomInputKey(e); return; }
 
         // From here on pnlMenu, pnlLogin and pnlSettings are used without null checks, unlike the
         // panels above, so they must already exist when keys arrive.
@@ -723,9 +723,9 @@ public partial class MainPage : ContentPage
         }
 
         // 3. Account menu
-        if (_isAccountMenuOpen)
+        if (_isCharacterSelectOpen)
         {
-            HandleAccountMenuKey(e);
+            HandleCharacterSelectKey(e);
             return;
         }
 
@@ -757,21 +757,21 @@ public partial class MainPage : ContentPage
         if ((int)e.Key == 220 && !isAnyEntryActive)
         {
             e.Handled = true;
-            TriggerShortcut(null, Strings.Shortcuts.Backslash);
+            HandleAction(null, Strings.Shortcuts.Backslash);
             return;
         }
 
         // 6. Settings Panel
-        if (_settingsOverlayActive && e.Key == Windows.System.VirtualKey.Escape)
+        if (subMenuActive && e.Key == Windows.System.VirtualKey.Escape)
         {
-            this.CloseCurrentModal(null, EventArgs.Empty);
+            this.OnTitleBackClicked(null, EventArgs.Empty);
             e.Handled = true;
             return;
         }
 
-        if (pnlSettings.IsVisible || _settingsOverlayActive)
+        if (pnlSettings.IsVisible || subMenuActive)
         {
-            if (HandleSettingsKey(e))
+            if (HandleMainMenuKey(e))
             {
                 return;
             }

@@ -18,16 +18,16 @@ namespace Client
     {
         // --- Layout Specific Event Handlers ---
 
-        private void agn(KeyRoutedEventArgs e)
+        private void HandleCustomInputKey(KeyRoutedEventArgs e)
         {
-            // Escape and Enter-on-the-last-control both run the same agn(null, EventArgs.Empty)
+            // Escape and Enter-on-the-last-control both run the same OnCustomInputCancelClicked(null, EventArgs.Empty)
             // handler, so the keyboard reaches the same path as the button. Marking the event
             // handled keeps the key from also reaching the focused control.
-            if (e.Key == Windows.System.VirtualKey.Escape) { agn(null, EventArgs.Empty); e.Handled = true; }
+            if (e.Key == Windows.System.VirtualKey.Escape) { OnCustomInputCancelClicked(null, EventArgs.Empty); e.Handled = true; }
             else if (e.Key == Windows.System.VirtualKey.Enter)
             {
-                if (agj(agg)) agn(null, EventArgs.Empty);
-                else agm(null, EventArgs.Empty);
+                if (agj(agg)) OnCustomInputCancelClicked(null, EventArgs.Empty);
+                else OnCustomInputConfirmClicked(null, EventArgs.Empty);
                 e.Handled = true;
             }
             else if (e.Key == Windows.System.VirtualKey.Tab)
@@ -38,7 +38,7 @@ namespace Client
                 bool isShift = false;
                 // The call with 16 returns a signed state, and a negative value means the key is
                 // held. Only the sign is read.
-                isShift = agn(16) < 0;
+                isShift = GetAsyncKeyState(16) < 0;
                 // Each branch matches either the focused element or the element that raised the
                 // event. Checking both keeps the cycle correct when focus sits inside a child of
                 // the control.
@@ -52,9 +52,9 @@ namespace Client
             }
         }
 
-        private void ago(KeyRoutedEventArgs e)
+        private void HandleChatInputKey(KeyRoutedEventArgs e)
         {
-            if (e.Key == Windows.System.VirtualKey.Escape) { agk(null, EventArgs.Empty); e.Handled = true; }
+            if (e.Key == Windows.System.VirtualKey.Escape) { OnChatCancelButtonClicked(null, EventArgs.Empty); e.Handled = true; }
             else if (e.Key == Windows.System.VirtualKey.Up || e.Key == Windows.System.VirtualKey.Down)
             {
                 // Up and Down only change the selection while afs is shown and holds focus.
@@ -62,17 +62,17 @@ namespace Client
                 // arrow behaviour.
                 if (afs.IsVisible && (agj(afs) || agi(afs, e.OriginalSource)))
                 {
-                    agi(e.Key == Windows.System.VirtualKey.Down ? 1 : -1);
+                    RecallChatHistory(e.Key == Windows.System.VirtualKey.Down ? 1 : -1);
                     e.Handled = true;
                 }
             }
-            else if (e.Key == Windows.System.VirtualKey.Enter) { ago(); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Enter) { SubmitChatPanel(); e.Handled = true; }
             else if (e.Key == Windows.System.VirtualKey.Tab)
             {
                 // Tab wraps only at the two ends: Shift+Tab on the first control jumps to afv, and
                 // Tab on afv jumps back to the first. Between those ends the platform's own tab
                 // order applies.
-                bool isShift = agn(16) < 0;
+                bool isShift = GetAsyncKeyState(16) < 0;
                 // When afs is hidden, aft becomes the first stop in the tab loop.
                 VisualElement firstTab = afs.IsVisible ? afs : aft;
                 if (isShift) { if (firstTab.IsFocused) { afv.Focus(); e.Handled = true; } }
@@ -81,24 +81,24 @@ namespace Client
         }
 
         // Strict modal requests take all keys
-        private void agp(KeyRoutedEventArgs e)
+        private void HandleMenuKey(KeyRoutedEventArgs e)
         {
             // A strict modal request captures every key. Navigation keys are mapped to commands,
             // and every other key is swallowed by the unconditional Handled at the end of this
             // block.
             if (vm != null && vm.IsStrictModalRequest)
             {
-                if (e.Key == Windows.System.VirtualKey.PageUp) { agi(null, fx.bxw()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.PageDown) { agi(null, fx.bxx()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.Home) { agi(null, fx.bxu()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.End) { agi(null, fx.bxv()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.PageUp) { HandleAction(null, fx.bxw()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.PageDown) { HandleAction(null, fx.bxx()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.Home) { HandleAction(null, fx.bxu()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.End) { HandleAction(null, fx.bxv()); e.Handled = true; return; }
                 // Virtual key 220 has no named member used here, so it is compared as an integer.
-                if ((int)e.Key == 220) { agi(null, fx.bxt()); e.Handled = true; return; }
+                if ((int)e.Key == 220) { HandleAction(null, fx.bxt()); e.Handled = true; return; }
 
-                if (e.Key == Windows.System.VirtualKey.Up) { ahx(fx.cta()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.Down) { ahx(fx.csz()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.Enter) { ahx(fx.cwa()); e.Handled = true; return; }
-                if (e.Key == Windows.System.VirtualKey.Escape) { ahx(fx.cwc()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.Up) { NavigateModalByKey(fx.cta()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.Down) { NavigateModalByKey(fx.csz()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.Enter) { NavigateModalByKey(fx.cwa()); e.Handled = true; return; }
+                if (e.Key == Windows.System.VirtualKey.Escape) { NavigateModalByKey(fx.cwc()); e.Handled = true; return; }
 
                 // Left and Right adjust a value only when the request supplies an adjust callback.
                 // Without one, they fall through and are swallowed like any other key.
@@ -106,7 +106,7 @@ namespace Client
                 {
                     if (e.Key == Windows.System.VirtualKey.Left || e.Key == Windows.System.VirtualKey.Right)
                     {
-                        ahx(e.Key == Windows.System.VirtualKey.Left ? fx.csy() : fx.cst());
+                        NavigateModalByKey(e.Key == Windows.System.VirtualKey.Left ? fx.csy() : fx.cst());
                         e.Handled = true;
                         return;
                     }
@@ -120,9 +120,9 @@ namespace Client
             // repeatedly.
             if (!e.KeyStatus.WasKeyDown)
             {
-                bool shift = agn(16) < 0;
-                bool ctrl = agn(17) < 0;
-                bool alt = agn(18) < 0;
+                bool shift = GetAsyncKeyState(16) < 0;
+                bool ctrl = GetAsyncKeyState(17) < 0;
+                bool alt = GetAsyncKeyState(18) < 0;
                 string action = InputManager.GetUIAction(PhysicalKeys.FromEvent(e), shift, ctrl, alt);
                 if (!string.IsNullOrEmpty(action))
                 {
@@ -136,23 +136,23 @@ namespace Client
 
             // Any key not used as a toggle is passed on and always marked handled, so this layout
             // never lets a key reach the default handling.
-            ahx(agi(PhysicalKeys.FromEvent(e)));
+            NavigateModalByKey(GetFriendlyKeyName(PhysicalKeys.FromEvent(e)));
             e.Handled = true;
         }
 
-        private bool agq(KeyRoutedEventArgs e)
+        private bool HandleGameModeKey(KeyRoutedEventArgs e)
         {
             if (e.Key == Windows.System.VirtualKey.Escape) { OpenEscapeMenu(); e.Handled = true; return true; }
             return false;
         }
 
         // Create Character Inputs
-        private void agk(KeyRoutedEventArgs e, bool allowInput)
+        private void HandleCreateCharKey(KeyRoutedEventArgs e, bool allowInput)
         {
             if (e.Key == Windows.System.VirtualKey.Escape) { OnCancelCreateClicked(null, EventArgs.Empty); e.Handled = true; return; }
-            // Tab is swallowed when the source element matches the agj check. That stops focus
+            // Tab is swallowed when the source element matches the CycleCharacterFormFocus check. That stops focus
             // from leaving the creation form at that point.
-            if (e.Key == Windows.System.VirtualKey.Tab && agj((object)e.OriginalSource)) { e.Handled = true; return; }
+            if (e.Key == Windows.System.VirtualKey.Tab && CycleCharacterFormFocus((object)e.OriginalSource)) { e.Handled = true; return; }
 
             // Tab, Enter and Space are left unhandled so focus movement and button activation
             // still work, even when typing is blocked.
@@ -165,24 +165,24 @@ namespace Client
             }
         }
 
-        private void agr(KeyRoutedEventArgs e)
+        private void HandleCharacterSelectKey(KeyRoutedEventArgs e)
         {
-            if (e.Key == Windows.System.VirtualKey.Escape) { aje(); e.Handled = true; }
-            else if (e.Key == Windows.System.VirtualKey.Down) { ahp(fx.csz()); e.Handled = true; }
-            else if (e.Key == Windows.System.VirtualKey.Up) { ahp(fx.cta()); e.Handled = true; }
-            else if (e.Key == Windows.System.VirtualKey.Left) { aho(fx.csy()); e.Handled = true; }
-            else if (e.Key == Windows.System.VirtualKey.Right) { aho(fx.cst()); e.Handled = true; }
-            else if (e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) { aix(); e.Handled = true; }
+            if (e.Key == Windows.System.VirtualKey.Escape) { OnLogoutButtonClickedAction(); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Down) { MoveCharacterSelectionByKey(fx.csz()); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Up) { MoveCharacterSelectionByKey(fx.cta()); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Left) { AdjustCharacterEntryByKey(fx.csy()); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Right) { AdjustCharacterEntryByKey(fx.cst()); e.Handled = true; }
+            else if (e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) { ActivateSelectedCharacterEntry(); e.Handled = true; }
             else { e.Handled = true; }
         }
 
-        private bool ags(KeyRoutedEventArgs e)
+        private bool TryHandleChatInputKey(KeyRoutedEventArgs e)
         {
-            if (e.Key == Windows.System.VirtualKey.Escape) { agk(null, EventArgs.Empty); e.Handled = true; return true; }
-            if (e.Key == Windows.System.VirtualKey.Enter) { ago(); e.Handled = true; return true; }
+            if (e.Key == Windows.System.VirtualKey.Escape) { OnChatCancelButtonClicked(null, EventArgs.Empty); e.Handled = true; return true; }
+            if (e.Key == Windows.System.VirtualKey.Enter) { SubmitChatPanel(); e.Handled = true; return true; }
             if (e.Key == Windows.System.VirtualKey.Tab)
             {
-                bool isShift = agn(16) < 0;
+                bool isShift = GetAsyncKeyState(16) < 0;
                 VisualElement firstTab = afs.IsVisible ? afs : aft;
                 if (isShift) { if (firstTab.IsFocused) { afv.Focus(); e.Handled = true; return true; } }
                 else { if (afv.IsFocused) { firstTab.Focus(); e.Handled = true; return true; } }
@@ -194,17 +194,17 @@ namespace Client
             return false;
         }
 
-        private bool agt(KeyRoutedEventArgs e)
+        private bool HandleMainMenuKey(KeyRoutedEventArgs e)
         {
-            if (e.Key == Windows.System.VirtualKey.Down) { ajq(); e.Handled = true; return true; }
-            if (e.Key == Windows.System.VirtualKey.Up) { ajr(); e.Handled = true; return true; }
-            if (e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) { agq(null, EventArgs.Empty); e.Handled = true; return true; }
+            if (e.Key == Windows.System.VirtualKey.Down) { SelectNextTitleMenuItem(); e.Handled = true; return true; }
+            if (e.Key == Windows.System.VirtualKey.Up) { SelectPreviousTitleMenuItem(); e.Handled = true; return true; }
+            if (e.Key == Windows.System.VirtualKey.Enter || e.Key == Windows.System.VirtualKey.Space) { ConfirmTitleMenuSelection(null, EventArgs.Empty); e.Handled = true; return true; }
             return false;
         }
 
         // --- Global Routing ---
 
-        private void agj(object sender, KeyRoutedEventArgs e)
+        private void MainPage_KeyUp(object sender, KeyRoutedEventArgs e)
         {
             // The native window comes from this page's handler when possible, and otherwise from
             // the first application window. Indexing Windows[0] assumes at least one window
@@ -253,31 +253,31 @@ namespace Client
                                                         (aeq?.IsFocused == true) || (aev?.IsFocused == true) || (afb?.IsFocused == true) ||
                                                         (afc?.IsFocused == true) || (afh?.IsFocused == true))
             {
-                ajb(normalizedKey);
+                RouteTextEntryKey(normalizedKey);
                 return;
             }
 
             if (afw.IsVisible)
             {
-                ajc(normalizedKey);
+                RouteGameMenuKey(normalizedKey);
                 return;
             }
 
             if (InputManager.IsGameMode)
             {
-                ajd(normalizedKey);
+                RouteGameModeKey(normalizedKey);
                 return;
             }
 
-            if (acy)
+            if (_isCreatingCharacter)
             {
                 if (normalizedKey == fx.cwc()) OnCancelCreateClicked(null, EventArgs.Empty);
                 return;
             }
 
-            if (acl)
+            if (_isCharacterSelectOpen)
             {
-                aje(normalizedKey);
+                RouteCharacterSelectKey(normalizedKey);
                 return;
             }
 
@@ -286,41 +286,41 @@ namespace Client
             {
                 // Two keys per direction are accepted here, and the same pairs are used in the
                 // handlers below.
-                if (normalizedKey == fx.cvz() || normalizedKey == fx.dpm()) { ajf(fx.csz()); return; }
-                if (normalizedKey == fx.cvy() || normalizedKey == fx.dpn()) { ajf(fx.cta()); return; }
+                if (normalizedKey == fx.cvz() || normalizedKey == fx.dpm()) { NavigateLogin(fx.csz()); return; }
+                if (normalizedKey == fx.cvy() || normalizedKey == fx.dpn()) { NavigateLogin(fx.cta()); return; }
             }
 
-            if (adq.IsVisible || acp)
+            if (adq.IsVisible || subMenuActive)
             {
-                if (normalizedKey == fx.cvz() || normalizedKey == fx.dpm()) { ajq(); return; }
-                if (normalizedKey == fx.cvy() || normalizedKey == fx.dpn()) { ajr(); return; }
-                if (normalizedKey == fx.cwa() || normalizedKey == fx.cvv()) { agq(null, EventArgs.Empty); return; }
+                if (normalizedKey == fx.cvz() || normalizedKey == fx.dpm()) { SelectNextTitleMenuItem(); return; }
+                if (normalizedKey == fx.cvy() || normalizedKey == fx.dpn()) { SelectPreviousTitleMenuItem(); return; }
+                if (normalizedKey == fx.cwa() || normalizedKey == fx.cvv()) { ConfirmTitleMenuSelection(null, EventArgs.Empty); return; }
 
-                // Escape on this screen acts only when acp is set.
-                if (normalizedKey == fx.cwc() && acp) { agr(null, EventArgs.Empty); return; }
+                // Escape on this screen acts only when subMenuActive is set.
+                if (normalizedKey == fx.cwc() && subMenuActive) { OnTitleBackClicked(null, EventArgs.Empty); return; }
             }
         }
 
-        private void ajb(string key)
+        private void RouteTextEntryKey(string key)
         {
             // While typing, only Escape has an effect. All other keys are left to the text field.
             if (key == fx.cwc())
             {
-                if (acy) OnCancelCreateClicked(null, EventArgs.Empty);
-                else agr(null, EventArgs.Empty);
+                if (_isCreatingCharacter) OnCancelCreateClicked(null, EventArgs.Empty);
+                else OnTitleBackClicked(null, EventArgs.Empty);
             }
         }
 
-        private void ajc(string key)
+        private void RouteGameMenuKey(string key)
         {
             // Strict modal routing
             if (vm != null && vm.IsStrictModalRequest)
             {
-                if (key == fx.dpo()) { agi(null, fx.bxw()); return; }
-                if (key == fx.dpp()) { agi(null, fx.bxx()); return; }
-                if (key == fx.dpq()) { agi(null, fx.bxu()); return; }
-                if (key == fx.dpr()) { agi(null, fx.bxv()); return; }
-                if (key == fx.bvp() || key == fx.dps()) { agi(null, fx.bxt()); return; }
+                if (key == fx.dpo()) { HandleAction(null, fx.bxw()); return; }
+                if (key == fx.dpp()) { HandleAction(null, fx.bxx()); return; }
+                if (key == fx.dpq()) { HandleAction(null, fx.bxu()); return; }
+                if (key == fx.dpr()) { HandleAction(null, fx.bxv()); return; }
+                if (key == fx.bvp() || key == fx.dps()) { HandleAction(null, fx.bxt()); return; }
 
                 // In a strict modal request, only navigation, confirm and cancel keys are
                 // forwarded. Left and Right are forwarded only when the request has an adjust
@@ -328,16 +328,16 @@ namespace Client
                 if (key == fx.cta() || key == fx.cvy() || key == fx.csz() || key == fx.cvz() || key == fx.cwa() || key == fx.cwc() ||
                     (vm.OnAdjust != null && (key == fx.csy() || key == fx.cvw() || key == fx.cst() || key == fx.cvx())))
                 {
-                    ahx(key);
+                    NavigateModalByKey(key);
                 }
             }
             else
             {
-                ahx(key);
+                NavigateModalByKey(key);
             }
         }
 
-        private void ajd(string key)
+        private void RouteGameModeKey(string key)
         {
             if (key == fx.cwc())
             {
@@ -349,18 +349,18 @@ namespace Client
             else if (key == fx.cvx() || key == fx.dpu()) PlayerController.HandleMoveCommand(null, fx.cst());
         }
 
-        private void aje(string key)
+        private void RouteCharacterSelectKey(string key)
         {
-            if (key == fx.cwc()) aje();
-            else if (key == fx.cvz() || key == fx.dpm()) ahp(fx.csz());
-            else if (key == fx.cvy() || key == fx.dpn()) ahp(fx.cta());
-            else if (key == fx.cvw() || key == fx.dpt()) aho(fx.csy());
-            else if (key == fx.cvx() || key == fx.dpu()) aho(fx.cst());
-            else if (key == fx.cwa() || key == fx.cvv()) aix();
-            else if (key == fx.cql() || key == fx.dpv()) aiy();
+            if (key == fx.cwc()) OnLogoutButtonClickedAction();
+            else if (key == fx.cvz() || key == fx.dpm()) MoveCharacterSelectionByKey(fx.csz());
+            else if (key == fx.cvy() || key == fx.dpn()) MoveCharacterSelectionByKey(fx.cta());
+            else if (key == fx.cvw() || key == fx.dpt()) AdjustCharacterEntryByKey(fx.csy());
+            else if (key == fx.cvx() || key == fx.dpu()) AdjustCharacterEntryByKey(fx.cst());
+            else if (key == fx.cwa() || key == fx.cvv()) ActivateSelectedCharacterEntry();
+            else if (key == fx.cql() || key == fx.dpv()) ConfirmDeleteSelectedCharacter();
         }
 
-        private void ajf(string direction)
+        private void NavigateLogin(string direction)
         {
             var emails = AccountStorageManager.EmailList;
             // Cycling needs at least two saved accounts. With zero or one, the fields stay
@@ -369,27 +369,27 @@ namespace Client
 
             // A value of -1 means no position has been chosen yet. The cycle then starts from the
             // last used email, or from index 0 if that email is not in the list.
-            if (acw == -1)
+            if (_savedEmailIndex == -1)
             {
-                acw = emails.IndexOf(AccountStorageManager.LastUsedEmail);
-                if (acw == -1) acw = 0;
+                _savedEmailIndex = emails.IndexOf(AccountStorageManager.LastUsedEmail);
+                if (_savedEmailIndex == -1) _savedEmailIndex = 0;
             }
 
             // Movement wraps in both directions. With 3 emails, moving down from index 2 goes to
             // 0, and moving up from index 0 goes to 2.
             if (direction == fx.csz())
             {
-                acw++;
-                if (acw >= emails.Count) acw = 0;
+                _savedEmailIndex++;
+                if (_savedEmailIndex >= emails.Count) _savedEmailIndex = 0;
             }
             else if (direction == fx.cta())
             {
-                acw--;
-                if (acw < 0) acw = emails.Count - 1;
+                _savedEmailIndex--;
+                if (_savedEmailIndex < 0) _savedEmailIndex = emails.Count - 1;
             }
 
-            act.Clear();
-            string email = emails[acw];
+            _recentClientRequests.Clear();
+            string email = emails[_savedEmailIndex];
             aea.Text = email;
             string password = AccountStorageManager.LoadPasswordLocally(email);
             aeb.Text = password;
@@ -398,7 +398,7 @@ namespace Client
             ScreenReader.Announce(LangManager.Get(fx.dpw()) + fx.bqo() + aea.Text);
         }
 
-        private bool agi(string type, string[] args, string raw)
+        private bool HandleAccountPacket(string type, string[] args, string raw)
         {
             if (type == fx.dpx())
             {
@@ -412,41 +412,41 @@ namespace Client
                 }
                 else AccountStorageManager.ClearPasswordLocally(aea.Text);
 
-                acm.Clear();
+                _characterEntries.Clear();
                 // args[1] holds a comma-separated list, and it is read only when present and not
                 // blank. An empty result below hides the saved account list and takes the other
                 // path.
-                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) acm.AddRange(args[1].Split(','));
+                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) _characterEntries.AddRange(args[1].Split(','));
 
-                if (acm.Count == 0) { ady.IsVisible = false; aja(); }
-                else ahn(null);
+                if (_characterEntries.Count == 0) { ady.IsVisible = false; StartCharacterCreationProcess(); }
+                else StartCharacterSelection(null);
             }
             else if (type == fx.dpz())
             {
                 AudioManager.Play2D(fx.cdk(), 1.0f);
-                acm.Clear();
-                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) acm.AddRange(args[1].Split(','));
+                _characterEntries.Clear();
+                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) _characterEntries.AddRange(args[1].Split(','));
                 aff.IsVisible = false;
-                acy = false;
-                ahn(LangManager.Get(fx.dqa()));
+                _isCreatingCharacter = false;
+                StartCharacterSelection(LangManager.Get(fx.dqa()));
             }
             else if (type == fx.dqb())
             {
-                ack = fx.bpn();
-                aco = fx.bpn();
+                _otpFlowAction = fx.bpn();
+                _deletingCharacterName = fx.bpn();
                 AudioManager.Play2D(fx.cdk(), 1.0f);
-                acm.Clear();
-                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) acm.AddRange(args[1].Split(','));
-                ahn(LangManager.Get(fx.dqc()));
+                _characterEntries.Clear();
+                if (args.Length > 1 && !string.IsNullOrWhiteSpace(args[1])) _characterEntries.AddRange(args[1].Split(','));
+                StartCharacterSelection(LangManager.Get(fx.dqc()));
             }
             else if (type == fx.dqd() || type == fx.dqe())
             {
                 bool isOk = (type == fx.dqe());
                 bool isUpdateActive = (this.FindByName<StackLayout>(fx.dba())?.IsVisible == true);
 
-                if (ack == fx.cql())
+                if (_otpFlowAction == fx.cql())
                 {
-                    acl = false;
+                    _isCharacterSelectOpen = false;
                     if (adt != null) adt.IsVisible = false;
                 }
 
@@ -455,7 +455,7 @@ namespace Client
                 // all fall back to 5. The Math.Max below raises 0 or negative values to 1 minute.
                 if (!isOk || args.Length <= 1 || !int.TryParse(args[1], out mins)) mins = 5;
 
-                agi(isOk ? TimeSpan.FromMinutes(Math.Max(1, mins)) : us);
+                StartResendCooldown(isOk ? TimeSpan.FromMinutes(Math.Max(1, mins)) : _failedRequestCooldown);
 
                 AudioManager.Play2D((isOk && isUpdateActive) ? fx.caa() : fx.cdk(), 1.0f);
                 string msgKey = (!isOk && args.Length > 1 && args[1] == fx.chm()) ? fx.dqg() : fx.dqf();
@@ -466,7 +466,7 @@ namespace Client
                 // while the same panel is already shown. In that case the entered text is kept.
                 if (!(isOk && isUpdateActive))
                 {
-                    vc = fx.bpn();
+                    _typedOtpCode = fx.bpn();
                     if (firstEntry != null) firstEntry.Text = fx.bpn();
                 }
 
@@ -476,19 +476,19 @@ namespace Client
 
                 var pv = this.FindByName<StackLayout>(fx.dba());
                 if (pv != null) pv.IsVisible = true;
-                akg();
+                UpdateUIFocusTabStops();
                 // Focus is set only after the other panels are hidden and this one is made
                 // visible.
-                agi(firstEntry, 25, 30, true);
+                ForceFocus(firstEntry, 25, 30, true);
             }
             else if (type == fx.dqi())
             {
                 AudioManager.Play2D(fx.cdk(), 1.0f);
                 ScreenReader.Announce(LangManager.Get(fx.dqj()));
-                if (ack == fx.cqf())
+                if (_otpFlowAction == fx.cqf())
                 {
-                    vd = fx.bpn();
-                    ve = fx.bpn();
+                    _newPassword = fx.bpn();
+                    _newPasswordRepeat = fx.bpn();
                     var e1 = this.FindByName<Entry>(fx.bzo());
                     var e2 = this.FindByName<Entry>(fx.bzp());
                     if (e1 != null) e1.Text = fx.bpn();
@@ -500,19 +500,19 @@ namespace Client
 
                     var pv = this.FindByName<StackLayout>(fx.dbe());
                     if (pv != null) pv.IsVisible = true;
-                    akg();
-                    agi(e1, 25, 30, true);
+                    UpdateUIFocusTabStops();
+                    ForceFocus(e1, 25, 30, true);
                 }
             }
             else if (type == fx.dqk())
             {
                 AudioManager.Play2D(fx.cdk(), 1.0f);
-                aie(LangManager.Get(fx.dql()));
+                SpeakText(LangManager.Get(fx.dql()));
             }
             else if (type == fx.dqm())
             {
                 AudioManager.Play2D(fx.cdk(), 1.0f);
-                aie(LangManager.Get(fx.dqn()));
+                SpeakText(LangManager.Get(fx.dqn()));
             }
             else return false;
             return true;
@@ -520,38 +520,38 @@ namespace Client
 
         // --- Chat Messaging Handler Delegate ---
 
-        private bool agj(string type, string[] args, string raw)
+        private bool HandleChatPacket(string type, string[] args, string raw)
         {
             // Each type checks its own minimum argument count before the handler indexes into
-            // args. The type handled by agq needs 4 because its sender sits at args[2] and its
+            // args. The type handled by ReceiveGlobalChat needs 4 because its sender sits at args[2] and its
             // text starts at args[3].
-            if (type == fx.dqo() && args.Length >= 3) agn(args);
-            else if (type == fx.dqp() && args.Length >= 3) ago(args);
-            else if (type == fx.dqq() && args.Length >= 3) agp(args);
-            else if (type == fx.dqr() && args.Length >= 4) agq(args);
-            else if (type == fx.dqs() && args.Length >= 3) agr(args);
-            else if (type == fx.dqt() && args.Length >= 3) ags(args);
-            else if (type == fx.dqu() && args.Length >= 3) agt(args);
+            if (type == fx.dqo() && args.Length >= 3) ReceiveNormalChat(args);
+            else if (type == fx.dqp() && args.Length >= 3) ReceivePartyChat(args);
+            else if (type == fx.dqq() && args.Length >= 3) ReceiveAreaChat(args);
+            else if (type == fx.dqr() && args.Length >= 4) ReceiveGlobalChat(args);
+            else if (type == fx.dqs() && args.Length >= 3) ReceiveLabeledChat(args);
+            else if (type == fx.dqt() && args.Length >= 3) ReceivePvpChat(args);
+            else if (type == fx.dqu() && args.Length >= 3) ReceiveGroupChat(args);
             else return false;
             return true;
         }
 
-        private void agn(string[] args)
+        private void ReceiveNormalChat(string[] args)
         {
             string targetName = args[1];
-            // Messages from names in xj are dropped before they are stored, played or announced.
-            if (xj.Contains(targetName)) return;
+            // Messages from names in _blockedNames are dropped before they are stored, played or announced.
+            if (_blockedNames.Contains(targetName)) return;
             // The text is everything after the fixed fields, joined back together. This keeps the
             // separator when it appears inside the message.
             string message = string.Join(fx.bqn(), args.Skip(2));
             string now = DateTime.Now.ToString(fx.cbg());
 
-            ada.Add(new ChatMessage { Channel = fx.cil(), Sender = targetName, RealSender = targetName, Text = message, Timestamp = now });
-            agn();
+            chatMessages.Add(new ChatMessage { Channel = fx.cil(), Sender = targetName, RealSender = targetName, Text = message, Timestamp = now });
+            OnChatMessageAdded();
 
             // The message is always stored, but sound and speech happen only when the tab at index
             // 0 is selected.
-            if (adc == 0)
+            if (_chatCatIndex == 0)
             {
                 if (ws) AudioManager.Play2D(fx.dqv(), 0.6f);
                 if (wy)
@@ -562,19 +562,19 @@ namespace Client
             }
         }
 
-        private void ago(string[] args)
+        private void ReceivePartyChat(string[] args)
         {
             string targetName = args[1];
-            if (xj.Contains(targetName)) return;
+            if (_blockedNames.Contains(targetName)) return;
             string message = string.Join(fx.bqn(), args.Skip(2));
             string now = DateTime.Now.ToString(fx.cbg());
             string st = fx.bvo() + LangManager.Get(fx.dfg()) + fx.dqw() + targetName;
-            ada.Add(new ChatMessage { Channel = fx.cay(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
-            agn();
+            chatMessages.Add(new ChatMessage { Channel = fx.cay(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
+            OnChatMessageAdded();
 
             // Sound and speech happen in the tab at index 0 or in the tab that matches this
             // channel.
-            if (adc == 0 || adb[adc] == fx.cay())
+            if (_chatCatIndex == 0 || _chatCats[_chatCatIndex] == fx.cay())
             {
                 if (wu) AudioManager.Play2D(fx.dqx(), 0.6f);
                 if (xa)
@@ -585,18 +585,18 @@ namespace Client
             }
         }
 
-        private void agp(string[] args)
+        private void ReceiveAreaChat(string[] args)
         {
             string targetName = args[1];
-            if (xj.Contains(targetName)) return;
+            if (_blockedNames.Contains(targetName)) return;
             string message = string.Join(fx.bqn(), args.Skip(2));
             string now = DateTime.Now.ToString(fx.cbg());
             string st = fx.bvo() + LangManager.Get(fx.dfi()) + fx.dqw() + targetName;
 
-            ada.Add(new ChatMessage { Channel = fx.cba(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
-            agn();
+            chatMessages.Add(new ChatMessage { Channel = fx.cba(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
+            OnChatMessageAdded();
 
-            if (adc == 0 || adb[adc] == fx.cba())
+            if (_chatCatIndex == 0 || _chatCats[_chatCatIndex] == fx.cba())
             {
                 if (wv) AudioManager.Play2D(fx.cok(), 0.6f);
                 if (xb)
@@ -607,18 +607,18 @@ namespace Client
             }
         }
 
-        private void agq(string[] args)
+        private void ReceiveGlobalChat(string[] args)
         {
             string targetName = args[2];
-            if (xj.Contains(targetName)) return;
+            if (_blockedNames.Contains(targetName)) return;
             string message = string.Join(fx.bqn(), args.Skip(3));
             string now = DateTime.Now.ToString(fx.cbg());
             string fullSender = fx.bvo() + LangManager.Get(fx.dfk()) + fx.bqo() + args[1] + fx.dqw() + targetName;
 
-            ada.Add(new ChatMessage { Channel = fx.cbc(), Sender = fullSender, RealSender = targetName, Text = message, Timestamp = now });
-            agn();
+            chatMessages.Add(new ChatMessage { Channel = fx.cbc(), Sender = fullSender, RealSender = targetName, Text = message, Timestamp = now });
+            OnChatMessageAdded();
 
-            if (adc == 0 || adb[adc] == fx.cbc())
+            if (_chatCatIndex == 0 || _chatCats[_chatCatIndex] == fx.cbc())
             {
                 if (ww) AudioManager.Play2D(fx.dqy(), 0.6f);
                 // The timestamp suffix is added only when wr is set, and otherwise it is fx.bpn().
@@ -627,18 +627,18 @@ namespace Client
             }
         }
 
-        private void agr(string[] args)
+        private void ReceiveLabeledChat(string[] args)
         {
             string targetName = args[1];
-            if (xj.Contains(targetName)) return;
+            if (_blockedNames.Contains(targetName)) return;
             string message = string.Join(fx.bqn(), args.Skip(2));
             string now = DateTime.Now.ToString(fx.cbg());
             string st = fx.bvo() + LangManager.Get(fx.dqz()) + fx.dqw() + targetName;
 
-            ada.Add(new ChatMessage { Channel = fx.cil(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
-            agn();
+            chatMessages.Add(new ChatMessage { Channel = fx.cil(), Sender = st, RealSender = targetName, Text = message, Timestamp = now });
+            OnChatMessageAdded();
 
-            if (adc == 0)
+            if (_chatCatIndex == 0)
             {
                 if (ws) AudioManager.Play2D(fx.dqv(), 0.6f);
                 if (wy)

@@ -16,10 +16,10 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     {
         // No title is built without a shop or an id; the menu is refreshed only if the shop menu
         // is the one showing.
-        if (zo == null || zp.Length == 0)
+        if (_shopMenu == null || _shopId.Length == 0)
             return;
-        zo.Title = string.Format(LangManager.Get(c.fx.eai()), ShopDisplayName(zp), PlayerController.Coins.ToString(c.fx.btp()));
-        if (ReferenceEquals(vm, zo))
+        _shopMenu.Title = string.Format(LangManager.Get(c.fx.eai()), ShopDisplayName(_shopId), PlayerController.Coins.ToString(c.fx.btp()));
+        if (ReferenceEquals(vm, _shopMenu))
             RefreshMenu();
     }
 
@@ -27,12 +27,12 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     {
         if (playSound) AudioManager.Play2D(c.fx.clc(), 1.0f, false, SoundGroup.Sfx);
         // Without a shop menu to return to, the menu is closed instead.
-        if (zo == null)
+        if (_shopMenu == null)
         {
             CloseMenu(true);
             return;
         }
-        ShowMenu(zo, false, playSound);
+        ShowMenu(_shopMenu, false, playSound);
     }
 
     private void ConfirmPurchase(string shopId, string itemId, long price, int quantity)
@@ -192,7 +192,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     {
         // A player missing from the party list, offline, or on another map is rejected before any
         // visibility or server lookup.
-        string? reason = PartyMemberBlockReason(wh.FirstOrDefault(m => NamesMatch(m.Name, name)));
+        string? reason = PartyMemberBlockReason(_partyMembers.FirstOrDefault(m => NamesMatch(m.Name, name)));
         if (reason != null)
         {
             PlayError(reason);
@@ -200,13 +200,13 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         }
         // When the player is not visible, the request time and current position are saved so the
         // reply can be discarded if the player moved or it arrives late.
-        MapEntity? entity = acz.FirstOrDefault(e => NamesMatch(e.Name, name));
+        MapEntity? entity = _mapEntities.FirstOrDefault(e => NamesMatch(e.Name, name));
         if (entity == null)
         {
-            zt = name;
-            zu = DateTime.UtcNow;
-            zv = PlayerController.X;
-            zw = PlayerController.Y;
+            _pendingFollowName = name;
+            _pendingFollowRequestedAt = DateTime.UtcNow;
+            _pendingFollowStartX = PlayerController.X;
+            _pendingFollowStartY = PlayerController.Y;
             RequestWhereIs(name);
             return;
         }
@@ -215,7 +215,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 
     private void StartFollowing(MapEntity entity, string name)
     {
-        if (ry)
+        if (IsBeaconActive)
             SetBeaconTarget(c.fx.bpn());
         if (!StartAutoWalk(entity, AutoAction.Follow, 2d))
         {
@@ -227,7 +227,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 
     private void RequestWhereIs(string name)
     {
-        zx = Environment.TickCount64;
+        _lastWhereIsRequestTick = Environment.TickCount64;
         NetworkManager.SendPacket(c.fx.ecx() + name, 0, true);
     }
 
@@ -237,21 +237,21 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     /// </summary>
     private MapEntity ResolveFollowTarget(MapEntity target)
     {
-        MapEntity? visible = acz.FirstOrDefault(e => NamesMatch(e.Name, target.Name));
+        MapEntity? visible = _mapEntities.FirstOrDefault(e => NamesMatch(e.Name, target.Name));
         if (visible != null)
             return visible;
         // A new placeholder is made only when the target changes; resetting the request time to
         // zero makes the next check send a where-is request at once.
-        if (!ReferenceEquals(target, zs))
+        if (!ReferenceEquals(target, _followPlaceholder))
         {
-            zs = new MapEntity { Name = target.Name, Type = c.fx.cad(), X = target.X, Y = target.Y, Z = target.Z };
-            zx = 0L;
+            _followPlaceholder = new MapEntity { Name = target.Name, Type = c.fx.cad(), X = target.X, Y = target.Y, Z = target.Z };
+            _lastWhereIsRequestTick = 0L;
         }
         // Position requests are throttled to at most one per 1000 ms while the followed player
         // stays out of sight.
-        if (Environment.TickCount64 - zx >= 1000L)
-            RequestWhereIs(zs.Name);
-        return zs;
+        if (Environment.TickCount64 - _lastWhereIsRequestTick >= 1000L)
+            RequestWhereIs(_followPlaceholder.Name);
+        return _followPlaceholder;
     }
 
     private void HandleWhereIsReply(string[] args)
@@ -264,33 +264,33 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         // A reply that matches a pending follow request is consumed once: the pending name is
         // cleared before the checks so a second reply for the same name falls through to the
         // tracking branch.
-        if (zt.Length > 0 && NamesMatch(zt, name))
+        if (_pendingFollowName.Length > 0 && NamesMatch(_pendingFollowName, name))
         {
-            string pending = zt;
-            zt = c.fx.bpn();
+            string pending = _pendingFollowName;
+            _pendingFollowName = c.fx.bpn();
             // A late reply is dropped if more than 3 seconds passed, the player moved since
             // asking, or game mode is no longer active, so a stale answer never starts a walk.
-            if ((DateTime.UtcNow - zu).TotalSeconds > 3d || PlayerController.X != zv || PlayerController.Y != zw
-                || sc || !InputManager.IsGameMode)
+            if ((DateTime.UtcNow - _pendingFollowRequestedAt).TotalSeconds > 3d || PlayerController.X != _pendingFollowStartX || PlayerController.Y != _pendingFollowStartY
+                || isPlayerDead || !InputManager.IsGameMode)
                 return;
             if (!located)
             {
                 PlayError(status == c.fx.ecz() ? c.fx.edc() : status == c.fx.eda() ? c.fx.edb() : c.fx.ecv());
                 return;
             }
-            zs = new MapEntity { Name = pending, Type = c.fx.cad(), X = int.Parse(args[3]), Y = int.Parse(args[4]) };
-            StartFollowing(zs, pending);
+            _followPlaceholder = new MapEntity { Name = pending, Type = c.fx.cad(), X = int.Parse(args[3]), Y = int.Parse(args[4]) };
+            StartFollowing(_followPlaceholder, pending);
             return;
         }
 
         // Otherwise the reply only updates the placeholder being auto-walked to; it is ignored
         // unless the current walk target is exactly that placeholder instance and the names match.
-        if (rk != AutoAction.Follow || zs == null || !ReferenceEquals(rl, zs) || !NamesMatch(zs.Name, name))
+        if (_autoWalkAction != AutoAction.Follow || _followPlaceholder == null || !ReferenceEquals(_autoWalkTarget, _followPlaceholder) || !NamesMatch(_followPlaceholder.Name, name))
             return;
         if (located)
         {
-            zs.X = int.Parse(args[3]);
-            zs.Y = int.Parse(args[4]);
+            _followPlaceholder.X = int.Parse(args[3]);
+            _followPlaceholder.Y = int.Parse(args[4]);
             return;
         }
         // A failed lookup while following ends the walk, then reports offline or elsewhere.
@@ -356,13 +356,13 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         string path = $"{c.fx.edf()}{slug}{c.fx.brk()}{sound}{c.fx.bpo()}";
         // File existence is cached per path, including negative results, so disk and package
         // lookups run once per sound.
-        if (!aad.TryGetValue(path, out bool exists))
+        if (!debugSoundPathCache.TryGetValue(path, out bool exists))
         {
             string relative = path.Replace('/', Path.DirectorySeparatorChar);
             exists = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relative))
                 || File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, c.fx.bza(), relative))
                 || PackagedAssets.Exists(path);
-            aad[path] = exists;
+            debugSoundPathCache[path] = exists;
         }
         if (!exists)
             return fallback;
@@ -383,7 +383,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
     private void DescribePet(MapEntity pet)
     {
         // A pet no longer in the visible entity list is reported as unavailable.
-        if (!acz.Contains(pet))
+        if (!_mapEntities.Contains(pet))
         {
             AudioManager.Play2D(c.fx.caa(), 1f, false, SoundGroup.Sfx);
             ScreenReader.Announce(LangManager.Get(c.fx.edh()));
@@ -393,7 +393,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         {
             // Own pets are described from a server status reply rather than the local entity
             // fields.
-            aab = true;
+            _isPetDescribePending = true;
             NetworkManager.SendPacket(c.fx.cic(), 0, true);
             return;
         }
@@ -403,7 +403,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 
     private void RequestPetStatus()
     {
-        zy = true;
+        _isPetMenuRequestPending = true;
         NetworkManager.SendPacket(c.fx.cic(), 0, true);
     }
 
@@ -416,10 +416,10 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         // in which case the same reply also refreshes it.
         if (command == c.fx.edj())
         {
-            if (aab && !zy)
+            if (_isPetDescribePending && !_isPetMenuRequestPending)
             {
-                aab = false;
-                zz = false;
+                _isPetDescribePending = false;
+                _isPetSummonCheckPending = false;
                 // A full status reply has at least 14 fields; field 8 is the summoned flag.
                 if (args.Length >= 14 && args[8] == c.fx.bvt())
                 {
@@ -434,9 +434,9 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
                 if (vm == null || vm.ToggleAction != c.fx.bwv())
                     return true;
             }
-            if (zz && !zy)
+            if (_isPetSummonCheckPending && !_isPetMenuRequestPending)
             {
-                zz = false;
+                _isPetSummonCheckPending = false;
                 if (args.Length >= 14 && args[8] == c.fx.bvt())
                 {
                     ScreenReader.Announce(string.Format(LangManager.Get(c.fx.edl()),
@@ -445,12 +445,12 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
                 if (vm == null || vm.ToggleAction != c.fx.bwv())
                     return true;
             }
-            zz = false;
+            _isPetSummonCheckPending = false;
             bool menuOpen = vm != null && vm.ToggleAction == c.fx.bwv();
             // A reply nobody asked for and with no open menu is ignored.
-            if (!menuOpen && !zy)
+            if (!menuOpen && !_isPetMenuRequestPending)
                 return true;
-            zy = false;
+            _isPetMenuRequestPending = false;
             // A short reply means no pet status; an open menu is closed instead of being rebuilt.
             if (args.Length < 14)
             {
@@ -568,11 +568,11 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         {
             vm.CurrentIndex = Math.Min(keepIndex, vm.Items.Count - 1);
             RefreshMenu();
-            if (aaa)
+            if (_isPetItemReannouncePending)
                 AnnounceCurrentItem();
         }
         // The re-announce flag is one-shot and cleared even when no refresh happened.
-        aaa = false;
+        _isPetItemReannouncePending = false;
     }
 
     private bool HandlePetMenuAction(string action)
@@ -582,7 +582,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             // Only skill and follow toggles re-announce the focused item when the refreshed menu
             // arrives.
-            aaa = action.StartsWith(c.fx.efa()) || action == c.fx.eff();
+            _isPetItemReannouncePending = action.StartsWith(c.fx.efa()) || action == c.fx.eff();
             NetworkManager.SendPacket(c.fx.efh() + action, 0, true);
             return true;
         }
@@ -592,7 +592,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
             // after it is the current auto delay.
             int.TryParse(action.Substring(14), out int current);
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
-            aaa = true;
+            _isPetItemReannouncePending = true;
             // Toggles auto delay: any positive current value turns it off (0), otherwise it is set
             // to 30.
             NetworkManager.SendPacket($"{c.fx.efi()}{(current > 0 ? 0 : 30)}", 0, true);
@@ -616,7 +616,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
 
     private void PlayVoice(string speaker, VoiceCue cue, Vector3 position)
     {
-        if (!aam)
+        if (!_voicesEnabled)
             return;
         bool self = IsSelf(speaker);
         // The player's own yell is never voiced.
@@ -648,7 +648,7 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         }
         else
         {
-            MapEntity? entity = acz.Find(e => NamesMatch(e.Name, speaker));
+            MapEntity? entity = _mapEntities.Find(e => NamesMatch(e.Name, speaker));
             if (entity == null)
                 return false;
             className = entity.ClassName;
@@ -656,9 +656,9 @@ public partial class MainPage : Microsoft.Maui.Controls.ContentPage
         }
         // A voice plays only when both class and gender map to a known slug; otherwise nothing is
         // played.
-        if (!aan.TryGetValue(className, out string? classSlug))
+        if (!_voiceClassSlugs.TryGetValue(className, out string? classSlug))
             return false;
-        if (!aao.TryGetValue(gender, out string? genderSlug))
+        if (!_voiceGenderSlugs.TryGetValue(gender, out string? genderSlug))
             return false;
         prefix = classSlug + c.fx.brk() + genderSlug + c.fx.brk();
         return true;

@@ -62,7 +62,7 @@ namespace Client
 				}
 				return this.agl(aef);
 			}
-			else if ((object)acu == (object)aeb)
+			else if ((object)_lastFocusedEntry == (object)aeb)
 			{
 				if (!backwards)
 				{
@@ -70,7 +70,7 @@ namespace Client
 				}
 				return this.agl(aea);
 			}
-			if ((object)acu == (object)aea)
+			if ((object)_lastFocusedEntry == (object)aea)
 			{
 				if (!backwards)
 				{
@@ -135,9 +135,9 @@ namespace Client
 					}
 					return new bool?(this.agl(aem));
 				}
-				// With no match, the remembered control acu is checked, so focus continues from
+				// With no match, the remembered control _lastFocusedEntry is checked, so focus continues from
 				// the last known entry.
-				if ((object)acu == (object)thirdEntry)
+				if ((object)_lastFocusedEntry == (object)thirdEntry)
 				{
 					if (!backwards)
 					{
@@ -145,7 +145,7 @@ namespace Client
 					}
 					return new bool?(this.agl(secondEntry));
 				}
-				else if ((object)acu == (object)secondEntry)
+				else if ((object)_lastFocusedEntry == (object)secondEntry)
 				{
 					if (!backwards)
 					{
@@ -153,7 +153,7 @@ namespace Client
 					}
 					return new bool?(this.agl(firstEntry));
 				}
-				else if ((object)acu == (object)firstEntry)
+				else if ((object)_lastFocusedEntry == (object)firstEntry)
 				{
 					if (!backwards)
 					{
@@ -201,7 +201,7 @@ namespace Client
 					}
 					return new bool?(this.agl(aer));
 				}
-				else if ((object)acu == (object)entry)
+				else if ((object)_lastFocusedEntry == (object)entry)
 				{
 					if (!backwards)
 					{
@@ -257,7 +257,7 @@ namespace Client
 					}
 					return new bool?(this.agl(aex));
 				}
-				else if ((object)acu == (object)entry)
+				else if ((object)_lastFocusedEntry == (object)entry)
 				{
 					if (!backwards)
 					{
@@ -314,7 +314,7 @@ namespace Client
 					}
 					return new bool?(this.agl(afd));
 				}
-				else if ((object)acu == (object)secondEntry)
+				else if ((object)_lastFocusedEntry == (object)secondEntry)
 				{
 					if (!backwards)
 					{
@@ -322,7 +322,7 @@ namespace Client
 					}
 					return new bool?(this.agl(firstEntry));
 				}
-				else if ((object)acu == (object)firstEntry)
+				else if ((object)_lastFocusedEntry == (object)firstEntry)
 				{
 					if (!backwards)
 					{
@@ -394,7 +394,7 @@ namespace Client
 					}
 					return new bool?(this.agl(afo));
 				}
-				else if ((object)acu == (object)entry)
+				else if ((object)_lastFocusedEntry == (object)entry)
 				{
 					if (!backwards)
 					{
@@ -412,9 +412,9 @@ namespace Client
 		}
 		private bool TrySendEntityInteraction(MapEntity entity)
 		{
-			// Interaction is sent only for entities of the expected type that are still in the acz
+			// Interaction is sent only for entities of the expected type that are still in the _mapEntities
 			// set.
-			if (((entity == null || entity.Type != fx.cad()) || !acz.Contains(entity)))
+			if (((entity == null || entity.Type != fx.cad()) || !_mapEntities.Contains(entity)))
 			{
 				return false;
 			}
@@ -452,17 +452,17 @@ namespace Client
 			int flags = int.TryParse(parts[2], out int parsedFlags) ? parsedFlags : 0;
 			// The action-key handler is subscribed only once for the page's lifetime, on the first
 			// tutorial update, and is never removed here.
-			if (!abw)
+			if (!_isTutorialKeyHandlerSubscribed)
 			{
-				abw = true;
+				_isTutorialKeyHandlerSubscribed = true;
 				InputManager.OnActionKeyPressed += new EventHandler<string>(this.OnTutorialActionKeyPressed);
 			}
 			// A reset marker clears the remembered step and flags so that the next step is
 			// announced as new. With step 0 nothing more is said.
 			if ((parts.Length > 3 && parts[3] == fx.ekq()))
 			{
-				abu = 0;
-				abv = 0;
+				_lastTutorialStep = 0;
+				_lastTutorialFlags = 0;
 				if (step <= 0)
 				{
 					return true;
@@ -474,19 +474,19 @@ namespace Client
 			// message stays silent.
 			if (step <= 0)
 			{
-				if (abu <= 0)
+				if (_lastTutorialStep <= 0)
 				{
 					return true;
 				}
 				text = string.Format(LangManager.Get(fx.ekr()), GetBindingKeyName(fx.bxa(), 84));
 				finished = true;
 			}
-			else if (step != abu)
+			else if (step != _lastTutorialStep)
 			{
 				// The step changed, so the full step text is read. If an earlier step was active,
 				// a transition phrase goes first.
 				text = string.Format(LangManager.Get(fx.eks()), step) + fx.bqo() + BuildTutorialStepText(step);
-				if (abu > 0)
+				if (_lastTutorialStep > 0)
 				{
 					text = LangManager.Get(fx.ekt()) + fx.bqo() + text;
 				}
@@ -496,7 +496,7 @@ namespace Client
 				var hints = new List<string>();
 				// Only flag bits that were not set in the previous update produce hints. For
 				// example, previous 0b0011 and now 0b0111 gives 0b0100, so one hint for bit 4.
-				int newFlags = flags & ~abv;
+				int newFlags = flags & ~_lastTutorialFlags;
 				// Only bits 1, 2, 4 and 8 are checked, and higher flag bits are ignored.
 				for (int bit = 1; bit <= 8; bit <<= 1)
 				{
@@ -515,13 +515,13 @@ namespace Client
 			}
 			// The state is stored before the announcement so that the next update compares against
 			// what was just spoken.
-			abu = step;
-			abv = flags;
+			_lastTutorialStep = step;
+			_lastTutorialFlags = flags;
 			// One sound marks completion or a step without flags, and the other marks progress
 			// within a step.
 			AudioManager.Play2D((finished || flags == 0) ? fx.cla() : fx.cdk(), 0.9f, false, SoundGroup.Sfx);
 			ScreenReader.Announce(text);
-			this.agk(text);
+			this.AddSystemChatMessage(text);
 			return true;
 		}
 		/// <summary>
@@ -610,14 +610,14 @@ namespace Client
 			// that don't parse as a step go through the general lookup.
 			if (!key.StartsWith(fx.ekw()) || !int.TryParse(key.Substring(5), out int step))
 			{
-				return aju(key);
+				return LocalizeArgument(key);
 			}
 			return BuildTutorialStepText(step);
 		}
 		private void OnTutorialActionKeyPressed(object sender, string action)
 		{
 			// Key presses are reported to the server only while a tutorial step is active.
-			if (abu <= 0)
+			if (_lastTutorialStep <= 0)
 			{
 				return;
 			}
@@ -659,16 +659,16 @@ namespace Client
 		}
 		private void StartDelayedCheck()
 		{
-			var state = new ek();
-			state.azy = global::System.Environment.TickCount64;
-			state.azz = new global::System.Timers.Timer(100.0);
-			state.azz.Elapsed += new global::System.Timers.ElapsedEventHandler(state.baa);
-			state.azz.Start();
+			var state = new DelayedCheckState();
+			state.StartTicks = global::System.Environment.TickCount64;
+			state.CheckTimer = new global::System.Timers.Timer(100.0);
+			state.CheckTimer.Elapsed += new global::System.Timers.ElapsedEventHandler(state.OnCheckTimerElapsed);
+			state.CheckTimer.Start();
 		}
 		private bool MeasureNavigation(object source)
 		{
 			long started = global::System.Environment.TickCount64;
-			bool result = agi(source);
+			bool result = CycleVisibleFormFocus(source);
 			// TickCount64 is in milliseconds, so calls slower than 100 ms are logged.
 			long elapsed = (long)(global::System.Environment.TickCount64 - started);
 			if (elapsed > 100L)
@@ -728,15 +728,15 @@ namespace Client
 		}
 		private bool TryOpenItemTargetMenu(int itemId)
 		{
-			var match = new em();
-			match.bad = itemId;
+			var match = new SlotIndexMatcher();
+			match.SlotIndex = itemId;
 			// The item id is captured in the predicate's state object before the inventory search.
-			ClientInventoryItem item = Inventory.Find(new Predicate<ClientInventoryItem>(match.bae));
+			ClientInventoryItem item = Inventory.Find(new Predicate<ClientInventoryItem>(match.Matches));
 			// Only items whose template use effect calls for a target open the menu. An unknown
 			// template gives null and returns false.
 			if (item == null || !RequiresTargetSelection(item))
 				return false;
-			this.ShowItemTargetMenu(match.bad);
+			this.ShowItemTargetMenu(match.SlotIndex);
 			return true;
 		}
 		private static bool RequiresTargetSelection(ClientInventoryItem item) => ClientItemManager.GetTemplate(item.ItemId)?.UseEffect == fx.bsv();
@@ -753,8 +753,8 @@ namespace Client
 			if (menu.Items.Count == 0)
 				menu.AddItem(LangManager.Get(fx.elh()), fx.bpn(), fx.btx(), false);
 			menu.AddItem(LangManager.Get(fx.bup()), LangManager.Get(fx.cgw()), fx.bus(), false);
-			this.agi(menu, true, true);
+			this.OpenGameMenu(menu, true, true);
 		}
-        private IEnumerable<string> GetTargetNames() => xi.Where(alp);
+        private IEnumerable<string> GetTargetNames() => _friendNames.Where(IsFriendOnline);
     }
 }

@@ -43,7 +43,7 @@ namespace Client
                 // The alert prefix is stripped by a fixed length of four characters, so the prefix
                 // constant and this length must stay in step.
                 if (text.StartsWith(GameProtocol.PREFIX_ALERT)) { sender = GameProtocol.SENDER_ALERT; text = text.Substring(4); }
-                ada.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = sender, Text = text, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
+                chatMessages.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = sender, Text = text, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
                 RefreshChatLog();
                 // Two keys are shown and announced but stay silent.
                 if (wx && key != GameProtocol.KEY_NO_SOUND_1 && key != GameProtocol.KEY_NO_SOUND_2)
@@ -68,7 +68,7 @@ namespace Client
                 }
                 AudioManager.Play2D(GameProtocol.SND_ANNOUNCE, 0.8f, false, SoundGroup.Sfx);
                 ScreenReader.Announce(announcement);
-                ada.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_ALERT, Text = announcement, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
+                chatMessages.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_ALERT, Text = announcement, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
                 RefreshChatLog();
                 return true;
             }
@@ -84,9 +84,9 @@ namespace Client
                     object[] apn3 = parts.Skip(2).Cast<object>().ToArray();
                     try { ap = string.Format(ap, apn3); } catch (Exception ex) { Console.WriteLine(GameProtocol.LOG_MSG_PARSE_ERR + ex.Message); }
                 }
-                // Shop-entry notices go through the status notice when acy is set; every other
+                // Shop-entry notices go through the status notice when _isCreatingCharacter is set; every other
                 // case is only spoken.
-                if (acy && (ppKy == GameProtocol.TXT_YOU_ARE_IN_GROUPSHOP_WITH || ppKy == GameProtocol.TXT_YOU_ARE_IN_SHOP_WITH)) ShowStatusNotice(GameProtocol.PAYLOAD_NONE, LangManager.Get(GameProtocol.TXT_SHOP_STATUS) + GameProtocol.SEP_SPACE + ap); else ScreenReader.Announce(LangManager.Get(GameProtocol.TXT_SHOP_STATUS) + GameProtocol.SEP_SPACE + ap);
+                if (_isCreatingCharacter && (ppKy == GameProtocol.TXT_YOU_ARE_IN_GROUPSHOP_WITH || ppKy == GameProtocol.TXT_YOU_ARE_IN_SHOP_WITH)) ShowStatusNotice(GameProtocol.PAYLOAD_NONE, LangManager.Get(GameProtocol.TXT_SHOP_STATUS) + GameProtocol.SEP_SPACE + ap); else ScreenReader.Announce(LangManager.Get(GameProtocol.TXT_SHOP_STATUS) + GameProtocol.SEP_SPACE + ap);
                 return true;
             }
             return false;
@@ -101,7 +101,7 @@ namespace Client
                 case GameProtocol.MSG_TRADE_START_ACK:
                     // Entering a new trade clears both sides' ready flags, amounts and offers
                     // before the menu opens, so nothing from an earlier trade carries over.
-                    if (parts.Length >= 2) { xs = parts[1].Trim(); xt = false; xu = false; xv = 0L; xw = 0L; xx.Clear(); xy.Clear(); OpenTradeMenu(false); }
+                    if (parts.Length >= 2) { _tradePartner = parts[1].Trim(); _tradePartnerConfirmed = false; _tradeSelfConfirmed = false; _tradePartnerCoins = 0L; _tradeSelfCoins = 0L; _tradePartnerOffers.Clear(); _tradeSelfOffers.Clear(); OpenTradeMenu(false); }
                     return true;
                 case GameProtocol.MSG_TRADE_UPDATE: 
                     HandleTradeUpdate(parts); return true;
@@ -156,10 +156,10 @@ namespace Client
                 string o2 = parts[8];
                 bool amIP1 = IsSelf(n1);
                 // Server lists both sides in fixed order; this maps them onto the local view so
-                // the xu/xw/xy fields always hold this client's side and xs/xt/xv/xx the
+                // the _tradeSelf* fields always hold this client's side and the _tradePartner* fields the
                 // partner's, whichever slot the player occupies.
-                if (amIP1) { xu = r1; xw = g1; xy = GetOffersFromString(o1); xs = s1; xt = r2; xv = g2; xx = GetOffersFromString(o2); }
-                else { xu = r2; xw = g2; xy = GetOffersFromString(o2); xs = n1; xt = r1; xv = g1; xx = GetOffersFromString(o1); }
+                if (amIP1) { _tradeSelfConfirmed = r1; _tradeSelfCoins = g1; _tradeSelfOffers = GetOffersFromString(o1); _tradePartner = s1; _tradePartnerConfirmed = r2; _tradePartnerCoins = g2; _tradePartnerOffers = GetOffersFromString(o2); }
+                else { _tradeSelfConfirmed = r2; _tradeSelfCoins = g2; _tradeSelfOffers = GetOffersFromString(o2); _tradePartner = n1; _tradePartnerConfirmed = r1; _tradePartnerCoins = g1; _tradePartnerOffers = GetOffersFromString(o1); }
                 // Only redraws when the trade menu is already open, so a late update does not
                 // reopen a menu the player closed.
                 if (vm != null && vm.ToggleAction == GameProtocol.ACT_TRADE) OpenTradeMenu(true);
@@ -182,7 +182,7 @@ namespace Client
                     // Names that come back as an unresolved placeholder fall back to the item id.
                     // If the actor's current offer list holds this item, its extra data gives a
                     // fuller label; the last matching offer is used.
-                    case GameProtocol.SUB_ADD: string iN = ClientItemManager.GetItemName(itemId); if (iN.StartsWith(GameProtocol.APOS) && iN.EndsWith(GameProtocol.BRACKET_CLOSE)) iN = itemId; ClientTradeItemOffer snf = (IsSelf(p1) ? xy : xx).LastOrDefault(o => o.ItemId == itemId); if (snf != null) { ClientInventoryItem mId = new ClientInventoryItem { ItemId = snf.ItemId }; mId.ParseExtra(snf.Extra); iN = ItemLabel(mId); } int qt; int.TryParse(p2, out qt); ScreenReader.Announce(string.Format(LangManager.Get(GameProtocol.TXT_TRADE_ADDED), charName, iN, qt)); AudioManager.Play2D(GameProtocol.SND_TRADE_ADD, 0.8f, false, SoundGroup.Sfx); break;
+                    case GameProtocol.SUB_ADD: string iN = ClientItemManager.GetItemName(itemId); if (iN.StartsWith(GameProtocol.APOS) && iN.EndsWith(GameProtocol.BRACKET_CLOSE)) iN = itemId; ClientTradeItemOffer snf = (IsSelf(p1) ? _tradeSelfOffers : _tradePartnerOffers).LastOrDefault(o => o.ItemId == itemId); if (snf != null) { ClientInventoryItem mId = new ClientInventoryItem { ItemId = snf.ItemId }; mId.ParseExtra(snf.Extra); iN = ItemLabel(mId); } int qt; int.TryParse(p2, out qt); ScreenReader.Announce(string.Format(LangManager.Get(GameProtocol.TXT_TRADE_ADDED), charName, iN, qt)); AudioManager.Play2D(GameProtocol.SND_TRADE_ADD, 0.8f, false, SoundGroup.Sfx); break;
                     case GameProtocol.SUB_GIVE: string r1 = ClientItemManager.GetItemName(itemId); if (r1.StartsWith(GameProtocol.APOS) && r1.EndsWith(GameProtocol.BRACKET_CLOSE)) r1 = itemId; ScreenReader.Announce(string.Format(LangManager.Get(GameProtocol.TXT_TRADE_GAVE), charName, r1)); AudioManager.Play2D(GameProtocol.SND_TRADE_ADD, 0.8f, false, SoundGroup.Sfx); break;
                     case GameProtocol.SUB_RUPEES: long s1; long.TryParse(p2, out s1); ScreenReader.Announce(string.Format(LangManager.Get(GameProtocol.TXT_TRADE_RUPEES_SET), charName, s1)); AudioManager.Play2D(GameProtocol.SND_TRADE_RUPEES, 0.8f, false, SoundGroup.Sfx); break;
                     case GameProtocol.SUB_COIN: ScreenReader.Announce(string.Format(LangManager.Get(GameProtocol.TXT_TRADE_COIN_ADD), charName)); AudioManager.Play2D(GameProtocol.SND_TRADE_ADD, 1.0f, false, SoundGroup.Sfx); break;
@@ -192,7 +192,7 @@ namespace Client
             }
         }
 
-        private void ResetTradeState() { xs = GameProtocol.PAYLOAD_NONE; xt = false; xu = false; xv = 0L; xw = 0L; xx.Clear(); xy.Clear(); }
+        private void ResetTradeState() { _tradePartner = GameProtocol.PAYLOAD_NONE; _tradePartnerConfirmed = false; _tradeSelfConfirmed = false; _tradePartnerCoins = 0L; _tradeSelfCoins = 0L; _tradePartnerOffers.Clear(); _tradeSelfOffers.Clear(); }
         /// <summary>
         /// Offers arrive as ';'-separated entries of ':'-separated fields: slot, item id, quantity,
         /// then optionally bonus set, expiry and extra. An entry needs at least three fields with
@@ -228,13 +228,13 @@ namespace Client
             if (header == GameProtocol.MSG_WED_FOUND && parts.Length >= 2)
             {
                 string t = parts[1]; string m = string.Format(LangManager.Get(GameProtocol.TXT_TARGET_FOUND), t);
-                ScreenReader.Announce(m); ada.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = m, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) }); RefreshChatLog();
+                ScreenReader.Announce(m); chatMessages.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = m, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) }); RefreshChatLog();
                 return true;
             }
             if (header == GameProtocol.MSG_WED_MARRY_START)
             {
                 string m = LangManager.Get(GameProtocol.TXT_MARRY_START);
-                ScreenReader.Announce(m); ada.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = m, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) }); RefreshChatLog();
+                ScreenReader.Announce(m); chatMessages.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = m, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) }); RefreshChatLog();
                 return true;
             }
             return false;
@@ -311,7 +311,7 @@ namespace Client
                         menu.AddItem(LangManager.Get(GameProtocol.TXT_RETURN), LangManager.Get(GameProtocol.TXT_RETURN_DESC), GameProtocol.ACTION_BACK, false);
                         // Menu and shop key are kept so the menu can be reopened or acted on
                         // later.
-                        zo = menu; zp = shopKey;
+                        _shopMenu = menu; _shopId = shopKey;
                         OpenGameMenu(menu, true, true);
                         return true;
                     }
@@ -362,8 +362,8 @@ namespace Client
                     {
                         // The list is rebuilt from scratch on every update, so an update with no
                         // entries empties it.
-                        zl.Clear();
-                        if (parts.Length >= 2) foreach (string entry in parts[1].Split(';', StringSplitOptions.RemoveEmptyEntries)) zl.Add(entry.Split('~'));
+                        _auctionEntries.Clear();
+                        if (parts.Length >= 2) foreach (string entry in parts[1].Split(';', StringSplitOptions.RemoveEmptyEntries)) _auctionEntries.Add(entry.Split('~'));
                         // After a live refresh, the item under the cursor is announced only when
                         // it changed, avoiding repeated speech on every update.
                         if (vm != null && vm.ToggleAction == GameProtocol.ACT_SHOP_GROUP) { string prev = CurrentMenuItemName(); ShowAuctionList(true); string nxt = CurrentMenuItemName(); if (nxt.Length > 0 && nxt != prev) ScreenReader.Announce(nxt); }
@@ -374,13 +374,13 @@ namespace Client
             } 
         }
 
-        private void RefreshAuctionInventory() { if (vm != null && vm.ToggleAction == GameProtocol.ACT_INV_AUCTION) OpenAuctionInventory(zn, true); }
+        private void RefreshAuctionInventory() { if (vm != null && vm.ToggleAction == GameProtocol.ACT_INV_AUCTION) OpenAuctionInventory(_auctionInventoryShopKey, true); }
 
         private void OpenAuctionInventory(string shopKey, bool keepPosition = false) 
         { 
             // The index is captured before the menu is replaced so a refresh can restore the
             // cursor.
-            zn = shopKey; int e = keepPosition && vm != null ? vm.CurrentIndex : 0; GameMenu m = new GameMenu(string.Format(LangManager.Get(GameProtocol.MENU_SELECT_ITEM), FormatServerString(shopKey))); m.ToggleAction = GameProtocol.ACT_INV_AUCTION; 
+            _auctionInventoryShopKey = shopKey; int e = keepPosition && vm != null ? vm.CurrentIndex : 0; GameMenu m = new GameMenu(string.Format(LangManager.Get(GameProtocol.MENU_SELECT_ITEM), FormatServerString(shopKey))); m.ToggleAction = GameProtocol.ACT_INV_AUCTION; 
             foreach (ClientInventoryItem rItem in Inventory.Where(IsAuctionable).OrderBy(AuctionOrder)) 
             { 
                 ClientItemTemplate sTpl = ClientItemManager.GetTemplate(rItem.ItemId); 
@@ -406,7 +406,7 @@ namespace Client
         { 
             // Captured before rebuilding so the cursor can be restored.
             int b = keepPosition && vm != null ? vm.CurrentIndex : 0; GameMenu e = new GameMenu(LangManager.Get(GameProtocol.TXT_AUCTION_ONGOING)); e.ToggleAction = GameProtocol.ACT_SHOP_GROUP; 
-            foreach (string[] p in zl) 
+            foreach (string[] p in _auctionEntries) 
             { 
                 if (p.Length >= 6) 
                 { 
@@ -420,7 +420,7 @@ namespace Client
             } 
             // Tested on the raw list, so entries that were all skipped for having fewer than six
             // fields still leave the menu without this placeholder.
-            if (zl.Count == 0) e.AddItem(LangManager.Get(GameProtocol.TXT_NO_AUCTIONS), GameProtocol.PAYLOAD_NONE, GameProtocol.ACTION_NONE, false); 
+            if (_auctionEntries.Count == 0) e.AddItem(LangManager.Get(GameProtocol.TXT_NO_AUCTIONS), GameProtocol.PAYLOAD_NONE, GameProtocol.ACTION_NONE, false); 
             e.AddItem(LangManager.Get(GameProtocol.TXT_RETURN), LangManager.Get(GameProtocol.TXT_RETURN_DESC), GameProtocol.ACTION_BACK, false); 
             OpenGameMenu(e, !keepPosition, !keepPosition); 
             // Only the upper bound is applied here; the return item keeps the menu non-empty.

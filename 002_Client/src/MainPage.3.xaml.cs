@@ -14,13 +14,13 @@ public partial class MainPage : ContentPage {
     private void ToggleEntityNavigation() {
         // A focused entity counts as new only when it differs by reference from the one being
         // tracked, so pressing again on the same target toggles navigation off.
-        bool hasNewFocus = st != null && !ReferenceEquals(st, ss);
+        bool hasNewFocus = _currentTarget != null && !ReferenceEquals(_currentTarget, _navTargetEntity);
         // Non-short-circuit & is used, but both operands are plain bools, so the result equals &&.
-        if ((sr != null || ss != null) & hasNewFocus) {
+        if ((_navTargetZone != null || _navTargetEntity != null) & hasNewFocus) {
             // Switching to a new target discards the remembered targets instead of saving them.
             StopNavigation();
-        } else if (sr != null || ss != null) {
-            // Stopping while nothing new is focused keeps the current zone and entity in sv and sw
+        } else if (_navTargetZone != null || _navTargetEntity != null) {
+            // Stopping while nothing new is focused keeps the current zone and entity in _savedNavZone and _savedNavEntity
             // so the next toggle can resume them.
             StopNavigation(true);
             Client.ScreenReader.Announce(LangManager.Get(c.fx.cix()));
@@ -28,38 +28,38 @@ public partial class MainPage : ContentPage {
         }
         // Priority order: the focused entity, then a remembered entity, then a remembered zone.
         // Each branch clears the remembered slots it consumed.
-        if (st != null) {
-            ss = st;
-            sv = null;
-            sw = null;
+        if (_currentTarget != null) {
+            _navTargetEntity = _currentTarget;
+            _savedNavZone = null;
+            _savedNavEntity = null;
             // Distance uses the fractional PX/PY of both player and entity, unlike the beacon stop
             // check, which compares integer tiles.
             double distance = Math.Sqrt(
-                Math.Pow(ss.PX - PlayerController.PosX, 2) +
-                Math.Pow(ss.PY - PlayerController.PosY, 2));
-            string name = agj(ss);
+                Math.Pow(_navTargetEntity.PX - PlayerController.PosX, 2) +
+                Math.Pow(_navTargetEntity.PY - PlayerController.PosY, 2));
+            string name = getEntityName(_navTargetEntity);
             Client.ScreenReader.Announce(
                 $"{LangManager.Get(c.fx.ciy())}{c.fx.bqo()}{name}{c.fx.bqu()
                 }{Math.Round(distance)}{c.fx.bqo()}{LangManager.Get(c.fx.ciz())}");
             StartSonarBeacon();
-        } else if (sw != null) {
-            ss = sw;
-            sw = null;
+        } else if (_savedNavEntity != null) {
+            _navTargetEntity = _savedNavEntity;
+            _savedNavEntity = null;
             double distance = Math.Sqrt(
-                Math.Pow(ss.PX - PlayerController.PosX, 2) +
-                Math.Pow(ss.PY - PlayerController.PosY, 2));
-            string name = agj(ss);
+                Math.Pow(_navTargetEntity.PX - PlayerController.PosX, 2) +
+                Math.Pow(_navTargetEntity.PY - PlayerController.PosY, 2));
+            string name = getEntityName(_navTargetEntity);
             Client.ScreenReader.Announce(
                 $"{LangManager.Get(c.fx.ciy())}{c.fx.bqo()}{name}{c.fx.bqu()
                 }{Math.Round(distance)}{c.fx.bqo()}{LangManager.Get(c.fx.ciz())}");
             StartSonarBeacon();
-        } else if (sv != null) {
-            sr = sv;
-            sv = null;
-            double distance = DistanceToZone(sr);
+        } else if (_savedNavZone != null) {
+            _navTargetZone = _savedNavZone;
+            _savedNavZone = null;
+            double distance = DistanceToZone(_navTargetZone);
             Client.ScreenReader.Announce(
                 $"{LangManager.Get(c.fx.ciy())}{c.fx.bqo()
-                }{MapManager.ZoneDisplayName(sr)}{c.fx.bqu()
+                }{MapManager.ZoneDisplayName(_navTargetZone)}{c.fx.bqu()
                 }{Math.Round(distance)}{c.fx.bqo()}{LangManager.Get(c.fx.ciz())}");
             StartSonarBeacon();
         } else {
@@ -68,22 +68,22 @@ public partial class MainPage : ContentPage {
     }
 
     private void InteractWithFocusedEntity() {
-        if (adf) {
-            agi(null, c.fx.cig());
-        } else if (st != null && st.Name.StartsWith(c.fx.bzt(),
+        if (_isActionFocused) {
+            HandleAction(null, c.fx.cig());
+        } else if (_currentTarget != null && _currentTarget.Name.StartsWith(c.fx.bzt(),
                 StringComparison.OrdinalIgnoreCase)) {
-            agv(st);
-        } else if (st != null) {
-            if (st.Type == c.fx.cag() || st.Type == c.fx.cad()) {
-                if (acz.Contains(st)) {
-                    ago(st);
+            DescribePet(_currentTarget);
+        } else if (_currentTarget != null) {
+            if (_currentTarget.Type == c.fx.cag() || _currentTarget.Type == c.fx.cad()) {
+                if (_mapEntities.Contains(_currentTarget)) {
+                    InteractWithEntity(_currentTarget);
                 } else {
                     AudioManager.Play2D(c.fx.caa());
                     Client.ScreenReader.Announce(
                         LangManager.Get(c.fx.cjb()));
                 }
-            } else if (st.Type == c.fx.bzr()) {
-                agr(st);
+            } else if (_currentTarget.Type == c.fx.bzr()) {
+                AttackEntity(_currentTarget);
             }
         }
     }
@@ -91,16 +91,16 @@ public partial class MainPage : ContentPage {
     private void SendRequestToChatSender() {
         string sender = c.fx.bpn();
         bool rejected = false;
-        string channel = adb[adc];
-        List<ChatMessage> messages = ada.FindAll(
+        string channel = _chatCats[_chatCatIndex];
+        List<ChatMessage> messages = chatMessages.FindAll(
             msg => msg.Channel == channel ||
                    (channel == c.fx.cjz() &&
                     msg.Channel == c.fx.cbf()));
         if (messages.Count > 0) {
-            // ade of -1 means no message is selected and the newest message in the filtered
+            // _chatScroll of -1 means no message is selected and the newest message in the filtered
             // channel is used; any other out-of-range index leaves the sender empty and ends in
             // the error sound.
-            int index = ade == -1 ? messages.Count - 1 : ade;
+            int index = _chatScroll == -1 ? messages.Count - 1 : _chatScroll;
             if (index >= 0 && index < messages.Count) {
                 sender = messages[index].RealSender;
                 if (messages[index].Channel == c.fx.cav() ||
@@ -212,26 +212,26 @@ public partial class MainPage : ContentPage {
     }
 
     /// <summary>
-    /// With remember set, the active zone and entity move into sv and sw for a later resume;
+    /// With remember set, the active zone and entity move into _savedNavZone and _savedNavEntity for a later resume;
     /// otherwise all four target slots end up null.
     /// </summary>
     private static void StopNavigation(bool remember = false) {
         if (remember) {
-            sv = sr;
-            sw = ss;
+            _savedNavZone = _navTargetZone;
+            _savedNavEntity = _navTargetEntity;
         } else {
-            sv = null;
-            sw = null;
+            _savedNavZone = null;
+            _savedNavEntity = null;
         }
 
-        sr = null;
-        ss = null;
+        _navTargetZone = null;
+        _navTargetEntity = null;
         // Cancelling the token ends the beep loop in StartSonarBeacon; the source is disposed and
         // nulled so UpdateSonarBeaconDistance sees no beacon and returns early.
-        if (sx != null) {
-            sx.Cancel();
-            sx.Dispose();
-            sx = null;
+        if (_beaconLoopCts != null) {
+            _beaconLoopCts.Cancel();
+            _beaconLoopCts.Dispose();
+            _beaconLoopCts = null;
         }
 
         AudioManager.StopSound(c.fx.cjg());
@@ -240,23 +240,23 @@ public partial class MainPage : ContentPage {
     /// <summary>
     /// A beacon counts as out of reach when the map changed since it started. A zone target is also
     /// out of reach on a different Z than at start; an entity target is out of reach when it is
-    /// more than 20 away, despawned (tc), or on another Z.
+    /// more than 20 away, despawned (_isNavEntityDespawned), or on another Z.
     /// </summary>
     private static bool IsBeaconOutOfReach(int targetX, int targetY) {
-        if (!string.Equals(ta, MapManager.CurrentMapName,
+        if (!string.Equals(_beaconStartMap, MapManager.CurrentMapName,
                 StringComparison.OrdinalIgnoreCase)) {
             return true;
         }
 
-        if (sr != null) {
-            return PlayerController.Z != tb;
+        if (_navTargetZone != null) {
+            return PlayerController.Z != _beaconStartZ;
         }
 
         double dx = targetX - PlayerController.PosX;
         double dy = targetY - PlayerController.PosY;
         double distance = Math.Sqrt(dx * dx + dy * dy);
-        return ss != null &&
-               (distance > 20 || tc || PlayerController.Z != ss.Z);
+        return _navTargetEntity != null &&
+               (distance > 20 || _isNavEntityDespawned || PlayerController.Z != _navTargetEntity.Z);
     }
 
     /// <summary>
@@ -264,9 +264,9 @@ public partial class MainPage : ContentPage {
     /// so a later spawn with the same name can resume it.
     /// </summary>
     public static void OnEntityDespawned(string name) {
-        if (ss != null &&
-            ss.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) {
-            tc = true;
+        if (_navTargetEntity != null &&
+            _navTargetEntity.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) {
+            _isNavEntityDespawned = true;
             AudioManager.StopSound(c.fx.cjg());
         }
     }
@@ -276,47 +276,47 @@ public partial class MainPage : ContentPage {
     /// the tracked and remembered targets follow a respawned entity.
     /// </summary>
     public static void OnEntitySpawned(MapEntity e) {
-        if (ss != null &&
-            ss.Name.Equals(e.Name, StringComparison.OrdinalIgnoreCase)) {
-            ss = e;
-            tc = false;
+        if (_navTargetEntity != null &&
+            _navTargetEntity.Name.Equals(e.Name, StringComparison.OrdinalIgnoreCase)) {
+            _navTargetEntity = e;
+            _isNavEntityDespawned = false;
         }
 
-        if (sw != null &&
-            sw.Name.Equals(e.Name, StringComparison.OrdinalIgnoreCase)) {
-            sw = e;
+        if (_savedNavEntity != null &&
+            _savedNavEntity.Name.Equals(e.Name, StringComparison.OrdinalIgnoreCase)) {
+            _savedNavEntity = e;
         }
     }
 
     public static void UpdateSonarBeaconDistance() {
         // Returns when no beacon runs or there is no zone and no entity target; && binds tighter
         // than ||.
-        if (sx == null || sr == null && ss == null) {
+        if (_beaconLoopCts == null || _navTargetZone == null && _navTargetEntity == null) {
             return;
         }
 
         // Leaving the map or floor ends zone navigation outright, whereas entity targets only go
         // out of reach.
-        if (sr != null
-            && (!string.Equals(ta, MapManager.CurrentMapName,
+        if (_navTargetZone != null
+            && (!string.Equals(_beaconStartMap, MapManager.CurrentMapName,
                     StringComparison.OrdinalIgnoreCase) ||
-                PlayerController.Z != tb)) {
+                PlayerController.Z != _beaconStartZ)) {
             StopNavigation();
             return;
         }
 
         int targetX, targetY;
-        if (sr != null)
+        if (_navTargetZone != null)
         {
             // A zone's target is the tile of its bounds nearest the player, so arrival means
             // stepping inside the rectangle.
-            targetX = Math.Clamp(PlayerController.X, sr.MinX, sr.MaxX);
-            targetY = Math.Clamp(PlayerController.Y, sr.MinY, sr.MaxY);
+            targetX = Math.Clamp(PlayerController.X, _navTargetZone.MinX, _navTargetZone.MaxX);
+            targetY = Math.Clamp(PlayerController.Y, _navTargetZone.MinY, _navTargetZone.MaxY);
         }
         else
         {
-            targetX = ss.X;
-            targetY = ss.Y;
+            targetX = _navTargetEntity.X;
+            targetY = _navTargetEntity.Y;
         }
 
         // Arrival is judged on integer tiles, so standing anywhere within the target tile ends
@@ -334,14 +334,14 @@ public partial class MainPage : ContentPage {
         double dx = targetX - PlayerController.PosX;
         double dy = targetY - PlayerController.PosY;
         double distance = Math.Sqrt(dx * dx + dy * dy);
-        sz = IsBeaconOutOfReach(targetX, targetY);
-        if (sz) {
+        _isTargetOutOfReach = IsBeaconOutOfReach(targetX, targetY);
+        if (_isTargetOutOfReach) {
             AudioManager.StopSound(c.fx.cjg());
         }
 
         // The beep interval grows 20 ms per unit of distance over a 100 ms base, clamped to
         // 120..1500. E.g. distance 5 gives 200 ms, and 70 or more gives 1500 ms.
-        sy = Math.Clamp(100 + distance * 20, 120, 1500);
+        _beaconIntervalMs = Math.Clamp(100 + distance * 20, 120, 1500);
     }
 
     /// <summary>
@@ -349,26 +349,26 @@ public partial class MainPage : ContentPage {
     /// here as the reference for later out-of-reach checks.
     /// </summary>
     private void StartSonarBeacon() {
-        if (sx != null) {
-            sx.Cancel();
-            sx.Dispose();
+        if (_beaconLoopCts != null) {
+            _beaconLoopCts.Cancel();
+            _beaconLoopCts.Dispose();
         }
 
-        sx = new CancellationTokenSource();
-        CancellationToken token = sx.Token;
-        ta = MapManager.CurrentMapName;
-        tb = PlayerController.Z;
-        sz = false;
-        // An entity not currently in acz starts out flagged as despawned.
-        tc = ss != null && !acz.Contains(ss);
+        _beaconLoopCts = new CancellationTokenSource();
+        CancellationToken token = _beaconLoopCts.Token;
+        _beaconStartMap = MapManager.CurrentMapName;
+        _beaconStartZ = PlayerController.Z;
+        _isTargetOutOfReach = false;
+        // An entity not currently in _mapEntities starts out flagged as despawned.
+        _isNavEntityDespawned = _navTargetEntity != null && !_mapEntities.Contains(_navTargetEntity);
         UpdateSonarBeaconDistance();
-        // The loop reads sz and sy, which UpdateSonarBeaconDistance writes from other calls.
+        // The loop reads _isTargetOutOfReach and _beaconIntervalMs, which UpdateSonarBeaconDistance writes from other calls.
         // Task.Delay throws when the token is cancelled, which ends the task.
         Task.Run(async () => {
             while (!token.IsCancellationRequested) {
                 // Out of reach plays a loud-then-soft double tone about once every 1.18 s instead
                 // of the distance beep.
-                if (sz) {
+                if (_isTargetOutOfReach) {
                     await Task.Delay(120, token);
                     AudioManager.Play2D(c.fx.cjq(), 1.0f, false,
                         SoundGroup.Sfx);
@@ -379,7 +379,7 @@ public partial class MainPage : ContentPage {
                     continue;
                 }
 
-                double interval = sy;
+                double interval = _beaconIntervalMs;
                 int delay = (int)Math.Round(interval);
                 AudioManager.Play2D(c.fx.cjo(), 1, false,
                     SoundGroup.Sfx);
@@ -398,9 +398,9 @@ public partial class MainPage : ContentPage {
         double sideX = forwardY;
         double sideY = -forwardX;
         List<(MapEntity E, double Dist)> candidates = [];
-        foreach (MapEntity entity in acz) {
-            if (adk != c.fx.cil() &&
-                !entity.Type.Equals(adk, StringComparison.OrdinalIgnoreCase)) {
+        foreach (MapEntity entity in _mapEntities) {
+            if (_targetType != c.fx.cil() &&
+                !entity.Type.Equals(_targetType, StringComparison.OrdinalIgnoreCase)) {
                 continue;
             }
 
@@ -482,24 +482,24 @@ public partial class MainPage : ContentPage {
             // Changing direction resets the list of already announced entities, so repeated
             // presses in one direction cycle from nearest to farthest, then start over once all
             // have been announced.
-            if (direction != adl) {
-                adl = direction;
-                su.Clear();
+            if (direction != _lastScanDirection) {
+                _lastScanDirection = direction;
+                _announcedScanEntities.Clear();
             }
 
-            int index = candidates.FindIndex(candidate => !su.Contains(candidate.E));
+            int index = candidates.FindIndex(candidate => !_announcedScanEntities.Contains(candidate.E));
             if (index < 0) {
-                su.Clear();
+                _announcedScanEntities.Clear();
                 index = 0;
             }
 
-            adm = index;
-            (MapEntity E, double Dist) chosen = candidates[adm];
-            su.Add(chosen.E);
-            st = chosen.E;
-            adf = false;
-            // Focusing an entity also clears adf and resets the chat selection to newest (-1).
-            ade = -1;
+            _lastScanIndex = index;
+            (MapEntity E, double Dist) chosen = candidates[_lastScanIndex];
+            _announcedScanEntities.Add(chosen.E);
+            _currentTarget = chosen.E;
+            _isActionFocused = false;
+            // Focusing an entity also clears _isActionFocused and resets the chat selection to newest (-1).
+            _chatScroll = -1;
 
             AudioManager.Play3D(c.fx.cjl(),
                 new Vector3((float)chosen.E.PX, (float)chosen.E.PY, 0), 1.0f, 2.0f,
@@ -507,7 +507,7 @@ public partial class MainPage : ContentPage {
             string nameKey = chosen.E.Name.StartsWith(c.fx.bzu(),
                     StringComparison.OrdinalIgnoreCase)
                 ? chosen.E.Name[5..].Trim()
-                : agl(chosen.E.Name);
+                : EntityNameKey(chosen.E.Name);
             string displayName = LangManager.Get(nameKey) != $"{c.fx.bvo()}{nameKey}{
                 c.fx.bvq()
             }"
@@ -520,7 +520,7 @@ public partial class MainPage : ContentPage {
             if (chosen.E.Name.StartsWith(c.fx.bzt(),
                     StringComparison.OrdinalIgnoreCase)) {
                 Client.ScreenReader.Announce(
-                    $"{akd(chosen.E.Name)}{c.fx.bqo()}{string.Format(LangManager.Get(c.fx.cik()), chosen.E.HpPct)}{c.fx.bqo()}{distanceLabel}{c.fx.bqo()}{Math.Round(chosen.Dist)}{c.fx.bqo()}{unit}");
+                    $"{PetLabelWithOwner(chosen.E.Name)}{c.fx.bqo()}{string.Format(LangManager.Get(c.fx.cik()), chosen.E.HpPct)}{c.fx.bqo()}{distanceLabel}{c.fx.bqo()}{Math.Round(chosen.Dist)}{c.fx.bqo()}{unit}");
             } else if (chosen.E.Type == c.fx.bzr()) {
                 // A level gap of 10 or more either way adds a warning prefix.
                 int levelDifference = chosen.E.Level - PlayerController.Level;
@@ -548,8 +548,8 @@ public partial class MainPage : ContentPage {
                     }{c.fx.bqo()}{unit}");
             }
         } else {
-            adl = c.fx.bpn();
-            su.Clear();
+            _lastScanDirection = c.fx.bpn();
+            _announcedScanEntities.Clear();
             AudioManager.Play2D(c.fx.cju());
         }
     }
@@ -604,7 +604,7 @@ public partial class MainPage : ContentPage {
         GameMenu menu = new(LangManager.Get(c.fx.cjw())) {
             ToggleAction = c.fx.bwz()
         };
-        if (sr != null || ss != null) {
+        if (_navTargetZone != null || _navTargetEntity != null) {
             menu.AddItem(LangManager.Get(c.fx.cjx()), c.fx.bpn(),
                 c.fx.cjy());
         }
@@ -640,14 +640,14 @@ public partial class MainPage : ContentPage {
             order++;
         }
 
-        // The list is sorted by distance, and td is rebuilt in the same order, so the index in
-        // each action id maps back to td.
+        // The list is sorted by distance, and _mapNavZones is rebuilt in the same order, so the index in
+        // each action id maps back to _mapNavZones.
         entries.Sort((first, second) => first.Dist.CompareTo(second.Dist));
-        td.Clear();
+        _mapNavZones.Clear();
         string unit = LangManager.Get(c.fx.ciz());
         for (int i = 0; i < entries.Count; i++) {
             (MapZone Zone, int Area, int Ord, double Dist) entry = entries[i];
-            td.Add(entry.Zone);
+            _mapNavZones.Add(entry.Zone);
             string zoneName = MapManager.ZoneDisplayName(entry.Zone);
             int roundedDistance = (int)Math.Round(entry.Dist);
             menu.AddItem($"{zoneName}{c.fx.bqu()}{roundedDistance}{c.fx.bqo()}{unit}",
@@ -659,18 +659,18 @@ public partial class MainPage : ContentPage {
                 c.fx.btx());
         }
 
-        agi(menu, !preserveIndex, true);
+        OpenGameMenu(menu, !preserveIndex, true);
         if (vm is not null && preserveIndex) {
             // Keeps the previous cursor position when the refreshed menu may be shorter.
             vm.CurrentIndex = Math.Min(previousIndex, vm.Items.Count - 1);
-            ajh();
+            Refresh();
         }
     }
 
     private bool HandleMapNavigationAction(string action) {
         if (action == c.fx.cjy()) {
             StopNavigation(true);
-            agm(true);
+            CloseGameMenu(true);
             Client.ScreenReader.Announce(LangManager.Get(c.fx.cix()));
             return true;
         }
@@ -681,16 +681,16 @@ public partial class MainPage : ContentPage {
 
         // A malformed or stale index is treated as handled but does nothing.
         if (!int.TryParse(action[c.fx.cka().Length..], out int index) || index < 0 ||
-            index >= td.Count) {
+            index >= _mapNavZones.Count) {
             return true;
         }
 
-        MapZone zone = td[index];
-        sr = zone;
-        ss = null;
-        sv = null;
-        sw = null;
-        agm(true);
+        MapZone zone = _mapNavZones[index];
+        _navTargetZone = zone;
+        _navTargetEntity = null;
+        _savedNavZone = null;
+        _savedNavEntity = null;
+        CloseGameMenu(true);
         double distance = DistanceToZone(zone);
         int nearestX = Math.Clamp(PlayerController.X, zone.MinX, zone.MaxX);
         int nearestY = Math.Clamp(PlayerController.Y, zone.MinY, zone.MaxY);
@@ -736,7 +736,7 @@ public partial class MainPage : ContentPage {
                 c.fx.cki() + parts[1]);
             menu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(),
                 c.fx.buh());
-            agi(menu, true, true);
+            OpenGameMenu(menu, true, true);
             return true;
         }
 
@@ -746,7 +746,7 @@ public partial class MainPage : ContentPage {
             }
 
             NetworkManager.SendPacket(c.fx.ckj() + parts[1], 0, true);
-            agm(false);
+            CloseGameMenu(false);
             return true;
         }
 
@@ -757,38 +757,38 @@ public partial class MainPage : ContentPage {
 
             NetworkManager.SendPacket(
                 c.fx.ckk() + parts[1] + c.fx.bqn() + parts[2], 0, true);
-            agm(false);
+            CloseGameMenu(false);
             return true;
         }
 
         if (command == c.fx.ckf()) {
-            agn(LangManager.Get(c.fx.ckl()), c.fx.ckg());
+            OpenConfirmMenu(LangManager.Get(c.fx.ckl()), c.fx.ckg());
             return true;
         }
 
         if (command == c.fx.ckg()) {
             NetworkManager.SendPacket(c.fx.ckm(), 0, true);
-            agk(false);
+            CloseGameMenu(false);
             return true;
         }
 
         return false;
     }
 
-    private bool IsTextEntryActive => te.Length > 0;
+    private bool IsTextEntryActive => _textEntryBuffer.Length > 0;
 
-    private bool IsOwnTextEntry => IsTextEntryActive && agx(tk, PlayerController.CharName);
+    private bool IsOwnTextEntry => IsTextEntryActive && NamesMatch(_textEntryOwner, PlayerController.CharName);
 
     /// <summary>
     /// Entries whose Ch equals bpn supply the allowed symbol set; own-name text entry skips this
     /// filter.
     /// </summary>
     private string AllowedSymbols
-        => tl.FirstOrDefault(k => k.Ch == c.fx.bpn()).Sym ?? c.fx.bpn();
+        => _keySymbolTable.FirstOrDefault(k => k.Ch == c.fx.bpn()).Sym ?? c.fx.bpn();
 
     private bool IsCharacterAllowed(char character) => IsOwnTextEntry || AllowedSymbols.IndexOf(character) >= 0;
 
-    private string GetUpperSymbol(string key) => tl.FirstOrDefault(k =>
+    private string GetUpperSymbol(string key) => _keySymbolTable.FirstOrDefault(k =>
                                     k.Ch.ToLower() == key.ToLower() && k.Upper)
                                 .Sym ??
         c.fx.bpn();

@@ -23,30 +23,30 @@ namespace Client
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(vd))
+            if (string.IsNullOrWhiteSpace(_newPassword))
                 return;
 
-            if (vd.Length < 6)
+            if (_newPassword.Length < 6)
             {
                 AudioManager.Play2D("menu_loop.wav", 1.0f, false, SoundGroup.Sfx);
                 ScreenReader.Announce(LangManager.Get("ui_password_too_short"));
                 return;
             }
-            if (vd != ve)
+            if (_newPassword != _newPasswordRepeat)
             {
                 AudioManager.Play2D("menu_loop.wav", 1.0f, false, SoundGroup.Sfx);
                 ScreenReader.Announce(LangManager.Get("ui_passwords_do_not_match"));
                 return;
             }
 
-            act.Clear();
+            _recentClientRequests.Clear();
             AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
-            NetworkManager.SendPacket($"Login#{ach}#{vd}#{acj}");
+            NetworkManager.SendPacket($"Login#{_loginEmail}#{_newPassword}#{_loginExtraField}");
         }
 
         private void StartCharacterSelection(string successMessage = null)
         {
-            acl = true;
+            _isCharacterSelectOpen = true;
 
 
             // Only modals whose title matches one of these localized strings are closed here, so
@@ -66,7 +66,7 @@ namespace Client
 
             if (agb != null) agb.IsVisible = false;
 
-            acn = 0;
+            _characterMenuIndex = 0;
 
 
             var charSelectPanel = ady;
@@ -94,7 +94,7 @@ namespace Client
             _ = Task.Delay(100).ContinueWith(OnCharacterSelectionShown);
 
             // The first entry is announced immediately with the optional success message as a
-            // prefix, in step with acn being reset to 0 above.
+            // prefix, in step with _characterMenuIndex being reset to 0 above.
             AnnounceCharacterSelectionMenuItem(0, successMessage);
 
             try { if (AudioManager.IsSoundPlaying("menu_theme.mp3")) AudioManager.SetSoundVolume("menu_theme.mp3", 0.7f); } catch (Exception) { }
@@ -106,14 +106,14 @@ namespace Client
 
         /// <summary>
         /// Builds the spoken menu: non-blank character entries, then a create-character sentinel
-        /// only while acm holds fewer than 3 entries, then the logout sentinel last. With 2
+        /// only while _characterEntries holds fewer than 3 entries, then the logout sentinel last. With 2
         /// characters the list is [c1, c2, create, logout], and with 3 it is [c1, c2, c3, logout].
         /// Blank entries are skipped but still count toward the limit of 3.
         /// </summary>
         private List<string> GetCharacterMenuEntries()
         {
             var entries = new List<string>();
-            foreach (string characterEntry in acm)
+            foreach (string characterEntry in _characterEntries)
             {
                 if (!string.IsNullOrWhiteSpace(characterEntry))
                 {
@@ -123,7 +123,7 @@ namespace Client
 
             // This limit matches the check in UpdateCharacterList, so the visual create slot and
             // the spoken create entry appear together.
-            if (acm.Count < 3)
+            if (_characterEntries.Count < 3)
             {
                 entries.Add("__create_character__");
             }
@@ -145,7 +145,7 @@ namespace Client
         private void AnnounceCharacterSelectionMenuItem(int index, string prefix = null)
         {
             List<string> entries = GetCharacterMenuEntries();
-            // An out-of-range index is silently ignored, which covers a list that shrank after acn
+            // An out-of-range index is silently ignored, which covers a list that shrank after _characterMenuIndex
             // was set.
             if (index < 0 || index >= entries.Count)
                 return;
@@ -168,22 +168,22 @@ namespace Client
 
         /// <summary>
         /// Left and right arm and disarm delete mode for the focused character. Sentinel entries
-        /// never enter delete mode. Pressing right twice does nothing more, because vf is already
+        /// never enter delete mode. Pressing right twice does nothing more, because _isDeleteCharacterArmed is already
         /// set.
         /// </summary>
         private void HandleCharacterMenuAdjust(string action)
         {
             List<string> entries = GetCharacterMenuEntries();
-            if (acn < 0 || acn >= entries.Count)
+            if (_characterMenuIndex < 0 || _characterMenuIndex >= entries.Count)
                 return;
 
-            string entry = entries[acn];
+            string entry = entries[_characterMenuIndex];
             if (entry == "__create_character__" || entry == "__logout__")
                 return;
 
-            if (action == "MENU_RIGHT" && !vf)
+            if (action == "MENU_RIGHT" && !_isDeleteCharacterArmed)
             {
-                vf = true;
+                _isDeleteCharacterArmed = true;
                 AudioManager.Play2D("buy.wav", 1.0f, false, SoundGroup.Sfx);
                 string characterName = ExtractCharacterName(entry);
                 // LangManager.Get returns the key itself when no translation exists, so comparing
@@ -196,9 +196,9 @@ namespace Client
                 return;
             }
 
-            if (action == "MENU_LEFT" && vf)
+            if (action == "MENU_LEFT" && _isDeleteCharacterArmed)
             {
-                vf = false;
+                _isDeleteCharacterArmed = false;
                 AudioManager.Play2D("buy.wav", 1.0f, false, SoundGroup.Sfx);
                 ScreenReader.Announce(CharacterEntryText.Describe(entry));
             }
@@ -208,35 +208,35 @@ namespace Client
         {
             // Any vertical move cancels a pending delete, so Enter on the next entry cannot delete
             // it by accident.
-            vf = false;
+            _isDeleteCharacterArmed = false;
             List<string> entries = GetCharacterMenuEntries();
             if (entries.Count == 0)
                 return;
 
-            // Both directions wrap around. Any other action value leaves acn unchanged but still
+            // Both directions wrap around. Any other action value leaves _characterMenuIndex unchanged but still
             // plays the sound and re-announces the current entry.
             if (action == "MENU_NEXT")
             {
-                acn++;
-                if (acn >= entries.Count) acn = 0;
+                _characterMenuIndex++;
+                if (_characterMenuIndex >= entries.Count) _characterMenuIndex = 0;
             }
             else if (action == "MENU_PREV")
             {
-                acn--;
-                if (acn < 0) acn = entries.Count - 1;
+                _characterMenuIndex--;
+                if (_characterMenuIndex < 0) _characterMenuIndex = entries.Count - 1;
             }
 
             AudioManager.Play2D("buy.wav", 1.0f, false, SoundGroup.Sfx);
-            AnnounceCharacterSelectionMenuItem(acn, null);
+            AnnounceCharacterSelectionMenuItem(_characterMenuIndex, null);
         }
 
         private void ActivateSelectedCharacterEntry()
         {
             List<string> entries = GetCharacterMenuEntries();
-            if (acn < 0 || acn >= entries.Count)
+            if (_characterMenuIndex < 0 || _characterMenuIndex >= entries.Count)
                 return;
 
-            string entry = entries[acn];
+            string entry = entries[_characterMenuIndex];
             if (entry == "__create_character__")
             {
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
@@ -253,7 +253,7 @@ namespace Client
 
             // While delete mode is armed, Enter deletes the character instead of entering the
             // world with it.
-            if (vf)
+            if (_isDeleteCharacterArmed)
             {
                 ConfirmDeleteSelectedCharacter();
                 return;
@@ -268,10 +268,10 @@ namespace Client
         private void ConfirmDeleteSelectedCharacter()
         {
             List<string> entries = GetCharacterMenuEntries();
-            if (acn < 0 || acn >= entries.Count)
+            if (_characterMenuIndex < 0 || _characterMenuIndex >= entries.Count)
                 return;
 
-            string entry = entries[acn];
+            string entry = entries[_characterMenuIndex];
             if (entry != "__create_character__" && entry != "__logout__")
             {
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
@@ -284,22 +284,22 @@ namespace Client
         {
             // The name and the pending request type are stored before sending, so a later server
             // reply can be matched to this deletion.
-            aco = characterName;
-            ack = "DeleteCharacter";
-            act.Clear();
-            NetworkManager.SendPacket("DeleteChar#" + LangManager.CurrentLang + "#" + aco);
+            _deletingCharacterName = characterName;
+            _otpFlowAction = "DeleteCharacter";
+            _recentClientRequests.Clear();
+            NetworkManager.SendPacket("DeleteChar#" + LangManager.CurrentLang + "#" + _deletingCharacterName);
         }
 
         private void UpdateCharacterList()
         {
-            // Setting the source to null first forces the bindable layout to rebuild even when acm
+            // Setting the source to null first forces the bindable layout to rebuild even when _characterEntries
             // is the same list instance with changed contents.
             BindableLayout.SetItemsSource(charListContainer, null);
-            BindableLayout.SetItemsSource(charListContainer, acm);
+            BindableLayout.SetItemsSource(charListContainer, _characterEntries);
 
             if (layoutEmptyCreateChar != null)
             {
-                layoutEmptyCreateChar.IsVisible = acm.Count < 3;
+                layoutEmptyCreateChar.IsVisible = _characterEntries.Count < 3;
             }
         }
 
@@ -337,12 +337,12 @@ namespace Client
         {
             // The three appearance choices are cleared so values from an earlier, abandoned
             // creation are never sent in the NewChar packet.
-            acy = true;
+            _isCreatingCharacter = true;
 
 
-            vg = string.Empty;
-            vh = string.Empty;
-            vi = string.Empty;
+            _newCharGender = string.Empty;
+            _newCharHairStyle = string.Empty;
+            _newCharHairType = string.Empty;
 
 
             var charSelectPanel = this.FindByName<StackLayout>("CharacterSelectPanel");
@@ -477,9 +477,9 @@ namespace Client
             ScreenReader.Announce(LangManager.Get("ui_creating_character"));
 
             string email = AccountStorageManager.LastUsedEmail;
-            // Field order is email, name, vg, vi, vh. The hair values go in as vi then vh, which
+            // Field order is email, name, gender, hair type, hair style. The hair type goes in first, which
             // differs from the order in which they are chosen.
-            NetworkManager.SendPacket($"NewChar#{email}#{name}#{vg}#{vi}#{vh}");
+            NetworkManager.SendPacket($"NewChar#{email}#{name}#{_newCharGender}#{_newCharHairType}#{_newCharHairStyle}");
         }
 
         private void HandleSelectionMenuAction(string action)
@@ -487,25 +487,25 @@ namespace Client
             // The creation menus' ids in the forms below: a gender opens the appearance menu, the
             // hair row the hair menu with its style (HairStyle_*), a hair type the name entry.
             if (action.StartsWith("CreateGender_")) action = "Open_Appearance#" + action.Substring(13);
-            else if (action == "CreateHair_OpenStyle" || action.StartsWith("HairStyle_")) action = "Open_Hair#" + (action.StartsWith("HairStyle_") ? action.Substring(10) : vh);
+            else if (action == "CreateHair_OpenStyle" || action.StartsWith("HairStyle_")) action = "Open_Hair#" + (action.StartsWith("HairStyle_") ? action.Substring(10) : _newCharHairStyle);
             else if (action.StartsWith("HairType_")) action = "Set_Hair#" + action.Substring(9);
             // Prefixed actions carry their chosen value after '#'. Everything after the first
             // prefix is kept as-is, including any further '#'.
             if (action.StartsWith("Open_Appearance#"))
             {
-                vg = action.Substring("Open_Appearance#".Length);
+                _newCharGender = action.Substring("Open_Appearance#".Length);
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
                 ShowAppearanceMenu();
             }
             else if (action.StartsWith("Open_Hair#"))
             {
-                vh = action.Substring("Open_Hair#".Length);
+                _newCharHairStyle = action.Substring("Open_Hair#".Length);
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
                 ShowHairTypeMenu();
             }
             else if (action.StartsWith("Set_Hair#"))
             {
-                vi = action.Substring("Set_Hair#".Length);
+                _newCharHairType = action.Substring("Set_Hair#".Length);
                 AudioManager.Play2D("perform.wav", 1.0f, false, SoundGroup.Sfx);
                 // The hair menu closes under the name entry, or its Enter would run this row again.
                 CloseModal(false);
@@ -567,9 +567,9 @@ namespace Client
                 containerCharSelect.IsVisible = true;
             }
 
-            ieh.Reset();
+            _charCreationStopwatch.Reset();
             // Creation is over (as the created reply ends it): keys reach character select again.
-            acy = false;
+            _isCreatingCharacter = false;
 
             StartCharacterSelection();
         }
@@ -605,16 +605,16 @@ namespace Client
 
             EndChatLogForCharacter();
 
-            // ade set to -1 marks no selection, as opposed to index 0.
-            ada.Clear();
-            adc = 0;
-            ade = -1;
+            // _chatScroll set to -1 marks no selection, as opposed to index 0.
+            chatMessages.Clear();
+            _chatCatIndex = 0;
+            _chatScroll = -1;
         }
         private void EnterWorldWithCharacter(string characterName)
         {
             // Clearing this flag tells the rest of the page that character selection is no longer
             // active.
-            acl = false;
+            _isCharacterSelectOpen = false;
 
 
             try { AudioManager.StopSound("menu_theme.mp3"); } catch (Exception) { }
@@ -642,12 +642,12 @@ namespace Client
 
 
             // Per-session state is reset before BeginGame is sent, so any reply handling starts
-            // from a clean state. "we" records the request time in UTC.
-            wd = false;
-            wf = false;
-            wg = string.Empty;
-            wh.Clear();
-            we = DateTime.UtcNow;
+            // from a clean state. _enteredWorldAt records the request time in UTC.
+            _isInParty = false;
+            _isPartyLeader = false;
+            _partyLeaderName = string.Empty;
+            _partyMembers.Clear();
+            _enteredWorldAt = DateTime.UtcNow;
 
             NetworkManager.SendPacket("BeginGame#" + characterName);
             System.Console.WriteLine("Sending request to enter the game as character: " + characterName + ".");
@@ -668,9 +668,9 @@ namespace Client
 
         private void ExecuteServerFeedback(bool confirmed)
         {
-            // vl records whether the inquiry came from the escape menu. AnnounceModalConfirm uses
+            // _isInquiryFromEscapeMenu records whether the inquiry came from the escape menu. AnnounceModalConfirm uses
             // it to decide whether to reopen that menu afterwards.
-            vl = confirmed;
+            _isInquiryFromEscapeMenu = confirmed;
 
             GameMenu menu = new GameMenu(LangManager.Get("title_inquiry"));
             menu.AddItem(LangManager.Get("inquiry_yes"), LangManager.Get("inquiry_yes_desc"), "CloseServerFeedback", false);
@@ -718,7 +718,7 @@ namespace Client
             // When returning to the escape menu, the reopened menu's title and clamped current
             // item are read out. Otherwise, if the register panel is showing, its focused field
             // text is used. Without a prefix, the escape-menu feedback is not spoken on its own.
-            if (vl)
+            if (_isInquiryFromEscapeMenu)
             {
                 OpenEscapeMenu();
                 if (vm != null && vm.Items.Count > 0)
@@ -731,14 +731,14 @@ namespace Client
             }
             else if (adq?.IsVisible ?? false)
             {
-                feedback = acf[acg];
+                feedback = _registerFieldTexts[_registerFieldIndex];
             }
 
             if (!string.IsNullOrEmpty(prefix))
             {
                 ScreenReader.Announce(string.IsNullOrEmpty(feedback) ? prefix : prefix + ". " + feedback);
             }
-            else if (!vl && !string.IsNullOrEmpty(feedback))
+            else if (!_isInquiryFromEscapeMenu && !string.IsNullOrEmpty(feedback))
             {
                 ScreenReader.Announce(feedback);
             }
@@ -884,18 +884,18 @@ namespace Client
         }
 
         /// <summary>
-        /// The vo flag makes the built-in registration happen once per page instance.
+        /// The _builtInUiActionsRegistered flag makes the built-in registration happen once per page instance.
         /// ModalActionRegistry is static, so a second page would overwrite these entries with
         /// handlers bound to itself.
         /// </summary>
         private void EnsureBuiltInUiActionHandlersRegistered()
         {
-            if (vo)
+            if (_builtInUiActionsRegistered)
             {
                 return;
             }
 
-            vo = true;
+            _builtInUiActionsRegistered = true;
             RegisterUIAction("OpenStats", OpenStatsUi);
             RegisterUIAction("OpenAchievements", OpenAchievementsUi);
             RegisterUIAction("OpenQuests", OpenQuestsUi);

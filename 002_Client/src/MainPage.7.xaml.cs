@@ -18,7 +18,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private void BeginTextInput(string a)
     {
-        acu = null;
+        _lastFocusedEntry = null;
         // An empty argument plays the cue sound. A non-empty one is passed through silently.
         if (string.IsNullOrEmpty(a))
         {
@@ -26,18 +26,18 @@ public partial class MainPage : ContentPage
         }
         StackLayout stackLayout = this.FindByName<StackLayout>(c.fx.dba());
         Entry entry = this.FindByName<Entry>(c.fx.bzn());
-        // When ack already holds this key, only the one panel is hidden and its entry cleared, and
+        // When _otpFlowAction already holds this key, only the one panel is hidden and its entry cleared, and
         // the method returns early. The other panels, entries and fields are left as they are.
-        if (ack == c.fx.cql())
+        if (_otpFlowAction == c.fx.cql())
         {
             if (stackLayout != null)
             {
                 stackLayout.IsVisible = false;
             }
             ClearEntrySilently(entry);
-            ack = c.fx.bpn();
-            act.Clear();
-            ahn(a);
+            _otpFlowAction = c.fx.bpn();
+            _recentClientRequests.Clear();
+            StartCharacterSelection(a);
             return;
         }
         StackLayout stackLayout2 = this.FindByName<StackLayout>(c.fx.dbb());
@@ -73,13 +73,13 @@ public partial class MainPage : ContentPage
         // aea and aeb are cleared together with the looked-up entries. FindByName may return null
         // for any of them, so ClearEntriesSilently receives the array with no filtering.
         ClearEntriesSilently(new Entry[] { aea, aeb, entry2, entry3, entry4, entry5, entry, entry6, entry7 });
-        ach = c.fx.bpn();
-        aci = c.fx.bpn();
-        acj = c.fx.bpn();
-        ack = c.fx.bpn();
-        act.Clear();
-        // -1 means no selection, so anything that indexes with acw must check for it first.
-        acw = -1;
+        _loginEmail = c.fx.bpn();
+        _unusedLoginField = c.fx.bpn();
+        _loginExtraField = c.fx.bpn();
+        _otpFlowAction = c.fx.bpn();
+        _recentClientRequests.Clear();
+        // -1 means no selection, so anything that indexes with _savedEmailIndex must check for it first.
+        _savedEmailIndex = -1;
         // The continuation runs on a thread-pool thread, so UI work has to be dispatched back. The
         // 100 ms delay lets the panels hidden above settle before the new input is built.
         Task.Delay(100).ContinueWith(delegate(Task task)
@@ -92,14 +92,14 @@ public partial class MainPage : ContentPage
             {
                 dispatcher.Dispatch(delegate
                 {
-                    MainPage.aif(this, LangManager.Get(c.fx.cql()), false, delegate(Entry entry8)
+                    MainPage.ShowTextInputWithEntry(this, LangManager.Get(c.fx.cql()), false, delegate(Entry entry8)
                     {
-                        // Stored only inside the callback, so acu stays null until the entry
+                        // Stored only inside the callback, so _lastFocusedEntry stays null until the entry
                         // actually exists.
-                        acu = entry8;
-                        AccessibilityHelper.SetAccessibleText(acu, LangManager.Get(c.fx.cql()), LangManager.Get(c.fx.cgs()));
+                        _lastFocusedEntry = entry8;
+                        AccessibilityHelper.SetAccessibleText(_lastFocusedEntry, LangManager.Get(c.fx.cql()), LangManager.Get(c.fx.cgs()));
                         ScreenReader.Announce(LangManager.Get(c.fx.cql()) + c.fx.cxw() + LangManager.Get(c.fx.cgs()));
-                        Layout parent = acu.Parent as Layout;
+                        Layout parent = _lastFocusedEntry.Parent as Layout;
                         if (parent == null)
                         {
                             return;
@@ -144,7 +144,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private void ShowPartyMenu(bool a)
     {
-        // The index is read before agi replaces vm, otherwise it would be lost.
+        // The index is read before OpenGameMenu replaces vm, otherwise it would be lost.
         int currentIndex = ((a && vm != null) ? vm.CurrentIndex : 0);
         if (!a)
         {
@@ -154,8 +154,8 @@ public partial class MainPage : ContentPage
         {
             ToggleAction = c.fx.bws()
         };
-        // wd picks between two layouts: the short two-item one, or the full member listing.
-        if (!wd)
+        // _isInParty picks between two layouts: the short two-item one, or the full member listing.
+        if (!_isInParty)
         {
             gameMenu.AddItem(LangManager.Get(c.fx.dbg()), c.fx.bpn(), c.fx.btx(), false);
             gameMenu.AddItem(LangManager.Get(c.fx.dbh()), LangManager.Get(c.fx.dbi()), c.fx.dbj(), false);
@@ -165,27 +165,27 @@ public partial class MainPage : ContentPage
             // Substring(3) assumes the matched prefix is exactly three characters long. If the
             // prefix changes, both this line and the next must change with it.
             string name = ((PlayerController.CharName.StartsWith(c.fx.cjc(), StringComparison.OrdinalIgnoreCase) ? PlayerController.CharName.Substring(3) : PlayerController.CharName));
-            string name2 = ((wg.StartsWith(c.fx.cjc(), StringComparison.OrdinalIgnoreCase) ? wg.Substring(3) : wg));
+            string name2 = ((_partyLeaderName.StartsWith(c.fx.cjc(), StringComparison.OrdinalIgnoreCase) ? _partyLeaderName.Substring(3) : _partyLeaderName));
             GameMenu gameMenu2 = gameMenu;
             DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(6, 3);
             handler.AppendFormatted(LangManager.Get(c.fx.dbk()));
             handler.AppendLiteral(c.fx.cxw());
             handler.AppendFormatted(LangManager.Get(c.fx.dbl()));
             handler.AppendLiteral(c.fx.bqo());
-            // wh.Count counts every member in the list, including the leader and the local player.
-            handler.AppendFormatted(wh.Count);
+            // _partyMembers.Count counts every member in the list, including the leader and the local player.
+            handler.AppendFormatted(_partyMembers.Count);
             handler.AppendLiteral(c.fx.dbm());
             gameMenu2.AddItem(handler.ToStringAndClear(), c.fx.bpn(), c.fx.btx(), false);
-            gameMenu.AddItem(LangManager.Get(c.fx.dbn()) + c.fx.bqo() + LangManager.Get(c.fx.dbo() + wi), c.fx.bpn(), c.fx.btx(), false);
-            gameMenu.AddItem(LangManager.Get(c.fx.dbp()) + c.fx.bqo() + LangManager.Get(c.fx.dbq() + wj), c.fx.bpn(), c.fx.btx(), false);
-            // wf picks which layout is built. One lists every other member with two per-member
+            gameMenu.AddItem(LangManager.Get(c.fx.dbn()) + c.fx.bqo() + LangManager.Get(c.fx.dbo() + _partySetting1), c.fx.bpn(), c.fx.btx(), false);
+            gameMenu.AddItem(LangManager.Get(c.fx.dbp()) + c.fx.bqo() + LangManager.Get(c.fx.dbq() + _partySetting2), c.fx.bpn(), c.fx.btx(), false);
+            // _isPartyLeader picks which layout is built. One lists every other member with two per-member
             // actions. The other lists the leader and the local player first, then the rest with a
             // single action each.
-            if (wf)
+            if (_isPartyLeader)
             {
-                // Names match case-insensitively. A leader missing from wh falls back to the local
+                // Names match case-insensitively. A leader missing from _partyMembers falls back to the local
                 // player's own health values.
-                PartyMember partyMember = wh.FirstOrDefault((PartyMember m) => m.Name.Equals(wg, StringComparison.OrdinalIgnoreCase));
+                PartyMember partyMember = _partyMembers.FirstOrDefault((PartyMember m) => m.Name.Equals(_partyLeaderName, StringComparison.OrdinalIgnoreCase));
                 string value;
                 if (partyMember != null)
                 {
@@ -223,13 +223,13 @@ public partial class MainPage : ContentPage
                     value = handler3.ToStringAndClear();
                 }
                 string text = value;
-                gameMenu.AddItem(c.fx.dbt() + wg + c.fx.cxw() + text, c.fx.bpn(), c.fx.btx(), false);
+                gameMenu.AddItem(c.fx.dbt() + _partyLeaderName + c.fx.cxw() + text, c.fx.bpn(), c.fx.btx(), false);
                 gameMenu.AddItem(LangManager.Get(c.fx.dbu()), LangManager.Get(c.fx.dbv()), c.fx.dbw(), false);
-                foreach (PartyMember member in wh)
+                foreach (PartyMember member in _partyMembers)
                 {
                     // Skips the leader under both the raw and the prefix-stripped name, because
                     // the leader was already listed above.
-                    if (member.Name.Equals(wg, StringComparison.OrdinalIgnoreCase) || member.Name.Equals(name2, StringComparison.OrdinalIgnoreCase))
+                    if (member.Name.Equals(_partyLeaderName, StringComparison.OrdinalIgnoreCase) || member.Name.Equals(name2, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -266,7 +266,7 @@ public partial class MainPage : ContentPage
             }
             else
             {
-                PartyMember partyMember2 = wh.FirstOrDefault((PartyMember m) => m.Name.Equals(wg, StringComparison.OrdinalIgnoreCase));
+                PartyMember partyMember2 = _partyMembers.FirstOrDefault((PartyMember m) => m.Name.Equals(_partyLeaderName, StringComparison.OrdinalIgnoreCase));
                 string value3;
                 if (partyMember2 != null)
                 {
@@ -293,14 +293,14 @@ public partial class MainPage : ContentPage
                 }
                 else
                 {
-                    // Unlike the other lookups, a leader missing from wh gets a fixed string here
+                    // Unlike the other lookups, a leader missing from _partyMembers gets a fixed string here
                     // rather than the local player's health.
                     value3 = c.fx.dcd();
                 }
                 string text3 = value3;
-                gameMenu.AddItem(c.fx.dbt() + wg + c.fx.cxw() + text3, c.fx.bpn(), c.fx.btx(), false);
-                gameMenu.AddItem(LangManager.Get(c.fx.dby()) + c.fx.bqo() + wg, c.fx.bpn(), c.fx.dbz() + wg, false);
-                PartyMember partyMember3 = wh.FirstOrDefault((PartyMember m) => m.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                gameMenu.AddItem(c.fx.dbt() + _partyLeaderName + c.fx.cxw() + text3, c.fx.bpn(), c.fx.btx(), false);
+                gameMenu.AddItem(LangManager.Get(c.fx.dby()) + c.fx.bqo() + _partyLeaderName, c.fx.bpn(), c.fx.dbz() + _partyLeaderName, false);
+                PartyMember partyMember3 = _partyMembers.FirstOrDefault((PartyMember m) => m.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                 string value4;
                 if (partyMember3 != null)
                 {
@@ -337,11 +337,11 @@ public partial class MainPage : ContentPage
                 string text4 = value4;
                 gameMenu.AddItem(c.fx.dbx() + PlayerController.CharName + c.fx.cxw() + text4, c.fx.bpn(), c.fx.btx(), false);
                 gameMenu.AddItem(LangManager.Get(c.fx.dce()), LangManager.Get(c.fx.dcf()), c.fx.dcg(), false);
-                foreach (PartyMember member2 in wh)
+                foreach (PartyMember member2 in _partyMembers)
                 {
                     // Excludes everyone already listed above: the leader and the local player,
                     // each under both the raw and the stripped name. This prevents duplicate rows.
-                    if (member2.Name.Equals(wg, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(name2, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(PlayerController.CharName, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    if (member2.Name.Equals(_partyLeaderName, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(name2, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(PlayerController.CharName, StringComparison.OrdinalIgnoreCase) || member2.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -381,46 +381,46 @@ public partial class MainPage : ContentPage
             // after a member leaves. Old index 7 with 5 items gives index 4.
             gameMenu.CurrentIndex = Math.Min(currentIndex, gameMenu.Items.Count - 1);
         }
-        agi(gameMenu, !a, true);
+        OpenGameMenu(gameMenu, !a, true);
         if (a && vm != null)
         {
-            // Applied again after agi, because vm is the menu that is actually displayed.
+            // Applied again after OpenGameMenu, because vm is the menu that is actually displayed.
             vm.CurrentIndex = Math.Min(currentIndex, vm.Items.Count - 1);
-            ajh();
+            Refresh();
         }
     }
 
     /// <summary>
-    /// a is stored in wm, so the later submit knows which packet form to send. An empty a means new
+    /// a is stored in _newPartyInvitee, so the later submit knows which packet form to send. An empty a means new
     /// settings and gets a different title.
     /// </summary>
     private void ShowPartySettingsMenu(string a, bool b)
     {
         int currentIndex = ((b && vm != null) ? vm.CurrentIndex : 0);
-        wm = a;
+        _newPartyInvitee = a;
         GameMenu gameMenu = new GameMenu(string.IsNullOrEmpty(a) ? LangManager.Get(c.fx.cwf()) : (LangManager.Get(c.fx.cwg()) + c.fx.bqo() + a))
         {
             ToggleAction = c.fx.bws()
         };
         // If the localized hint equals the comparison value, a fixed fallback string is used
         // instead.
-        gameMenu.AddItem(LangManager.Get(c.fx.dbn()) + c.fx.bqo() + LangManager.Get(c.fx.dbo() + wk), (LangManager.Get(c.fx.dch()) != c.fx.dci()) ? LangManager.Get(c.fx.dch()) : c.fx.dcj(), c.fx.dck(), false);
-        gameMenu.AddItem(LangManager.Get(c.fx.dbp()) + c.fx.bqo() + LangManager.Get(c.fx.dbq() + wl), (LangManager.Get(c.fx.dch()) != c.fx.dci()) ? LangManager.Get(c.fx.dch()) : c.fx.dcj(), c.fx.dcl(), false);
+        gameMenu.AddItem(LangManager.Get(c.fx.dbn()) + c.fx.bqo() + LangManager.Get(c.fx.dbo() + _newPartySetting1), (LangManager.Get(c.fx.dch()) != c.fx.dci()) ? LangManager.Get(c.fx.dch()) : c.fx.dcj(), c.fx.dck(), false);
+        gameMenu.AddItem(LangManager.Get(c.fx.dbp()) + c.fx.bqo() + LangManager.Get(c.fx.dbq() + _newPartySetting2), (LangManager.Get(c.fx.dch()) != c.fx.dci()) ? LangManager.Get(c.fx.dch()) : c.fx.dcj(), c.fx.dcl(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), c.fx.dcm(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.buh(), false);
-        // Left and right on the first two items go through agn rather than activating them.
-        gameMenu.OnAdjust = new Action<GameMenu, string>(agn);
+        // Left and right on the first two items go through OnPartySettingAdjusted rather than activating them.
+        gameMenu.OnAdjust = new Action<GameMenu, string>(OnPartySettingAdjusted);
         if (b)
         {
             gameMenu.CurrentIndex = Math.Min(currentIndex, gameMenu.Items.Count - 1);
         }
-        agi(gameMenu, !b, !b);
+        OpenGameMenu(gameMenu, !b, !b);
         // Unlike ShowPartyMenu, this runs even when b is false, so a fresh open resets the
         // selection to index 0.
         if (vm != null)
         {
             vm.CurrentIndex = Math.Min(currentIndex, vm.Items.Count - 1);
-            ajh();
+            Refresh();
         }
     }
 
@@ -436,7 +436,7 @@ public partial class MainPage : ContentPage
             int num = ((b == c.fx.cst() || b == c.fx.cvx()) ? 1 : ((b == c.fx.csy() || b == c.fx.cvw()) ? (-1) : 0));
             if (num != 0)
             {
-                wk = CycleOption(wn, wk, num);
+                _newPartySetting1 = CycleOption(_partySetting1Options, _newPartySetting1, num);
                 flag = true;
             }
         }
@@ -445,7 +445,7 @@ public partial class MainPage : ContentPage
             int num2 = ((b == c.fx.cst() || b == c.fx.cvx()) ? 1 : ((b == c.fx.csy() || b == c.fx.cvw()) ? (-1) : 0));
             if (num2 != 0)
             {
-                wl = CycleOption(wo, wl, num2);
+                _newPartySetting2 = CycleOption(_partySetting2Options, _newPartySetting2, num2);
                 flag = true;
             }
         }
@@ -455,8 +455,8 @@ public partial class MainPage : ContentPage
             // The menu is rebuilt with b true, so the cursor stays on the adjusted item. The
             // announcement comes after the rebuild, so it is not cut off by the menu's own
             // announcement.
-            ShowPartySettingsMenu(wm, true);
-            ScreenReader.Announce((a == c.fx.dck()) ? (LangManager.Get(c.fx.dbo() + wk)) : (LangManager.Get(c.fx.dbq() + wl)));
+            ShowPartySettingsMenu(_newPartyInvitee, true);
+            ScreenReader.Announce((a == c.fx.dck()) ? (LangManager.Get(c.fx.dbo() + _newPartySetting1)) : (LangManager.Get(c.fx.dbq() + _newPartySetting2)));
         }
     }
 
@@ -491,7 +491,7 @@ public partial class MainPage : ContentPage
         gameMenu.CancelActionId = c.fx.dcp();
         gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), c.fx.dco(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dcp(), false);
-        agi(gameMenu, true, true);
+        OpenGameMenu(gameMenu, true, true);
     }
 
     private void ConfirmDisbandParty()
@@ -501,7 +501,7 @@ public partial class MainPage : ContentPage
         gameMenu.CancelActionId = c.fx.dcp();
         gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), c.fx.dcr(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dcp(), false);
-        agi(gameMenu, true, true);
+        OpenGameMenu(gameMenu, true, true);
     }
 
     private void ConfirmKickMember(string a)
@@ -513,7 +513,7 @@ public partial class MainPage : ContentPage
         gameMenu.CancelActionId = c.fx.dcp();
         gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), c.fx.dct() + a, false);
         gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dcp(), false);
-        agi(gameMenu, true, true);
+        OpenGameMenu(gameMenu, true, true);
     }
 
     private void ShowPartyMessage(string a, string b, string e)
@@ -527,7 +527,7 @@ public partial class MainPage : ContentPage
             gameMenu.ConfirmActionId = c.fx.dcu();
             gameMenu.CancelActionId = c.fx.dcu();
             gameMenu.AddItem(LangManager.Get(c.fx.bun()), c.fx.bpn(), c.fx.dcu(), false);
-            agi(gameMenu, true, true);
+            OpenGameMenu(gameMenu, true, true);
         });
     }
 
@@ -545,7 +545,7 @@ public partial class MainPage : ContentPage
             };
             gameMenu.AddItem(LangManager.Get(c.fx.bud()), c.fx.bpn(), text, false);
             gameMenu.AddItem(LangManager.Get(c.fx.bul()), c.fx.bpn(), c.fx.dct() + applicantName, false);
-            agi(gameMenu, true, true);
+            OpenGameMenu(gameMenu, true, true);
         });
     }
 
@@ -564,10 +564,10 @@ public partial class MainPage : ContentPage
         if (a == c.fx.dbj())
         {
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
-            // Defaults for a new party. Each must be present in wn and wo, otherwise the first
+            // Defaults for a new party. Each must be present in _partySetting1Options and _partySetting2Options, otherwise the first
             // adjustment jumps to the array's first value.
-            wk = 0;
-            wl = 4;
+            _newPartySetting1 = 0;
+            _newPartySetting2 = 4;
             ShowPartySettingsMenu(c.fx.bpn(), false);
             return true;
         }
@@ -588,8 +588,8 @@ public partial class MainPage : ContentPage
             // Substring removes only the leading prefix. The Replace calls below remove every
             // occurrence of the prefix anywhere in the string.
             string charName = a.Substring(c.fx.dbz().Length);
-            agm(false);
-            ajx(charName);
+            CloseGameMenu(false);
+            FollowPlayer(charName);
             return true;
         }
         if (a.StartsWith(c.fx.dcc()))
@@ -621,7 +621,7 @@ public partial class MainPage : ContentPage
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.dcx(), applicantName), 0, true);
             // After a kick is sent, the party menu is redrawn with the selection kept. The removed
-            // member's rows remain until the list in wh changes.
+            // member's rows remain until the list in _partyMembers changes.
             ShowPartyMenu(true);
             return true;
         }
@@ -636,7 +636,7 @@ public partial class MainPage : ContentPage
             string text = a.Replace(c.fx.dcy(), c.fx.bpn());
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.dcz(), text), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.dda()))
@@ -644,7 +644,7 @@ public partial class MainPage : ContentPage
             string text2 = a.Replace(c.fx.dda(), c.fx.bpn());
             AudioManager.Play2D(c.fx.clc(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.ddb(), text2), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.ddc()))
@@ -653,7 +653,7 @@ public partial class MainPage : ContentPage
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             ScreenReader.Announce(LangManager.Get(c.fx.ddd()));
             NetworkManager.SendPacket(string.Concat(c.fx.dde(), newTarget), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.ddf()))
@@ -661,7 +661,7 @@ public partial class MainPage : ContentPage
             string text3 = a.Replace(c.fx.ddf(), c.fx.bpn());
             AudioManager.Play2D(c.fx.clc(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.ddb(), text3), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.ddg()))
@@ -669,7 +669,7 @@ public partial class MainPage : ContentPage
             string text4 = a.Replace(c.fx.ddg(), c.fx.bpn());
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.ddh(), text4), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a.StartsWith(c.fx.ddi()))
@@ -677,35 +677,35 @@ public partial class MainPage : ContentPage
             string text5 = a.Replace(c.fx.ddi(), c.fx.bpn());
             AudioManager.Play2D(c.fx.clc(), 1f, false, SoundGroup.Sfx);
             NetworkManager.SendPacket(string.Concat(c.fx.ddj(), text5), 0, true);
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         if (a == c.fx.dcm())
         {
             AudioManager.Play2D(c.fx.cdk(), 1f, false, SoundGroup.Sfx);
-            // An empty wm sends the two settings alone. Otherwise the name in wm goes first,
+            // An empty _newPartyInvitee sends the two settings alone. Otherwise the name in it goes first,
             // followed by both values.
-            if (string.IsNullOrEmpty(wm))
+            if (string.IsNullOrEmpty(_newPartyInvitee))
             {
                 DefaultInterpolatedStringHandler handler = new DefaultInterpolatedStringHandler(23, 2);
                 handler.AppendLiteral(c.fx.ddk());
-                handler.AppendFormatted(wk);
+                handler.AppendFormatted(_newPartySetting1);
                 handler.AppendLiteral(c.fx.bqn());
-                handler.AppendFormatted(wl);
+                handler.AppendFormatted(_newPartySetting2);
                 NetworkManager.SendPacket(handler.ToStringAndClear(), 0, true);
             }
             else
             {
                 DefaultInterpolatedStringHandler handler2 = new DefaultInterpolatedStringHandler(19, 3);
                 handler2.AppendLiteral(c.fx.ddl());
-                handler2.AppendFormatted(wm);
+                handler2.AppendFormatted(_newPartyInvitee);
                 handler2.AppendLiteral(c.fx.bqn());
-                handler2.AppendFormatted(wk);
+                handler2.AppendFormatted(_newPartySetting1);
                 handler2.AppendLiteral(c.fx.bqn());
-                handler2.AppendFormatted(wl);
+                handler2.AppendFormatted(_newPartySetting2);
                 NetworkManager.SendPacket(handler2.ToStringAndClear(), 0, true);
             }
-            agm(true);
+            CloseGameMenu(true);
             return true;
         }
         return false;
@@ -716,8 +716,8 @@ public partial class MainPage : ContentPage
     /// </summary>
     private static void ResetItemPartCursor()
     {
-        MainPage.wp = 0;
-        wq = c.fx.bpn();
+        MainPage._itemPartIndex = 0;
+        _itemPartKey = c.fx.bpn();
     }
 
     /// <summary>
@@ -741,18 +741,18 @@ public partial class MainPage : ContentPage
         // The key combines title, index and text, so moving to another item, another menu or
         // changed text resets the cursor to 0.
         string value = a.Title + c.fx.bqq() + a.CurrentIndex + c.fx.bqq() + item.Name;
-        if (value != wq)
+        if (value != _itemPartKey)
         {
-            wq = value;
-            MainPage.wp = 0;
+            _itemPartKey = value;
+            MainPage._itemPartIndex = 0;
         }
-        int num = ((b == c.fx.cst() || b == c.fx.cvx()) ? (MainPage.wp + 1) : (MainPage.wp - 1));
+        int num = ((b == c.fx.cst() || b == c.fx.cvx()) ? (MainPage._itemPartIndex + 1) : (MainPage._itemPartIndex - 1));
         if (num < 0 || num >= array.Length)
         {
             AudioManager.Play2D(c.fx.cir(), 1f, false, SoundGroup.Sfx);
             return true;
         }
-        MainPage.wp = num;
+        MainPage._itemPartIndex = num;
         AudioManager.Play2D(c.fx.csu(), 1f, false, SoundGroup.Sfx);
         ScreenReader.Announce(array[num].Trim());
         return true;
@@ -772,11 +772,11 @@ public partial class MainPage : ContentPage
         gameMenu.AddItem(LangManager.Get(c.fx.dds()), c.fx.bpn(), c.fx.ddt(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.czd()), c.fx.bpn(), c.fx.ddu(), false);
         gameMenu.AddItem(LangManager.Get(c.fx.bup()), LangManager.Get(c.fx.cgw()), c.fx.ddv(), false);
-        agi(gameMenu, !a, true);
+        OpenGameMenu(gameMenu, !a, true);
         if (vm != null)
         {
             vm.CurrentIndex = Math.Min(currentIndex, vm.Items.Count - 1);
-            ajh();
+            Refresh();
         }
     }
 }

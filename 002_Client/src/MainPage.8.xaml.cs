@@ -120,10 +120,10 @@ public partial class MainPage : ContentPage
         string on = LangManager.Get("state_on");
         string off = LangManager.Get("state_off");
 
-        menu.AddItem($"{LangManager.Get("opt_mask_files")} - {(xg ? on : off)}", "", "ActionMaskFiles");
-        menu.AddItem($"{LangManager.Get("opt_reduce_particles")} - {(xh ? on : off)}", "", "ActionReduceParticles");
-        menu.AddItem($"{LangManager.Get("opt_wide_distance")} - {(aam ? on : off)}", "", "ActionWideDistance");
-        menu.AddItem($"{LangManager.Get("opt_skill_pointer_mode")} - {(ud ? on : off)}", LangManager.Get("tip_skill_pointer_mode"), "ActionSkillPointerMode");
+        menu.AddItem($"{LangManager.Get("opt_mask_files")} - {(_maskFilesEnabled ? on : off)}", "", "ActionMaskFiles");
+        menu.AddItem($"{LangManager.Get("opt_reduce_particles")} - {(_reduceParticlesEnabled ? on : off)}", "", "ActionReduceParticles");
+        menu.AddItem($"{LangManager.Get("opt_wide_distance")} - {(_voicesEnabled ? on : off)}", "", "ActionWideDistance");
+        menu.AddItem($"{LangManager.Get("opt_skill_pointer_mode")} - {(_skillPointerModeEnabled ? on : off)}", LangManager.Get("tip_skill_pointer_mode"), "ActionSkillPointerMode");
 
         menu.AddItem(LangManager.Get("opt_back"), LangManager.Get("tip_back"), "menu_options");
 
@@ -141,25 +141,25 @@ public partial class MainPage : ContentPage
     {
         if (key == "ActionMaskFiles")
         {
-            xg = !xg;
-            Microsoft.Maui.Storage.Preferences.Default.Set("use_mask_files", xg);
+            _maskFilesEnabled = !_maskFilesEnabled;
+            Microsoft.Maui.Storage.Preferences.Default.Set("use_mask_files", _maskFilesEnabled);
         }
         else if (key == "ActionReduceParticles")
         {
-            xh = !xh;
-            Microsoft.Maui.Storage.Preferences.Default.Set("opt_reduce_particles", xh);
+            _reduceParticlesEnabled = !_reduceParticlesEnabled;
+            Microsoft.Maui.Storage.Preferences.Default.Set("opt_reduce_particles", _reduceParticlesEnabled);
         }
         else if (key == "ActionWideDistance")
         {
-            aam = !aam;
-            Microsoft.Maui.Storage.Preferences.Default.Set("use_wide_distance", aam);
+            _voicesEnabled = !_voicesEnabled;
+            Microsoft.Maui.Storage.Preferences.Default.Set("use_wide_distance", _voicesEnabled);
         }
         else if (key == "ActionSkillPointerMode")
         {
-            ud = !ud;
+            _skillPointerModeEnabled = !_skillPointerModeEnabled;
             // After the preference is stored, the mode is applied at once so the change takes
             // effect without a restart.
-            Microsoft.Maui.Storage.Preferences.Default.Set("use_7_skill_pointer_mode", ud);
+            Microsoft.Maui.Storage.Preferences.Default.Set("use_7_skill_pointer_mode", _skillPointerModeEnabled);
             ApplySkillPointerMode();
         }
 
@@ -249,12 +249,12 @@ public partial class MainPage : ContentPage
         int savedIndex = reset && vm != null ? vm.CurrentIndex : 0;
         var menu = new GameMenu(LangManager.Get("title_language"));
 
-        // acr and acs are read as parallel arrays: a language code and its display name at the
-        // same index. acs must be at least as long as acr.
-        for (int i = 0; i < acr.Length; i++)
+        // _languageCodes and _languageNames are read as parallel arrays: a language code and its display name at the
+        // same index. _languageNames must be at least as long as _languageCodes.
+        for (int i = 0; i < _languageCodes.Length; i++)
         {
-            bool selected = LangManager.CurrentLang == acr[i];
-            menu.AddItem(acs[i] + ": " + (selected ? "✓" : ""), "", "lang_" + acr[i]);
+            bool selected = LangManager.CurrentLang == _languageCodes[i];
+            menu.AddItem(_languageNames[i] + ": " + (selected ? "✓" : ""), "", "lang_" + _languageCodes[i]);
         }
 
         menu.AddItem(LangManager.Get("opt_back"), LangManager.Get("tip_back"), "menu_options");
@@ -374,13 +374,13 @@ public partial class MainPage
         foreach (int variant in variants)
         {
             // Escape is compared after masking with KeyCodeMask, so Escape with the modifier flag
-            // is rejected too. The entries in xf are compared as whole combined codes, so a
+            // is rejected too. The entries in _reservedMenuKeys are compared as whole combined codes, so a
             // reserved entry blocks only that exact modifier state.
-            if ((variant & KeyCodeMask) == (int)Windows.System.VirtualKey.Escape || Array.IndexOf(xf, variant) >= 0)
+            if ((variant & KeyCodeMask) == (int)Windows.System.VirtualKey.Escape || Array.IndexOf(_reservedMenuKeys, variant) >= 0)
                 return string.Format(LangManager.Get("bind_err_restricted"), keyName);
         }
 
-        foreach (var other in xe)
+        foreach (var other in _rebindableActions)
         {
             // The action being rebound is skipped, so binding a key it already holds is not a
             // conflict.
@@ -407,7 +407,7 @@ public partial class MainPage
         int savedIndex = reset && vm != null ? vm.CurrentIndex : 0;
         var menu = new GameMenu(LangManager.Get("title_controls_gameplay"));
 
-        foreach (string action in xe)
+        foreach (string action in _rebindableActions)
         {
             var key = GetDefaultKeyForAction(action);
             string name = InputManager.GetKeyName(InputManager.GetCombinedBinding(action, (int)key));
@@ -520,18 +520,18 @@ public partial class MainPage
     void ShowPlayerActionMenu(string name, int current, int max, string info1, string info2)
     {
         var menu = new GameMenu(LangManager.Get("player_menu_status") + ", " + name);
-        if (!string.IsNullOrEmpty(sd)) menu.AddItem(sd, "", "QuestObjective");
+        if (!string.IsNullOrEmpty(_playerMenuInfoLine)) menu.AddItem(_playerMenuInfoLine, "", "QuestObjective");
         menu.AddItem(LangManager.Get("player_menu_chat"), "", "ChatTo_" + name);
-        if (!xi.Contains(name)) menu.AddItem(LangManager.Get("player_menu_follow"), "", "AddFavorite_" + name);
+        if (!_friendNames.Contains(name)) menu.AddItem(LangManager.Get("player_menu_follow"), "", "AddFavorite_" + name);
         // The rank detail id packs the name and both info strings with '|' separators. A '|'
         // inside any of them would shift the fields when the id is split.
         if (current == 1 && max == 1) menu.AddItem(LangManager.Get("player_menu_nobles"), "", $"RankDetail_{name}|{info1}|{info2}");
-        // The invite item appears only when current is 0, and only if wd is false or wf is true.
-        if (current == 0 && (!wd || wf)) menu.AddItem(LangManager.Get("player_menu_invite"), "", "Invite_" + name);
-        if (tn) menu.AddItem(LangManager.Get("player_menu_reply"), "", "Whisper_" + name);
-        if (to) menu.AddItem(LangManager.Get("player_menu_clan_follow"), "", "GuildInvite_" + name);
+        // The invite item appears only when current is 0, and only if _isInParty is false or _isPartyLeader is true.
+        if (current == 0 && (!_isInParty || _isPartyLeader)) menu.AddItem(LangManager.Get("player_menu_invite"), "", "Invite_" + name);
+        if (_playerMenuHasReply) menu.AddItem(LangManager.Get("player_menu_reply"), "", "Whisper_" + name);
+        if (_playerMenuHasClanInvite) menu.AddItem(LangManager.Get("player_menu_clan_follow"), "", "GuildInvite_" + name);
 
-        _duelTarget = acz.Find(e => e.Name == name);
+        _duelTarget = _mapEntities.Find(e => e.Name == name);
         menu.AddItem(LangManager.Get("msg_duel_propose"), LangManager.Get("msg_duel_propose_hint"), "DuelPropose_" + name);
         menu.AddItem(LangManager.Get("player_menu_guard"), LangManager.Get("player_menu_guard_hint"), "UserMenu_" + name);
         menu.AddItem(LangManager.Get("player_menu_more"), "", "ActionBBFirst_" + name);

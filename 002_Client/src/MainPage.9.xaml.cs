@@ -22,14 +22,14 @@ public partial class MainPage
         prompt.AddItem(yesLabel, UIStrings.EmptyString, UIMenuActions.PromptYesToggleForceReply + name, false);
         prompt.AddItem(noLabel, UIStrings.EmptyString, UIMenuActions.PromptNoToggleForceReply + name, false);
 
-        agi(prompt, true, true);
+        OpenGameMenu(prompt, true, true);
     }
 
     void ShowFriendManagerMenu(bool isReload = false)
     {
-        // The title suffix follows the current scope in xl. An unknown scope leaves the brackets
+        // The title suffix follows the current scope in _friendManagerScope. An unknown scope leaves the brackets
         // empty.
-        string scopeTitle = xl switch
+        string scopeTitle = _friendManagerScope switch
         {
             UIMenuActions.FriendManagerScopeFriends => LangManager.Get("menu_friends_managerfriends"),
             UIMenuActions.FriendManagerScopeServerRequests => LangManager.Get("menu_friends_managerrequestsserver"),
@@ -49,18 +49,18 @@ public partial class MainPage
         string refreshLabel = LangManager.Get(UIStrings.FriendManagerRefreshLists);
         menu.AddItem(refreshLabel, UIStrings.EmptyString, UIMenuActions.RefreshManagedFriendLists, false);
 
-        // The account-request scope lists the entries of xj directly. The other scopes list xi,
+        // The account-request scope lists the entries of _blockedNames directly. The other scopes list _friendNames,
         // and the server-request scope keeps only names that pass IsPendingServerRequest.
-        if (xl == UIMenuActions.FriendManagerScopeAccountRequests)
+        if (_friendManagerScope == UIMenuActions.FriendManagerScopeAccountRequests)
         {
-            if (xj.Count == 0)
+            if (_blockedNames.Count == 0)
             {
                 string emptyKey = "menu_friends_no_account_requests";
                 menu.AddItem(LangManager.Get(emptyKey), UIStrings.EmptyString, UIMenuActions.Blank, false);
             }
             else
             {
-                foreach (string requester in xj)
+                foreach (string requester in _blockedNames)
                 {
                     string actionId = UIMenuActions.OpenFriendAccountRequest + requester;
                     menu.AddItem(requester, UIStrings.EmptyString, actionId, false);
@@ -69,15 +69,15 @@ public partial class MainPage
         }
         else
         {
-            List<string> namesToRender = xl == UIMenuActions.FriendManagerScopeServerRequests
-                ? xi.Where(IsPendingServerRequest).ToList()
-                : xi;
+            List<string> namesToRender = _friendManagerScope == UIMenuActions.FriendManagerScopeServerRequests
+                ? _friendNames.Where(IsPendingServerRequest).ToList()
+                : _friendNames;
 
             // An empty list still gets one inert Blank row with a scope-specific message, so the
             // menu is never left with only its fixed items.
             if (namesToRender.Count == 0)
             {
-                string emptyKey = xl == UIMenuActions.FriendManagerScopeServerRequests
+                string emptyKey = _friendManagerScope == UIMenuActions.FriendManagerScopeServerRequests
                     ? "menu_friends_no_server_pending"
                     : "menu_friends_empty";
 
@@ -88,15 +88,15 @@ public partial class MainPage
                 foreach (string friendName in namesToRender)
                 {
                     bool favorite;
-                    // xk holds the online flag the server reports; a name missing from it (not yet
+                    // _friendOnlineStatus holds the online flag the server reports; a name missing from it (not yet
                     // reported) reads as offline.
-                    string favSuffix = xk.TryGetValue(friendName, out favorite) && favorite
+                    string favSuffix = _friendOnlineStatus.TryGetValue(friendName, out favorite) && favorite
                         ? LangManager.Get("menu_friends_online_suffix")
                         : LangManager.Get("menu_friends_offline_suffix");
 
                     // The blocked suffix is added on top of the online suffix, so one row can
                     // show both.
-                    string blockSuffix = xj.Contains(friendName)
+                    string blockSuffix = _blockedNames.Contains(friendName)
                         ? LangManager.Get("menu_friends_blocked_suffix")
                         : UIStrings.EmptyString;
 
@@ -111,7 +111,7 @@ public partial class MainPage
         menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.CloseMenuBack, false);
 
         // On a reload the menu replaces the current one instead of being opened again.
-        agi(menu, !isReload, true);
+        OpenGameMenu(menu, !isReload, true);
     }
 
     void ShowFriendManagerCategoryMenu()
@@ -121,7 +121,7 @@ public partial class MainPage
         menu.AddItem(LangManager.Get(UIStrings.FriendManagerCategoryServerRequestsLabel), UIStrings.EmptyString, UIMenuActions.FriendManagerCategoryServerRequests, false);
         menu.AddItem(LangManager.Get(UIStrings.FriendManagerCategoryAccountRequestsLabel), UIStrings.EmptyString, UIMenuActions.FriendManagerCategoryAccountRequests, false);
         menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.BackFromFriendManagerCategories, false);
-        agi(menu, true, true);
+        OpenGameMenu(menu, true, true);
     }
 
     void ShowManagedFriendOptions(string friendName)
@@ -130,8 +130,8 @@ public partial class MainPage
         menu.AddItem(LangManager.Get(UIStrings.FriendListDirectMessage), UIStrings.EmptyString, UIMenuActions.ManagedFriendDirectMessage + friendName, false);
         menu.AddItem(LangManager.Get(UIStrings.ViewProfilePlayerOptions), UIStrings.EmptyString, UIMenuActions.ManagedFriendViewProfile + friendName, false);
         menu.AddItem(LangManager.Get(UIStrings.PartyInvitePlayerOptions), UIStrings.EmptyString, UIMenuActions.ManagedFriendPartyInvite + friendName, false);
-        // Only one of Block or Unblock is offered, chosen by whether the name is in xj.
-        if (xj.Contains(friendName))
+        // Only one of Block or Unblock is offered, chosen by whether the name is in _blockedNames.
+        if (_blockedNames.Contains(friendName))
         {
             menu.AddItem(LangManager.Get(UIStrings.Unblock), UIStrings.EmptyString, UIMenuActions.ManagedFriendUnblock + friendName, false);
         }
@@ -141,7 +141,7 @@ public partial class MainPage
         }
         menu.AddItem(LangManager.Get(UIStrings.ManagedFriendHideForceReply), UIStrings.EmptyString, UIMenuActions.OpenHideForceReplyPrompt + friendName, false);
         menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.BackFromManagedFriendOptions, false);
-        agi(menu, true, true);
+        OpenGameMenu(menu, true, true);
     }
 
     void ShowManagedBlockedOptions(string name)
@@ -149,7 +149,7 @@ public partial class MainPage
         var menu = new GameMenu(LangManager.Get(UIStrings.ManagedFriendOptionsTitle) + UIStrings.TitleNameSeparator + name) { ToggleAction = UIMenuActions.ToggleBackFriends };
         menu.AddItem(LangManager.Get(UIStrings.Unblock), UIStrings.EmptyString, UIMenuActions.ManagedFriendUnblock + name, false);
         menu.AddItem(LangManager.Get(UIStrings.Back), LangManager.Get(UIStrings.HintBack), UIMenuActions.BackFromManagedFriendOptions, false);
-        agi(menu, true, true);
+        OpenGameMenu(menu, true, true);
     }
 
     /// <summary>
@@ -194,9 +194,9 @@ public partial class MainPage
             ScreenReader.Announce(LangManager.Get(UIStrings.FriendAdded) + UIStrings.Space + name);
             // The name is added locally only if it is missing, so repeated confirms do not
             // duplicate a list entry. The packet is still sent each time.
-            if (!xi.Contains(name))
+            if (!_friendNames.Contains(name))
             {
-                xi.Add(name);
+                _friendNames.Add(name);
             }
             NetworkManager.SendPacket(ClientOutboundActions.FriendAdd + name, 0, true);
             return true;
@@ -257,7 +257,7 @@ public partial class MainPage
             SemanticProperties.SetDescription(age, LangManager.Get(UIStrings.FriendManagerNameEntryHint));
             // The entry field has no length limit, and the submitted text goes to
             // SubmitManagedFriendName.
-            agi(LangManager.Get(UIStrings.FriendManagerRefreshLists), LangManager.Get(UIStrings.FriendManagerNameEntryHint), UIStrings.EmptyString, false, SubmitManagedFriendName, null, null, int.MaxValue);
+            ShowTextInput(LangManager.Get(UIStrings.FriendManagerRefreshLists), LangManager.Get(UIStrings.FriendManagerNameEntryHint), UIStrings.EmptyString, false, SubmitManagedFriendName, null, null, int.MaxValue);
             return true;
         }
         if (action.StartsWith(UIMenuActions.ManagedFriendPartyInvite))
@@ -266,16 +266,16 @@ public partial class MainPage
             // whole.
             string friendName = action.Substring(UIMenuActions.ManagedFriendPartyInvite.Length);
             CloseMenu(true);
-            // Without a party (wd false), the create-party prompt opens with wk reset to 0 and wl
+            // Without a party (_isInParty false), the create-party prompt opens with _newPartySetting1 reset to 0 and _newPartySetting2
             // set to 4 before the invite target is passed on. When a party exists, the invite is
-            // sent here only if wf is set. Otherwise the menu just closes.
-            if (!wd)
+            // sent here only if _isPartyLeader is set. Otherwise the menu just closes.
+            if (!_isInParty)
             {
-                wk = 0;
-                wl = 4;
+                _newPartySetting1 = 0;
+                _newPartySetting2 = 4;
                 ShowCreatePartyPrompt(friendName, false);
             }
-            else if (wf)
+            else if (_isPartyLeader)
             {
                 AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
                 ScreenReader.Announce(LangManager.Get(UIStrings.PartyInviteSent));
@@ -290,10 +290,10 @@ public partial class MainPage
         }
         if (action.StartsWith(UIMenuActions.FriendManagerCategoryPrefix))
         {
-            // The category action carries the new scope in its second field. It is stored in xl
-            // before the rebuild, because ShowFriendManagerMenu reads xl for both its title and
+            // The category action carries the new scope in its second field. It is stored in _friendManagerScope
+            // before the rebuild, because ShowFriendManagerMenu reads _friendManagerScope for both its title and
             // its list.
-            xl = action.Split('|')[1];
+            _friendManagerScope = action.Split('|')[1];
             ShowFriendManagerMenu(false);
             return true;
         }
@@ -376,10 +376,10 @@ public partial class MainPage
         {
             string playerName = action.Replace(UIMenuActions.PlayerOptionsPartyInvite, UIStrings.EmptyString);
             CloseMenu(true);
-            if (!wd)
+            if (!_isInParty)
             {
-                wk = 0;
-                wl = 4;
+                _newPartySetting1 = 0;
+                _newPartySetting2 = 4;
                 ShowCreatePartyPrompt(playerName, false);
             }
             else
@@ -419,12 +419,12 @@ public partial class MainPage
         // points already assigned, so adjusting a value does not wipe the other attributes.
         if (!isReload || vm == null)
         {
-            xm = 0;
-            xn = 0;
-            xo = 0;
-            xp = 0;
-            xq = 0;
-            xr = PlayerController.StatusPoints;
+            _pendingStrPoints = 0;
+            _pendingDexPoints = 0;
+            _pendingIntPoints = 0;
+            _pendingVitPoints = 0;
+            _pendingStmPoints = 0;
+            _freeStatusPoints = PlayerController.StatusPoints;
         }
 
         // The focused row is remembered before the menu is rebuilt, so the reload can put focus
@@ -467,20 +467,20 @@ public partial class MainPage
         menu.AddItem(LangManager.Get(UIStrings.CharacterDetailsResistanceElectric) + UIStrings.Space + PlayerController.ResElectric + UIStrings.MenuDamageReductionSeparator +
              LangManager.Get(UIStrings.CharacterDetailsResistanceChemical) + UIStrings.Space + PlayerController.ResChemical + UIStrings.StatValueSuffix, UIStrings.EmptyString, UIMenuActions.AttributesNoop, false);
         menu.AddItem(LangManager.Get(UIStrings.CharacterDetailsResistanceStatus) + UIStrings.Space + PlayerController.ResStatus + UIStrings.StatValueSuffix, UIStrings.EmptyString, UIMenuActions.AttributesNoop, false);
-        menu.AddItem(UIStrings.AttributePointsPrefix + LangManager.Get(UIStrings.StatusPointsLabel) + UIStrings.Space + xr + UIStrings.StatusPointsSuffix, UIStrings.EmptyString, UIMenuActions.AttributesNoop, false);
+        menu.AddItem(UIStrings.AttributePointsPrefix + LangManager.Get(UIStrings.StatusPointsLabel) + UIStrings.Space + _freeStatusPoints + UIStrings.StatusPointsSuffix, UIStrings.EmptyString, UIMenuActions.AttributesNoop, false);
 
         // hasChanges is true as soon as any attribute holds a pending point. It controls both the
         // allocation hint and whether the confirm item can be used.
-        bool hasChanges = xm > 0 || xn > 0 || xo > 0 || xp > 0 || xq > 0;
+        bool hasChanges = _pendingStrPoints > 0 || _pendingDexPoints > 0 || _pendingIntPoints > 0 || _pendingVitPoints > 0 || _pendingStmPoints > 0;
         // The hint appears while points are left to spend or some are pending. When the pool is
         // empty and nothing is pending, the attribute rows carry no hint.
-        string statusHint = xr > 0 || hasChanges ? LangManager.Get(UIStrings.StatusPointsAllocateHint) : UIStrings.EmptyString;
+        string statusHint = _freeStatusPoints > 0 || hasChanges ? LangManager.Get(UIStrings.StatusPointsAllocateHint) : UIStrings.EmptyString;
 
-        menu.AddItem(LangManager.Get(UIStrings.StrAttribute) + UIStrings.Space + PlayerController.Pow + UIStrings.Space + (xm > 0 ? UIStrings.PendingPointsOpen + xm + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsStrBinary, false);
-        menu.AddItem(LangManager.Get(UIStrings.DexAttribute) + UIStrings.Space + PlayerController.Dex + UIStrings.Space + (xn > 0 ? UIStrings.PendingPointsOpen + xn + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsDexBinary, false);
-        menu.AddItem(LangManager.Get(UIStrings.IntAttribute) + UIStrings.Space + PlayerController.Int + UIStrings.Space + (xo > 0 ? UIStrings.PendingPointsOpen + xo + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsIntBinary, false);
-        menu.AddItem(LangManager.Get(UIStrings.VitAttribute) + UIStrings.Space + PlayerController.Vit + UIStrings.Space + (xp > 0 ? UIStrings.PendingPointsOpen + xp + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsVitBinary, false);
-        menu.AddItem(LangManager.Get(UIStrings.StmAttribute) + UIStrings.Space + PlayerController.Stm + UIStrings.Space + (xq > 0 ? UIStrings.PendingPointsOpen + xq + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsStmBinary, false);
+        menu.AddItem(LangManager.Get(UIStrings.StrAttribute) + UIStrings.Space + PlayerController.Pow + UIStrings.Space + (_pendingStrPoints > 0 ? UIStrings.PendingPointsOpen + _pendingStrPoints + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsStrBinary, false);
+        menu.AddItem(LangManager.Get(UIStrings.DexAttribute) + UIStrings.Space + PlayerController.Dex + UIStrings.Space + (_pendingDexPoints > 0 ? UIStrings.PendingPointsOpen + _pendingDexPoints + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsDexBinary, false);
+        menu.AddItem(LangManager.Get(UIStrings.IntAttribute) + UIStrings.Space + PlayerController.Int + UIStrings.Space + (_pendingIntPoints > 0 ? UIStrings.PendingPointsOpen + _pendingIntPoints + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsIntBinary, false);
+        menu.AddItem(LangManager.Get(UIStrings.VitAttribute) + UIStrings.Space + PlayerController.Vit + UIStrings.Space + (_pendingVitPoints > 0 ? UIStrings.PendingPointsOpen + _pendingVitPoints + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsVitBinary, false);
+        menu.AddItem(LangManager.Get(UIStrings.StmAttribute) + UIStrings.Space + PlayerController.Stm + UIStrings.Space + (_pendingStmPoints > 0 ? UIStrings.PendingPointsOpen + _pendingStmPoints + UIStrings.PendingPointsClose : UIStrings.EmptyString), statusHint, UIMenuActions.CharacterDetailsStmBinary, false);
 
         // The confirm row exists only while the server-side StatusPoints are above zero or points
         // are pending. It stays disabled until at least one point is assigned, since the last
@@ -495,7 +495,7 @@ public partial class MainPage
         menu.OnAdjust = AdjustExpMenuValue;
         // A reload passes false for both flags so the rebuilt sheet replaces the current one in
         // place rather than opening as a fresh menu.
-        agi(menu, !isReload, !isReload);
+        OpenGameMenu(menu, !isReload, !isReload);
         if (isReload && vm != null)
         {
             // The saved index is clamped to the new item count. For example, sel 25 with 20 items
@@ -512,22 +512,22 @@ public partial class MainPage
     {
         bool changed = false;
 
-        // Both the decrease action and MinMapExpSlider move one point out of the free pool (xr)
-        // into the pending counter for the chosen attribute. The pool check keeps xr from going
-        // below zero, so the pending total plus xr always equals the StatusPoints captured when
+        // Both the decrease action and MinMapExpSlider move one point out of the free pool (_freeStatusPoints)
+        // into the pending counter for the chosen attribute. The pool check keeps _freeStatusPoints from going
+        // below zero, so the pending total plus _freeStatusPoints always equals the StatusPoints captured when
         // the sheet was opened.
         if (previousAction == UIMenuActions.AdjustExpSliderDecrease || previousAction == UIMenuActions.MinMapExpSlider)
         {
-            if (xr > 0)
+            if (_freeStatusPoints > 0)
             {
-                if (expAction == UIMenuActions.AdjustStr) xm++;
-                else if (expAction == UIMenuActions.AdjustDex) xn++;
-                else if (expAction == UIMenuActions.AdjustInt) xo++;
-                else if (expAction == UIMenuActions.AdjustVit) xp++;
-                else if (expAction == UIMenuActions.AdjustStm) xq++;
+                if (expAction == UIMenuActions.AdjustStr) _pendingStrPoints++;
+                else if (expAction == UIMenuActions.AdjustDex) _pendingDexPoints++;
+                else if (expAction == UIMenuActions.AdjustInt) _pendingIntPoints++;
+                else if (expAction == UIMenuActions.AdjustVit) _pendingVitPoints++;
+                else if (expAction == UIMenuActions.AdjustStm) _pendingStmPoints++;
                 else return;
-                // xr drops only when an attribute counter was raised; any other row spends nothing.
-                xr--;
+                // _freeStatusPoints drops only when an attribute counter was raised; any other row spends nothing.
+                _freeStatusPoints--;
                 changed = true;
             }
             else
@@ -540,18 +540,18 @@ public partial class MainPage
         else if (previousAction == UIMenuActions.AdjustExpSliderIncrease || previousAction == UIMenuActions.MinMapExpSliderBack)
         {
             bool hasPoints = false;
-            if (expAction == UIMenuActions.AdjustStr && xm > 0) { xm--; hasPoints = true; }
-            else if (expAction == UIMenuActions.AdjustDex && xn > 0) { xn--; hasPoints = true; }
-            else if (expAction == UIMenuActions.AdjustInt && xo > 0) { xo--; hasPoints = true; }
-            else if (expAction == UIMenuActions.AdjustVit && xp > 0) { xp--; hasPoints = true; }
-            else if (expAction == UIMenuActions.AdjustStm && xq > 0) { xq--; hasPoints = true; }
+            if (expAction == UIMenuActions.AdjustStr && _pendingStrPoints > 0) { _pendingStrPoints--; hasPoints = true; }
+            else if (expAction == UIMenuActions.AdjustDex && _pendingDexPoints > 0) { _pendingDexPoints--; hasPoints = true; }
+            else if (expAction == UIMenuActions.AdjustInt && _pendingIntPoints > 0) { _pendingIntPoints--; hasPoints = true; }
+            else if (expAction == UIMenuActions.AdjustVit && _pendingVitPoints > 0) { _pendingVitPoints--; hasPoints = true; }
+            else if (expAction == UIMenuActions.AdjustStm && _pendingStmPoints > 0) { _pendingStmPoints--; hasPoints = true; }
 
-            // hasPoints is set only when a counter really dropped. This keeps xr from growing
-            // beyond what was handed out. For example, if STR has 2 pending and xr is 3, one step
-            // gives STR 1 pending and xr 4.
+            // hasPoints is set only when a counter really dropped. This keeps _freeStatusPoints from growing
+            // beyond what was handed out. For example, if STR has 2 pending and _freeStatusPoints is 3, one step
+            // gives STR 1 pending and _freeStatusPoints 4.
             if (hasPoints)
             {
-                xr++;
+                _freeStatusPoints++;
                 changed = true;
             }
             else

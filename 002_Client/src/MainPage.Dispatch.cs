@@ -10,19 +10,19 @@ public partial class MainPage
     /// takes the message ends the walk. Their ops are disjoint, so the order decides nothing
     /// except where a handler claims a short message of its own op.
     /// </summary>
-    private void ajh(string packet)
+    private void DispatchPacket(string packet)
     {
         var parts = packet.Split('|');
         var type = parts[0];
         if (HandleNetworkNotice(packet, type)) return;
         // While FlushDeferredPackets drains the queue (flush no longer pending, packets still
         // queued) a replayed packet must not be queued again, or the drain would never end.
-        if (IsDeferrablePacket(packet) && (aay || aav.Count == 0) && TryDeferPacket(packet)) return;
+        if (IsDeferrablePacket(packet) && (_isDeferredFlushScheduled || _deferredPackets.Count == 0) && TryDeferPacket(packet)) return;
 
         // MainPage.11: account and auth replies, chat.
-        if (agi(type, parts, packet)) return;
-        if (agj(type, parts, packet)) return;
-        // MainPage.12: items (and INV_UPDATED through agk), map, movement, party, friends,
+        if (HandleAccountPacket(type, parts, packet)) return;
+        if (HandleChatPacket(type, parts, packet)) return;
+        // MainPage.12: items (and INV_UPDATED through HandleInvUpdated), map, movement, party, friends,
         // character info, stats.
         if (HandleItemPacket(type, parts, packet)) return;
         if (HandleMapPacket(type, parts, packet)) return;

@@ -31,6 +31,6 @@ public partial class MainPage
     private void SellInventoryItem(string actionId)
     {
         var item = int.TryParse(actionId.Split('|')[1], out int slot) ? Inventory.Find(i => i.SlotIndex == slot) : null;
-        if (item != null) HandleShopAction($"{c.fx.ech()}|{zp}|{item.ItemId}|{item.Quantity}");
+        if (item != null) HandleShopAction($"{c.fx.ech()}|{_shopId}|{item.ItemId}|{item.Quantity}");
     }
 }

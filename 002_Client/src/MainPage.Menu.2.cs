@@ -15,24 +15,24 @@ namespace Client;
 
 public partial class MainPage
 {
-    public static List<ClientSkill> Skills => aba;
+    public static List<ClientSkill> Skills => _skills;
 
-    public static List<ClientSkillInfo> SkillCatalog => abb;
+    public static List<ClientSkillInfo> SkillCatalog => _skillCatalog;
 
     public static int SkillPoints
     {
-        get => abe;
-        private set => abe = value;
+        get => _skillPoints;
+        private set => _skillPoints = value;
     }
 
-    private static string GetMenuText(am action)
+    private static string GetMenuText(MenuTextKind action)
     {
         // Random.Shared.Next(1, 3) returns only 1 or 2, so the sound tag ends in 1 or 2.
         int tier = Random.Shared.Next(1, 3);
         return action switch
         {
-            am.Tum => $"{{{{sesTum{tier}}}}}&TUM;",
-            am.Sonrasi => $"Son {{{{sesSon{tier}}}}}&TUM;",
+            MenuTextKind.Tum => $"{{{{sesTum{tier}}}}}&TUM;",
+            MenuTextKind.Sonrasi => $"Son {{{{sesSon{tier}}}}}&TUM;",
             _ => "skillMenuBack",
         };
     }
@@ -43,7 +43,7 @@ public partial class MainPage
         {
             // A gold value that does not parse is stored as 0.
             _ = long.TryParse(parts[1], out var parsedGold);
-            aap = parsedGold;
+            _groundLootGold = parsedGold;
             // The title shows the gold with thousands separators, or the raw text if it is not a
             // number.
             var total = long.TryParse(parts[1], out var goldTotal) ? goldTotal.ToString("N0") : parts[1];
@@ -68,16 +68,16 @@ public partial class MainPage
             menu.AddItem(LangManager.Get("back"), LangManager.Get("backDescription"), "CLOSE", false);
             // A refresh of the ground menu that is already open keeps the cursor where it was and
             // is not re-announced as a new menu. Anything else opens fresh.
-            var update = vm != null && ReferenceEquals(vm, zo) && zp.Length == 0;
+            var update = vm != null && ReferenceEquals(vm, _shopMenu) && _shopId.Length == 0;
             if (update)
             {
                 // The new menu may have fewer items than before, so the old index is clamped. The
                 // Back entry makes sure there is at least one item.
                 menu.CurrentIndex = Math.Clamp(vm!.CurrentIndex, 0, menu.Items.Count - 1);
             }
-            zo = menu;
-            zp = string.Empty;
-            agi(menu, !update, !update);
+            _shopMenu = menu;
+            _shopId = string.Empty;
+            OpenGameMenu(menu, !update, !update);
             return true;
         }
         return false;
@@ -91,10 +91,10 @@ public partial class MainPage
             // The pickup packet is sent only when the action carries both fields, but the menu is
             // closed either way.
             if (parts.Length >= 3) NetworkManager.SendPacket("PICKUP:" + parts[1] + "," + parts[2]);
-            agy(false);
+            CloseGameMenu(false);
             return true;
         }
-        if (actionId == "CLOSE") { NetworkManager.SendPacket("PICKUP_CLOSE"); agy(true); return true; }
+        if (actionId == "CLOSE") { NetworkManager.SendPacket("PICKUP_CLOSE"); CloseGameMenu(true); return true; }
         if (actionId.StartsWith("LOOT:"))
         {
             var payload = actionId.Split('|');
@@ -118,7 +118,7 @@ public partial class MainPage
 
         // Affordable picks are gold divided by the total cost. A cost of zero or less counts as
         // 999. With 5000 gold and a cost of 120, that gives 41.
-        var affordable = totalCost > 0 ? aap / totalCost : 999;
+        var affordable = totalCost > 0 ? _groundLootGold / totalCost : 999;
         if (affordable > 999) affordable = 999;
         // Caps the total number of units at 9999: affordable times the per-pick count. With a
         // count of 20 and 999 affordable, 19980 is too many, so affordable drops to 9999 / 20 =
@@ -126,9 +126,9 @@ public partial class MainPage
         if (affordable * count > 9999) affordable = 9999 / count;
         if (affordable < 1) { AudioManager.Play2D("buzon", 1f, false); ScreenReader.Announce(LangManager.Get("lootCannotAfford")); return; }
 
-        var description = string.Format(LangManager.Get("lootAffordableAmounts"), totalCost.ToString("N0"), count.ToString("N0"), aap.ToString("N0"), affordable.ToString("N0"));
+        var description = string.Format(LangManager.Get("lootAffordableAmounts"), totalCost.ToString("N0"), count.ToString("N0"), _groundLootGold.ToString("N0"), affordable.ToString("N0"));
         var title = string.Format(LangManager.Get("menuPickUpItem"), itemName);
-        agi(title, description, "1", false, value =>
+        ShowTextInput(title, description, "1", false, value =>
         {
             // Input that cannot be read as a number is treated as a request for one.
             if (!long.TryParse(value, out var parsedRequested)) parsedRequested = 1;
@@ -155,7 +155,7 @@ public partial class MainPage
             };
             AudioManager.Play2D("messenger", 0.8f, false);
             ScreenReader.Announce(message);
-            agk(message);
+            AddSystemChatMessage(message);
             return true;
         }
         return false;
@@ -164,16 +164,16 @@ public partial class MainPage
     private void ResetInventoryMenuState()
     {
         agj(false);
-        aia();
-        ahz();
+        ClearQueuedSounds();
+        ClearGroundItems();
         akx();
         ys?.Stop();
         ys = null;
         yr.Clear();
-        acz.Clear();
-        aav.Clear();
-        aaw = 0L;
-        aax = 0L;
+        _mapEntities.Clear();
+        _deferredPackets.Clear();
+        _deferWindowEndTick = 0L;
+        _deferredFlushTick = 0L;
         yy = false;
         ze?.Stop();
         PlayerController.ResetZoneAmbienceState();
@@ -181,15 +181,15 @@ public partial class MainPage
 
     private void StoreSkillObjectCooldown(string objectName, string objectType, string state)
     {
-        if (state != "attack" || !akf(objectName)) return;
+        if (state != "attack" || !IsSelf(objectName)) return;
         // Object types with no known duration, or one under 80 ms, do not open a deferral window.
-        if (!aaz.TryGetValue(objectType, out var durationMs) || durationMs < 80) return;
+        if (!_attackAnimationDurations.TryGetValue(objectType, out var durationMs) || durationMs < 80) return;
         var now = Environment.TickCount64;
         // Deferral is accepted only for 150 ms after the attack is seen. The flush comes after the
         // animation duration, capped at 600 ms. At tick 1000 with a 400 ms duration, packets are
         // taken until 1150 and flushed at 1400.
-        aaw = now + 150L;
-        aax = now + Math.Min(durationMs, 600);
+        _deferWindowEndTick = now + 150L;
+        _deferredFlushTick = now + Math.Min(durationMs, 600);
     }
 
     private bool TryDeferPacket(string packet)
@@ -197,8 +197,8 @@ public partial class MainPage
         if (!IsDeferrablePacket(packet)) return false;
         // Once anything is queued, later deferrable packets queue too, even after the window
         // closes. This keeps them in arrival order behind the ones already held.
-        if (!(Environment.TickCount64 < aaw) && aav.Count == 0) return false;
-        aav.Enqueue(packet);
+        if (!(Environment.TickCount64 < _deferWindowEndTick) && _deferredPackets.Count == 0) return false;
+        _deferredPackets.Enqueue(packet);
         ScheduleDeferredFlush();
         return true;
     }
@@ -206,7 +206,7 @@ public partial class MainPage
     private static bool IsDeferrablePacket(string packet)
     {
         var parts = packet.Split('|');
-        if (aat.Contains(parts[0])) return true;
+        if (_deferrablePacketOps.Contains(parts[0])) return true;
         return parts[0] == "SOUND" && parts.Length >= 2 && parts[1].StartsWith("hit", StringComparison.Ordinal);
     }
 
@@ -214,10 +214,10 @@ public partial class MainPage
     {
         // Only one delayed flush is pending at a time. Later packets ride on the flush already
         // scheduled.
-        if (aay) return;
-        aay = true;
+        if (_isDeferredFlushScheduled) return;
+        _isDeferredFlushScheduled = true;
         // If the flush time has already passed, the flush runs on the next dispatcher turn.
-        var delay = Math.Max(0L, aax - Environment.TickCount64);
+        var delay = Math.Max(0L, _deferredFlushTick - Environment.TickCount64);
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(delay), FlushDeferredPackets);
     }
 
@@ -225,10 +225,10 @@ public partial class MainPage
     {
         // The flag is cleared before draining, so a packet that arrives after this point schedules
         // a new flush.
-        aay = false;
-        while (aav.Count > 0)
+        _isDeferredFlushScheduled = false;
+        while (_deferredPackets.Count > 0)
         {
-            ajh(aav.Dequeue());
+            DispatchPacket(_deferredPackets.Dequeue());
         }
     }
 
@@ -309,20 +309,20 @@ public partial class MainPage
                     }
                 }
                 // An open skills menu is rebuilt so it shows the new list.
-                if (vm != null && vm.ToggleAction == "SKILLS") akw();
+                if (vm != null && vm.ToggleAction == "SKILLS") ShowSkillsMenu();
                 return true;
             }
             case "SKILL_HOTKEYS":
             {
                 // Hotkeys are replaced as a whole on every packet.
-                abf.Clear();
+                _hotkeyBindings.Clear();
                 if (parameters.Length >= 2)
                 {
                     foreach (var entry in parameters[1].Split(';', StringSplitOptions.RemoveEmptyEntries))
                     {
                         var fields = entry.Split(':');
                         // The binding is stored as kind:id, the form UseHotkey splits on.
-                        if (fields.Length == 3) abf[fields[0]] = fields[1] + ":" + fields[2];
+                        if (fields.Length == 3) _hotkeyBindings[fields[0]] = fields[1] + ":" + fields[2];
                     }
                 }
                 return true;
@@ -340,8 +340,8 @@ public partial class MainPage
                 // decimal separator whatever the system locale.
                 var position = new Vector3(float.Parse(parameters[5], CultureInfo.InvariantCulture), float.Parse(parameters[6], CultureInfo.InvariantCulture), 0f);
                 // Read before the call below, which receives the same object name.
-                var focusFirst = akf(parameters[1]);
-                agj(parameters[1], parameters[2], position);
+                var focusFirst = IsSelf(parameters[1]);
+                RecordSeenObject(parameters[1], parameters[2], position);
                 StoreSkillObjectCooldown(parameters[1], parameters[2], parameters[4]);
                 if (!focusFirst && parameters[4] == "1")
                     ScreenReader.Announce(string.Format(LangManager.Get("skillDetected"), parameters[1], parameters[2].Replace('_', ' ')));
@@ -361,7 +361,7 @@ public partial class MainPage
             case "EFFECT":
             {
                 if (parameters.Length < 5) return false;
-                var self = akf(parameters[3]);
+                var self = IsSelf(parameters[3]);
                 var key = parameters[1] switch
                 {
                     "ok" => self ? "effectAppliedSelf" : "effectApplied",
@@ -377,13 +377,13 @@ public partial class MainPage
                     AudioManager.Play2D("sfx_effect_" + parameters[2], 0.9f, false);
                     // Durations that do not parse still produce the announcement, just without a
                     // timed effect.
-                    if (int.TryParse(parameters[4], out var durationMs)) agi(parameters[2], parameters[3], durationMs);
+                    if (int.TryParse(parameters[4], out var durationMs)) StartTimedEffect(parameters[2], parameters[3], durationMs);
                 }
                 else if (parameters[1] == "end")
                 {
-                    aha(parameters[2], parameters[3]);
+                    EndTimedEffect(parameters[2], parameters[3]);
                 }
-                ScreenReader.Announce(string.Format(LangManager.Get(key), EffectName(parameters[2]), agl(parameters[3]), parameters[4]));
+                ScreenReader.Announce(string.Format(LangManager.Get(key), EffectName(parameters[2]), EntityNameKey(parameters[3]), parameters[4]));
                 return true;
             }
             case "EFFECT_SOUND":
@@ -419,7 +419,7 @@ public partial class MainPage
                 return;
             }
             case "OPEN_MENU_ID":
-                if (parts.Length >= 5) agy(parts[3], parts[4]);
+                if (parts.Length >= 5) OpenMenuById(parts[3], parts[4]);
                 return;
             case "NOTICE":
                 if (parts.Length >= 3) ScreenReader.Announce(string.Format(LangManager.Get("dialogNotice"), parts[2]));
@@ -478,19 +478,19 @@ public partial class MainPage
     private string CurrentTargetName()
     {
         // When the first flag is set, the stored name takes priority over the entity target.
-        if (ry && !string.IsNullOrEmpty(rz)) return rz;
-        var target = st;
+        if (IsBeaconActive && !string.IsNullOrEmpty(BeaconEntityName)) return BeaconEntityName;
+        var target = _currentTarget;
         // Only monsters and players still present in the entity list count as targets. Anything
         // else gives an empty name.
-        if (target == null || (target.Type != "monster" && target.Type != "player") || !acz.Contains(target)) return string.Empty;
+        if (target == null || (target.Type != "monster" && target.Type != "player") || !_mapEntities.Contains(target)) return string.Empty;
         return target.Name;
     }
 
     private void UseHotkey(string key)
     {
-        if (sc) return;
+        if (isPlayerDead) return;
         // An unbound key is announced rather than ignored silently.
-        if (!abf.TryGetValue(key, out var binding))
+        if (!_hotkeyBindings.TryGetValue(key, out var binding))
         {
             ScreenReader.Announce(string.Format(LangManager.Get("hotkeyEmpty"), HotkeyDisplayName(key)));
             return;
@@ -506,7 +506,7 @@ public partial class MainPage
             var item = Inventory.FirstOrDefault(entry => entry.ItemId == parts[1]);
             if (item == null) return;
             // The use packet is sent only when none of the three slot handlers takes the item.
-            if (!agj(item.SlotIndex) && !agm(item.SlotIndex) && !ags(item.SlotIndex))
+            if (!IsItemQuantityUsing(item.SlotIndex) && !IsEquippingItem(item.SlotIndex) && !IsUnequippingItem(item.SlotIndex))
                 NetworkManager.SendPacket($"USE_ITEM:{item.SlotIndex}");
         }
     }
@@ -521,14 +521,14 @@ public partial class MainPage
         if (PlayerController.Mp < skill.Mp || PlayerController.Sp < skill.Sp) return;
         // For skills that need an enemy or a facing, that check can stop the use before anything
         // is sent.
-        if ((skill.NeedsEnemy || skill.FaceTarget) && agi(skill)) return;
+        if ((skill.NeedsEnemy || skill.FaceTarget) && TryWalkToSkillTarget(skill)) return;
         if (skill.FaceTarget)
         {
             var targetName = CurrentTargetName();
-            var target = string.IsNullOrEmpty(targetName) ? null : acz.Find(entity => entity.Name == targetName);
+            var target = string.IsNullOrEmpty(targetName) ? null : _mapEntities.Find(entity => entity.Name == targetName);
             // The player turns toward the target before sending, so the facing angle in the packet
             // points at it.
-            if (target != null) agi(target.PX, target.PY);
+            if (target != null) lookAtPosition(target.PX, target.PY);
         }
         SendSkillUse(skillId);
     }
@@ -545,7 +545,7 @@ public partial class MainPage
     {
         NetworkManager.SendPacket($"SET_HOTKEY:{key},{kind},{id}");
         AudioManager.Play2D("cizzz", 1f, false);
-        ScreenReader.Announce(string.Format(LangManager.Get("hotkeyAssigned"), akv(kind + ":" + id), HotkeyDisplayName(key)));
+        ScreenReader.Announce(string.Format(LangManager.Get("hotkeyAssigned"), HotkeyBindingName(kind + ":" + id), HotkeyDisplayName(key)));
     }
 
     private bool AssignNumberHotkey(string key)
@@ -573,9 +573,9 @@ public partial class MainPage
 
     private bool AssignFunctionHotkey(string key)
     {
-        // && binds tighter than ||, so this also returns false whenever abd is not empty and does
+        // && binds tighter than ||, so this also returns false whenever _skillsMenuSubState is not empty and does
         // not start with SKILL.
-        if (vm == null || vm.ToggleAction != "SKILLS" || abd != string.Empty && !abd.StartsWith("SKILL")) return false;
+        if (vm == null || vm.ToggleAction != "SKILLS" || _skillsMenuSubState != string.Empty && !_skillsMenuSubState.StartsWith("SKILL")) return false;
         // Accepts only F1 to F12.
         if (key.Length < 2 || key[0] != 'F' || !int.TryParse(key.Substring(1), out var number) || number < 1 || number > 12) return false;
         if (vm.CurrentIndex < 0 || vm.CurrentIndex >= vm.Items.Count) return true;

@@ -16,12 +16,12 @@ public partial class MainPage
     private void HandleWorldAction(string action)
     {
         if (action == c.fx.bxl() || action == c.fx.bxm() || action == c.fx.bxn() || action == c.fx.bxo()) ScanDirection(action);
-        else if (action == "Confirm") { if (st == null) PlayerController.InteractWithNPC(); else InteractWithFocusedEntity(); }
-        else if (action == "ActionShiftX") { if (st != null) ApproachEntity(st); }
+        else if (action == "Confirm") { if (_currentTarget == null) PlayerController.InteractWithNPC(); else InteractWithFocusedEntity(); }
+        else if (action == "ActionShiftX") { if (_currentTarget != null) ApproachEntity(_currentTarget); }
         else if (action == "ActionSpace") DoAttack();
         else if (action == "ActionHome") ToggleEntityNavigation();
         else if (action == "ActionEnd") ToggleTargetSpeech();
-        else if (action == "ActionTabPlain") { akw(); AnnounceCurrentMenuItem(); }
+        else if (action == "ActionTabPlain") { ShowSkillsMenu(); AnnounceCurrentMenuItem(); }
         else if (action.StartsWith("ActionF")) UseHotkey(action["Action".Length..]);
         else if (action.StartsWith("ActionNumber")) UseHotkey("N" + action["ActionNumber".Length..]);
         else if (action == "ActionShiftC") ToggleUI(UIMenuActions.ToggleBackAttributesMenu);

@@ -10,7 +10,7 @@ public partial class MainPage
     private bool HandleSocialMenuAction(string a)
     {
         // The back rows of the party menu and its settings menu, the friend manager and the sheet.
-        if (a == c.fx.buh() && vm?.ToggleAction == c.fx.bws()) { agm(true); return true; }
+        if (a == c.fx.buh() && vm?.ToggleAction == c.fx.bws()) { CloseGameMenu(true); return true; }
         if (a == UIMenuActions.CloseMenuBack) { CloseMenu(true); return true; }
         if (a == UIMenuActions.ExpTransferConfirmAttributes) { ConfirmAttributeAllocation(); return true; }
         return HandlePartyAction(a) || HandleFriendsAction(a) || HandlePlayerMenuAction(a);
@@ -38,8 +38,8 @@ public partial class MainPage
     private void ConfirmAttributeAllocation()
     {
         AudioManager.Play2D(SoundPaths.SfxMenuConfirm, 1f, false, SoundGroup.Sfx);
-        NetworkManager.SendPacket($"{ClientOutboundActions.AllocateAttributes}{xm}|{xn}|{xo}|{xp}|{xq}", 0, true);
-        xm = xn = xo = xp = xq = 0;
+        NetworkManager.SendPacket($"{ClientOutboundActions.AllocateAttributes}{_pendingStrPoints}|{_pendingDexPoints}|{_pendingIntPoints}|{_pendingVitPoints}|{_pendingStmPoints}", 0, true);
+        _pendingStrPoints = _pendingDexPoints = _pendingIntPoints = _pendingVitPoints = _pendingStmPoints = 0;
         ShowExpMenu(true);
     }
 }

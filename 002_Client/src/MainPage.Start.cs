@@ -16,7 +16,7 @@ public partial class MainPage
         Instance = this;
 
         // Each incoming message reaches the one dispatcher on the UI thread.
-        NetworkManager.OnMessageReceived += m => MainThread.BeginInvokeOnMainThread(() => ajh(m));
+        NetworkManager.OnMessageReceived += m => MainThread.BeginInvokeOnMainThread(() => DispatchPacket(m));
         // Game-mode actions (InputManager's bindings) go to the page's action handler.
         InputManager.OnActionKeyPressed += HandleAction;
         InputManager.OnActionKeyPressed += (s, action) => HandleVolumeAction(action);
@@ -27,8 +27,8 @@ public partial class MainPage
             if ((Window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window)?.Content is not { } content) return;
             content.KeyDown -= MainPage_KeyDown;
             content.KeyDown += MainPage_KeyDown;
-            content.KeyUp -= agj;
-            content.KeyUp += agj;
+            content.KeyUp -= MainPage_KeyUp;
+            content.KeyUp += MainPage_KeyUp;
         };
 
         PlayerController.Initialize();

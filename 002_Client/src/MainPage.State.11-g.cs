@@ -14,34 +14,23 @@ namespace Client;
 public partial class MainPage
 {
     // ---- Account screens (MainPage.11; MainPage.5 and .7 read and reset the same state) ----
-    private bool acl;                                  // character select is open
-    private bool acy;                                  // creating a character
-    private bool acp => subMenuActive;                 // title menu shows its sub-level (MainPage.6)
-    private string ack { get => _otpFlowAction; set => _otpFlowAction = value; } // pending request kind: MainPage.4's flow
-    private string aco = string.Empty;                 // character pending deletion
-    private List<string> acm = new();                  // character list of the account
-    private int acw = -1;                              // index into the saved e-mails, -1 = none
-    private string vc = string.Empty;                  // typed code
-    private string vd = string.Empty;                  // new password
-    private string ve = string.Empty;                  // new password repeated
-    private TimeSpan us = TimeSpan.Zero;               // resend cooldown after a failed code request
+    private bool _isCharacterSelectOpen;               // character select is open
+    private bool _isCreatingCharacter;                 // creating a character
+    private string _deletingCharacterName = string.Empty;  // character pending deletion
+    private List<string> _characterEntries = new();    // character list of the account
+    private int _savedEmailIndex = -1;                 // index into the saved e-mails, -1 = none
+    private string _typedOtpCode = string.Empty;       // typed code
+    private string _newPassword = string.Empty;        // new password
+    private string _newPasswordRepeat = string.Empty;  // new password repeated
+    private TimeSpan _failedRequestCooldown = TimeSpan.Zero;  // resend cooldown after a failed code request
 
-    private static short agn(int vKey) => GetAsyncKeyState(vKey);
-    private void agn() => OnChatMessageAdded();
-    private void agi(int delta) => RecallChatHistory(delta);
-    private void agi(TimeSpan duration) => StartResendCooldown(duration);
-    private void ahx(string key) => HandleModalNavigation(MenuToken(key));
-    private void agk(object? sender, EventArgs e) => OnChatCancelButtonClicked(sender, e);
-    private void agm(object? sender, EventArgs e) => OnCustomInputConfirmClicked(sender, e);
-    private void agn(object? sender, EventArgs e) => OnCustomInputCancelClicked(sender, e);
-    private void ago() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
+    private void NavigateModalByKey(string key) => HandleModalNavigation(MenuToken(key));
+    private void SubmitChatPanel() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
     // While a language is being chosen (MainPage.3), Down and Up step through the languages.
-    private void ajq() { if (_isChoosingLanguage) StepLanguage(1); else SelectNextMainMenuItem(); }
-    private void ajr() { if (_isChoosingLanguage) StepLanguage(-1); else SelectPreviousMainMenuItem(); }
-    private void agr(object? sender, EventArgs e) => OnTitleBackClicked(sender, e);
-    private void aje() => OnLogoutButtonClickedAction();
-    private void ahp(string key) => MoveCharacterSelection(MenuToken(key));
-    private void aho(string key) => HandleCharacterMenuAdjust(MenuToken(key));
+    private void SelectNextTitleMenuItem() { if (_isChoosingLanguage) StepLanguage(1); else SelectNextMainMenuItem(); }
+    private void SelectPreviousTitleMenuItem() { if (_isChoosingLanguage) StepLanguage(-1); else SelectPreviousMainMenuItem(); }
+    private void MoveCharacterSelectionByKey(string key) => MoveCharacterSelection(MenuToken(key));
+    private void AdjustCharacterEntryByKey(string key) => HandleCharacterMenuAdjust(MenuToken(key));
 
     /// <summary>
     /// MainPage.11 (and MainPage.10 through it) names keys with the fx tokens; MainPage.5's menu
@@ -58,21 +47,9 @@ public partial class MainPage
         if (key == c.fx.cwc()) return "UI_BACK";
         return key;
     }
-    private void aix() => ActivateSelectedCharacterEntry();
-    private void aiy() => ConfirmDeleteSelectedCharacter();
-    private void ahn(string? successMessage) => StartCharacterSelection(successMessage);
-    private void aja() => StartCharacterCreationProcess();
-    private void akg() => UpdateUIFocusTabStops();
-    private void aie(string text) => ScreenReader.Announce(text);
-
-    /// <summary>
-    /// Runs a shortcut or game action by name. The first parameter is a VisualElement so that
-    /// agi(null, action) prefers this overload over agi(VisualElement, object).
-    /// </summary>
-    private void agi(VisualElement? sender, string action) => HandleAction(sender, action);
 
     /// <summary>Enter on the title menu: a sub-level option runs as a menu action, a main option opens its page.</summary>
-    private void agq(object? sender, EventArgs e)
+    private void ConfirmTitleMenuSelection(object? sender, EventArgs e)
     {
         if (subMenuActive && subMenuIndex >= 0 && subMenuIndex < subMenuOptions.Length)
             HandleActionAsync(subMenuOptions[subMenuIndex]);
@@ -86,74 +63,59 @@ public partial class MainPage
     /// Tab inside the character-creation form: true when the form's own focus ring moved focus,
     /// so the key is consumed.
     /// </summary>
-    private bool agj(object source) => CycleFocusLongForm(source, agn(16) < 0) == true;
+    private bool CycleCharacterFormFocus(object source) => CycleFocusLongForm(source, GetAsyncKeyState(16) < 0) == true;
 
     // Chat ops dqt and dqu: the two channels whose sound and speech toggles (wt/wz, wx/xd) only
-    // MainPage.8 sets; handled like the plain channel of agn(string[]).
-    private void ags(string[] args) => ReceivePlainChat(args, wt, wz);
-    private void agt(string[] args) => ReceivePlainChat(args, wx, xd);
+    // MainPage.8 sets; handled like the plain channel of ReceiveNormalChat(string[]).
+    private void ReceivePvpChat(string[] args) => ReceivePlainChat(args, wt, wz);
+    private void ReceiveGroupChat(string[] args) => ReceivePlainChat(args, wx, xd);
 
     private void ReceivePlainChat(string[] args, bool sound, bool speech)
     {
         string targetName = args[1];
-        if (xj.Contains(targetName)) return;
+        if (_blockedNames.Contains(targetName)) return;
         string message = string.Join(c.fx.bqn(), args.Skip(2));
         string now = DateTime.Now.ToString(c.fx.cbg());
-        ada.Add(new ChatMessage { Channel = c.fx.cil(), Sender = targetName, RealSender = targetName, Text = message, Timestamp = now });
-        agn();
-        if (adc != 0) return;
+        chatMessages.Add(new ChatMessage { Channel = c.fx.cil(), Sender = targetName, RealSender = targetName, Text = message, Timestamp = now });
+        OnChatMessageAdded();
+        if (_chatCatIndex != 0) return;
         if (sound) AudioManager.Play2D(c.fx.dqv(), 0.6f);
         if (speech)
             ScreenReader.AnnounceChat(targetName + c.fx.boa() + message + (wr ? c.fx.cis() + now + c.fx.bvq() : c.fx.bpn()));
     }
 
     // ---- Game-state packets (MainPage.12) ----
-    private int wa;                                    // inventory capacity
-    private int _inventoryCapacity { get => wa; set => wa = value; }
-    private readonly List<string> zf = new();          // loot lines waiting to be spoken
-    private string zj = string.Empty;                  // current map music path
-    private long zk;                                   // tick of the last zone-lock announcement
+    private int _inventoryCapacity;                    // inventory capacity
+    private readonly List<string> _queuedLootAnnouncements = new();  // loot lines waiting to be spoken
+    private string _currentMapMusicPath = string.Empty;  // current map music path
+    private long _lastZoneLockAnnounceTick;            // tick of the last zone-lock announcement
     private readonly List<MapEntity> onlinePlayers = new();
 
-    private bool agk(string type, string[] args) => HandleInvUpdated(type, args);
-    private void agk(string text) => AddSystemChatMessage(text);
-    private void agk(string member, string itemId, string count) => AddPartyLootMessage(member, itemId, count);
-    private void agk() => StopFollowing();
-    private void ahk(string itemId) => PlayEquipSound(itemId);
-    private void ahv() => UpdateLowHealthWarning();
-    private void ako() => RefreshAuctionInventory();
-    private void ahz() => ClearGroundItems();
-    private void aia() => ClearQueuedSounds();
-    // An authoritative position (every O.ml packet) ends the loading state MainPage.3 starts.
-    private void agi(bool loading) => SetLoading(loading);
-    private void aho(string[] args) => ShowPartyMessage(args[1], args[2], args.Length > 3 ? args[3] : string.Empty);
-
-    private void agu() => OnPlayerStatsChanged();
+    private void HandlePartyMessage(string[] args) => ShowPartyMessage(args[1], args[2], args.Length > 3 ? args[3] : string.Empty);
 
     /// <summary>Speaks the queued loot lines at once and empties the queue.</summary>
-    private void alq()
+    private void FlushLootAnnouncements()
     {
-        if (zf.Count == 0) return;
-        string text = string.Join(c.fx.bqo(), zf);
-        zf.Clear();
+        if (_queuedLootAnnouncements.Count == 0) return;
+        string text = string.Join(c.fx.bqo(), _queuedLootAnnouncements);
+        _queuedLootAnnouncements.Clear();
         ScreenReader.Announce(text);
     }
 
     /// <summary>New map data or a new floor: the ambience of the zone under the player follows.</summary>
-    private void agp(int z) =>
+    private void UpdateAmbienceForFloor(int z) =>
         PlayerController.UpdateZoneAmbience(MapManager.CheckCollision(PlayerController.X, PlayerController.Y, z));
 
     // ---- Shop, follow, pets and voices (MainPage.13) ----
-    private GameMenu? zo;                              // shop menu to return to
-    private string zp = string.Empty;                  // its shop id ("" for ground loot)
-    private string zt = string.Empty;                  // pending follow request: name
-    private DateTime zu;                               // time
-    private int zv, zw;                                // player position when asked
-    private long zx;                                   // tick of the last where-is request
-    private static Dictionary<string, bool> aad => debugSoundPathCache;   // sound path -> file exists
-    private bool aaa, aab, zy, zz;                     // re-announce, describe, menu, summon check pending
-    private readonly Dictionary<string, string> aan = new(StringComparer.OrdinalIgnoreCase);   // class -> voice folder
-    private readonly Dictionary<string, string> aao = new(StringComparer.OrdinalIgnoreCase);   // gender -> voice folder
+    private GameMenu? _shopMenu;                       // shop menu to return to
+    private string _shopId = string.Empty;             // its shop id ("" for ground loot)
+    private string _pendingFollowName = string.Empty;  // pending follow request: name
+    private DateTime _pendingFollowRequestedAt;        // time
+    private int _pendingFollowStartX, _pendingFollowStartY;  // player position when asked
+    private long _lastWhereIsRequestTick;              // tick of the last where-is request
+    private bool _isPetItemReannouncePending, _isPetDescribePending, _isPetMenuRequestPending, _isPetSummonCheckPending;  // re-announce, describe, menu, summon check pending
+    private readonly Dictionary<string, string> _voiceClassSlugs = new(StringComparer.OrdinalIgnoreCase);  // class -> voice folder
+    private readonly Dictionary<string, string> _voiceGenderSlugs = new(StringComparer.OrdinalIgnoreCase);  // gender -> voice folder
 
     private MapEntity RefreshEntity(MapEntity target) => ResolveFollowTarget(target);
     private static string GetPetSoundPath(string petName, string sound, string fallback) => PetSoundPath(petName, sound, fallback);
@@ -188,15 +150,14 @@ public partial class MainPage
     }
 
     // ---- Focus rings, tutorial and item target menu (MainPage.14) ----
-    private Entry? acu;                                // last focused entry
-    private int abu, abv;                              // tutorial step and flags last spoken
-    private bool abw;                                  // tutorial key handler subscribed
+    private Entry? _lastFocusedEntry;                  // last focused entry
+    private int _lastTutorialStep, _lastTutorialFlags;  // tutorial step and flags last spoken
+    private bool _isTutorialKeyHandlerSubscribed;      // tutorial key handler subscribed
 
-    private static string aju(string key) => LangManager.Get(key);
-    private bool alp(string name) => xk.TryGetValue(name, out bool online) && online;
+    private bool IsFriendOnline(string name) => _friendOnlineStatus.TryGetValue(name, out bool online) && online;
 
     /// <summary>Tab from the source: the focus ring of the panel that is showing moves on.</summary>
-    private bool agi(object source)
+    private bool CycleVisibleFormFocus(object source)
     {
         if (aeh.IsVisible) return CycleFocusTripleEntryForm(source, false) ?? false;
         if (aeo.IsVisible) return CycleFocusShortForm(source, false) ?? false;
@@ -206,28 +167,28 @@ public partial class MainPage
         return CycleFocusMainForm(source, false);
     }
 
-    private sealed class ek
+    private sealed class DelayedCheckState
     {
-        public long azy;
-        public System.Timers.Timer azz;
+        public long StartTicks;
+        public System.Timers.Timer CheckTimer;
 
         /// <summary>One-shot: the check timer stops at its first tick.</summary>
-        public void baa(object? sender, System.Timers.ElapsedEventArgs e)
+        public void OnCheckTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            azz.Stop();
-            azz.Dispose();
+            CheckTimer.Stop();
+            CheckTimer.Dispose();
         }
     }
 
-    private sealed class em
+    private sealed class SlotIndexMatcher
     {
-        public int bad;
-        public bool bae(ClientInventoryItem item) => item.SlotIndex == bad;
+        public int SlotIndex;
+        public bool Matches(ClientInventoryItem item) => item.SlotIndex == SlotIndex;
     }
 
     // ---- Focus retry, chat input and prompts (MainPage.16) ----
     private int chatTargetMode;
-    private IEnumerable<PartyMember> partyMembers => wh;
+    private IEnumerable<PartyMember> partyMembers => _partyMembers;
     private object? activePrompt => TextInputOverlay.IsVisible ? TextInputOverlay : null;
 
     private bool HasLegitimateFocus(VisualElement control) => IsControlFocused(control);
@@ -279,7 +240,7 @@ public partial class MainPage
     private string _rankingsWarname = string.Empty;    // guild leader
     private string _selectedRankingsMember = string.Empty;
     private readonly List<(string Name, bool Online, string Permissions)> _rankingsEntries = new();
-    private readonly List<string> _rickandomEntries = new();   // pending join requests
+    private readonly List<string> _rickandomEntries = new();  // pending join requests
     private readonly List<(long Id, string Author, long PostedAt, bool Own, string Message)> _marketEntries = new();
     private int _marketExpectedCount;
     private bool _marketCanPost;
@@ -294,7 +255,7 @@ public partial class MainPage
     private BindableObject _gameMenu => TextInputEntry;
     private VisualElement _promptOverlay => TextInputOverlay;
     private string _name => PlayerController.CharName;
-    private bool _isPlayerDead => sc;
+    private bool _isPlayerDead => isPlayerDead;
 
     private static bool IsSameName(string a, string b) => NamesMatch(a, b);
     private void AppendSystemMessage(string text) => AddSystemChatMessage(text);

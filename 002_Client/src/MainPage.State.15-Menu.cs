@@ -250,13 +250,6 @@ public partial class MainPage
     private long _tradeSelfCoins;
     private List<ClientTradeItemOffer> _tradePartnerOffers = new List<ClientTradeItemOffer>();
     private List<ClientTradeItemOffer> _tradeSelfOffers = new List<ClientTradeItemOffer>();
-    private string xs { get => _tradePartner; set => _tradePartner = value; }
-    private bool xt { get => _tradePartnerConfirmed; set => _tradePartnerConfirmed = value; }
-    private bool xu { get => _tradeSelfConfirmed; set => _tradeSelfConfirmed = value; }
-    private long xv { get => _tradePartnerCoins; set => _tradePartnerCoins = value; }
-    private long xw { get => _tradeSelfCoins; set => _tradeSelfCoins = value; }
-    private List<ClientTradeItemOffer> xx { get => _tradePartnerOffers; set => _tradePartnerOffers = value; }
-    private List<ClientTradeItemOffer> xy { get => _tradeSelfOffers; set => _tradeSelfOffers = value; }
     private MapEntity? _tradeNearbyRequest;
     private string _tradeConfirmValue1 = string.Empty;
     private string _tradeConfirmValue2 = string.Empty;
@@ -446,23 +439,23 @@ public partial class MainPage
         item.IsEquipped && ClientItemManager.GetTemplate(item.ItemId)?.Slot == slot;
 
     // ---- MainPage.Menu.2: skills, hotkeys, timed effects, ground loot, deferred hit packets ----
-    private static readonly List<ClientSkill> aba = new List<ClientSkill>();
-    private static readonly List<ClientSkillInfo> abb = new List<ClientSkillInfo>();
-    private static int abe;
+    private static readonly List<ClientSkill> _skills = new List<ClientSkill>();
+    private static readonly List<ClientSkillInfo> _skillCatalog = new List<ClientSkillInfo>();
+    private static int _skillPoints;
     // Hotkey ("N1".."N10", "F1".."F12") → "kind:id".
-    private readonly Dictionary<string, string> abf = new Dictionary<string, string>();
+    private readonly Dictionary<string, string> _hotkeyBindings = new Dictionary<string, string>();
     // Sub-state of the skills menu ("" or a "SKILL…" row).
-    private string abd = string.Empty;
+    private string _skillsMenuSubState = string.Empty;
     // Gold shown by the ground-loot menu.
-    private long aap;
+    private long _groundLootGold;
     // Packet ops held back while the player's own attack animation plays, and the animation
     // length of each object type; the server sends neither, so both start empty.
-    private static readonly HashSet<string> aat = new HashSet<string>();
-    private static readonly Dictionary<string, int> aaz = new Dictionary<string, int>();
-    private readonly Queue<string> aav = new Queue<string>();
-    private long aaw;
-    private long aax;
-    private bool aay;
+    private static readonly HashSet<string> _deferrablePacketOps = new HashSet<string>();
+    private static readonly Dictionary<string, int> _attackAnimationDurations = new Dictionary<string, int>();
+    private readonly Queue<string> _deferredPackets = new Queue<string>();
+    private long _deferWindowEndTick;
+    private long _deferredFlushTick;
+    private bool _isDeferredFlushScheduled;
     private bool yy;
     private readonly List<string> yr = new List<string>();
     private Microsoft.Maui.Dispatching.IDispatcherTimer? ys;
@@ -470,36 +463,26 @@ public partial class MainPage
     // Timed status effects: (effect, target) → end tick.
     private readonly Dictionary<(string Effect, string Target), long> _timedEffects = new Dictionary<(string Effect, string Target), long>();
 
-    private enum am
+    private enum MenuTextKind
     {
         Tum,
         Sonrasi
     }
 
-    private bool akf(string name) => IsSelf(name);
-    private void agy(bool playSound) => CloseGameMenu(playSound);
-    private void agi(string title, string prompt, string text, bool isPassword, Action<string> callback) =>
-        ShowTextInput(title, prompt, text, isPassword, callback);
-    private bool agj(int slotIndex) => IsItemQuantityUsing(slotIndex);
-    private bool agi(ClientSkill skill) => TryWalkToSkillTarget(skill);
-    private static void agi(double x, double y) => lookAtPosition(x, y);
-    private bool agm(int slotIndex) => IsEquippingItem(slotIndex);
-    private bool ags(int slotIndex) => IsUnequippingItem(slotIndex);
-
-    private void agi(string effectId, string target, int durationMs) =>
+    private void StartTimedEffect(string effectId, string target, int durationMs) =>
         _timedEffects[(effectId, target)] = Environment.TickCount64 + durationMs;
 
-    private void aha(string effectId, string target) => _timedEffects.Remove((effectId, target));
+    private void EndTimedEffect(string effectId, string target) => _timedEffects.Remove((effectId, target));
 
     /// <summary>An object the server reports is kept as a map entity at its position.</summary>
-    private void agj(string name, string type, System.Numerics.Vector3 position)
+    private void RecordSeenObject(string name, string type, System.Numerics.Vector3 position)
     {
-        var entity = acz.Find(e => e.Name == name);
+        var entity = _mapEntities.Find(e => e.Name == name);
         bool isNew = entity == null;
         if (entity == null)
         {
             entity = new MapEntity { Name = name, Type = type };
-            acz.Add(entity);
+            _mapEntities.Add(entity);
         }
         bool moved = entity.PX != position.X || entity.PY != position.Y;
         entity.SetPrecise(position.X, position.Y);
@@ -507,7 +490,7 @@ public partial class MainPage
     }
 
     /// <summary>A hotkey binding "kind:id" read as the skill or item name.</summary>
-    private static string akv(string binding)
+    private static string HotkeyBindingName(string binding)
     {
         var parts = binding.Split(':');
         if (parts.Length < 2) return binding;
@@ -515,7 +498,7 @@ public partial class MainPage
     }
 
     /// <summary>Redraws the skills menu (ToggleAction "SKILLS", rows "SKILL:id") where the cursor was.</summary>
-    private void akw()
+    private void ShowSkillsMenu()
     {
         var menu = new GameMenu(LangManager.Get("skills")) { ToggleAction = "SKILLS" };
         foreach (var skill in Skills)
@@ -536,7 +519,7 @@ public partial class MainPage
     }
 
     /// <summary>A server dialog "open menu": the menu of that id opens as its action id does (OnMenuItemClicked).</summary>
-    private void agy(string menuId, string argument) => OnMenuItemClicked(menuId);
+    private void OpenMenuById(string menuId, string argument) => OnMenuItemClicked(menuId);
 }
 
 /// <summary>Ground material of a footstep sound.</summary>

@@ -13,84 +13,63 @@ public partial class MainPage
     // are static.
 
     /// <summary>Zone being navigated to.</summary>
-    private static MapZone? sr;
+    private static MapZone? _navTargetZone;
     /// <summary>Entity being navigated to.</summary>
-    private static MapEntity? ss;
+    private static MapEntity? _navTargetEntity;
     /// <summary>Zone remembered by StopNavigation(true), resumed by the next toggle.</summary>
-    private static MapZone? sv;
+    private static MapZone? _savedNavZone;
     /// <summary>Entity remembered by StopNavigation(true), resumed by the next toggle.</summary>
-    private static MapEntity? sw;
+    private static MapEntity? _savedNavEntity;
     /// <summary>Cancels the beep loop of StartSonarBeacon.</summary>
-    private static CancellationTokenSource? sx;
+    private static CancellationTokenSource? _beaconLoopCts;
     /// <summary>Milliseconds between two beeps, set from the distance.</summary>
-    private static double sy = 1500;
+    private static double _beaconIntervalMs = 1500;
     /// <summary>The target is out of reach: the loop plays the out-of-reach tone.</summary>
-    private static bool sz;
+    private static bool _isTargetOutOfReach;
     /// <summary>Map name when the beacon started.</summary>
-    private static string ta = string.Empty;
+    private static string _beaconStartMap = string.Empty;
     /// <summary>Floor (Z) when the beacon started.</summary>
-    private static int tb;
+    private static int _beaconStartZ;
     /// <summary>The tracked entity has left the map.</summary>
-    private static bool tc;
+    private static bool _isNavEntityDespawned;
 
     // ── MainPage.3: focus, scan, chat request, map menu, text entry ─────────
 
-    /// <summary>The focused entity (st in the short-named files).</summary>
+    /// <summary>The focused entity.</summary>
     private MapEntity? _currentTarget;
-    private MapEntity? st { get => _currentTarget; set => _currentTarget = value; }
 
-    /// <summary>Entity type the scan keeps, c.fx.cil() for all (the target type MainPage.2.xaml.cs cycles).</summary>
-    private string adk => _targetType;
-
-    /// <summary>Interacting runs the game action c.fx.cig() instead of acting on st.</summary>
-    private bool adf;
+    /// <summary>Interacting runs the game action c.fx.cig() instead of acting on _currentTarget.</summary>
+    private bool _isActionFocused;
     /// <summary>Direction of the last scan; a new direction restarts the cycle.</summary>
-    private string adl = string.Empty;
+    private string _lastScanDirection = string.Empty;
     /// <summary>Index of the entity chosen by the last scan.</summary>
-    private int adm;
+    private int _lastScanIndex;
     /// <summary>Entities already announced in the current scan direction.</summary>
-    private readonly HashSet<MapEntity> su = new();
+    private readonly HashSet<MapEntity> _announcedScanEntities = new();
     /// <summary>Zones behind the map navigation menu's items, in item order.</summary>
-    private readonly List<MapZone> td = new();
+    private readonly List<MapZone> _mapNavZones = new();
     /// <summary>Text typed into the text entry; the entry is active while it is not empty.</summary>
-    private string te = string.Empty;
+    private string _textEntryBuffer = string.Empty;
     /// <summary>Name of the player the text entry belongs to.</summary>
-    private string tk = string.Empty;
+    private string _textEntryOwner = string.Empty;
     /// <summary>
     /// Keyboard symbol table: a key, the symbol it types, and whether it is the shifted symbol. A
     /// value type, so FirstOrDefault(...).Sym is null, not a throw, when no entry matches.
     /// </summary>
-    private (string Ch, string Sym, bool Upper)[] tl = [];
-
-    /// <summary>Display name of an entity (MainPage.cs's getEntityName).</summary>
-    private string agj(MapEntity entity) => getEntityName(entity);
+    private (string Ch, string Sym, bool Upper)[] _keySymbolTable = [];
 
     /// <summary>Language key of an entity name: the name itself, whose text LangManager holds.</summary>
-    private static string agl(string name) => name;
+    private static string EntityNameKey(string name) => name;
 
     /// <summary>Spoken label of a pet: its owner label and its name.</summary>
-    private static string akd(string rawName) => PetOwnerLabel(rawName) + c.fx.bqo() + ParsePetName(rawName).Name;
-
-    /// <summary>Interacting with a pet describes it.</summary>
-    private void agv(MapEntity pet) => DescribePet(pet);
+    private static string PetLabelWithOwner(string rawName) => PetOwnerLabel(rawName) + c.fx.bqo() + ParsePetName(rawName).Name;
 
     /// <summary>Interacting with a player sends the interaction request; with an NPC, walks up and talks.</summary>
-    private void ago(MapEntity entity)
+    private void InteractWithEntity(MapEntity entity)
     {
         if (!TrySendEntityInteraction(entity))
             WalkToAndInteract(entity);
     }
-
-    /// <summary>Interacting with a monster attacks it.</summary>
-    private void agr(MapEntity monster) => AttackEntity(monster);
-
-    private static bool agx(string a, string b) => NamesMatch(a, b);
-
-    /// <summary>Yes/no menu whose yes item runs the action (MainPage.g.cs's OpenConfirmMenu).</summary>
-    private void agn(string title, string confirmAction) => OpenConfirmMenu(title, confirmAction);
-
-    /// <summary>After leaving a guild, the menu closes.</summary>
-    private void agk(bool playSound) => CloseGameMenu(playSound);
 
     /// <summary>
     /// Confirmation prompts of the page (MainPage.3's ShowPromptOnMainThread): a strict modal whose
@@ -129,9 +108,8 @@ public partial class MainPage
     private string _pendingOtpEmail = string.Empty;
     private string _resendCooldownKey = string.Empty;
     private DateTime _resendCooldownUntil;
-    /// <summary>Requests sent since the current account flow began (act in the short-named files).</summary>
+    /// <summary>Requests sent since the current account flow began.</summary>
     private readonly List<string> _recentClientRequests = new();
-    private List<string> act => _recentClientRequests;
     private string _savedEmail = string.Empty;
     private string _savedPassword = string.Empty;
     private string _registerEmail = string.Empty;
@@ -155,28 +133,28 @@ public partial class MainPage
 
     // ── MainPage.5: login, character selection and creation ─────────────────
 
-    /// <summary>Login email and third login field (cleared with aci on logout).</summary>
-    private string ach = string.Empty;
-    private string acj = string.Empty;
+    /// <summary>Login email and third login field (cleared with the other login fields on logout).</summary>
+    private string _loginEmail = string.Empty;
+    private string _loginExtraField = string.Empty;
     /// <summary>Cursor in the character selection list.</summary>
-    private int acn;
+    private int _characterMenuIndex;
     /// <summary>Delete is armed for the focused character.</summary>
-    private bool vf;
-    /// <summary>Chosen gender, hair type and hair style of the character being created.</summary>
-    private string vg = string.Empty;
-    private string vh = string.Empty;
-    private string vi = string.Empty;
+    private bool _isDeleteCharacterArmed;
+    /// <summary>Chosen gender, hair style and hair type of the character being created.</summary>
+    private string _newCharGender = string.Empty;
+    private string _newCharHairStyle = string.Empty;
+    private string _newCharHairType = string.Empty;
     /// <summary>When BeginGame was sent (UTC); party joins shortly after it are not announced.</summary>
-    private DateTime we;
+    private DateTime _enteredWorldAt;
     /// <summary>The inquiry was opened from the escape menu.</summary>
-    private bool vl;
+    private bool _isInquiryFromEscapeMenu;
     /// <summary>The built-in UI action handlers are registered.</summary>
-    private bool vo;
+    private bool _builtInUiActionsRegistered;
     /// <summary>Spoken texts of the register panel's fields, and the focused one.</summary>
-    private string[] acf = new string[4];
-    private int acg;
+    private string[] _registerFieldTexts = new string[4];
+    private int _registerFieldIndex;
     /// <summary>Reset when the character creation form is left.</summary>
-    private readonly Stopwatch ieh = new();
+    private readonly Stopwatch _charCreationStopwatch = new();
     /// <summary>The bank was unlocked in this session.</summary>
     private bool IsBankSessionAuthorized { get; set; }
 
@@ -201,7 +179,7 @@ public partial class MainPage
     {
         // MainPage.4's account menus, and MainPage.5's creation menus while a character is made.
         if (ExecuteCustomAction(actionId)) return;
-        if (acy) { HandleSelectionMenuAction(actionId); return; }
+        if (_isCreatingCharacter) { HandleSelectionMenuAction(actionId); return; }
         if (HandleOptionsMenuAction(actionId)) return;
         if (!HandleWorldMenuAction(actionId) && !HandleItemMenuAction(actionId) && !HandleExchangeMenuAction(actionId)) OnMenuItemClicked(actionId);
     }
@@ -269,7 +247,7 @@ public partial class MainPage
     /// </summary>
     private void ShowLoginScreen(bool announce, string message)
     {
-        acl = false;
+        _isCharacterSelectOpen = false;
         adt.IsVisible = false;
         _selectedMenuIndex = 0;
         ActivateSelectedMenuItem();

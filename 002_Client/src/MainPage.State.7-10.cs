@@ -12,27 +12,25 @@ namespace Client;
 public partial class MainPage
 {
     // ---- Party (MainPage.7; filled by the party packets in MainPage.12) ----
-    private bool wd;                       // in a party
-    private bool wf;                       // the local player leads it
-    private string wg = string.Empty;      // leader name
-    private List<PartyMember> wh = new();
-    private int wi, wj;                    // the two party settings the server reports
-    private int wk, wl;                    // the two settings being edited
-    private string wm = string.Empty;      // player invited with the new party, "" for none
-    // Option sets of the two settings; they hold the new-party defaults wk = 0 and wl = 4
+    private bool _isInParty;                           // in a party
+    private bool _isPartyLeader;                       // the local player leads it
+    private string _partyLeaderName = string.Empty;    // leader name
+    private List<PartyMember> _partyMembers = new();
+    private int _partySetting1, _partySetting2;        // the two party settings the server reports
+    private int _newPartySetting1, _newPartySetting2;  // the two settings being edited
+    private string _newPartyInvitee = string.Empty;    // player invited with the new party, "" for none
+    // Option sets of the two settings; they hold the new-party defaults _newPartySetting1 = 0 and _newPartySetting2 = 4
     // (HandlePartyAction), so the first step from a default moves to its neighbour.
-    private int[] wn = { 0, 1, 2 };
-    private int[] wo = { 0, 1, 2, 3, 4 };
-    private static int wp;                 // ReadItemPart cursor
-    private static string wq = string.Empty;
-    private bool Active;                   // picks the confirm id of a join request
-    private string aci = string.Empty;
+    private int[] _partySetting1Options = { 0, 1, 2 };
+    private int[] _partySetting2Options = { 0, 1, 2, 3, 4 };
+    private static int _itemPartIndex;                 // ReadItemPart cursor
+    private static string _itemPartKey = string.Empty;
+    private bool Active;                               // picks the confirm id of a join request
+    private string _unusedLoginField = string.Empty;
 
-    private void ago(bool a) => ShowPartyMenu(a);
     private void ShowCreatePartyPrompt(string a, bool b) => ShowPartySettingsMenu(a, b);
-    // The party menu's follow row (MainPage.13's FollowPlayer checks the party list wh).
-    private void ajx(string name) => FollowPlayer(name);
-    private void agn(GameMenu a, string b)
+    // The party menu's follow row (MainPage.13's FollowPlayer checks the party list _partyMembers).
+    private void OnPartySettingAdjusted(GameMenu a, string b)
     {
         if (a.CurrentIndex < 0 || a.CurrentIndex >= a.Items.Count) return;
         AdjustPartySetting(a.Items[a.CurrentIndex].ActionId, AdjustToken(b, c.fx.cst(), c.fx.csy()));
@@ -67,16 +65,14 @@ public partial class MainPage
     /// Opens the page's text input under <paramref name="title"/> and hands its entry to
     /// <paramref name="onEntryReady"/>; the typed text is read from that entry by its owner.
     /// </summary>
-    private static void aif(MainPage page, string title, bool isPassword, Action<Entry> onEntryReady, bool last)
+    private static void ShowTextInputWithEntry(MainPage page, string title, bool isPassword, Action<Entry> onEntryReady, bool last)
     {
         page.ShowTextInput(title, title, string.Empty, isPassword, null);
         onEntryReady?.Invoke(page.TextInputEntry);
     }
 
     // ---- Menus shown and closed by MainPage.7/8/9 ----
-    private void agi(GameMenu menu, bool playSound, bool announce) => OpenGameMenu(menu, playSound, announce);
     private void ShowMenu(GameMenu menu, bool animate = true, bool push = true) => OpenGameMenu(menu, animate, push);
-    private void agm(bool playSound) => CloseGameMenu(playSound);
     private void CloseMenu(bool playSound) => CloseGameMenu(playSound);
 
     /// <summary>Redraws the current menu and reads its item after CurrentIndex was set.</summary>
@@ -86,23 +82,21 @@ public partial class MainPage
         AnnounceCurrentMenuItem();
     }
 
-    private void ajh() => Refresh();
-
     // ---- Options, chat flags and key bindings (MainPage.8; chat flags read by MainPage.11) ----
     // Each starts from the preference MainPage.8's toggle writes.
-    private bool wr = Pref("chat_filter_online", false);          // chat timestamps
+    private bool wr = Pref("chat_filter_online", false);  // chat timestamps
     private bool ws = Pref("chat_filter_room"), wt = Pref("chat_filter_pvp"), wu = Pref("chat_filter_duel"),
         wv = Pref("chat_filter_clan"), ww = Pref("chat_filter_khun"), wx = Pref("chat_filter_group");   // channel sounds
     private bool wy = Pref("chat_tab_private"), wz = Pref("chat_tab_kingdom"), xa = Pref("chat_tab_alliance"),
         xb = Pref("chat_tab_world"), xc = Pref("chat_tab_hunt"), xd = Pref("chat_quick_access");        // channel speech
-    private bool xg = Pref("use_mask_files", false), xh = Pref("opt_reduce_particles", false), ud = Pref("use_7_skill_pointer_mode", false);
-    private bool aam = Pref("use_wide_distance");                  // voices (MainPage.13 PlayVoice)
+    private bool _maskFilesEnabled = Pref("use_mask_files", false), _reduceParticlesEnabled = Pref("opt_reduce_particles", false), _skillPointerModeEnabled = Pref("use_7_skill_pointer_mode", false);
+    private bool _voicesEnabled = Pref("use_wide_distance");  // voices (MainPage.13 PlayVoice)
     private static bool Pref(string name, bool fallback = true) => Microsoft.Maui.Storage.Preferences.Default.Get(name, fallback);
-    private string sd = string.Empty;                              // quest line of the player menu
-    private bool tn, to;                                           // reply / clan rows of the player menu
+    private string _playerMenuInfoLine = string.Empty;  // quest line of the player menu
+    private bool _playerMenuHasReply, _playerMenuHasClanInvite;  // reply / clan rows of the player menu
 
     // Actions of the controls menu; ResetAllBindings and GetDefaultKeyForAction list the same names.
-    private static readonly string[] xe =
+    private static readonly string[] _rebindableActions =
     {
         "move_up", "move_down", "move_left", "move_right", "turn_left", "turn_right", "turn_back",
         "account", "assets", "skills", "quick_menu", "map", "camera_left", "camera_right",
@@ -111,7 +105,7 @@ public partial class MainPage
     };
 
     // Keys no action may take: the menu keys of ProcessNonEntryKey (Enter and the arrows).
-    private static readonly int[] xf = { 0x0D, 0x25, 0x26, 0x27, 0x28 };
+    private static readonly int[] _reservedMenuKeys = { 0x0D, 0x25, 0x26, 0x27, 0x28 };
 
     private void OnOptionsSliderAdjusted(GameMenu menu, string key) =>
         ApplyVolumeAdjust(AdjustedItemId(menu), AdjustToken(key, "__slider_inc__", "__slider_dec__"));
@@ -133,35 +127,29 @@ public partial class MainPage
         ApplyRebindFromAction("rebind|" + action + "|" + combinedKey);
     }
 
-    private void agi(string name, int current, int max, string info1, string info2) => ShowPlayerActionMenu(name, current, max, info1, info2);
-
     /// <summary>
     /// The toggles persist themselves as they change; the language is the one choice of the
     /// options menus stored here.
     /// </summary>
     private void SaveUserConfig() => Microsoft.Maui.Storage.Preferences.Default.Set("language", LangManager.CurrentLang);
 
-    /// <summary>The mode is ud itself: no other part keeps a copy to bring in step.</summary>
+    /// <summary>The mode is _skillPointerModeEnabled itself: no other part keeps a copy to bring in step.</summary>
     private void ApplySkillPointerMode()
     {
     }
 
     // ---- Friends and character sheet (MainPage.9; lists filled by MainPage.12) ----
-    private List<string> xi = new();                               // friends
-    private List<string> xj = new();                               // blocked players
-    private Dictionary<string, bool> xk = new();                   // friend -> flag the server reports
-    private string xl = UIMenuActions.FriendManagerScopeFriends;   // friend manager scope
-    private int xm, xn, xo, xp, xq;                                // pending STR, DEX, INT, VIT, STM
-    private int xr;                                                // free points left
+    private List<string> _friendNames = new();         // friends
+    private List<string> _blockedNames = new();        // blocked players
+    private Dictionary<string, bool> _friendOnlineStatus = new();  // friend -> flag the server reports
+    private string _friendManagerScope = UIMenuActions.FriendManagerScopeFriends;  // friend manager scope
+    private int _pendingStrPoints, _pendingDexPoints, _pendingIntPoints, _pendingVitPoints, _pendingStmPoints;  // pending STR, DEX, INT, VIT, STM
+    private int _freeStatusPoints;                     // free points left
 
-    private void agi(string title, string prompt, string text, bool isPassword, Action<string> callback, string? confirmText, string? cancelText, int maxLength) =>
-        ShowTextInput(title, prompt, text, isPassword, callback, confirmText, cancelText, maxLength);
-    private void agv(bool isReload) => ShowFriendManagerMenu(isReload);
-    private void agw(bool isReload) => ShowExpMenu(isReload);
     private bool HandleFriendsAction(string action) => HandleBlockPromptAction(action) || HandleFriendManagerAction(action);
 
-    /// <summary>A friend added here and not yet reported by the server (no flag in xk).</summary>
-    private bool IsPendingServerRequest(string name) => !xk.ContainsKey(name);
+    /// <summary>A friend added here and not yet reported by the server (no flag in _friendOnlineStatus).</summary>
+    private bool IsPendingServerRequest(string name) => !_friendOnlineStatus.ContainsKey(name);
 
     private void SubmitManagedFriendName(string name)
     {
@@ -187,7 +175,7 @@ public partial class MainPage
         prompt.IsStrictModalRequest = true;
         prompt.AddItem(LangManager.Get(UIStrings.Yes), UIStrings.EmptyString, prompt.ConfirmActionId, false);
         prompt.AddItem(LangManager.Get(UIStrings.No), UIStrings.EmptyString, prompt.CancelActionId, false);
-        agi(prompt, true, true);
+        OpenGameMenu(prompt, true, true);
     }
 
     private bool HandleBlockPromptAction(string action)
@@ -243,29 +231,6 @@ public partial class MainPage
         return true;
     }
 
-    // MainPage.10's names for the account-screen state and routines MainPage.11 reaches under
-    // its short names (same key maps in ProcessNonEntryKey and MainPage.11's OnKeyDown).
-    private bool _isAccountMenuOpen { get => acl; set => acl = value; }
-    private bool _isCreatingCharacter { get => acy; set => acy = value; }
-    private bool _settingsOverlayActive => acp;
-    private void AnnounceHoveredItem(string key) => ahx(key);
-    private void TriggerShortcut(VisualElement? sender, string shortcut) => agi(sender, shortcut);
-    private void ClosePanel() => aje();
-    private void UpdateAnnouncement(string direction) => ahp(direction);
-    private void AdjustAnnouncement(string direction) => aho(direction);
-    private void ApplyAccountMenu() => aix();
-    private void sldDown() => ajq();
-    private void sldUp() => ajr();
-    private void SaveSettings(object? sender, EventArgs e) => agq(sender, e);
-    private void CloseCurrentModal(object? sender, EventArgs e) => agr(sender, e);
-
-    private void HandleMenuKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agp(e);
-    private bool HandleGameModeKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agq(e);
-    private void HandleCreateCharKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e, bool allowInput) => agk(e, allowInput);
-    private void HandleAccountMenuKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agr(e);
-    private bool HandleSettingsKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e) => agt(e);
-    private void NavigateLogin(string direction) => ajf(direction);
-
     /// <summary>
     /// Update panel: Tab, Enter and Space reach the focused button; other keys are swallowed.
     /// </summary>
@@ -279,7 +244,7 @@ public partial class MainPage
     private void HandleAccountCreateKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         if (e.Key != Windows.System.VirtualKey.Escape) return;
-        CloseCurrentModal(null, EventArgs.Empty);
+        OnTitleBackClicked(null, EventArgs.Empty);
         e.Handled = true;
     }
 
@@ -291,7 +256,7 @@ public partial class MainPage
     {
         if (e.Key == Windows.System.VirtualKey.Escape)
         {
-            CloseCurrentModal(null, EventArgs.Empty);
+            OnTitleBackClicked(null, EventArgs.Empty);
             e.Handled = true;
             return;
         }
@@ -301,6 +266,4 @@ public partial class MainPage
 
     private bool agj(VisualElement ve) => IsControlFocused(ve);
     private bool agi(VisualElement candidate, object original) => IsDescendantOf(candidate, original);
-    private void agi(VisualElement original, int focusRadius, int textFocusRadius, bool force) => ForceFocus(original, focusRadius, textFocusRadius, force);
-    private string agi(Windows.System.VirtualKey key) => GetFriendlyKeyName(key);
 }

@@ -18,30 +18,27 @@ public partial class MainPage
 
     // ---- Entities, target and player state ----
     private readonly List<MapEntity> _mapEntities = new();
-    private List<MapEntity> acz => _mapEntities;
     private List<MapEntity> localEntities => _mapEntities;
     private MapEntity? currentTargetEntity { get => _currentTarget; set => _currentTarget = value; }
     private string _targetName = string.Empty;
     private string _targetType = Strings.Target.All;
     private bool _focusLocked;
     private bool isPlayerDead;
-    /// <summary>The dead flag: walking, skills, hotkeys and follow refuse while it is set.</summary>
-    private bool sc { get => isPlayerDead; set => isPlayerDead = value; }
     /// <summary>A sonar beacon is active (its entity or zone target is set).</summary>
-    private bool ry => ss != null || sr != null;
+    private bool IsBeaconActive => _navTargetEntity != null || _navTargetZone != null;
     /// <summary>Name of the beacon's entity target.</summary>
-    private string rz => ss?.Name ?? string.Empty;
-    private MapEntity? zs;                             // placeholder of a followed player out of sight
+    private string BeaconEntityName => _navTargetEntity?.Name ?? string.Empty;
+    private MapEntity? _followPlaceholder;             // placeholder of a followed player out of sight
 
     // ---- Auto-walk (MainPage.cs) ----
-    private AutoAction rk;                             // kind of the current walk
-    private MapEntity? rl;                             // walk target
-    private double rm;                                 // arrival distance
-    private List<(int, int)> rn = new();               // remaining path
-    private int ro, rp;                                // target tile when the path was made
-    private int rq;                                    // failed steps in a row
-    private string rr = string.Empty;                  // skill to cast on arrival
-    private IDispatcherTimer? rs;
+    private AutoAction _autoWalkAction;                // kind of the current walk
+    private MapEntity? _autoWalkTarget;                // walk target
+    private double _arrivalDistance;                   // arrival distance
+    private List<(int, int)> _autoWalkPath = new();    // remaining path
+    private int _pathTargetX, _pathTargetY;            // target tile when the path was made
+    private int _failedStepCount;                      // failed steps in a row
+    private string _arrivalSkillId = string.Empty;     // skill to cast on arrival
+    private IDispatcherTimer? _autoWalkTimer;
 
     private void OnAutoWalkTimerTick(object? sender, EventArgs e) => AutoWalkStep();
 
@@ -72,7 +69,7 @@ public partial class MainPage
     private void SetCurrentTarget(string name)
     {
         _targetName = name;
-        st = acz.Find(e => e.Name == name);
+        _currentTarget = _mapEntities.Find(e => e.Name == name);
     }
 
     private string GetSelectedTargetName() => CurrentTargetName();
@@ -95,21 +92,17 @@ public partial class MainPage
 
     // ---- Chat ----
     private readonly List<ChatMessage> chatMessages = new();
-    private List<ChatMessage> ada => chatMessages;
     private List<ChatMessage> _chatMessages => chatMessages;
     /// <summary>Chat categories (tabs); index 0 is All.</summary>
     private string[] _chatCats = { Strings.Common.All, Strings.Chat.WhisperKey, Strings.Chat.PartyKey, Strings.Chat.AreaKey, Strings.Chat.GlobalKey, GameProtocol.CHANNEL_STATUS };
-    private string[] adb => _chatCats;
     private int _chatCatIndex;
-    private int adc { get => _chatCatIndex; set => _chatCatIndex = value; }
     /// <summary>Message cursor of the category, -1 = at the newest.</summary>
     private int _chatScroll = -1;
-    private int ade { get => _chatScroll; set => _chatScroll = value; }
     private bool _chatBrowsing;
     private bool _showTimestamps;
     private Action<string>? _chatResult;
-    private readonly List<string> rv = new();          // sent lines, newest first
-    private int rw = -1;                               // history cursor
+    private readonly List<string> _sentChatHistory = new();  // sent lines, newest first
+    private int _sentChatHistoryIndex = -1;            // history cursor
     private readonly HashSet<string> _unreadChannels = new();
 
     private void RefreshChatLog() => OnChatMessageAdded();
@@ -130,13 +123,13 @@ public partial class MainPage
 
     private void AddCombatChatMessage(string text)
     {
-        ada.Add(new ChatMessage { Channel = "Combat", Sender = string.Empty, Text = text, Timestamp = DateTime.Now.ToString(Strings.Common.Time) });
+        chatMessages.Add(new ChatMessage { Channel = "Combat", Sender = string.Empty, Text = text, Timestamp = DateTime.Now.ToString(Strings.Common.Time) });
         OnChatMessageAdded();
     }
 
     private void LogStatusMessage(string text)
     {
-        ada.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = text, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
+        chatMessages.Add(new ChatMessage { Channel = GameProtocol.CHANNEL_STATUS, Sender = GameProtocol.SENDER_SYSTEM, Text = text, Timestamp = DateTime.Now.ToString(GameProtocol.TIME_FMT) });
         RefreshChatLog();
     }
 
@@ -150,7 +143,7 @@ public partial class MainPage
     private void ShowChatLog(string category)
     {
         var menu = new GameMenu(LangManager.Get(Strings.Key.ChatCatPrefix + category));
-        foreach (var m in ada.Where(x => x.Channel == category))
+        foreach (var m in chatMessages.Where(x => x.Channel == category))
             menu.AddItem(string.IsNullOrEmpty(m.Sender) ? m.Text : LangManager.Get(m.Sender) + Strings.Label.Colon + m.Text, m.Timestamp, Strings.Act.NoneAction, false);
         if (menu.Items.Count == 0)
             menu.AddItem(LangManager.Get(Strings.Key.ChatEmpty), string.Empty, Strings.Act.NoneAction, false);
@@ -302,7 +295,7 @@ public partial class MainPage
     {
         recentHitKinds.Clear();
         StopAutoWalk(announce: false);
-        st = null;
+        _currentTarget = null;
     }
 
     private void CloseDialogOverlay(object? sender, string reason) => OnCustomInputCancelClicked(sender, EventArgs.Empty);
@@ -324,7 +317,7 @@ public partial class MainPage
 
     private void RunQuickAction(Action action)
     {
-        if (sc || !InputManager.IsGameMode) return;
+        if (isPlayerDead || !InputManager.IsGameMode) return;
         action();
     }
 
@@ -350,15 +343,15 @@ public partial class MainPage
     /// <summary>Attacks a target still on the map; a player only in PK mode.</summary>
     private bool AttackTarget(MapEntity? target)
     {
-        if (target == null || !acz.Contains(target)) return false;
+        if (target == null || !_mapEntities.Contains(target)) return false;
         if (target.Type == Strings.Target.Player && !PlayerController.PkMode) return false;
         AttackEntity(target);
         return true;
     }
 
     // ---- Notices, auction (MainPage.2.cs) ----
-    private readonly List<string[]> zl = new();        // auction rows
-    private string zn = string.Empty;                  // shop of the auction inventory
+    private readonly List<string[]> _auctionEntries = new();  // auction rows
+    private string _auctionInventoryShopKey = string.Empty;  // shop of the auction inventory
 
     /// <summary>MSG_INFO: [1] language key, [2..] its arguments; spoken and logged.</summary>
     private void HandleInfoPacket(string[] parts)
@@ -420,8 +413,6 @@ public partial class MainPage
     private int _languageIndex;
     private readonly string[] _languageCodes = { "en", "th" };
     private readonly string[] _languageNames = { "English", "ไทย" };
-    private string[] acr => _languageCodes;
-    private string[] acs => _languageNames;
 
     // The action router tries these in turn; areas the client has no menu of claim nothing.
     private bool HandleCharacterAction(string? action) => false;

@@ -38,7 +38,7 @@ public partial class MainPage : ContentPage
 
         if (!IsFocusWithin(aet) && !IsOriginalSourceInMenu(aet, e.OriginalSource))
         {
-            if (searchEntry == acu)
+            if (searchEntry == _lastFocusedEntry)
             {
                 RestoreSkillsCategories();
             }
@@ -86,11 +86,11 @@ public partial class MainPage : ContentPage
 
         if (!IsFocusWithin(aez) && !IsOriginalSourceInMenu(aez, e.OriginalSource))
         {
-            if (itemsEntry == acu)
+            if (itemsEntry == _lastFocusedEntry)
             {
                 RestoreInventoryCategories();
             }
-            else if (searchEntry == acu)
+            else if (searchEntry == _lastFocusedEntry)
             {
                 FocusSkillsMenuEntry(itemsEntry!, 25, 30, true);
             }
@@ -150,7 +150,7 @@ public partial class MainPage : ContentPage
     }
 
     /// <summary>Whether auto-walking is active.</summary>
-    private bool IsAutoWalking => rk != AutoAction.None;
+    private bool IsAutoWalking => _autoWalkAction != AutoAction.None;
 
     private static double navRange()
     {
@@ -273,26 +273,26 @@ public partial class MainPage : ContentPage
         {
             return false;
         }
-        rk = action;
-        rl = target;
-        rm = distance;
-        rn = list;
-        ro = target.X;
-        rp = target.Y;
-        rq = 0;
-        if (rs == null)
+        _autoWalkAction = action;
+        _autoWalkTarget = target;
+        _arrivalDistance = distance;
+        _autoWalkPath = list;
+        _pathTargetX = target.X;
+        _pathTargetY = target.Y;
+        _failedStepCount = 0;
+        if (_autoWalkTimer == null)
         {
-            rs = Dispatcher.CreateTimer();
-            rs.Interval = TimeSpan.FromMilliseconds(250.0);
-            rs.Tick += new EventHandler(OnAutoWalkTimerTick);
+            _autoWalkTimer = Dispatcher.CreateTimer();
+            _autoWalkTimer.Interval = TimeSpan.FromMilliseconds(250.0);
+            _autoWalkTimer.Tick += new EventHandler(OnAutoWalkTimerTick);
         }
-        rs.Start();
+        _autoWalkTimer.Start();
         return true;
     }
 
     private void StopFollowing()
     {
-        if (rk == AutoAction.Follow)
+        if (_autoWalkAction == AutoAction.Follow)
         {
             StopAutoWalk(announce: false);
         }
@@ -305,10 +305,10 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        rk = AutoAction.None;
-        rl = null;
-        rn.Clear();
-        rs?.Stop();
+        _autoWalkAction = AutoAction.None;
+        _autoWalkTarget = null;
+        _autoWalkPath.Clear();
+        _autoWalkTimer?.Stop();
         if (announce)
         {
             ScreenReader.Announce(LangManager.Get(Strings.Movement.Cancelled));
@@ -322,18 +322,18 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        if (rk == AutoAction.Walk)
+        if (_autoWalkAction == AutoAction.Walk)
         {
             StopAutoWalk(announce: false);
             StopMovement(Strings.Common.Empty);
         }
-        else if (rk == AutoAction.Skill)
+        else if (_autoWalkAction == AutoAction.Skill)
         {
             StopAutoWalk(announce: false);
         }
         else
         {
-            StopAutoWalk(announce: rk == AutoAction.MoveTo);
+            StopAutoWalk(announce: _autoWalkAction == AutoAction.MoveTo);
         }
     }
 
@@ -341,13 +341,13 @@ public partial class MainPage : ContentPage
     {
         if (!IsAutoWalking)
         {
-            rs?.Stop();
+            _autoWalkTimer?.Stop();
             return;
         }
 
-        AutoAction currentAction = rk;
-        MapEntity currentTarget = rl;
-        if (sc || ConnectionLost || !InputManager.IsGameMode || currentTarget == null)
+        AutoAction currentAction = _autoWalkAction;
+        MapEntity currentTarget = _autoWalkTarget;
+        if (isPlayerDead || ConnectionLost || !InputManager.IsGameMode || currentTarget == null)
         {
             StopAutoWalk(announce: false);
             if (currentAction == AutoAction.Walk)
@@ -359,12 +359,12 @@ public partial class MainPage : ContentPage
 
         if (currentAction == AutoAction.Follow)
         {
-            currentTarget = rl = RefreshEntity(currentTarget);
+            currentTarget = _autoWalkTarget = RefreshEntity(currentTarget);
         }
 
-        if (!acz.Contains(currentTarget))
+        if (!_mapEntities.Contains(currentTarget))
         {
-            if (currentAction != AutoAction.Follow || currentTarget != zs)
+            if (currentAction != AutoAction.Follow || currentTarget != _followPlaceholder)
             {
                 StopAutoWalk(announce: false);
                 switch (currentAction)
@@ -402,11 +402,11 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        if (num <= rm)
+        if (num <= _arrivalDistance)
         {
             if (currentAction == AutoAction.Follow)
             {
-                rn.Clear();
+                _autoWalkPath.Clear();
                 return;
             }
 
@@ -415,11 +415,11 @@ public partial class MainPage : ContentPage
         }
 
         // Re-path when the target moved to a new tile or the last step failed.
-        bool repath = rn.Count == 0 || currentTarget.X != ro || currentTarget.Y != rp || rq > 0;
+        bool repath = _autoWalkPath.Count == 0 || currentTarget.X != _pathTargetX || currentTarget.Y != _pathTargetY || _failedStepCount > 0;
         if (repath)
         {
-            List<(int, int)>? newPath = findPathTo(currentTarget.X, currentTarget.Y, rm, GetAutoWalkLimit(currentAction));
-            if (newPath == null || rq >= 3)
+            List<(int, int)>? newPath = findPathTo(currentTarget.X, currentTarget.Y, _arrivalDistance, GetAutoWalkLimit(currentAction));
+            if (newPath == null || _failedStepCount >= 3)
             {
                 StopAutoWalk(announce: false);
                 if (currentAction == AutoAction.Follow)
@@ -436,9 +436,9 @@ public partial class MainPage : ContentPage
                 ScreenReader.Announce(blocked);
                 return;
             }
-            rn = newPath;
-            ro = currentTarget.X;
-            rp = currentTarget.Y;
+            _autoWalkPath = newPath;
+            _pathTargetX = currentTarget.X;
+            _pathTargetY = currentTarget.Y;
 
             if (newPath.Count == 0)
             {
@@ -450,21 +450,21 @@ public partial class MainPage : ContentPage
             }
         }
 
-        (int, int) nextStep = rn[0];
+        (int, int) nextStep = _autoWalkPath[0];
         int deltaX = Math.Clamp(nextStep.Item1 - PlayerController.X, -1, 1);
         int deltaY = Math.Clamp(nextStep.Item2 - PlayerController.Y, -1, 1);
         lookAtPosition(PlayerController.X + deltaX, PlayerController.Y + deltaY);
         bool num4 = PlayerController.AutoStep(deltaX, deltaY);
-        if (rs != null)
-            rs.Interval = TimeSpan.FromMilliseconds(PlayerController.StepDelayMs(deltaX, deltaY));
+        if (_autoWalkTimer != null)
+            _autoWalkTimer.Interval = TimeSpan.FromMilliseconds(PlayerController.StepDelayMs(deltaX, deltaY));
         if (num4 && PlayerController.X == nextStep.Item1 && PlayerController.Y == nextStep.Item2)
         {
-            rn.RemoveAt(0);
-            rq = 0;
+            _autoWalkPath.RemoveAt(0);
+            _failedStepCount = 0;
         }
         else
         {
-            rq++;
+            _failedStepCount++;
         }
     }
 
@@ -544,7 +544,7 @@ public partial class MainPage : ContentPage
 
     private MapEntity? FindNearestHostile()
     {
-        return acz.Where(item => item.Type == EntityType.Creature && PlayerController.IsHostile(item.Name)).OrderBy(distanceTo).FirstOrDefault();
+        return _mapEntities.Where(item => item.Type == EntityType.Creature && PlayerController.IsHostile(item.Name)).OrderBy(distanceTo).FirstOrDefault();
     }
 
     private void AttackEntity(MapEntity target)
@@ -573,7 +573,7 @@ public partial class MainPage : ContentPage
         {
             return false;
         }
-        MapEntity? target = acz.Find(entity => entity.Name == targetName);
+        MapEntity? target = _mapEntities.Find(entity => entity.Name == targetName);
         if (target == null)
         {
             return false;
@@ -593,15 +593,15 @@ public partial class MainPage : ContentPage
             ScreenReader.Announce(string.Format(LangManager.Get(Strings.Entities.Blocked), (object)getEntityName(target)));
             return true;
         }
-        rr = skill.Id;
+        _arrivalSkillId = skill.Id;
         return true;
     }
 
     private void CastPendingSkill(MapEntity target)
     {
-        string text = rr;
-        rr = Strings.Common.Empty;
-        if (string.IsNullOrEmpty(text) || sc)
+        string text = _arrivalSkillId;
+        _arrivalSkillId = Strings.Common.Empty;
+        if (string.IsNullOrEmpty(text) || isPlayerDead)
         {
             return;
         }
@@ -610,9 +610,9 @@ public partial class MainPage : ContentPage
         {
             return;
         }
-        if (!ry)
+        if (!IsBeaconActive)
         {
-            st = target;
+            _currentTarget = target;
         }
         UseSkill(text);
     }
@@ -625,7 +625,7 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        if (ry)
+        if (IsBeaconActive)
         {
             StopMovement(Strings.Common.Empty);
         }
@@ -709,17 +709,17 @@ public partial class MainPage : ContentPage
 
     private void OnChatMessageAdded()
     {
-        if (ada.Count > 0)
+        if (chatMessages.Count > 0)
         {
-            ChatLogStore.Append(ada[ada.Count - 1]);
+            ChatLogStore.Append(chatMessages[chatMessages.Count - 1]);
         }
-        if (ada.Count <= 100)
+        if (chatMessages.Count <= 100)
         {
             return;
         }
-        var channel = ada[ada.Count - 1].Channel;
+        var channel = chatMessages[chatMessages.Count - 1].Channel;
         int num = 0;
-        foreach (var msg in ada)
+        foreach (var msg in chatMessages)
         {
             if (msg.Channel == channel)
             {
@@ -728,7 +728,7 @@ public partial class MainPage : ContentPage
         }
         if (num > 100)
         {
-            ada.RemoveAt(ada.FindIndex((ChatMessage msg) => msg.Channel == channel));
+            chatMessages.RemoveAt(chatMessages.FindIndex((ChatMessage msg) => msg.Channel == channel));
         }
     }
 
@@ -739,52 +739,52 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        rv.RemoveAll((string x) => x == text);
-        rv.Insert(0, text);
-        if (rv.Count > 20)
+        _sentChatHistory.RemoveAll((string x) => x == text);
+        _sentChatHistory.Insert(0, text);
+        if (_sentChatHistory.Count > 20)
         {
-            rv.RemoveRange(20, rv.Count - 20);
+            _sentChatHistory.RemoveRange(20, _sentChatHistory.Count - 20);
         }
     }
 
     public void BeginChatLogForCharacter(string charName)
     {
-        rv.Clear();
-        rw = -1;
+        _sentChatHistory.Clear();
+        _sentChatHistoryIndex = -1;
         ChatLogStore.BeginCharacter(charName);
     }
 
     public void EndChatLogForCharacter()
     {
         ChatLogStore.EndCharacter();
-        rv.Clear();
-        rw = -1;
+        _sentChatHistory.Clear();
+        _sentChatHistoryIndex = -1;
     }
 
     /// <summary>Moves through the sent-message history by <paramref name="delta"/> and puts the entry into the chat input.</summary>
     private void RecallChatHistory(int delta)
     {
-        if (rv.Count == 0)
+        if (_sentChatHistory.Count == 0)
         {
             return;
         }
 
-        int num = rw + delta;
+        int num = _sentChatHistoryIndex + delta;
         if (num < 0)
         {
             num = 0;
         }
 
-        if (num >= rv.Count)
+        if (num >= _sentChatHistory.Count)
         {
-            num = rv.Count - 1;
+            num = _sentChatHistory.Count - 1;
         }
 
-        rw = num;
-        string text = rv[num];
+        _sentChatHistoryIndex = num;
+        string text = _sentChatHistory[num];
         afs.Text = text;
         afs.CursorPosition = text.Length;
-        ScreenReader.Announce(string.Format(LangManager.Get(Strings.Chat.HistoryEntry), (object)text, num + 1, rv.Count));
+        ScreenReader.Announce(string.Format(LangManager.Get(Strings.Chat.HistoryEntry), (object)text, num + 1, _sentChatHistory.Count));
     }
 
     private void OnSendTapped(object sender, EventArgs e)
@@ -816,7 +816,7 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            string key = adb[adc];
+            string key = _chatCats[_chatCatIndex];
 
             if (text != null && text.StartsWith('!'))
             {
@@ -895,8 +895,8 @@ public partial class MainPage : ContentPage
 
     public void OpenWhisperChatForTarget(string targetName)
     {
-        ade = -1;
-        string mode = adb[adc];
+        _chatScroll = -1;
+        string mode = _chatCats[_chatCatIndex];
         MainThread.BeginInvokeOnMainThread(() => ShowWhisperChat(mode, targetName));
     }
 
@@ -927,7 +927,7 @@ public partial class MainPage : ContentPage
     {
         if (!string.IsNullOrWhiteSpace(text))
         {
-            ada.Add(new ChatMessage
+            chatMessages.Add(new ChatMessage
             {
                 Channel = Strings.Common.All,
                 Sender = Strings.Common.System,

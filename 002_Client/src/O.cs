@@ -57,7 +57,7 @@ public static class O
     public const string ne = "O.ne";
     public const string nf = "O.nf";
     public const string ng = "O.ng";
-    /// <summary>Forced: MainPage.12 files party lines under it and speaks them on the tab `adb[adc] == O.nh`, with the party toggles wu/xa MainPage.11 uses for fx.cay: the party channel.</summary>
+    /// <summary>Forced: MainPage.12 files party lines under it and speaks them on the tab `_chatCats[_chatCatIndex] == O.nh`, with the party toggles wu/xa MainPage.11 uses for fx.cay: the party channel.</summary>
     public const string nh = "fx.cay";
     public const string ni = "O.ni";
     public const string nk = "O.nk";

@@ -25,7 +25,7 @@ public static class Strings
     {
         public const string Title = "chat";
         // Forced: the chat tab list holds these keys, and MainPage.11's receive chain compares the
-        // selected tab with fx.cay/cba/cbc (`adb[adc] == fx.cay()`) where SendChatText compares it
+        // selected tab with fx.cay/cba/cbc (`_chatCats[_chatCatIndex] == fx.cay()`) where SendChatText compares it
         // with these (in SendChatText's order: party, area, global).
         public static readonly string AreaKey = c.fx.cba();
         public static readonly string GlobalKey = c.fx.cbc();
@@ -278,7 +278,7 @@ public static class Strings
     {
         /// <summary>
         /// Key tokens MainPage.10 hands to the menu and account-menu routines. The arrows, Enter and
-        /// Escape are the fx tokens MainPage.11 hands to the same routines (ahx, ahp, aho, ajf
+        /// Escape are the fx tokens MainPage.11 hands to the same routines (NavigateModalByKey, MoveCharacterSelectionByKey, AdjustCharacterEntryByKey, NavigateLogin
         /// compare with fx.cta/csz/csy/cst/cwa/cwc), so both routers reach them alike.
         /// </summary>
         public static class Access
@@ -289,7 +289,7 @@ public static class Strings
             public static readonly string RIGHT = c.fx.cst();
             public static readonly string ENTER = c.fx.cwa();
             public static readonly string ESCAPE = c.fx.cwc();
-            // MainPage.11 pairs cvv with cwa as Space with Enter (aje: "cwa() || cvv()").
+            // MainPage.11 pairs cvv with cwa as Space with Enter (RouteCharacterSelectKey: "cwa() || cvv()").
             public static readonly string SPACE = c.fx.cvv();
             public const string DELETE = "DELETE";
             public const string CTRLLEFT = "CTRLLEFT";

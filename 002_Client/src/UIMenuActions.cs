@@ -12,7 +12,7 @@ public static class UIMenuActions
     public const string FriendManagerScopeServerRequests = "server_requests";
     public const string FriendManagerScopeAccountRequests = "account_requests";
 
-    // The category id carries its scope in field [1], which is stored in xl.
+    // The category id carries its scope in field [1], which is stored in _friendManagerScope.
     public const string FriendManagerCategoryPrefix = "fm_category|";
     public const string FriendManagerCategoryFriends = FriendManagerCategoryPrefix + FriendManagerScopeFriends;
     public const string FriendManagerCategoryServerRequests = FriendManagerCategoryPrefix + FriendManagerScopeServerRequests;

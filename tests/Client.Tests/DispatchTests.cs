@@ -11,12 +11,12 @@ public class DispatchTests
         // The page's dispatcher as NetworkManager's subscriber calls it; these handlers need none
         // of what the page's constructor builds (window, UI, connection).
         var page = (MainPage)RuntimeHelpers.GetUninitializedObject(typeof(MainPage));
-        var ajh = typeof(MainPage).GetMethod("ajh", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(string)])!;
+        var dispatch = typeof(MainPage).GetMethod("DispatchPacket", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(string)])!;
         try
         {
-            ajh.Invoke(page, ["O.mk|2.5"]);                 // MainPage.12 movement: speed
+            dispatch.Invoke(page, ["O.mk|2.5"]);                 // MainPage.12 movement: speed
             Assert.Equal(2.5, PlayerController.SpeedMultiplier);
-            ajh.Invoke(page, ["SKILL_CATALOG|fire,MAGICAL,active,3,0,5,,Fireball"]); // Menu.2, last chains
+            dispatch.Invoke(page, ["SKILL_CATALOG|fire,MAGICAL,active,3,0,5,,Fireball"]); // Menu.2, last chains
             Assert.Equal("Fireball", Assert.Single(MainPage.SkillCatalog).Name);
         }
         finally

@@ -63,21 +63,21 @@ public class NearbyRuleTests
     {
         WalledMap();
         var target = new MapEntity { Name = "wolf", X = 7, Y = 2 };
-        Set(null, "ss", target);
-        Set(null, "ta", MapManager.CurrentMapName);
-        Set(null, "sx", new CancellationTokenSource());
+        Set(null, "_navTargetEntity", target);
+        Set(null, "_beaconStartMap", MapManager.CurrentMapName);
+        Set(null, "_beaconLoopCts", new CancellationTokenSource());
         try
         {
             Call(null, "UpdateSonarBeaconDistance");
-            Assert.Equal(200.0, (double)Get(null, "sy")!);                     // 100 + 20 per tile
-            Assert.False((bool)Get(null, "sz")!);
+            Assert.Equal(200.0, (double)Get(null, "_beaconIntervalMs")!);                     // 100 + 20 per tile
+            Assert.False((bool)Get(null, "_isTargetOutOfReach")!);
             target.X = 30;
             Call(null, "UpdateSonarBeaconDistance");
-            Assert.True((bool)Get(null, "sz")!);                               // 28 away: out of reach
-            Assert.Equal(660.0, (double)Get(null, "sy")!);
+            Assert.True((bool)Get(null, "_isTargetOutOfReach")!);                               // 28 away: out of reach
+            Assert.Equal(660.0, (double)Get(null, "_beaconIntervalMs")!);
             target.X = 2;
             Call(null, "UpdateSonarBeaconDistance");
-            Assert.Null(Get(null, "ss"));                                      // arrived: navigation ends
+            Assert.Null(Get(null, "_navTargetEntity"));                                      // arrived: navigation ends
         }
         finally { Call(null, "StopNavigation", false); }
     }
@@ -89,28 +89,28 @@ public class NearbyRuleTests
         var page = Page();
         var entities = (List<MapEntity>)Get(page, "_mapEntities")!;
         var ground = (Dictionary<string, MapEntity>)Get(null, "_activeGroundItems")!;
-        Call(page, "ajh", "OBJECT_SEEN|coin|item|x|0|3|4|0");
-        Call(page, "ajh", "OBJECT_SEEN|coin|item|x|0|3.5|4|0");
+        Call(page, "DispatchPacket", "OBJECT_SEEN|coin|item|x|0|3|4|0");
+        Call(page, "DispatchPacket", "OBJECT_SEEN|coin|item|x|0|3.5|4|0");
         var coin = Assert.Single(entities);
         Assert.Equal(3.5, coin.PX);
         Assert.Same(coin, ground["coin"]);
-        Call(page, "ajh", "OBJECT_SEEN|wolf|monster|x|0|6|6|0");
-        Call(page, "ajh", "MOV|wolf|40|red|1");
-        Call(page, "ajh", "MOV|wolf");                                         // short: taken, nothing changes
+        Call(page, "DispatchPacket", "OBJECT_SEEN|wolf|monster|x|0|6|6|0");
+        Call(page, "DispatchPacket", "MOV|wolf|40|red|1");
+        Call(page, "DispatchPacket", "MOV|wolf");                                         // short: taken, nothing changes
         var wolf = entities.Single(e => e.Name == "wolf");
         Assert.Equal((40, "red", true), (wolf.HpPct, wolf.NameColor, wolf.IsEnemy));
-        Call(page, "ajh", "CMP|wolf|30");
+        Call(page, "DispatchPacket", "CMP|wolf|30");
         Assert.Equal(30, wolf.HpPct);
-        Call(page, "ajh", "ENTITYHEALTH|wolf|20|6|6");
+        Call(page, "DispatchPacket", "ENTITYHEALTH|wolf|20|6|6");
         Assert.Equal(20, wolf.HpPct);
-        Call(page, "ajh", "ENTITYDEAD|wolf|6|6|0");
+        Call(page, "DispatchPacket", "ENTITYDEAD|wolf|6|6|0");
         Assert.Equal(0, wolf.HpPct);
-        Call(page, "ajh", "ENTITYREMOVED|coin|3|4|0");
+        Call(page, "DispatchPacket", "ENTITYREMOVED|coin|3|4|0");
         Assert.DoesNotContain(coin, entities);
         Assert.False(ground.ContainsKey("coin"));
         var soundPaths = (Dictionary<string, bool>)Get(null, "debugSoundPathCache")!;
-        Call(page, "ajh", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|4|0");
-        Call(page, "ajh", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|5|0");   // a pet's step: its own step sound is looked up
+        Call(page, "DispatchPacket", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|4|0");
+        Call(page, "DispatchPacket", $"OBJECT_SEEN|{c.fx.bzt()}Rex@Bob|{c.fx.cad()}|x|0|4|5|0");   // a pet's step: its own step sound is looked up
         Assert.Contains(soundPaths.Keys, path => path.Contains("rex") && path.Contains(c.fx.edg()));
     }
 
@@ -125,7 +125,7 @@ public class NearbyRuleTests
         Set(page, "_lowHealthWarningEnabled", true);
         try
         {
-            Call(page, "ajh", $"PLAYER_STATS|{hp}|100|10|10|10|10");
+            Call(page, "DispatchPacket", $"PLAYER_STATS|{hp}|100|10|10|10|10");
             Assert.Equal(level, (int)Get(page, "_lowHealthWarningLevel")!);
         }
         finally { PlayerController.Hp = PlayerController.MaxHp = 0; }

@@ -22,11 +22,11 @@ public class SocialRuleTests
     private static MainPage Page()
     {
         var page = (MainPage)RuntimeHelpers.GetUninitializedObject(typeof(MainPage));
-        Set(page, "wg", "");
-        Set(page, "wh", new List<PartyMember>());
-        Set(page, "xi", new List<string>());
-        Set(page, "xj", new List<string>());
-        Set(page, "xk", new Dictionary<string, bool>());
+        Set(page, "_partyLeaderName", "");
+        Set(page, "_partyMembers", new List<PartyMember>());
+        Set(page, "_friendNames", new List<string>());
+        Set(page, "_blockedNames", new List<string>());
+        Set(page, "_friendOnlineStatus", new Dictionary<string, bool>());
         return page;
     }
 
@@ -39,10 +39,10 @@ public class SocialRuleTests
         PlayerController.CharName = "Ann";
         var page = Page();
         Packet(page, "HandlePartyPacket", "O.nv|ann|1|3|Ann,100,120,map1,O.vu;Bob,80,90,map1,O.vu;Cid,50,60,town,0");
-        Assert.True(Get<bool>(page, "wd"));
-        Assert.True(Get<bool>(page, "wf"));                                  // the leader's name in another case
-        Assert.Equal((1, 3), (Get<int>(page, "wi"), Get<int>(page, "wj")));
-        var members = Get<List<PartyMember>>(page, "wh");
+        Assert.True(Get<bool>(page, "_isInParty"));
+        Assert.True(Get<bool>(page, "_isPartyLeader"));                                  // the leader's name in another case
+        Assert.Equal((1, 3), (Get<int>(page, "_partySetting1"), Get<int>(page, "_partySetting2")));
+        var members = Get<List<PartyMember>>(page, "_partyMembers");
         Assert.Equal(["Ann", "Bob", "Cid"], members.Select(m => m.Name));
         Assert.Equal([true, true, false], members.Select(m => m.IsOnline));
         Assert.Equal(("map1", 80, 90), (members[1].Map, members[1].Hp, members[1].MaxHp));
@@ -50,11 +50,11 @@ public class SocialRuleTests
         Packet(page, "HandlePartyPacket", "O.nz|cid");                        // Cid kicked
         Assert.Equal(["Ann"], members.Select(m => m.Name));
         Packet(page, "HandlePartyPacket", "O.nv|Bob|0|4|Ann,1,2,map1,O.vu;Bob,3,4,map1,O.vu");
-        Assert.False(Get<bool>(page, "wf"));                                  // a member now
+        Assert.False(Get<bool>(page, "_isPartyLeader"));                                  // a member now
         Packet(page, "HandlePartyPacket", "O.nz|Ann");                        // kicked: no party left
-        Assert.False(Get<bool>(page, "wd"));
+        Assert.False(Get<bool>(page, "_isInParty"));
         Assert.Empty(members);
-        Assert.Equal("", Get<string>(page, "wg"));
+        Assert.Equal("", Get<string>(page, "_partyLeaderName"));
     }
 
     [Fact]
@@ -62,19 +62,19 @@ public class SocialRuleTests
     {
         var page = Page();
         Packet(page, "HandleSocialPacket", "O.mb|Bob:O.vu,Cid:0,bad");
-        Assert.Equal(["Bob", "Cid"], Get<List<string>>(page, "xi"));
-        var online = Get<Dictionary<string, bool>>(page, "xk");
+        Assert.Equal(["Bob", "Cid"], Get<List<string>>(page, "_friendNames"));
+        var online = Get<Dictionary<string, bool>>(page, "_friendOnlineStatus");
         Assert.True(online["Bob"]);
         Assert.False(online["Cid"]);
         Packet(page, "HandleSocialPacket", "O.mc|Cid|O.vu");
         Assert.True(online["Cid"]);
         Packet(page, "HandleSocialPacket", "O.md|Dan|0");
         Packet(page, "HandleSocialPacket", "O.me|Bob");
-        Assert.Equal(["Cid", "Dan"], Get<List<string>>(page, "xi"));
+        Assert.Equal(["Cid", "Dan"], Get<List<string>>(page, "_friendNames"));
         Packet(page, "HandleSocialPacket", "O.mf|Eve,Fay");
         Packet(page, "HandleSocialPacket", "O.mg|Gus");
         Packet(page, "HandleSocialPacket", "O.mh|Eve");
-        Assert.Equal(["Fay", "Gus"], Get<List<string>>(page, "xj"));
+        Assert.Equal(["Fay", "Gus"], Get<List<string>>(page, "_blockedNames"));
         Packet(page, "HandleSocialPacket", "O.mi|Hal");
         Assert.False((bool)Call(page, "HandleSocialPacket", "O.mc", new[] { "O.mc", "Cid" }, "O.mc|Cid")!);  // too short
     }
@@ -93,11 +93,11 @@ public class SocialRuleTests
     public void AttributePointsComeOnlyFromThePoolAndOnlyAttributeRowsTakeThem()
     {
         var page = Page();
-        Set(page, "xr", 0);
+        Set(page, "_freeStatusPoints", 0);
         Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderDecrease);   // empty pool
-        Set(page, "xr", 2);
+        Set(page, "_freeStatusPoints", 2);
         Call(page, "AdjustExpSliderValue", UIMenuActions.AttributesNoop, UIMenuActions.AdjustExpSliderDecrease); // not an attribute
         Call(page, "AdjustExpSliderValue", UIMenuActions.AdjustStr, UIMenuActions.AdjustExpSliderIncrease);   // nothing pending
-        Assert.Equal((0, 2), (Get<int>(page, "xm"), Get<int>(page, "xr")));
+        Assert.Equal((0, 2), (Get<int>(page, "_pendingStrPoints"), Get<int>(page, "_freeStatusPoints")));
     }
 }

@@ -109,7 +109,7 @@ public static class fx
     public static string cad() => Client.Scripts.Loc.TypePlayer;
     public static string cae() => "fx.cae";
     public static string caf() => "fx.caf";
-    /// <summary>Forced: MainPage.3.xaml.cs sends a focused entity of this type through ago to WalkToAndInteract, whose InteractWith acts on EntityType.Npc ("npc").</summary>
+    /// <summary>Forced: MainPage.3.xaml.cs sends a focused entity of this type through InteractWithEntity to WalkToAndInteract, whose InteractWith acts on EntityType.Npc ("npc").</summary>
     public static string cag() => "npc";
     public static string cav() => "fx.cav";
     public static string cay() => "fx.cay";
@@ -137,7 +137,7 @@ public static class fx
     public static string cic() => "fx.cic";
     public static string cig() => "fx.cig";
     public static string cik() => "fx.cik";
-    /// <summary>Forced: MainPage.3.xaml.cs `adk != c.fx.cil()` compares MainPage.2.xaml.cs's _targetType, whose all-value is Strings.Target.All (kept as a literal so the server stand-in links this file alone).</summary>
+    /// <summary>Forced: MainPage.3.xaml.cs `_targetType != c.fx.cil()` compares _targetType, whose all-value is Strings.Target.All (kept as a literal so the server stand-in links this file alone).</summary>
     public static string cil() => "all";
     public static string cir() => "fx.cir";
     public static string cis() => "fx.cis";
