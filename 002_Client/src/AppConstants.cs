@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Constants of the account screens (MainPage.4): packet ops of the login, register and password
+/// Constants of the account screens (MainPage.AccountForms): packet ops of the login, register and password
 /// reset flows, the flow ids, the names the forms' entries are registered under, the account
 /// menus' action ids and the texts those menus show.
 /// </summary>
@@ -21,7 +21,7 @@ public static class AppConstants
 
     // Which flow a one-time code belongs to.
     public const string FlowRegister = "register";
-    // MainPage.11 opens the new-password panel when the pending flow (_otpFlowAction) is fx.cqf after a code
+    // MainPage.AccountKeysAndChat opens the new-password panel when the pending flow (_otpFlowAction) is fx.cqf after a code
     // is verified: the reset flow is that value.
     public static readonly string FlowReset = c.fx.cqf();
     public const string FlowLogin = "login";

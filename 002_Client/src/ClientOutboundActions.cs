@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Outbound packet prefixes of the friend manager and player options (MainPage.9). Each is sent
+/// Outbound packet prefixes of the friend manager and player options (MainPage.FriendMenus). Each is sent
 /// with the player name appended directly, so each carries its op and the "|" that
 /// NetworkManager's "type|payload" split expects.
 /// </summary>

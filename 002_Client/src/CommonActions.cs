@@ -7,12 +7,12 @@ namespace Client;
 public static class CommonActions
 {
     public const string GameMenuCancel = "game_menu_cancel";
-    // MainPage.2.cs refreshes the open trade menu when its ToggleAction is GameProtocol.ACT_TRADE.
+    // MainPage.ExchangePackets.cs refreshes the open trade menu when its ToggleAction is GameProtocol.ACT_TRADE.
     public const string TradeMenuToggle = GameProtocol.ACT_TRADE;
-    // MainPage.2.cs builds the incoming-request rows as PAYLOAD_ACCEPT/PAYLOAD_REJECT + name.
+    // MainPage.ExchangePackets.cs builds the incoming-request rows as PAYLOAD_ACCEPT/PAYLOAD_REJECT + name.
     public const string TradeAccept = GameProtocol.PAYLOAD_ACCEPT;
     public const string TradeDecline = GameProtocol.PAYLOAD_REJECT;
-    // MainPage.2.cs builds the proposal rows as PAYLOAD_ACCEPT_MARRY/PAYLOAD_REJECT_MARRY + name.
+    // MainPage.ExchangePackets.cs builds the proposal rows as PAYLOAD_ACCEPT_MARRY/PAYLOAD_REJECT_MARRY + name.
     public const string WeddingProposeAccept = GameProtocol.PAYLOAD_ACCEPT_MARRY;
     public const string WeddingProposeDecline = GameProtocol.PAYLOAD_REJECT_MARRY;
     public const string TradeRequestTargetPrefix = "trade_target|";

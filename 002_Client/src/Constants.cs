@@ -2,11 +2,11 @@ namespace Client.Utility;
 
 /// <summary>
 /// Menu action ids, language keys, packet pieces and sound names of the game-menu code
-/// (MainPage.Menu) and the page start-up (MainPage.15).
+/// (MainPage.Menu) and the page start-up (MainPage.Layout).
 /// </summary>
 public static class Constants
 {
-    // Index of the player coordinate label among ChatStatsContainer's children (MainPage.15).
+    // Index of the player coordinate label among ChatStatsContainer's children (MainPage.Layout).
     public const int C_PLAYER_COORDS_INDEX = 0;
 
     // Menu action ids. OnMenuItemClicked matches actionId.ToUpper(), so these are upper-case.
@@ -27,14 +27,14 @@ public static class Constants
     public const string MENU_ACTION_DUEL_SECONDARY = "DUEL_SECONDARY";
     public const string MENU_ACTION_DUEL_CONFIRM = "DUEL_CONFIRM";
     public const string MENU_ACTION_CANCEL = "CANCEL";
-    // The player action menu offers a duel as "DuelPropose_" + name (MainPage.8.xaml.cs).
+    // The player action menu offers a duel as "DuelPropose_" + name (MainPage.OptionsAndBindings.cs).
     public const string MENU_ACTION_DUEL_CHALLENGE_PREFIX = "DuelPropose_";
     public const string MENU_ACTION_DUEL_ACCEPT_PREFIX = "DUEL_ACCEPT_";
     public const string MENU_ACTION_DUEL_DECLINE_PREFIX = "DUEL_DECLINE_";
     public const string MENU_ACTION_EQUIP_MAIN = "EQUIP_MAIN";
     public const string MENU_ACTION_EQUIP_EXTRA = "EQUIP_EXTRA";
     public const string MENU_ACTION_NONE = "NONE";
-    // Inventory rows are "INV:<slot>" (MainPage.Menu.2.cs AssignNumberHotkey reads that prefix).
+    // Inventory rows are "INV:<slot>" (MainPage.SkillsAndHotkeys.cs AssignNumberHotkey reads that prefix).
     public const string MENU_ACTION_INSPECT_ITEM_PREFIX = "INV:";
     // Used as the language key of the row and as its action id.
     public const string DUEL_OPTION_FIRST_FLAG = "duel_option_first_flag";
@@ -45,7 +45,7 @@ public static class Constants
     public const string MENU_TITLE_STATS = "menu_title_stats";
     public const string MENU_TITLE_STATS_ERROR = "menu_title_stats_error";
     public const string MENU_TITLE_STATS_POINTS_LEFT = "menu_title_stats_points_left";
-    // The inventory packet handler (MainPage.12.xaml.cs) recognises the open inventory by O.da.
+    // The inventory packet handler (MainPage.GamePackets.cs) recognises the open inventory by O.da.
     public const string MENU_TITLE_INVENTORY = Client.O.da;
     public const string MENU_TITLE_ESC = "menu_title_esc";
     public const string MENU_TITLE_MAP_NAV = "menu_title_map_nav";
@@ -88,7 +88,7 @@ public static class Constants
     public const string QUANTITY_PREFIX = " x";
     public const string CURRENCY_FORMAT = "N0";
     public const string MENU_DEFAULT_DESC = "";
-    // Marker of a label without text, as MainPage.2.xaml.cs ItemLabel builds it.
+    // Marker of a label without text, as MainPage.ActionsAndInventory.cs ItemLabel builds it.
     public const string UNKNOWN_LABEL_PREFIX = "[MISSING TEXT:";
     public const string UNKNOWN_LABEL_SUFFIX = "]";
 
@@ -107,7 +107,7 @@ public static class Constants
     public const string SOUND_ADJUST = "menu_adjust";
     public const string SOUND_ERROR = "error";
 
-    // Directions handed to GameMenu.OnAdjust by the menu keys (MainPage.5.xaml.cs).
+    // Directions handed to GameMenu.OnAdjust by the menu keys (MainPage.CharacterSelect.cs).
     public const string INPUT_LEFT = "MENU_LEFT";
     public const string INPUT_DECREASE = "UI_HORIZONTAL_PREVIOUS";
     public const string INPUT_RIGHT = "MENU_RIGHT";

@@ -1,6 +1,6 @@
 namespace Client;
 
-/// <summary>Format strings of MainPage.g.cs.</summary>
+/// <summary>Format strings of MainPage.GuildAndMarket.cs.</summary>
 public static class Culture
 {
     // Passed to long.ToString for the guild's founding value.

@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Menu action ids routed by MainPage.3.cs (HandleActionAsync and HandleEscapeMenuActionWrapper);
+/// Menu action ids routed by MainPage.TitleActions.cs (HandleActionAsync and HandleEscapeMenuActionWrapper);
 /// the *Prefix ids are matched with StartsWith. MainMenuExiting is a language key.
 /// </summary>
 public static class CultureKeys

@@ -2,7 +2,7 @@ namespace Client;
 
 /// <summary>
 /// Message types, sub-codes, language keys, sounds and menu ids of the notice, trade, wedding and
-/// auction handlers (MainPage.2.cs). Used as case labels, so all are constants.
+/// auction handlers (MainPage.ExchangePackets.cs). Used as case labels, so all are constants.
 /// </summary>
 public static class GameProtocol
 {
@@ -150,7 +150,7 @@ public static class GameProtocol
     public const string PAYLOAD_ACCEPT_MARRY = "wedding_accept|";
     public const string PAYLOAD_AUCTION_DETAIL = "auction_detail|";
     public const string PAYLOAD_AUCTION_GROUP = "auction_group|";
-    /// <summary>A shop row is `PAYLOAD_AUCTION_ITEM + shop|item|price`, the id MainPage.13's HandleShopAction
+    /// <summary>A shop row is `PAYLOAD_AUCTION_ITEM + shop|item|price`, the id MainPage.ShopFollowPets's HandleShopAction
     /// buys from (first '|' field == c.fx.ecf()).</summary>
     public static readonly string PAYLOAD_AUCTION_ITEM = c.fx.ecf() + c.fx.bqn();
     public const string PAYLOAD_INV = "auction_sell|";

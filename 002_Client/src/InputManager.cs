@@ -58,7 +58,7 @@ namespace Client
             Preferences.Default.Set<int>(key, combinedValue);
         }
 
-        // The controls menu (MainPage.8) names the actions move_up, party, …; a binding is stored
+        // The controls menu (MainPage.OptionsAndBindings) names the actions move_up, party, …; a binding is stored
         // under the name this class reads it by (same default key on both sides).
         private static readonly Dictionary<string, string> MenuActionIds = new()
         {

@@ -2,7 +2,7 @@ namespace Client;
 
 /// <summary>
 /// Language keys of the guild ("rankings"), guild board ("market"), whisper and server-notice
-/// texts (MainPage.g.cs). Level and Err are compared with packet data instead.
+/// texts (MainPage.GuildAndMarket.cs). Level and Err are compared with packet data instead.
 /// </summary>
 public static class LS
 {

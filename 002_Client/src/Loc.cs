@@ -19,7 +19,7 @@ public static class Loc
     public const string CMDNPC = "npc";
     public const string TypeCircle = "circle";
 
-    // MapEntity defaults. MainPage.Menu.2.cs tests entity types against "player" and "monster".
+    // MapEntity defaults. MainPage.SkillsAndHotkeys.cs tests entity types against "player" and "monster".
     public const string TypePlayer = "player";
     public const string ColorGreen = "green";
 

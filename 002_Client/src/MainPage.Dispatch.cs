@@ -19,10 +19,10 @@ public partial class MainPage
         // queued) a replayed packet must not be queued again, or the drain would never end.
         if (IsDeferrablePacket(packet) && (_isDeferredFlushScheduled || _deferredPackets.Count == 0) && TryDeferPacket(packet)) return;
 
-        // MainPage.11: account and auth replies, chat.
+        // MainPage.AccountKeysAndChat: account and auth replies, chat.
         if (HandleAccountPacket(type, parts, packet)) return;
         if (HandleChatPacket(type, parts, packet)) return;
-        // MainPage.12: items (and INV_UPDATED through HandleInvUpdated), map, movement, party, friends,
+        // MainPage.GamePackets: items (and INV_UPDATED through HandleInvUpdated), map, movement, party, friends,
         // character info, stats.
         if (HandleItemPacket(type, parts, packet)) return;
         if (HandleMapPacket(type, parts, packet)) return;
@@ -35,26 +35,26 @@ public partial class MainPage
         // MainPage.xaml: entities, combat and status; MainPage: sound notices.
         if (HandleMovementPacket(type, parts)) return;
         if (TryHandleSoundMessage(type, parts)) return;
-        // MainPage.2: notices (and INFO), trade, wedding, auction.
+        // MainPage.ExchangePackets: notices (and INFO), trade, wedding, auction.
         if (HandleNoticePacket(type, parts, packet)) return;
         if (ProcessTradeNetworkPacket(type, parts)) return;
         if (ProcessWeddingNetworkPacket(type, parts)) return;
         if (HandleAuctionPacket(type, parts)) return;
         // MainPage.Exchange: the duel setup and request.
         if (HandleDuelPacket(type, parts)) return;
-        // MainPage.g: guild, board and server notices.
+        // MainPage.GuildAndMarket: guild, board and server notices.
         if (HandleUtilityPacket(type, parts)) return;
-        // MainPage.Menu.2: skills, dialogs, objects and effects; ground loot; trade notices.
+        // MainPage.SkillsAndHotkeys: skills, dialogs, objects and effects; ground loot; trade notices.
         if (HandleSkillPacket(type, parts)) return;
         if (OpenItemOptionsIfNeeded(type, parts)) return;
         if (ApplyItemMenuResult(type, parts)) return;
-        // MainPage.13: world sounds, pets; MainPage.14: info, tutorial.
+        // MainPage.ShopFollowPets: world sounds, pets; MainPage.FocusRingsAndTutorial: info, tutorial.
         if (HandleWorldSound(type, parts)) return;
         if (HandlePetMessage(type, parts)) return;
         if (TryAnnounceInfo(type, parts)) return;
         if (TryHandleTutorialUpdate(type, parts)) return;
         // The where-is reply checks no op of its own; it answers the where-is request, whose op
-        // (MainPage.13's FollowPlayer sends ecx + name) it carries.
+        // (MainPage.ShopFollowPets's FollowPlayer sends ecx + name) it carries.
         if (type == c.fx.ecx() && parts.Length >= 3) HandleWhereIsReply(parts);
     }
 

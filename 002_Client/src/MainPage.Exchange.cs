@@ -4,7 +4,7 @@ namespace Client;
 
 /// <summary>
 /// The exchange menus and their messages: the rows of the trade, wedding, duel and
-/// auction menus reach their handlers (MainPage.Trade, MainPage.Menu, MainPage.2), and the duel
+/// auction menus reach their handlers (MainPage.Trade, MainPage.Menu, MainPage.ExchangePackets), and the duel
 /// setup and request come from the server.
 /// </summary>
 public partial class MainPage
@@ -30,7 +30,7 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// Return closes the shop list; its priced rows are MainPage.13's buy rows (HandleShopAction).
+    /// Return closes the shop list; its priced rows are MainPage.ShopFollowPets's buy rows (HandleShopAction).
     /// </summary>
     private bool HandleAuctionMenuAction(string actionId)
     {

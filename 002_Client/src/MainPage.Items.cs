@@ -4,7 +4,7 @@ namespace Client;
 
 /// <summary>
 /// The item menus: the rows of the inventory, item-action, upgrade, ground-loot and shop menus
-/// reach their handlers (MainPage.6, MainPage.2.xaml, MainPage.Menu.2, MainPage.13).
+/// reach their handlers (MainPage.ItemAndTitleMenus, MainPage.ActionsAndInventory, MainPage.SkillsAndHotkeys, MainPage.ShopFollowPets).
 /// </summary>
 public partial class MainPage
 {
@@ -27,7 +27,7 @@ public partial class MainPage
         return HandleItemActionMenuClick(actionId) || HandleSlotCat(actionId) || HandleLootMenuAction(actionId) || HandleShopAction(actionId);
     }
 
-    /// <summary>The item menu's Sell is the shop's sell dialog for the slot's stack (MainPage.13: quantity 1 or all).</summary>
+    /// <summary>The item menu's Sell is the shop's sell dialog for the slot's stack (MainPage.ShopFollowPets: quantity 1 or all).</summary>
     private void SellInventoryItem(string actionId)
     {
         var item = int.TryParse(actionId.Split('|')[1], out int slot) ? Inventory.Find(i => i.SlotIndex == slot) : null;

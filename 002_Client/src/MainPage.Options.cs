@@ -3,7 +3,7 @@ using Constants = Client.Utility.Constants;
 namespace Client;
 
 /// <summary>
-/// The rows of the options menu (MainPage.7's ShowOptionsMenu) and of its sub-menus (MainPage.8),
+/// The rows of the options menu (MainPage.PartyMenus's ShowOptionsMenu) and of its sub-menus (MainPage.OptionsAndBindings),
 /// and the escape menu's rows no other handler takes.
 /// </summary>
 public partial class MainPage

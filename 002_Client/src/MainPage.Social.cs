@@ -1,8 +1,8 @@
 namespace Client;
 
 /// <summary>
-/// The social menus: the actions of the party menus (MainPage.7), the friend
-/// manager and player options (MainPage.9), the player action menu (MainPage.8) and the
+/// The social menus: the actions of the party menus (MainPage.PartyMenus), the friend
+/// manager and player options (MainPage.FriendMenus), the player action menu (MainPage.OptionsAndBindings) and the
 /// character sheet's confirm row.
 /// </summary>
 public partial class MainPage

@@ -2,7 +2,7 @@ namespace Client;
 
 /// <summary>
 /// Menu action ids and toggle ids of the guild ("rankings") and guild board ("market") menus
-/// (MainPage.g.cs). The handlers split an action on '|' and switch on the first field, so each
+/// (MainPage.GuildAndMarket.cs). The handlers split an action on '|' and switch on the first field, so each
 /// *Prefix id is its case id followed by '|'.
 /// </summary>
 public static class MenuAction
@@ -32,7 +32,7 @@ public static class MenuAction
     public const string GuildKick = "guild_kick";
     public const string GuildKickConfirmed = "guild_kick_confirmed";
     public const string OpenMarket = "guild_board_open";
-    // Also the language key of the post row and prompt title (MainPage.g.cs:437, 463).
+    // Also the language key of the post row and prompt title (MainPage.GuildAndMarket.cs:437, 463).
     public const string MarketPost = "guild_board_post";
     public const string MarketDelete = "guild_board_delete";
     public const string MarketDeleteConfirmed = "guild_board_delete_confirmed";

@@ -8,7 +8,7 @@ public static class O
     public const string bg = "O.bg";
     public const string bl0 = "O.bl0";
     public const string bm15 = "O.bm15";
-    /// <summary>Forced: ChatLogStore.cs `string.IsNullOrEmpty(msg.Sender)` marks a system line, and MainPage.12.xaml.cs writes system lines with `Sender = O.bm16`.</summary>
+    /// <summary>Forced: ChatLogStore.cs `string.IsNullOrEmpty(msg.Sender)` marks a system line, and MainPage.GamePackets.cs writes system lines with `Sender = O.bm16`.</summary>
     public const string bm16 = "";
     public const string bm32 = "O.bm32";
     public const string cal = "O.cal";
@@ -26,7 +26,7 @@ public static class O
     public const string cm = "O.cm";
     public const string cn = "O.cn";
     public const string cp = "O.cp";
-    /// <summary>Forced: MainPage.12.xaml.cs `CharName.StartsWith(O.cq) ? CharName.Substring(3)`: 3 characters.</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs `CharName.StartsWith(O.cq) ? CharName.Substring(3)`: 3 characters.</summary>
     public const string cq = "Ocq";
     public const string ct = "O.ct";
     public const string cv = "O.cv";
@@ -57,7 +57,7 @@ public static class O
     public const string ne = "O.ne";
     public const string nf = "O.nf";
     public const string ng = "O.ng";
-    /// <summary>Forced: MainPage.12 files party lines under it and speaks them on the tab `_chatCats[_chatCatIndex] == O.nh`, with the party toggles wu/xa MainPage.11 uses for fx.cay: the party channel.</summary>
+    /// <summary>Forced: MainPage.GamePackets files party lines under it and speaks them on the tab `_chatCats[_chatCatIndex] == O.nh`, with the party toggles wu/xa MainPage.AccountKeysAndChat uses for fx.cay: the party channel.</summary>
     public const string nh = "fx.cay";
     public const string ni = "O.ni";
     public const string nk = "O.nk";
@@ -101,7 +101,7 @@ public static class O
     public const string vh = "O.vh";
     public const string vi = "O.vi";
     public const string vj = "O.vj";
-    /// <summary>Forced: MainPage.12.xaml.cs (op O.vh) finds inventory rows by `ActionId.StartsWith(O.vk)`; MainPage.Menu.cs builds them with this prefix (Constants.MENU_ACTION_INSPECT_ITEM_PREFIX, kept as a literal so the server stand-in links this file alone).</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs (op O.vh) finds inventory rows by `ActionId.StartsWith(O.vk)`; MainPage.Menu.cs builds them with this prefix (Constants.MENU_ACTION_INSPECT_ITEM_PREFIX, kept as a literal so the server stand-in links this file alone).</summary>
     public const string vk = "INV:";
     public const string vl = "O.vl";
     public const string vm = "O.vm";
@@ -113,7 +113,7 @@ public static class O
     public const string vs = "O.vs";
     public const string vt = "O.vt";
     public const string vu = "O.vu";
-    /// <summary>Forced: MainPage.12.xaml.cs (op O.vf) closes the inventory menu on a warp item by `vm.ToggleAction == O.vv`; MainPage.Menu.cs gives that menu Constants.MENU_ACTION_INVENTORY (kept as a literal so the server stand-in links this file alone).</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs (op O.vf) closes the inventory menu on a warp item by `vm.ToggleAction == O.vv`; MainPage.Menu.cs gives that menu Constants.MENU_ACTION_INVENTORY (kept as a literal so the server stand-in links this file alone).</summary>
     public const string vv = "INVENTORY";
     public const string vw = "O.vw";
 }

@@ -2,7 +2,7 @@ namespace Client;
 
 /// <summary>
 /// Packet ops of the guild ("rankings"), guild board ("market") and server-notice messages
-/// (MainPage.g.cs). Inbound ops are compared with the message type; outbound ops that take
+/// (MainPage.GuildAndMarket.cs). Inbound ops are compared with the message type; outbound ops that take
 /// fields end with the field separator, since callers append the fields directly.
 /// </summary>
 public static class PacketOps
@@ -36,7 +36,7 @@ public static class PacketOps
     public const string MarketPost = "BOARD_POST|";
     public const string MarketDelete = "BOARD_DELETE|";
 
-    // Field separator: menu action ids built with it are split on '|' again (MainPage.g.cs:326 → 366),
-    // and message text split on '|' is re-joined with it (MainPage.g.cs:404, 412).
+    // Field separator: menu action ids built with it are split on '|' again (MainPage.GuildAndMarket.cs:326 → 366),
+    // and message text split on '|' is re-joined with it (MainPage.GuildAndMarket.cs:404, 412).
     public const string PartDelim = "|";
 }

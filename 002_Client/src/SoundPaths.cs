@@ -1,6 +1,6 @@
 namespace Client;
 
-/// <summary>Sound files of the account screens (MainPage.4) and the friend manager (MainPage.9).</summary>
+/// <summary>Sound files of the account screens (MainPage.AccountForms) and the friend manager (MainPage.FriendMenus).</summary>
 public static class SoundPaths
 {
     /// <summary>The same error sound MainPage.xaml.cs plays by its literal path.</summary>
@@ -8,7 +8,7 @@ public static class SoundPaths
     public const string Bell = "Audio/Ui/bell.mp3";
     /// <summary>Looped at each of the nearest items lying on the ground.</summary>
     public const string GroundPickup = "Audio/Ui/ground_item.mp3";
-    /// <summary>The confirm sound MainPage.5 plays by its literal name.</summary>
+    /// <summary>The confirm sound MainPage.CharacterSelect plays by its literal name.</summary>
     public const string SfxMenuConfirm = "perform.wav";
     public const string SfxItemToggle = "Audio/Ui/item_toggle.mp3";
     /// <summary>The text-input popup sound MainPage.xaml.cs plays by its literal path.</summary>

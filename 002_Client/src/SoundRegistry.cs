@@ -1,6 +1,6 @@
 namespace Client;
 
-/// <summary>Sound paths played by the guild, notice, health and item cues (MainPage.g.cs).</summary>
+/// <summary>Sound paths played by the guild, notice, health and item cues (MainPage.GuildAndMarket.cs).</summary>
 public static class SoundRegistry
 {
     public const string Packet = "sfx/notice.ogg";

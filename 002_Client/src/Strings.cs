@@ -4,7 +4,7 @@ namespace Client;
 /// Named strings of the MainPage partials (nested by area): language keys, chat channel keys,
 /// packet prefixes, action ids, sound paths and label separators. LangManager.Get returns the key
 /// itself for a missing text, so the "missing" markers below are the forms that test matches.
-/// Note: MainPage.16 reads a flat <c>Strings.Chat</c> text, which cannot sit beside the nested
+/// Note: MainPage.Prompts reads a flat <c>Strings.Chat</c> text, which cannot sit beside the nested
 /// class <see cref="Chat"/>; its text is <see cref="Chat.Title"/>.
 /// </summary>
 public static class Strings
@@ -24,7 +24,7 @@ public static class Strings
     public static class Chat
     {
         public const string Title = "chat";
-        // Forced: the chat tab list holds these keys, and MainPage.11's receive chain compares the
+        // Forced: the chat tab list holds these keys, and MainPage.AccountKeysAndChat's receive chain compares the
         // selected tab with fx.cay/cba/cbc (`_chatCats[_chatCatIndex] == fx.cay()`) where SendChatText compares it
         // with these (in SendChatText's order: party, area, global).
         public static readonly string AreaKey = c.fx.cba();
@@ -136,7 +136,7 @@ public static class Strings
         public const string CheckStatus = "DetailUp";
         public const string FocusLock = "FocusLock";
         public const string Attack = "Attack";
-        // MainPage.8's controls list binds "target" to T and "target_list" to Shift+T, which InputManager
+        // MainPage.OptionsAndBindings's controls list binds "target" to T and "target_list" to Shift+T, which InputManager
         // raises as Mail and ActionShiftT: they step the target type forward and back.
         public const string TargetTypeToggle = "Mail";
         public const string TargetTypeToggleRev = "ActionShiftT";
@@ -145,7 +145,7 @@ public static class Strings
         public const string ScanPref = "ScanCat";
         public const string Posture = "Posture";
         public const string ChatChannel = "ChatChannel";
-        // The chat keys: MainPage.8's controls list binds "chat" to Tab and lets it take the
+        // The chat keys: MainPage.OptionsAndBindings's controls list binds "chat" to Tab and lets it take the
         // shifted Tab too, which InputManager raises as ActionTabShifted (plain Tab opens skills);
         // Page Up / Page Down step through the chat channels.
         public const string ChatCatPrev = "ActionPageUp";
@@ -257,7 +257,7 @@ public static class Strings
         public const string Item = "item";
     }
 
-    /// <summary>Ground audio of MainPage.10's CheckGroundAudio.</summary>
+    /// <summary>Ground audio of MainPage.FocusAndKeys's CheckGroundAudio.</summary>
     public static class MainPage
     {
         /// <summary>The kind GetTilesetAudioPath is asked for.</summary>
@@ -266,7 +266,7 @@ public static class Strings
         public const string CheckGroundAudio = "no_ground_audio";
     }
 
-    /// <summary>Console texts of MainPage.10's ForceFocus.</summary>
+    /// <summary>Console texts of MainPage.FocusAndKeys's ForceFocus.</summary>
     public static class Debug
     {
         public const string ForceFocusNullTarget = "ForceFocus: no target";
@@ -277,8 +277,8 @@ public static class Strings
     public static class Input
     {
         /// <summary>
-        /// Key tokens MainPage.10 hands to the menu and account-menu routines. The arrows, Enter and
-        /// Escape are the fx tokens MainPage.11 hands to the same routines (NavigateModalByKey, MoveCharacterSelectionByKey, AdjustCharacterEntryByKey, NavigateLogin
+        /// Key tokens MainPage.FocusAndKeys hands to the menu and account-menu routines. The arrows, Enter and
+        /// Escape are the fx tokens MainPage.AccountKeysAndChat hands to the same routines (NavigateModalByKey, MoveCharacterSelectionByKey, AdjustCharacterEntryByKey, NavigateLogin
         /// compare with fx.cta/csz/csy/cst/cwa/cwc), so both routers reach them alike.
         /// </summary>
         public static class Access
@@ -289,7 +289,7 @@ public static class Strings
             public static readonly string RIGHT = c.fx.cst();
             public static readonly string ENTER = c.fx.cwa();
             public static readonly string ESCAPE = c.fx.cwc();
-            // MainPage.11 pairs cvv with cwa as Space with Enter (RouteCharacterSelectKey: "cwa() || cvv()").
+            // MainPage.AccountKeysAndChat pairs cvv with cwa as Space with Enter (RouteCharacterSelectKey: "cwa() || cvv()").
             public static readonly string SPACE = c.fx.cvv();
             public const string DELETE = "DELETE";
             public const string CTRLLEFT = "CTRLLEFT";
@@ -300,7 +300,7 @@ public static class Strings
     }
 
     /// <summary>
-    /// Shortcut ids MainPage.10 hands to TriggerShortcut; MainPage.11 hands the same keys' fx.bxw,
+    /// Shortcut ids MainPage.FocusAndKeys hands to TriggerShortcut; MainPage.AccountKeysAndChat hands the same keys' fx.bxw,
     /// bxx, bxu, bxv, bxt to its twin, so they are those tokens.
     /// </summary>
     public static class Shortcuts
@@ -312,7 +312,7 @@ public static class Strings
         public static readonly string Backslash = c.fx.bxt();
     }
 
-    // ---- Flat names of MainPage.16 (its chat title is Chat.Title) ----
+    // ---- Flat names of MainPage.Prompts (its chat title is Chat.Title) ----
     public const string ChatTarget = "chat_target";
     public const string PrivateMessage = "chat_private_message";
     /// <summary>The whisper mode key of SendChatText.</summary>
@@ -348,7 +348,7 @@ public static class Strings
     public const string BuyCommand = "menu_confirm_buy|";
     public const string BuyCommandSeparator = "|";
     public const string CloseMenuCommand = "menu_cancel";
-    /// <summary>Spoken as it is (MainPage.16 AnnouncePartyMember).</summary>
+    /// <summary>Spoken as it is (MainPage.Prompts AnnouncePartyMember).</summary>
     public const string PartyMemberNotFound = "Party member not found.";
     public const string MainThreadLagPrefix = "[LAG] main thread waited ";
     public const string MainThreadLagSuffix = " ms";

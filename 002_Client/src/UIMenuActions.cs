@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Action ids of the friend manager, player options and character sheet menus (MainPage.9).
+/// Action ids of the friend manager, player options and character sheet menus (MainPage.FriendMenus).
 /// Ids that get a name appended and are read back with Split('|')[1] end with "|". The handlers
 /// test prefixes in a fixed order, so no prefix here starts another one.
 /// </summary>
@@ -76,7 +76,7 @@ public static class UIMenuActions
     public const string CharacterDetailsStmBinary = AdjustStm;
     public const string ExpTransferConfirmAttributes = "exp_confirm_attributes";
 
-    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.5). The sheet pairs
+    // Direction tokens of GameMenu.OnAdjust (HandleModalNavigation in MainPage.CharacterSelect). The sheet pairs
     // AdjustExpSliderDecrease with MinMapExpSlider (a point of the free pool goes on the attribute)
     // and AdjustExpSliderIncrease with MinMapExpSliderBack (it comes back).
     public const string AdjustExpSliderIncrease = "MENU_RIGHT";

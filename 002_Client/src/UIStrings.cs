@@ -1,7 +1,7 @@
 namespace Client;
 
 /// <summary>
-/// Texts of the friend manager, player options and character sheet menus (MainPage.9): language
+/// Texts of the friend manager, player options and character sheet menus (MainPage.FriendMenus): language
 /// keys passed to LangManager.Get, and the literal joiners placed between the values of a row.
 /// </summary>
 public static class UIStrings
@@ -35,7 +35,7 @@ public static class UIStrings
     public const string No = "opt_no";
     public const string Back = "opt_back";
     public const string HintBack = "tip_back";
-    // MainPage.12 refreshes the friend manager when vm.Title.StartsWith(LangManager.Get(O.cv)).
+    // MainPage.GamePackets refreshes the friend manager when vm.Title.StartsWith(LangManager.Get(O.cv)).
     public const string MenuFriendManager = O.cv;
     public const string FriendManagerEmailRequests = "menu_friends_email_requests";
     public const string FriendManagerRefreshLists = "menu_friends_refresh_lists";
@@ -55,7 +55,7 @@ public static class UIStrings
     public const string FriendRequestAccepted = "friends_request_accepted";
     public const string FriendAdded = "friends_added";
     public const string PartyInviteSent = "party_invite_sent";
-    // MainPage.12 refreshes the sheet when vm.Title == LangManager.Get(O.bg).
+    // MainPage.GamePackets refreshes the sheet when vm.Title == LangManager.Get(O.bg).
     public const string GameMenuCharacter = O.bg;
     public const string CharacterDetailsName = "char_details_name";
     public const string CharacterDetailsPlayerId = "char_details_player_id";

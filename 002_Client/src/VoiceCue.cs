@@ -1,6 +1,6 @@
 namespace Client;
 
-/// <summary>Kinds of character voice line (MainPage.13 PlayVoice).</summary>
+/// <summary>Kinds of character voice line (MainPage.ShopFollowPets PlayVoice).</summary>
 public enum VoiceCue
 {
     Talk,

@@ -14,9 +14,9 @@ public class DispatchTests
         var dispatch = typeof(MainPage).GetMethod("DispatchPacket", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(string)])!;
         try
         {
-            dispatch.Invoke(page, ["O.mk|2.5"]);                 // MainPage.12 movement: speed
+            dispatch.Invoke(page, ["O.mk|2.5"]);                 // MainPage.GamePackets movement: speed
             Assert.Equal(2.5, PlayerController.SpeedMultiplier);
-            dispatch.Invoke(page, ["SKILL_CATALOG|fire,MAGICAL,active,3,0,5,,Fireball"]); // Menu.2, last chains
+            dispatch.Invoke(page, ["SKILL_CATALOG|fire,MAGICAL,active,3,0,5,,Fireball"]); // SkillsAndHotkeys, last chains
             Assert.Equal("Fireball", Assert.Single(MainPage.SkillCatalog).Name);
         }
         finally

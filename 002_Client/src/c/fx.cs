@@ -8,11 +8,11 @@ public static class fx
 {
     public static string bnq() => "fx.bnq";
     public static string boa() => "fx.boa";
-    /// <summary>Forced: MainPage.7.xaml.cs opens a new party's settings with `ShowPartySettingsMenu(c.fx.bpn(), false)`, which titles it by `string.IsNullOrEmpty(a)`; `a.Replace(c.fx.dcc(), c.fx.bpn())` (MainPage.7) and `.Replace(c.fx.bnq(), c.fx.bpn())` (MainPage.13) strip a part with it: empty.</summary>
+    /// <summary>Forced: MainPage.PartyMenus.cs opens a new party's settings with `ShowPartySettingsMenu(c.fx.bpn(), false)`, which titles it by `string.IsNullOrEmpty(a)`; `a.Replace(c.fx.dcc(), c.fx.bpn())` (MainPage.PartyMenus) and `.Replace(c.fx.bnq(), c.fx.bpn())` (MainPage.ShopFollowPets) strip a part with it: empty.</summary>
     public static string bpn() => "";
     public static string bpo() => "fx.bpo";
     public static string bqd() => "fx.bqd";
-    /// <summary>Forced: MainPage.11.xaml.cs `string.Join(fx.bqn(), args.Skip(2))` re-joins fields split on '|', and MainPage.13.xaml.cs builds action ids with it that are split on '|'.</summary>
+    /// <summary>Forced: MainPage.AccountKeysAndChat.cs `string.Join(fx.bqn(), args.Skip(2))` re-joins fields split on '|', and MainPage.ShopFollowPets.cs builds action ids with it that are split on '|'.</summary>
     public static string bqn() => "|";
     public static string bqo() => "fx.bqo";
     public static string bqq() => "fx.bqq";
@@ -38,56 +38,56 @@ public static class fx
     public static string bvs() => "fx.bvs";
     public static string bvt() => "fx.bvt";
     public static string bvx() => "fx.bvx";
-    /// <summary>Forced: the party menus' ToggleAction (MainPage.7.xaml.cs) must be the action ToggleUI gets for the party key, InputManager.GetUIAction's "Cancel" (P), for that key to close them (IsActiveExclusiveMenu).</summary>
+    /// <summary>Forced: the party menus' ToggleAction (MainPage.PartyMenus.cs) must be the action ToggleUI gets for the party key, InputManager.GetUIAction's "Cancel" (P), for that key to close them (IsActiveExclusiveMenu).</summary>
     public static string bws() => "Cancel";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftI" with the same default key: `GetBindingKeyName(fx.bwt(), 65609)`, Shift+I).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftI" with the same default key: `GetBindingKeyName(fx.bwt(), 65609)`, Shift+I).</summary>
     public static string bwt() => "ActionShiftI";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceSelf" with the same default key: `GetBindingKeyName(fx.bwu(), 73)`, I).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceSelf" with the same default key: `GetBindingKeyName(fx.bwu(), 73)`, I).</summary>
     public static string bwu() => "GlanceSelf";
     public static string bwv() => "fx.bwv";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionU" with the same default key: `GetBindingKeyName(fx.bww(), 85)`, U).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionU" with the same default key: `GetBindingKeyName(fx.bww(), 85)`, U).</summary>
     public static string bww() => "ActionU";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Map" with the same default key: `GetBindingKeyName(fx.bwz(), 77)`, M).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Map" with the same default key: `GetBindingKeyName(fx.bwz(), 77)`, M).</summary>
     public static string bwz() => "Map";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Mail" with the same default key: `GetBindingKeyName(fx.bxa(), 84)`, T).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Mail" with the same default key: `GetBindingKeyName(fx.bxa(), 84)`, T).</summary>
     public static string bxa() => "Mail";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveUp" with the same default key: `GetBindingKeyName(fx.bxb(), 87)`, W).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveUp" with the same default key: `GetBindingKeyName(fx.bxb(), 87)`, W).</summary>
     public static string bxb() => "MoveUp";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveDown" with the same default key: `GetBindingKeyName(fx.bxc(), 83)`, S).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveDown" with the same default key: `GetBindingKeyName(fx.bxc(), 83)`, S).</summary>
     public static string bxc() => "MoveDown";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveLeft" with the same default key: `GetBindingKeyName(fx.bxd(), 65)`, A).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveLeft" with the same default key: `GetBindingKeyName(fx.bxd(), 65)`, A).</summary>
     public static string bxd() => "MoveLeft";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveRight" with the same default key: `GetBindingKeyName(fx.bxe(), 68)`, D).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "MoveRight" with the same default key: `GetBindingKeyName(fx.bxe(), 68)`, D).</summary>
     public static string bxe() => "MoveRight";
-    /// <summary>Forced: bxf..bxk are action ids MainPage.14.xaml.cs HandleVolumeAction compares with the game actions InputManager raises; its six steps (music, ambience, sfx down/up by 1 %) are the six Shift+F5..F10 actions, the one family InputManager repeats while held (CheckShiftConvertibleAction).</summary>
+    /// <summary>Forced: bxf..bxk are action ids MainPage.FocusRingsAndTutorial.cs HandleVolumeAction compares with the game actions InputManager raises; its six steps (music, ambience, sfx down/up by 1 %) are the six Shift+F5..F10 actions, the one family InputManager repeats while held (CheckShiftConvertibleAction).</summary>
     public static string bxf() => "ActionShiftF5";
     public static string bxg() => "ActionShiftF6";
     public static string bxh() => "ActionShiftF7";
     public static string bxi() => "ActionShiftF8";
     public static string bxj() => "ActionShiftF9";
     public static string bxk() => "ActionShiftF10";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceOther" with the same default key: `GetBindingKeyName(fx.bxl(), 79)`, O).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "GlanceOther" with the same default key: `GetBindingKeyName(fx.bxl(), 79)`, O).</summary>
     public static string bxl() => "GlanceOther";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionL" with the same default key: `GetBindingKeyName(fx.bxm(), 76)`, L).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionL" with the same default key: `GetBindingKeyName(fx.bxm(), 76)`, L).</summary>
     public static string bxm() => "ActionL";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionK" with the same default key: `GetBindingKeyName(fx.bxn(), 75)`, K).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionK" with the same default key: `GetBindingKeyName(fx.bxn(), 75)`, K).</summary>
     public static string bxn() => "ActionK";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionOem1" with the same default key: `GetBindingKeyName(fx.bxo(), 186)`, ;).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionOem1" with the same default key: `GetBindingKeyName(fx.bxo(), 186)`, ;).</summary>
     public static string bxo() => "ActionOem1";
     public static string bxt() => "fx.bxt";
     public static string bxu() => "fx.bxu";
     public static string bxv() => "fx.bxv";
     public static string bxw() => "fx.bxw";
     public static string bxx() => "fx.bxx";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Terrain" with the same default key: `GetBindingKeyName(fx.bxy(), 67)`, C).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "Terrain" with the same default key: `GetBindingKeyName(fx.bxy(), 67)`, C).</summary>
     public static string bxy() => "Terrain";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailDown" with the same default key: `GetBindingKeyName(fx.bxz(), 86)`, V).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailDown" with the same default key: `GetBindingKeyName(fx.bxz(), 86)`, V).</summary>
     public static string bxz() => "DetailDown";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailUp" with the same default key: `GetBindingKeyName(fx.bya(), 82)`, R).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "DetailUp" with the same default key: `GetBindingKeyName(fx.bya(), 82)`, R).</summary>
     public static string bya() => "DetailUp";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftA" with the same default key: `GetBindingKeyName(fx.byi(), 65601)`, Shift+A).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftA" with the same default key: `GetBindingKeyName(fx.byi(), 65601)`, Shift+A).</summary>
     public static string byi() => "ActionShiftA";
-    /// <summary>Forced: an action id: MainPage.14.xaml.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftD" with the same default key: `GetBindingKeyName(fx.byj(), 65604)`, Shift+D).</summary>
+    /// <summary>Forced: an action id: MainPage.FocusRingsAndTutorial.cs reads its binding with InputManager.GetCombinedBinding and compares the action names InputManager raises (InputManager.cs uses "ActionShiftD" with the same default key: `GetBindingKeyName(fx.byj(), 65604)`, Shift+D).</summary>
     public static string byj() => "ActionShiftD";
     public static string bza() => "fx.bza";
     public static string bzk() => "fx.bzk";
@@ -97,19 +97,19 @@ public static class fx
     public static string bzo() => "fx.bzo";
     public static string bzp() => "fx.bzp";
     public static string bzq() => "fx.bzq";
-    /// <summary>Forced: MainPage.3.xaml.cs `entity.Type != c.fx.bzr()` and MainPage.Menu.2.cs's `"monster"` test the same entity type.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `entity.Type != c.fx.bzr()` and MainPage.SkillsAndHotkeys.cs's `"monster"` test the same entity type.</summary>
     public static string bzr() => "monster";
-    /// <summary>Forced: MainPage.13.xaml.cs ParsePetName `raw.Substring(5)` drops this prefix: 5 characters.</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs ParsePetName `raw.Substring(5)` drops this prefix: 5 characters.</summary>
     public static string bzt() => "fxbzt";
-    /// <summary>Forced: MainPage.3.xaml.cs `StartsWith(c.fx.bzu()) ? chosen.E.Name[5..]`: 5 characters.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `StartsWith(c.fx.bzu()) ? chosen.E.Name[5..]`: 5 characters.</summary>
     public static string bzu() => "fxbzu";
     public static string bzv() => "fx.bzv";
     public static string caa() => "fx.caa";
-    /// <summary>Forced: MainPage.14.xaml.cs `entity.Type != fx.cad()` and MainPage.Menu.2.cs's `"player"` test the same entity type; MapEntity.Type defaults to Loc.TypePlayer.</summary>
+    /// <summary>Forced: MainPage.FocusRingsAndTutorial.cs `entity.Type != fx.cad()` and MainPage.SkillsAndHotkeys.cs's `"player"` test the same entity type; MapEntity.Type defaults to Loc.TypePlayer.</summary>
     public static string cad() => Client.Scripts.Loc.TypePlayer;
     public static string cae() => "fx.cae";
     public static string caf() => "fx.caf";
-    /// <summary>Forced: MainPage.3.xaml.cs sends a focused entity of this type through InteractWithEntity to WalkToAndInteract, whose InteractWith acts on EntityType.Npc ("npc").</summary>
+    /// <summary>Forced: MainPage.Navigation.cs sends a focused entity of this type through InteractWithEntity to WalkToAndInteract, whose InteractWith acts on EntityType.Npc ("npc").</summary>
     public static string cag() => "npc";
     public static string cav() => "fx.cav";
     public static string cay() => "fx.cay";
@@ -128,7 +128,7 @@ public static class fx
     public static string cgw() => "fx.cgw";
     public static string chm() => "fx.chm";
     public static string chv() => "fx.chv";
-    /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.chv()) != c.fx.chw()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `LangManager.Get(c.fx.chv()) != c.fx.chw()`: the marker of a missing key is the key itself.</summary>
     public static string chw() => chv();
     public static string chx() => "fx.chx";
     public static string chy() => "fx.chy";
@@ -137,7 +137,7 @@ public static class fx
     public static string cic() => "fx.cic";
     public static string cig() => "fx.cig";
     public static string cik() => "fx.cik";
-    /// <summary>Forced: MainPage.3.xaml.cs `_targetType != c.fx.cil()` compares _targetType, whose all-value is Strings.Target.All (kept as a literal so the server stand-in links this file alone).</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `_targetType != c.fx.cil()` compares _targetType, whose all-value is Strings.Target.All (kept as a literal so the server stand-in links this file alone).</summary>
     public static string cil() => "all";
     public static string cir() => "fx.cir";
     public static string cis() => "fx.cis";
@@ -146,27 +146,27 @@ public static class fx
     public static string ciz() => "fx.ciz";
     public static string cja() => "fx.cja";
     public static string cjb() => "fx.cjb";
-    /// <summary>Forced: MainPage.12.xaml.cs `StartsWith(O.cq) ? CharName.Substring(3)` and MainPage.7.xaml.cs `StartsWith(c.fx.cjc()) ? ...Substring(3)` strip the same 3-character name prefix.</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs `StartsWith(O.cq) ? CharName.Substring(3)` and MainPage.PartyMenus.cs `StartsWith(c.fx.cjc()) ? ...Substring(3)` strip the same 3-character name prefix.</summary>
     public static string cjc() => Client.O.cq;
     public static string cjd() => "fx.cjd";
-    /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.cjd()) != c.fx.cje()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `LangManager.Get(c.fx.cjd()) != c.fx.cje()`: the marker of a missing key is the key itself.</summary>
     public static string cje() => cjd();
     public static string cjf() => "fx.cjf";
-    /// <summary>Forced: MainPage.3.xaml.cs stops the beacon with StopSound(cjg()); the beep its loop plays is cjo().</summary>
+    /// <summary>Forced: MainPage.Navigation.cs stops the beacon with StopSound(cjg()); the beep its loop plays is cjo().</summary>
     public static string cjg() => cjo();
     public static string cjh() => "fx.cjh";
     public static string cji() => "fx.cji";
-    /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.cji()) != c.fx.cjj()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `LangManager.Get(c.fx.cji()) != c.fx.cjj()`: the marker of a missing key is the key itself.</summary>
     public static string cjj() => cji();
     public static string cjk() => "fx.cjk";
     public static string cjl() => "fx.cjl";
     public static string cjm() => "fx.cjm";
-    /// <summary>Forced: MainPage.3.xaml.cs `LangManager.Get(c.fx.cjm()) != c.fx.cjn()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `LangManager.Get(c.fx.cjm()) != c.fx.cjn()`: the marker of a missing key is the key itself.</summary>
     public static string cjn() => cjm();
     public static string cjo() => "fx.cjo";
     public static string cjp() => "fx.cjp";
     public static string cjq() => "fx.cjq";
-    /// <summary>Forced: MainPage.3.xaml.cs `player.NameColor != c.fx.cjr()` tests for the default colour, which MapEntity.NameColor takes from Loc.ColorGreen.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs `player.NameColor != c.fx.cjr()` tests for the default colour, which MapEntity.NameColor takes from Loc.ColorGreen.</summary>
     public static string cjr() => Client.Scripts.Loc.ColorGreen;
     public static string cjs() => "fx.cjs";
     public static string cjt() => "fx.cjt";
@@ -184,7 +184,7 @@ public static class fx
     public static string ckf() => "fx.ckf";
     public static string ckg() => "fx.ckg";
     public static string ckh() => "fx.ckh";
-    /// <summary>Forced: MainPage.3.xaml.cs builds `c.fx.cki() + parts[1]` and matches the first '|' field with `command == c.fx.ckd()`.</summary>
+    /// <summary>Forced: MainPage.Navigation.cs builds `c.fx.cki() + parts[1]` and matches the first '|' field with `command == c.fx.ckd()`.</summary>
     public static string cki() => ckd() + bqn();
     public static string ckj() => "fx.ckj";
     public static string ckk() => "fx.ckk";
@@ -212,7 +212,7 @@ public static class fx
     public static string cvz() => "fx.cvz";
     public static string cwa() => "fx.cwa";
     public static string cwc() => "fx.cwc";
-    /// <summary>Forced: MainPage.12.xaml.cs `vm.Title == LangManager.Get(O.cy)` finds the party menu titled `LangManager.Get(c.fx.cwe())` (MainPage.7.xaml.cs).</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs `vm.Title == LangManager.Get(O.cy)` finds the party menu titled `LangManager.Get(c.fx.cwe())` (MainPage.PartyMenus.cs).</summary>
     public static string cwe() => Client.O.cy;
     public static string cwf() => "fx.cwf";
     public static string cwg() => "fx.cwg";
@@ -254,17 +254,17 @@ public static class fx
     public static string dcf() => "fx.dcf";
     public static string dcg() => "fx.dcg";
     public static string dch() => "fx.dch";
-    /// <summary>Forced: MainPage.7.xaml.cs `LangManager.Get(c.fx.dch()) != c.fx.dci()`: the marker of a missing key is the key itself.</summary>
+    /// <summary>Forced: MainPage.PartyMenus.cs `LangManager.Get(c.fx.dch()) != c.fx.dci()`: the marker of a missing key is the key itself.</summary>
     public static string dci() => dch();
     public static string dcj() => "fx.dcj";
     public static string dck() => "fx.dck";
     public static string dcl() => "fx.dcl";
     public static string dcm() => "fx.dcm";
-    /// <summary>Forced: MainPage.12.xaml.cs reopens the party menu on a disband while `vm.Title == LangManager.Get(O.cal)`; the leader's confirm (MainPage.7.xaml.cs ConfirmLeaveParty, the disband request) is titled `LangManager.Get(c.fx.dcn())`.</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs reopens the party menu on a disband while `vm.Title == LangManager.Get(O.cal)`; the leader's confirm (MainPage.PartyMenus.cs ConfirmLeaveParty, the disband request) is titled `LangManager.Get(c.fx.dcn())`.</summary>
     public static string dcn() => Client.O.cal;
     public static string dco() => "fx.dco";
     public static string dcp() => "fx.dcp";
-    /// <summary>Forced: MainPage.12.xaml.cs reopens the party menu when the player leaves or is kicked while `vm.Title == LangManager.Get(O.can)`; a member's confirm (MainPage.7.xaml.cs ConfirmDisbandParty, the leave request) is titled `LangManager.Get(c.fx.dcq())`.</summary>
+    /// <summary>Forced: MainPage.GamePackets.cs reopens the party menu when the player leaves or is kicked while `vm.Title == LangManager.Get(O.can)`; a member's confirm (MainPage.PartyMenus.cs ConfirmDisbandParty, the leave request) is titled `LangManager.Get(c.fx.dcq())`.</summary>
     public static string dcq() => Client.O.can;
     public static string dcr() => "fx.dcr";
     public static string dcs() => "fx.dcs";
@@ -303,7 +303,7 @@ public static class fx
     public static string dkp() => "fx.dkp";
     public static string dlh() => "fx.dlh";
     public static string dli() => "fx.dli";
-    /// <summary>Forced: MainPage.13.xaml.cs: the quantity-1 row `...{c.fx.doi()}` must carry the 4th field as the max row `...{c.fx.bqn()}{max}` does.</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs: the quantity-1 row `...{c.fx.doi()}` must carry the 4th field as the max row `...{c.fx.bqn()}{max}` does.</summary>
     public static string doi() => bqn() + "1";
     public static string dov() => "fx.dov";
     public static string dpm() => "fx.dpm";
@@ -352,7 +352,7 @@ public static class fx
     public static string eai() => "fx.eai";
     public static string ebz() => "fx.ebz";
     public static string eca() => "fx.eca";
-    /// <summary>Forced: MainPage.13.xaml.cs builds `$"{c.fx.ecb()}{shopId}|..."` and matches the first '|' field with `command == c.fx.ecg()`.</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs builds `$"{c.fx.ecb()}{shopId}|..."` and matches the first '|' field with `command == c.fx.ecg()`.</summary>
     public static string ecb() => ecg() + bqn();
     public static string ecc() => "fx.ecc";
     public static string ecd() => "fx.ecd";
@@ -366,7 +366,7 @@ public static class fx
     public static string ecl() => "fx.ecl";
     public static string ecm() => "fx.ecm";
     public static string ecn() => "fx.ecn";
-    /// <summary>Forced: MainPage.13.xaml.cs builds `$"{c.fx.eco()}{parts[1]}|..."` and matches the first '|' field with `command == c.fx.ece()`.</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs builds `$"{c.fx.eco()}{parts[1]}|..."` and matches the first '|' field with `command == c.fx.ece()`.</summary>
     public static string eco() => ece() + bqn();
     public static string ecp() => "fx.ecp";
     public static string ecq() => "fx.ecq";
@@ -426,21 +426,21 @@ public static class fx
     public static string ees() => "fx.ees";
     public static string eet() => "fx.eet";
     public static string eeu() => "fx.eeu";
-    /// <summary>Forced: MainPage.13.xaml.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
     public static string eev() => efg() + "fx.eev";
     public static string eew() => "fx.eew";
     public static string eex() => "fx.eex";
-    /// <summary>Forced: MainPage.13.xaml.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
     public static string eey() => efg() + "fx.eey";
     public static string eez() => "fx.eez";
-    /// <summary>Forced: MainPage.13.xaml.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
     public static string efa() => efg() + "fx.efa";
     public static string efb() => "fx.efb";
     public static string efc() => "fx.efc";
-    /// <summary>Forced: MainPage.13.xaml.cs `action.Substring(14)` after `action.StartsWith(c.fx.efd())`: 14 characters.</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs `action.Substring(14)` after `action.StartsWith(c.fx.efd())`: 14 characters.</summary>
     public static string efd() => "fx.efd________";
     public static string efe() => "fx.efe";
-    /// <summary>Forced: MainPage.13.xaml.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
+    /// <summary>Forced: MainPage.ShopFollowPets.cs HandlePetMenuAction forwards only actions that start with c.fx.efg().</summary>
     public static string eff() => efg() + "fx.eff";
     public static string efg() => "fx.efg";
     public static string efh() => "fx.efh";
@@ -455,10 +455,10 @@ public static class fx
     public static string ekr() => "fx.ekr";
     public static string eks() => "fx.eks";
     public static string ekt() => "fx.ekt";
-    /// <summary>Forced: MainPage.14.xaml.cs `key.StartsWith(fx.ekw()) ... key.Substring(5)` reads step keys built as `fx.eku() + step`: 5 characters.</summary>
+    /// <summary>Forced: MainPage.FocusRingsAndTutorial.cs `key.StartsWith(fx.ekw()) ... key.Substring(5)` reads step keys built as `fx.eku() + step`: 5 characters.</summary>
     public static string eku() => "fxeku";
     public static string ekv() => "fx.ekv";
-    /// <summary>Forced: MainPage.14.xaml.cs `key.StartsWith(fx.ekw()) ... key.Substring(5)` reads step keys built as `fx.eku() + step`.</summary>
+    /// <summary>Forced: MainPage.FocusRingsAndTutorial.cs `key.StartsWith(fx.ekw()) ... key.Substring(5)` reads step keys built as `fx.eku() + step`.</summary>
     public static string ekw() => eku();
     public static string ekx() => "fx.ekx";
     public static string eky() => "fx.eky";

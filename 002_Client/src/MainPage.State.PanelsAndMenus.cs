@@ -3,12 +3,13 @@ using Client.Utility;
 namespace Client;
 
 /// <summary>
-/// The state of MainPage.15, MainPage.Trade and MainPage.Menu / Menu.2 (code-built panels, the one
-/// current menu, trade, escape, duel, inventory, skills and loot menus) under the names they use.
+/// The state of MainPage.Layout, MainPage.Trade and MainPage.Menu / .SkillsAndHotkeys (code-built
+/// panels, the one current menu, trade, escape, duel, inventory, skills and loot menus) under the
+/// names they use.
 /// </summary>
 public partial class MainPage
 {
-    // Obfuscated names of the code-built UI fields of MainPage.15 (same declaration order).
+    // Obfuscated names of the code-built UI fields of MainPage.Layout (same declaration order).
     private StackLayout adq => MainMenuPanel;
     private StackLayout adt => CharSelectPanel;
     private StackLayout ady => LoginPanel;
@@ -45,7 +46,7 @@ public partial class MainPage
     private Button afo => ConfirmCreateBtn;
     private Button afp => CancelCreateBtn;
     private StackLayout afq => ChatInputPanel;
-    // afs is the message entry: MainPage.cs recalls sent lines into it, and MainPage.11 steps
+    // afs is the message entry: MainPage.cs recalls sent lines into it, and MainPage.AccountKeysAndChat steps
     // through them with Up/Down while it has the focus; aft is the whisper target.
     private Entry afs => ChatInputEntry;
     private Entry aft => ChatWhisperTargetEntry;
@@ -112,7 +113,7 @@ public partial class MainPage
     private Grid pnlMenu => GameMenuOverlay;
     private Button btnMenuBack => GameMenuCloseBtn;
 
-    // ---- MainPage.15: start-up, frontend and the code-built panels ----
+    // ---- MainPage.Layout: start-up, frontend and the code-built panels ----
     private const string C_PLAYER_COORDS_MARKER = "";
     private string _currentAdminAccountName = string.Empty;
     private GameFrontend80? GameFront;
@@ -242,7 +243,7 @@ public partial class MainPage
     /// <summary>Trimmed input; null when there is none (the prompt was dismissed).</summary>
     private static string? ValidateDialogInput(string? value) => value?.Trim();
 
-    // ---- MainPage.Trade: trade state (MainPage.2.cs writes it under the obfuscated names) ----
+    // ---- MainPage.Trade: trade state (MainPage.ExchangePackets.cs writes it too) ----
     private string _tradePartner = string.Empty;
     private bool _tradePartnerConfirmed;
     private bool _tradeSelfConfirmed;
@@ -438,7 +439,7 @@ public partial class MainPage
     private static bool IsEquippedInSlot(ClientInventoryItem item, ClientEquipSlot slot) =>
         item.IsEquipped && ClientItemManager.GetTemplate(item.ItemId)?.Slot == slot;
 
-    // ---- MainPage.Menu.2: skills, hotkeys, timed effects, ground loot, deferred hit packets ----
+    // ---- MainPage.SkillsAndHotkeys: skills, hotkeys, timed effects, ground loot, deferred hit packets ----
     private static readonly List<ClientSkill> _skills = new List<ClientSkill>();
     private static readonly List<ClientSkillInfo> _skillCatalog = new List<ClientSkillInfo>();
     private static int _skillPoints;

@@ -1451,12 +1451,12 @@ public partial class MainPage : ContentPage
         pnlReconnect = new StackLayout { IsVisible = false, Children = { (btnReconnectYes = new Button()), (btnReconnectNo = new Button()), (btnReconnectLogout = new Button()), (btnReconnectSettings = new Button()), (btnReconnectExit = new Button()) } };
         pnlAccount = new StackLayout { IsVisible = false, Children = { (btnAssignCharName = new Button()), (btnAccountBack = new Button()), (btnAccountApply = new Button()) } };
         pnlUpdate = new StackLayout { IsVisible = false, Children = { (btnStartUpdate = new Button()), (btnRestartApp = new Button()), (btnRestartNowNotification = new Button()) } };
-        // MainPage.10 routes the title keys through pnlSettings, as MainPage.11 does through adq.
+        // MainPage.FocusAndKeys routes the title keys through pnlSettings, as MainPage.AccountKeysAndChat does through adq.
         pnlSettings = MainMenuPanel;
         btnSettingsBack = new Button();
         pnlMainButtons = new StackLayout();
         pnlHud = new StackLayout { Children = { (btnHUDSettings = new Button()), (btnHUDLogout = new Button()), pnlMainButtons, (lblBasicInstruction = new Label()) } };
-        mainLayout = MainMenuPanel;                    // the title menu MainPage.6 opens
+        mainLayout = MainMenuPanel;                    // the title menu MainPage.ItemAndTitleMenus opens
         mainMenu = new StackLayout();
         nameScreen = new StackLayout();
         createScreen = new StackLayout();
@@ -1484,7 +1484,7 @@ public partial class MainPage : ContentPage
         };
         rootGrid.Children.Add(holder);
 
-        // The account panels' submit buttons run the forms of MainPage.4 (login and register are
+        // The account panels' submit buttons run the forms of MainPage.AccountForms (login and register are
         // wired with the other form entries by ConfigureUiStyle).
         RequestOtpBtn.Clicked += (_, _) => SubmitResetForm();
         VerifyBtn.Clicked += (_, _) => SubmitOtpForm();

@@ -747,7 +747,7 @@ public partial class MainPage : ContentPage
         }
 
         // 5. Login, reconnect, forgot password, account and character selection panels (and the
-        // code and new-password steps, which MainPage.15 builds as panels of their own)
+        // code and new-password steps, which MainPage.Layout builds as panels of their own)
         if (OtpPanel.IsVisible || NewPassPanel.IsVisible || pnlLogin.IsVisible || pnlReconnect.IsVisible || pnlForgotPassword.IsVisible || pnlAccount.IsVisible || pnlCharSelect.IsVisible)
         {
             HandleLoginScreenKey(e, isAnyEntryActive);

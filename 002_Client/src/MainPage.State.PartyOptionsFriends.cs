@@ -6,12 +6,12 @@ using Microsoft.Maui.Controls;
 namespace Client;
 
 /// <summary>
-/// The party, option and friend state of MainPage.7, .8, .9 and .10, the menu adapters, and the
-/// forwarding names that join their real-named and obfuscated twins.
+/// The party, option and friend state of MainPage.PartyMenus, .OptionsAndBindings, .FriendMenus
+/// and .FocusAndKeys, the menu adapters, and the second names those files use.
 /// </summary>
 public partial class MainPage
 {
-    // ---- Party (MainPage.7; filled by the party packets in MainPage.12) ----
+    // ---- Party (MainPage.PartyMenus; filled by the party packets in MainPage.GamePackets) ----
     private bool _isInParty;                           // in a party
     private bool _isPartyLeader;                       // the local player leads it
     private string _partyLeaderName = string.Empty;    // leader name
@@ -29,7 +29,7 @@ public partial class MainPage
     private string _unusedLoginField = string.Empty;
 
     private void ShowCreatePartyPrompt(string a, bool b) => ShowPartySettingsMenu(a, b);
-    // The party menu's follow row (MainPage.13's FollowPlayer checks the party list _partyMembers).
+    // The party menu's follow row (MainPage.ShopFollowPets's FollowPlayer checks the party list _partyMembers).
     private void OnPartySettingAdjusted(GameMenu a, string b)
     {
         if (a.CurrentIndex < 0 || a.CurrentIndex >= a.Items.Count) return;
@@ -37,8 +37,8 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// OnAdjust gets the left/right token of whichever router delivered the key (MainPage.5's
-    /// HandleModalNavigation, MainPage.11's fx tokens, or MainPage.8's slider tokens); each menu
+    /// OnAdjust gets the left/right token of whichever router delivered the key (MainPage.CharacterSelect's
+    /// HandleModalNavigation, MainPage.AccountKeysAndChat's fx tokens, or MainPage.OptionsAndBindings's slider tokens); each menu
     /// compares its own pair, so the adapters hand it the pair it expects.
     /// </summary>
     private static string AdjustToken(string key, string next, string previous)
@@ -71,7 +71,7 @@ public partial class MainPage
         onEntryReady?.Invoke(page.TextInputEntry);
     }
 
-    // ---- Menus shown and closed by MainPage.7/8/9 ----
+    // ---- Menus shown and closed by MainPage.PartyMenus/8/9 ----
     private void ShowMenu(GameMenu menu, bool animate = true, bool push = true) => OpenGameMenu(menu, animate, push);
     private void CloseMenu(bool playSound) => CloseGameMenu(playSound);
 
@@ -82,15 +82,15 @@ public partial class MainPage
         AnnounceCurrentMenuItem();
     }
 
-    // ---- Options, chat flags and key bindings (MainPage.8; chat flags read by MainPage.11) ----
-    // Each starts from the preference MainPage.8's toggle writes.
+    // ---- Options, chat flags and key bindings (MainPage.OptionsAndBindings; chat flags read by MainPage.AccountKeysAndChat) ----
+    // Each starts from the preference MainPage.OptionsAndBindings's toggle writes.
     private bool wr = Pref("chat_filter_online", false);  // chat timestamps
     private bool ws = Pref("chat_filter_room"), wt = Pref("chat_filter_pvp"), wu = Pref("chat_filter_duel"),
         wv = Pref("chat_filter_clan"), ww = Pref("chat_filter_khun"), wx = Pref("chat_filter_group");   // channel sounds
     private bool wy = Pref("chat_tab_private"), wz = Pref("chat_tab_kingdom"), xa = Pref("chat_tab_alliance"),
         xb = Pref("chat_tab_world"), xc = Pref("chat_tab_hunt"), xd = Pref("chat_quick_access");        // channel speech
     private bool _maskFilesEnabled = Pref("use_mask_files", false), _reduceParticlesEnabled = Pref("opt_reduce_particles", false), _skillPointerModeEnabled = Pref("use_7_skill_pointer_mode", false);
-    private bool _voicesEnabled = Pref("use_wide_distance");  // voices (MainPage.13 PlayVoice)
+    private bool _voicesEnabled = Pref("use_wide_distance");  // voices (MainPage.ShopFollowPets PlayVoice)
     private static bool Pref(string name, bool fallback = true) => Microsoft.Maui.Storage.Preferences.Default.Get(name, fallback);
     private string _playerMenuInfoLine = string.Empty;  // quest line of the player menu
     private bool _playerMenuHasReply, _playerMenuHasClanInvite;  // reply / clan rows of the player menu
@@ -138,7 +138,7 @@ public partial class MainPage
     {
     }
 
-    // ---- Friends and character sheet (MainPage.9; lists filled by MainPage.12) ----
+    // ---- Friends and character sheet (MainPage.FriendMenus; lists filled by MainPage.GamePackets) ----
     private List<string> _friendNames = new();         // friends
     private List<string> _blockedNames = new();        // blocked players
     private Dictionary<string, bool> _friendOnlineStatus = new();  // friend -> flag the server reports
@@ -204,7 +204,7 @@ public partial class MainPage
     /// <summary>Redraws the sheet's overlay so the new pending counts show.</summary>
     private void UpdateAdjustValue() => RefreshGameMenuOverlayVisuals();
 
-    // ---- Ground audio, focus and key routing (MainPage.10) ----
+    // ---- Ground audio, focus and key routing (MainPage.FocusAndKeys) ----
     private List<MapEntity> _activeMapEntities => _mapEntities;
     private readonly Dictionary<string, long> _nextGroundAudioTime = new();
     private readonly Dictionary<string, string> _imageToSoundFile = new();

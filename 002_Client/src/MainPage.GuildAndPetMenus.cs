@@ -3,8 +3,8 @@ namespace Client;
 public partial class MainPage
 {
     /// <summary>
-    /// The menu actions of the guild and board menus (MainPage.g), the pet status menu
-    /// (MainPage.13) and the inquiry dialog (MainPage.5), and the keys and rows that open them.
+    /// The menu actions of the guild and board menus (MainPage.GuildAndMarket), the pet status menu
+    /// (MainPage.ShopFollowPets) and the inquiry dialog (MainPage.CharacterSelect), and the keys and rows that open them.
     /// OnMenuItemClicked tries these before its own switch.
     /// </summary>
     private bool HandleNoticeMenuAction(string actionId)
@@ -13,7 +13,7 @@ public partial class MainPage
         if (actionId == "Rafflebox") { OpenRankingsMenu(false); return true; }
         // U, likewise: the pet status menu opens when the server's status reply comes.
         if (actionId == "ActionU") { RequestPetStatus(); return true; }
-        // The player menu's guild row (MainPage.8) asks to invite that player.
+        // The player menu's guild row (MainPage.OptionsAndBindings) asks to invite that player.
         if (actionId.StartsWith("GuildInvite_")) return HandleNetworkActionPrefixed(MenuAction.GuildInvite + PacketOps.PartDelim + actionId["GuildInvite_".Length..]);
         // The escape menu's developer row is the inquiry; ExecuteServerFeedback(true) returns to that menu.
         if (actionId == Client.Utility.Constants.MENU_ACTION_DEV_PAGE) return HandleInquiryMenuAction("OpenInquiry");

@@ -3,9 +3,9 @@ using System.Numerics;
 namespace Client;
 
 /// <summary>
-/// The state of MainPage.cs, .xaml, .2, .2.xaml and .3 (entities and target, auto-walk, chat,
-/// combat, items, notices, title menu), the forwarding names that join their obfuscated or second
-/// names to one storage, and the helpers they call.
+/// The state of MainPage.cs, .xaml, .ExchangePackets, .ActionsAndInventory and .TitleActions
+/// (entities and target, auto-walk, chat, combat, items, notices, title menu), the second names
+/// those files use, and the helpers they call.
 /// </summary>
 public partial class MainPage
 {
@@ -303,7 +303,7 @@ public partial class MainPage
     private void SuspendGameInput() => InputManager.IsGameMode = false;
     private void FocusTextInputEntry(Task _) => MainThread.BeginInvokeOnMainThread(() => TextInputEntry.Focus());
 
-    // ---- Items, quick keys, inventory upgrades (MainPage.cs, .2.xaml) ----
+    // ---- Items, quick keys, inventory upgrades (MainPage.cs, .ActionsAndInventory) ----
     private GameMenu? _invMenu;
     private int _invSel, _invTick;
     private string _invCat = string.Empty;
@@ -328,7 +328,7 @@ public partial class MainPage
     private void WireSelectionFeedback() => RefreshGameMenuOverlayVisuals();
     private void UpdateProfile(string message) => LogStatusMessage(message);
 
-    // ---- Game actions (MainPage.2.xaml HandleAction) ----
+    // ---- Game actions (MainPage.ActionsAndInventory HandleAction) ----
     private void PickScanCat(string category) => ScanDirection(category);
     private void ToggleGestureMenu() => ToggleUI(Strings.Key.MotionMenu);
 
@@ -349,7 +349,7 @@ public partial class MainPage
         return true;
     }
 
-    // ---- Notices, auction (MainPage.2.cs) ----
+    // ---- Notices, auction (MainPage.ExchangePackets.cs) ----
     private readonly List<string[]> _auctionEntries = new();  // auction rows
     private string _auctionInventoryShopKey = string.Empty;  // shop of the auction inventory
 
@@ -377,7 +377,7 @@ public partial class MainPage
 
     private void AnnounceMenuItem() => AnnounceCurrentMenuItem();
 
-    /// <summary>Checks the typed quantity (1..cap), then asks to confirm the purchase (MainPage.13).</summary>
+    /// <summary>Checks the typed quantity (1..cap), then asks to confirm the purchase (MainPage.ShopFollowPets).</summary>
     private void SubmitAuctionQuantity(string shopKey, string itemId, long price, long cap, string input)
     {
         if (!long.TryParse((input ?? string.Empty).Trim(), out long quantity) || quantity < 1 || quantity > cap)
@@ -389,7 +389,7 @@ public partial class MainPage
         ConfirmPurchase(shopKey, itemId, price, (int)quantity);
     }
 
-    // ---- Title menu and panels (MainPage.3.cs) ----
+    // ---- Title menu and panels (MainPage.TitleActions.cs) ----
     private const string CharacterConverterKey = "CharacterEntryTextConverter";
     private const string CharacterBindingPath = ".";
     private const string DeleteCharacterText = "X";

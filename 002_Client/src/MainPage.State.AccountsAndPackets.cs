@@ -7,13 +7,14 @@ using Microsoft.UI.Xaml.Input;
 namespace Client;
 
 /// <summary>
-/// The state of MainPage.11, .12, .13, .14, .16 and .g (account screens, game-state packets, shop,
-/// pets, tutorial, chat input, guild), the forwarding names that join their obfuscated or second
-/// names to the real-named members of the other partials, and a few helpers they call.
+/// The state of MainPage.AccountKeysAndChat, .GamePackets, .ShopFollowPets,
+/// .FocusRingsAndTutorial, .Prompts and .GuildAndMarket (account screens, game-state packets, shop,
+/// pets, tutorial, chat input, guild), the second names those files call other partials' members
+/// by, and a few helpers they call.
 /// </summary>
 public partial class MainPage
 {
-    // ---- Account screens (MainPage.11; MainPage.5 and .7 read and reset the same state) ----
+    // ---- Account screens (MainPage.AccountKeysAndChat; MainPage.CharacterSelect and .PartyMenus read and reset the same state) ----
     private bool _isCharacterSelectOpen;               // character select is open
     private bool _isCreatingCharacter;                 // creating a character
     private string _deletingCharacterName = string.Empty;  // character pending deletion
@@ -26,14 +27,14 @@ public partial class MainPage
 
     private void NavigateModalByKey(string key) => HandleModalNavigation(MenuToken(key));
     private void SubmitChatPanel() => OnChatSubmitButtonClicked(null, EventArgs.Empty);
-    // While a language is being chosen (MainPage.3), Down and Up step through the languages.
+    // While a language is being chosen (MainPage.TitleActions), Down and Up step through the languages.
     private void SelectNextTitleMenuItem() { if (_isChoosingLanguage) StepLanguage(1); else SelectNextMainMenuItem(); }
     private void SelectPreviousTitleMenuItem() { if (_isChoosingLanguage) StepLanguage(-1); else SelectPreviousMainMenuItem(); }
     private void MoveCharacterSelectionByKey(string key) => MoveCharacterSelection(MenuToken(key));
     private void AdjustCharacterEntryByKey(string key) => HandleCharacterMenuAdjust(MenuToken(key));
 
     /// <summary>
-    /// MainPage.11 (and MainPage.10 through it) names keys with the fx tokens; MainPage.5's menu
+    /// MainPage.AccountKeysAndChat (and MainPage.FocusAndKeys through it) names keys with the fx tokens; MainPage.CharacterSelect's menu
     /// routines compare MENU_* and UI_* actions. Any other key name passes unchanged.
     /// </summary>
     private static string MenuToken(string key)
@@ -66,7 +67,7 @@ public partial class MainPage
     private bool CycleCharacterFormFocus(object source) => CycleFocusLongForm(source, GetAsyncKeyState(16) < 0) == true;
 
     // Chat ops dqt and dqu: the two channels whose sound and speech toggles (wt/wz, wx/xd) only
-    // MainPage.8 sets; handled like the plain channel of ReceiveNormalChat(string[]).
+    // MainPage.OptionsAndBindings sets; handled like the plain channel of ReceiveNormalChat(string[]).
     private void ReceivePvpChat(string[] args) => ReceivePlainChat(args, wt, wz);
     private void ReceiveGroupChat(string[] args) => ReceivePlainChat(args, wx, xd);
 
@@ -84,7 +85,7 @@ public partial class MainPage
             ScreenReader.AnnounceChat(targetName + c.fx.boa() + message + (wr ? c.fx.cis() + now + c.fx.bvq() : c.fx.bpn()));
     }
 
-    // ---- Game-state packets (MainPage.12) ----
+    // ---- Game-state packets (MainPage.GamePackets) ----
     private int _inventoryCapacity;                    // inventory capacity
     private readonly List<string> _queuedLootAnnouncements = new();  // loot lines waiting to be spoken
     private string _currentMapMusicPath = string.Empty;  // current map music path
@@ -106,7 +107,7 @@ public partial class MainPage
     private void UpdateAmbienceForFloor(int z) =>
         PlayerController.UpdateZoneAmbience(MapManager.CheckCollision(PlayerController.X, PlayerController.Y, z));
 
-    // ---- Shop, follow, pets and voices (MainPage.13) ----
+    // ---- Shop, follow, pets and voices (MainPage.ShopFollowPets) ----
     private GameMenu? _shopMenu;                       // shop menu to return to
     private string _shopId = string.Empty;             // its shop id ("" for ground loot)
     private string _pendingFollowName = string.Empty;  // pending follow request: name
@@ -135,7 +136,7 @@ public partial class MainPage
     private void OpenNpcSellMenu(string npcId) => NetworkManager.SendPacket(c.fx.cmr() + npcId + c.fx.bqn() + c.fx.eck(), 0, true);
     private void ReopenSellMenu(string shopId, bool playSound) => OpenNpcSellMenu(shopId);
 
-    /// <summary>The shop list's quantity prompt (MainPage.2), which then confirms the purchase.</summary>
+    /// <summary>The shop list's quantity prompt (MainPage.ExchangePackets), which then confirms the purchase.</summary>
     private void AskPurchaseQuantity(string shopId, string itemId, long price) => PromptAuctionQuantity(shopId, itemId, price);
 
     private void SetBeaconTarget(string target)
@@ -149,7 +150,7 @@ public partial class MainPage
         HandlePetMenuAction(menu.Items[menu.CurrentIndex].ActionId);
     }
 
-    // ---- Focus rings, tutorial and item target menu (MainPage.14) ----
+    // ---- Focus rings, tutorial and item target menu (MainPage.FocusRingsAndTutorial) ----
     private Entry? _lastFocusedEntry;                  // last focused entry
     private int _lastTutorialStep, _lastTutorialFlags;  // tutorial step and flags last spoken
     private bool _isTutorialKeyHandlerSubscribed;      // tutorial key handler subscribed
@@ -186,7 +187,7 @@ public partial class MainPage
         public bool Matches(ClientInventoryItem item) => item.SlotIndex == SlotIndex;
     }
 
-    // ---- Focus retry, chat input and prompts (MainPage.16) ----
+    // ---- Focus retry, chat input and prompts (MainPage.Prompts) ----
     private int chatTargetMode;
     private IEnumerable<PartyMember> partyMembers => _partyMembers;
     private object? activePrompt => TextInputOverlay.IsVisible ? TextInputOverlay : null;
@@ -230,7 +231,7 @@ public partial class MainPage
             input => OnPurchaseQuantityEntered(input, itemId, price, bundleSize, max, itemName));
     }
 
-    // ---- Guild, guild board and notices (MainPage.g) ----
+    // ---- Guild, guild board and notices (MainPage.GuildAndMarket) ----
     private string _rankingsType = string.Empty;
     private string _rankingsValue = string.Empty;
     private string _rankingsName = string.Empty;
@@ -299,7 +300,7 @@ public partial class MainPage
         NetworkManager.SendPacket(PacketOps.MarketPost + value, 0, true);
     }
 
-    /// <summary>The guild and whisper rows MainPage.g builds that its other handlers leave.</summary>
+    /// <summary>The guild and whisper rows MainPage.GuildAndMarket builds that its other handlers leave.</summary>
     private bool HandleOtherNetworkActionPrefixed(string item)
     {
         if (item == MenuAction.OpenCitizenMenu) { OpenInGameMenu(true); return true; }
@@ -309,7 +310,7 @@ public partial class MainPage
         return false;
     }
 
-    // MainPage.3's action router calls the guild and board handlers by these names.
+    // MainPage.TitleActions' action router calls the guild and board handlers by these names.
     private bool HandleGuildAction(string action) => HandleNetworkActionPrefixed(action);
     private bool HandleBoardAction(string action) => HandleMailNetworkAction(action);
 }

@@ -3,12 +3,12 @@ using Constants = Client.Utility.Constants;
 
 namespace Client;
 
-// The fields of MainPage.3, .4, .5 and .6.xaml.cs (navigation beacon, scan, account forms,
-// character selection, inventory item actions, title menu), the short-named members joined to
-// their real-named twins, and the methods they call.
+// The fields of MainPage.Navigation, .AccountForms, .CharacterSelect and .ItemAndTitleMenus
+// (navigation beacon, scan, account forms, character selection, inventory item actions, title
+// menu), and the methods they call.
 public partial class MainPage
 {
-    // ── MainPage.3: navigation beacon ───────────────────────────────────────
+    // ── MainPage.Navigation: navigation beacon ─────────────────────────────
     // Static, because StopNavigation, IsBeaconOutOfReach, OnEntity* and UpdateSonarBeaconDistance
     // are static.
 
@@ -33,7 +33,7 @@ public partial class MainPage
     /// <summary>The tracked entity has left the map.</summary>
     private static bool _isNavEntityDespawned;
 
-    // ── MainPage.3: focus, scan, chat request, map menu, text entry ─────────
+    // ── MainPage.Navigation: focus, scan, chat request, map menu, text entry
 
     /// <summary>The focused entity.</summary>
     private MapEntity? _currentTarget;
@@ -72,7 +72,7 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// Confirmation prompts of the page (MainPage.3's ShowPromptOnMainThread): a strict modal whose
+    /// Confirmation prompts of the page (MainPage.Navigation's ShowPromptOnMainThread): a strict modal whose
     /// confirm item runs the action.
     /// </summary>
     private static class PromptManager
@@ -81,7 +81,7 @@ public partial class MainPage
             page.SetModal(page.CreateModalConfirmation(title, action, "NoAction", text), true, true);
     }
 
-    // ── MainPage.4: ground items ────────────────────────────────────────────
+    // ── MainPage.AccountForms: ground items ────────────────────────────────────────────
 
     private static readonly object _groundItemSyncLock = new();
     /// <summary>Items lying on the ground, by name.</summary>
@@ -94,12 +94,12 @@ public partial class MainPage
     private static double DistanceSquared(MapEntity item, int x, int y) =>
         (item.PX - x) * (item.PX - x) + (item.PY - y) * (item.PY - y);
 
-    // ── MainPage.4: queued sounds ───────────────────────────────────────────
+    // ── MainPage.AccountForms: queued sounds ───────────────────────────────────────────
 
     private int _soundGeneration;
     private readonly List<string> _soundQueue = new();
 
-    // ── MainPage.4: account forms ───────────────────────────────────────────
+    // ── MainPage.AccountForms: account forms ───────────────────────────────────────────
 
     private string _pendingEmail = string.Empty;
     private string _pendingPassword = string.Empty;
@@ -131,7 +131,7 @@ public partial class MainPage
         SubmitNewPasswordForm();
     }
 
-    // ── MainPage.5: login, character selection and creation ─────────────────
+    // ── MainPage.CharacterSelect: login, character selection and creation ─────────────────
 
     /// <summary>Login email and third login field (cleared with the other login fields on logout).</summary>
     private string _loginEmail = string.Empty;
@@ -177,7 +177,7 @@ public partial class MainPage
 
     private void ExecuteMenuAction(string actionId)
     {
-        // MainPage.4's account menus, and MainPage.5's creation menus while a character is made.
+        // MainPage.AccountForms's account menus, and MainPage.CharacterSelect's creation menus while a character is made.
         if (ExecuteCustomAction(actionId)) return;
         if (_isCreatingCharacter) { HandleSelectionMenuAction(actionId); return; }
         if (HandleOptionsMenuAction(actionId)) return;
@@ -262,7 +262,7 @@ public partial class MainPage
         return true;
     }
 
-    // ── MainPage.6: inventory item actions ──────────────────────────────────
+    // ── MainPage.ItemAndTitleMenus: inventory item actions ──────────────────────────────────
 
     private const string MenuBackSentinel = "ITEM_MENU_BACK";
     // Parsed with Split('|') and parts[1]: each prefix ends with '|' (ItemDetailsPrefix's ':' too).
@@ -287,7 +287,7 @@ public partial class MainPage
     private const string SoulStatusAction = Constants.MENU_ACTION_EQUIP_MAIN;
     private const string OuterParts1Action = Constants.MENU_ACTION_EQUIP_EXTRA;
 
-    /// <summary>The same op MainPage.Menu.2.cs sends for a hotkey's item.</summary>
+    /// <summary>The same op MainPage.SkillsAndHotkeys.cs sends for a hotkey's item.</summary>
     private const string UseItemPacketPrefix = "USE_ITEM:";
     /// <summary>Binds a quantity of a slot's stack: op, slot, separator, quantity.</summary>
     private const string SlotQuantityPacketPrefix = "BIND_ITEM:";
@@ -308,7 +308,7 @@ public partial class MainPage
     private const string BindConfirmTitleKey = "bind_confirm";
 
     private const string DeniedSound = SoundPaths.Error;
-    /// <summary>The menu sounds MainPage.5 plays by their literal names.</summary>
+    /// <summary>The menu sounds MainPage.CharacterSelect plays by their literal names.</summary>
     private const string MenuMoveSound = "buy.wav";
     private const string ReturnToInventorySound = MenuMoveSound;
     private const string MenuMusicSound = "menu_theme.mp3";
@@ -412,7 +412,7 @@ public partial class MainPage
         HandleMenuClick(action);
     }
 
-    // ── MainPage.6: title menu ──────────────────────────────────────────────
+    // ── MainPage.ItemAndTitleMenus: title menu ──────────────────────────────────────────────
 
     private int mainMenuIndex;
     private bool subMenuActive;
@@ -490,14 +490,14 @@ public partial class MainPage
     /// <summary>Keys go back to the page once the title menu is showing.</summary>
     private void OnMainMenuShown(Task _) => MainThread.BeginInvokeOnMainThread(FocusCatcher);
 
-    /// <summary>Stops the map's ambience loops (the five MainPage.12 starts on a map change).</summary>
+    /// <summary>Stops the map's ambience loops (the five MainPage.GamePackets starts on a map change).</summary>
     private static void StopAmbientSounds()
     {
         for (int i = 1; i <= 5; i++)
             AudioManager.StopSound($"amb/lab{i}.ogg");
     }
 
-    /// <summary>The loading state of MainPage.3.cs.</summary>
+    /// <summary>The loading state of MainPage.TitleActions.cs.</summary>
     private void ShowLoadingScreen() => SetLoading(true);
 
     /// <summary>Back to the title menu: the account panels close as their Cancel buttons close them.</summary>
