@@ -152,7 +152,7 @@ namespace Client
             if (e.Key == Windows.System.VirtualKey.Escape) { OnCancelCreateClicked(null, EventArgs.Empty); e.Handled = true; return; }
             // Tab is swallowed when the source element matches the CycleCharacterFormFocus check. That stops focus
             // from leaving the creation form at that point.
-            if (e.Key == Windows.System.VirtualKey.Tab && CycleCharacterFormFocus((object)e.OriginalSource)) { e.Handled = true; return; }
+            if (e.Key == Windows.System.VirtualKey.Tab && CycleCharacterFormFocus(e.OriginalSource)) { e.Handled = true; return; }
 
             // Tab, Enter and Space are left unhandled so focus movement and button activation
             // still work, even when typing is blocked.

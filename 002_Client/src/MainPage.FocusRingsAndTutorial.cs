@@ -62,7 +62,7 @@ namespace Client
 				}
 				return this.agl(aef);
 			}
-			else if ((object)_lastFocusedEntry == (object)aeb)
+			else if (_lastFocusedEntry == aeb)
 			{
 				if (!backwards)
 				{
@@ -70,7 +70,7 @@ namespace Client
 				}
 				return this.agl(aea);
 			}
-			if ((object)_lastFocusedEntry == (object)aea)
+			if (_lastFocusedEntry == aea)
 			{
 				if (!backwards)
 				{
@@ -137,7 +137,7 @@ namespace Client
 				}
 				// With no match, the remembered control _lastFocusedEntry is checked, so focus continues from
 				// the last known entry.
-				if ((object)_lastFocusedEntry == (object)thirdEntry)
+				if (_lastFocusedEntry == thirdEntry)
 				{
 					if (!backwards)
 					{
@@ -145,7 +145,7 @@ namespace Client
 					}
 					return new bool?(this.agl(secondEntry));
 				}
-				else if ((object)_lastFocusedEntry == (object)secondEntry)
+				else if (_lastFocusedEntry == secondEntry)
 				{
 					if (!backwards)
 					{
@@ -153,7 +153,7 @@ namespace Client
 					}
 					return new bool?(this.agl(firstEntry));
 				}
-				else if ((object)_lastFocusedEntry == (object)firstEntry)
+				else if (_lastFocusedEntry == firstEntry)
 				{
 					if (!backwards)
 					{
@@ -201,7 +201,7 @@ namespace Client
 					}
 					return new bool?(this.agl(aer));
 				}
-				else if ((object)_lastFocusedEntry == (object)entry)
+				else if (_lastFocusedEntry == entry)
 				{
 					if (!backwards)
 					{
@@ -257,7 +257,7 @@ namespace Client
 					}
 					return new bool?(this.agl(aex));
 				}
-				else if ((object)_lastFocusedEntry == (object)entry)
+				else if (_lastFocusedEntry == entry)
 				{
 					if (!backwards)
 					{
@@ -314,7 +314,7 @@ namespace Client
 					}
 					return new bool?(this.agl(afd));
 				}
-				else if ((object)_lastFocusedEntry == (object)secondEntry)
+				else if (_lastFocusedEntry == secondEntry)
 				{
 					if (!backwards)
 					{
@@ -322,7 +322,7 @@ namespace Client
 					}
 					return new bool?(this.agl(firstEntry));
 				}
-				else if ((object)_lastFocusedEntry == (object)firstEntry)
+				else if (_lastFocusedEntry == firstEntry)
 				{
 					if (!backwards)
 					{
@@ -394,7 +394,7 @@ namespace Client
 					}
 					return new bool?(this.agl(afo));
 				}
-				else if ((object)_lastFocusedEntry == (object)entry)
+				else if (_lastFocusedEntry == entry)
 				{
 					if (!backwards)
 					{

@@ -784,7 +784,7 @@ public partial class MainPage : ContentPage
         string text = _sentChatHistory[num];
         afs.Text = text;
         afs.CursorPosition = text.Length;
-        ScreenReader.Announce(string.Format(LangManager.Get(Strings.Chat.HistoryEntry), (object)text, num + 1, _sentChatHistory.Count));
+        ScreenReader.Announce(string.Format(LangManager.Get(Strings.Chat.HistoryEntry), text, num + 1, _sentChatHistory.Count));
     }
 
     private void OnSendTapped(object sender, EventArgs e)
