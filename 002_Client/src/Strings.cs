@@ -300,8 +300,8 @@ public static class Strings
     }
 
     /// <summary>
-    /// Shortcut ids MainPage.FocusAndKeys hands to TriggerShortcut; MainPage.AccountKeysAndChat hands the same keys' fx.bxw,
-    /// bxx, bxu, bxv, bxt to its twin, so they are those tokens.
+    /// Shortcut ids MainPage.FocusAndKeys hands to HandleAction; MainPage.AccountKeysAndChat hands it
+    /// the same keys' fx.bxw, bxx, bxu, bxv, bxt, so they are those tokens.
     /// </summary>
     public static class Shortcuts
     {
