@@ -21,8 +21,8 @@ public static class AppConstants
 
     // Which flow a one-time code belongs to.
     public const string FlowRegister = "register";
-    // MainPage.AccountKeysAndChat opens the new-password panel when the pending flow (_otpFlowAction) is fx.cqf after a code
-    // is verified: the reset flow is that value.
+    // MainPage.AccountKeysAndChat opens the new-password panel when the pending flow
+    // (_otpFlowAction) is fx.cqf after a code is verified: the reset flow is that value.
     public static readonly string FlowReset = c.fx.cqf();
     public const string FlowLogin = "login";
 

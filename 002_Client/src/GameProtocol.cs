@@ -150,8 +150,8 @@ public static class GameProtocol
     public const string PAYLOAD_ACCEPT_MARRY = "wedding_accept|";
     public const string PAYLOAD_AUCTION_DETAIL = "auction_detail|";
     public const string PAYLOAD_AUCTION_GROUP = "auction_group|";
-    /// <summary>A shop row is `PAYLOAD_AUCTION_ITEM + shop|item|price`, the id MainPage.ShopFollowPets's HandleShopAction
-    /// buys from (first '|' field == c.fx.ecf()).</summary>
+    /// <summary>A shop row is `PAYLOAD_AUCTION_ITEM + shop|item|price`, the id
+    /// MainPage.ShopFollowPets's HandleShopAction buys from (first '|' field == c.fx.ecf()).</summary>
     public static readonly string PAYLOAD_AUCTION_ITEM = c.fx.ecf() + c.fx.bqn();
     public const string PAYLOAD_INV = "auction_sell|";
     public const string PAYLOAD_NONE = "";

@@ -4,8 +4,8 @@ public partial class MainPage
 {
     /// <summary>
     /// The menu actions of the guild and board menus (MainPage.GuildAndMarket), the pet status menu
-    /// (MainPage.ShopFollowPets) and the inquiry dialog (MainPage.CharacterSelect), and the keys and rows that open them.
-    /// OnMenuItemClicked tries these before its own switch.
+    /// (MainPage.ShopFollowPets) and the inquiry dialog (MainPage.CharacterSelect), and the keys
+    /// and rows that open them. OnMenuItemClicked tries these before its own switch.
     /// </summary>
     private bool HandleNoticeMenuAction(string actionId)
     {

@@ -4,7 +4,8 @@ namespace Client;
 
 /// <summary>
 /// The item menus: the rows of the inventory, item-action, upgrade, ground-loot and shop menus
-/// reach their handlers (MainPage.ItemAndTitleMenus, MainPage.ActionsAndInventory, MainPage.SkillsAndHotkeys, MainPage.ShopFollowPets).
+/// reach their handlers (MainPage.ItemAndTitleMenus, MainPage.ActionsAndInventory,
+/// MainPage.SkillsAndHotkeys, MainPage.ShopFollowPets).
 /// </summary>
 public partial class MainPage
 {

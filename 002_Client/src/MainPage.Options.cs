@@ -3,8 +3,8 @@ using Constants = Client.Utility.Constants;
 namespace Client;
 
 /// <summary>
-/// The rows of the options menu (MainPage.PartyMenus's ShowOptionsMenu) and of its sub-menus (MainPage.OptionsAndBindings),
-/// and the escape menu's rows no other handler takes.
+/// The rows of the options menu (MainPage.PartyMenus's ShowOptionsMenu) and of its sub-menus
+/// (MainPage.OptionsAndBindings), and the escape menu's rows no other handler takes.
 /// </summary>
 public partial class MainPage
 {

@@ -34,8 +34,9 @@ public partial class MainPage
     private void AdjustCharacterEntryByKey(string key) => HandleCharacterMenuAdjust(MenuToken(key));
 
     /// <summary>
-    /// MainPage.AccountKeysAndChat (and MainPage.FocusAndKeys through it) names keys with the fx tokens; MainPage.CharacterSelect's menu
-    /// routines compare MENU_* and UI_* actions. Any other key name passes unchanged.
+    /// MainPage.AccountKeysAndChat (and MainPage.FocusAndKeys through it) names keys with the fx
+    /// tokens; MainPage.CharacterSelect's menu routines compare MENU_* and UI_* actions. Any other
+    /// key name passes unchanged.
     /// </summary>
     private static string MenuToken(string key)
     {

@@ -37,9 +37,10 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// OnAdjust gets the left/right token of whichever router delivered the key (MainPage.CharacterSelect's
-    /// HandleModalNavigation, MainPage.AccountKeysAndChat's fx tokens, or MainPage.OptionsAndBindings's slider tokens); each menu
-    /// compares its own pair, so the adapters hand it the pair it expects.
+    /// OnAdjust gets the left/right token of whichever router delivered the key
+    /// (MainPage.CharacterSelect's HandleModalNavigation, MainPage.AccountKeysAndChat's fx tokens,
+    /// or MainPage.OptionsAndBindings's slider tokens); each menu compares its own pair, so the
+    /// adapters hand it the pair it expects.
     /// </summary>
     private static string AdjustToken(string key, string next, string previous)
     {
@@ -82,7 +83,8 @@ public partial class MainPage
         AnnounceCurrentMenuItem();
     }
 
-    // ---- Options, chat flags and key bindings (MainPage.OptionsAndBindings; chat flags read by MainPage.AccountKeysAndChat) ----
+    // ---- Options, chat flags and key bindings (MainPage.OptionsAndBindings; chat flags read by
+    // MainPage.AccountKeysAndChat) ----
     // Each starts from the preference MainPage.OptionsAndBindings's toggle writes.
     private bool wr = Pref("chat_filter_online", false);  // chat timestamps
     private bool ws = Pref("chat_filter_room"), wt = Pref("chat_filter_pvp"), wu = Pref("chat_filter_duel"),

@@ -136,8 +136,9 @@ public static class Strings
         public const string CheckStatus = "DetailUp";
         public const string FocusLock = "FocusLock";
         public const string Attack = "Attack";
-        // MainPage.OptionsAndBindings's controls list binds "target" to T and "target_list" to Shift+T, which InputManager
-        // raises as Mail and ActionShiftT: they step the target type forward and back.
+        // MainPage.OptionsAndBindings's controls list binds "target" to T and "target_list" to
+        // Shift+T, which InputManager raises as Mail and ActionShiftT: they step the target type
+        // forward and back.
         public const string TargetTypeToggle = "Mail";
         public const string TargetTypeToggleRev = "ActionShiftT";
         public const string MotionMenu = "MotionMenu";
@@ -277,9 +278,11 @@ public static class Strings
     public static class Input
     {
         /// <summary>
-        /// Key tokens MainPage.FocusAndKeys hands to the menu and account-menu routines. The arrows, Enter and
-        /// Escape are the fx tokens MainPage.AccountKeysAndChat hands to the same routines (NavigateModalByKey, MoveCharacterSelectionByKey, AdjustCharacterEntryByKey, NavigateLogin
-        /// compare with fx.cta/csz/csy/cst/cwa/cwc), so both routers reach them alike.
+        /// Key tokens MainPage.FocusAndKeys hands to the menu and account-menu routines. The
+        /// arrows, Enter and Escape are the fx tokens MainPage.AccountKeysAndChat hands to the same
+        /// routines (NavigateModalByKey, MoveCharacterSelectionByKey, AdjustCharacterEntryByKey,
+        /// NavigateLogin compare with fx.cta/csz/csy/cst/cwa/cwc), so both routers reach them
+        /// alike.
         /// </summary>
         public static class Access
         {
